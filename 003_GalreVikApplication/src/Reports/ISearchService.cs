@@ -1,0 +1,40 @@
+/*
+ * Declares global search and its result shape. SearchAsync turns free text into SearchHit rows.
+ * Each hit's Kind, plus whichever id or Number field it carries, tells the UI where to open it.
+ */
+using GalreVik.Domain.Orders;
+
+namespace GalreVik.Application.Reports;
+
+/// <summary>Read-only global search (roadmap Step 148): partial matches over the already-built
+/// repositories — orders, refunds, menu items (name/SKU/barcode/QR payload), inventory items
+/// (name/code), suppliers (name/phone + company_name/tax_no when present), purchase invoices —
+/// under each module's own permissions (route-gated; domain failures keep their code).</summary>
+public interface ISearchService
+{
+    /// <summary>Every existing permission holder can find accounts-tier records — supplier/invoice money
+    /// totals are masked for staff without <c>purchasing:payment</c> instead of ranking the row down or
+    /// dropping it.</summary>
+    Task<List<SearchHit>> SearchAsync(string text, bool arabic, CancellationToken ct = default);
+}
+
+/// <summary>One search hit: the result kind, the display line, and the record identity for the route.</summary>
+public sealed record SearchHit(SearchKind Kind, string Display, Guid? OrderId = null,
+    Guid? RefundId = null, Guid? SupplierId = null, string? Number = null);
+
+/// <summary>Hit kinds; the route prefix is the WebView2 SEARCH_OPEN:&lt;kind&gt;:&lt;id&gt; contract
+/// (INTEROP.md) and the inventory/menu editors' deep-open contract (roadmap Step 99).</summary>
+public enum SearchKind
+{
+    /// <summary>
+    /// Each member names the module a hit came from. Depending on the kind, a SearchHit carries
+    /// OrderId, RefundId, SupplierId or Number, and any of these left unset defaults to null.
+    /// </summary>
+    Order,
+    Refund,
+    MenuItem,
+    InventoryItem,
+    Customer,
+    Supplier,
+    PurchaseInvoice,
+}

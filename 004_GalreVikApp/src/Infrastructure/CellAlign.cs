@@ -1,0 +1,4 @@
+namespace GalreVik.App.Infrastructure;
+
+/// <summary>Hücre hizalaması.</summary>
+public enum CellAlign { Start, Center, End }
