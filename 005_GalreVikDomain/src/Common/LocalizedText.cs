@@ -13,7 +13,7 @@ public static class BilingualExtensions
     /// Whitespace-only counts as empty. Pick("Tea", " ", true) returns "Tea", and if the preferred
     /// value is blank and the fallback is null, the result is "".
     /// </summary>
-    public static string Pick(string? en, string? ar, bool arabic) => arabic ? (string.IsNullOrWhiteSpace(ar) ? (en ?? "") : ar!)
+    public static string Pick(this string? en, string? ar, bool arabic) => arabic ? (string.IsNullOrWhiteSpace(ar) ? (en ?? "") : ar!)
                                                                              : (string.IsNullOrWhiteSpace(en) ? (ar ?? "") : en!);
 }
 
