@@ -92,7 +92,7 @@ public static class DataStoreExtensions
         (await tx.QueryAsync(filter)).FirstOrDefault();
 }
 
-public sealed class CommitThenThrow : Exception
+public sealed class CommitThenThrow(Exception inner) : Exception(inner.Message, inner)
 {
-    public Exception Inner { get; }
+    public Exception Inner { get; } = inner;
 }
