@@ -8,11 +8,9 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
 using GalreVik.Application.Abstractions;
+using GalreVik.Application.Common;
 using GalreVik.Application.Security;
 using GalreVik.Domain.Common;
 
@@ -24,17 +22,8 @@ namespace GalreVik.Infrastructure.Storage;
 /// </summary>
 public sealed class JsonDataStore(IAppPaths paths, IClock clock, ISessionContext session) : IDataStore
 {
-    /// <summary>
-    /// Enums are written by name. Get-only computed properties are left out (they are recomputed),
-    /// while non-public setters and get-only auto-properties are filled on reading.
-    /// </summary>
-    static readonly JsonSerializerOptions Options = new()
-    {
-        PropertyNameCaseInsensitive = true,
-        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-        Converters = { new JsonStringEnumConverter() },
-        TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { StoredMembers } },
-    };
+    /// <summary>The program's one set of JSON options (enums by name, computed properties left out).</summary>
+    static readonly JsonSerializerOptions Options = Json.Options;
 
     readonly SemaphoreSlim _gate = new(1, 1);
     /// <summary>Committed rows by entity type; a table is never changed once it is published here.</summary>
@@ -259,20 +248,6 @@ public sealed class JsonDataStore(IAppPaths paths, IClock clock, ISessionContext
             var changes = Changes(entity.GetType());
             if (changes.TryGetValue(entity.Id, out var c) && c.IsNew) changes.Remove(entity.Id);
             else changes[entity.Id] = new Change(null, false);
-        }
-    }
-
-    /// <summary>Contract modifier behind <see cref="Options"/>.</summary>
-    static void StoredMembers(JsonTypeInfo info)
-    {
-        if (info.Kind != JsonTypeInfoKind.Object) return;
-        foreach (var p in info.Properties.ToList())
-        {
-            if (p.Set is not null || p.AttributeProvider is not PropertyInfo pi) continue;
-            var field = pi.DeclaringType?.GetField($"<{pi.Name}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (pi.SetMethod is not null) p.Set = (o, v) => pi.SetValue(o, v);
-            else if (field is not null) p.Set = (o, v) => field.SetValue(o, v);
-            else info.Properties.Remove(p);
         }
     }
 }
