@@ -743,12 +743,12 @@ public sealed class OrderService : IOrderService
             throw new BusinessException("Err.Reason.Required");
 
         // A discount is large when the percentage worked out by OrderCalculator exceeds the user's
-        // MaxDiscountPercent and the user lacks discount.large. For a user capped at 10, a
-        // discount worked out at 15 percent then needs a discount.large approval, while 8 percent
+        // MaxDiscountPercent and the user lacks discount.override. For a user capped at 10, a
+        // discount worked out at 15 percent then needs a discount.override approval, while 8 percent
         // needs only discount.apply.
         var percent = OrderCalculator.DiscountPercent(discount, baseAmount);
-        var large = percent > core.User.MaxDiscountPercent && !core.Auth.Has("discount.large");
-        return core.Auth.Require(approval, "discount.apply", large ? "discount.large" : null);
+        var large = percent > core.User.MaxDiscountPercent && !core.Auth.Has("discount.override");
+        return core.Auth.Require(approval, "discount.apply", large ? "discount.override" : null);
     }
 
     private DiscountInfo? Normalize(DiscountInfo? discount, ApprovalOutcome? outcome)
@@ -1061,9 +1061,9 @@ public sealed class OrderService : IOrderService
             if (await tx.AnyAsync<Payment>(p => p.OrderId == order.Id && p.Status == PaymentStatus.Posted))
                 throw new BusinessException("Err.Order.HasPayments");
             // Checks every line, voided ones included. An order with any line ever sent counts as
-            // a void and needs order.void; otherwise it is a cancel needing order.cancel.
+            // a void and needs order.cancel.approved; otherwise it is a cancel needing order.cancel.
             var sent = order.Items.Any(i => i.IsSent);
-            var outcome = core.Auth.Require(approval, sent ? "order.void" : "order.cancel");
+            var outcome = core.Auth.Require(approval, sent ? "order.cancel.approved" : "order.cancel");
             var text = string.IsNullOrWhiteSpace(reason.Reason) ? reason.ReasonCode : reason.Reason.Trim();
             if (sent)
             {

@@ -1,10 +1,10 @@
 /*
  * Gathers the fixed action names used for audit records as compile-time string constants. They are
  * grouped by area: sign-in, users and roles, orders, payments and table moves, cash and shifts,
- * time clock, expenses, menu and stock, purchasing, and maintenance. Each value is spelled exactly
- * like its member name, so nameof and the literal agree. Because they are const, the strings are
- * copied into every calling assembly at build time, so a changed value reaches callers only after
- * they are rebuilt.
+ * time clock, expenses, menu and stock, purchasing, maintenance, and report export. Each value is
+ * spelled exactly like its member name, so nameof and the literal agree. Because they are const,
+ * the strings are copied into every calling assembly at build time, so a changed value reaches
+ * callers only after they are rebuilt.
  */
 namespace GalreVik.Domain.Audit;
 
@@ -95,4 +95,5 @@ public static class AuditActions
     public const string DatabaseRestore = "DatabaseRestore";
     public const string DemoData = "DemoData";
     public const string HardwareChange = "HardwareChange";
+    public const string ReportExport = "ReportExport";
 }

@@ -5,6 +5,8 @@
  * All. A key that has a constant but no Catalog entry is therefore left out of All, and out of the
  * Administrator and Manager grants. The keys are compared as exact strings, so each value,
  * including its dotted prefix and any underscore, is part of the contract with stored roles.
+ * Groups sorts every catalogued key into one group for the role editor; IsKnown tells a catalogued
+ * key from any other string.
  */
 namespace GalreVik.Domain.Security;
 
@@ -37,6 +39,13 @@ public static class Permissions
     public const string PaymentTake = "payment.take";
     public const string ShiftOpen = "shift.open";
     public const string ShiftClose = "shift.close";
+    public const string OrderVoidItem = "order.void_item";
+    public const string PriceChange = "price.change";
+    public const string PaymentCancel = "payment.cancel";
+    public const string RefundExecute = "refund.execute";
+    public const string ReturnExecute = "return.execute";
+    public const string ReceiptReprint = "receipt.reprint";
+    public const string ShiftApproveVariance = "shift.approve_variance";
 
     /// <summary>
     /// Back-office keys. The purchase-document keys below use the singular "purchase." prefix,
@@ -45,6 +54,7 @@ public static class Permissions
     /// </summary>
     public const string MenuView = "menu.view";
     public const string MenuManage = "menu.manage";
+    public const string RecipesManage = "recipes.manage";
     public const string InventoryView = "inventory.view";
     public const string InventoryManage = "inventory.manage";
     public const string StockAdjust = "stock.adjust";
@@ -68,6 +78,7 @@ public static class Permissions
     public const string CustomersManage = "customers.manage";
     public const string DeliveryView = "delivery.view";
     public const string DeliveryManage = "delivery.manage";
+    public const string LoyaltyManage = "loyalty.manage";
 
     public const string ReportsView = "reports.view";
     public const string ReportsFinancial = "reports.financial";
@@ -77,16 +88,20 @@ public static class Permissions
     public const string ExpensesView = "expenses.view";
     public const string ExpensesManage = "expenses.manage";
     public const string CashView = "cash.view";
+    public const string CashInOut = "cash.inout";
+    public const string DrawerOpen = "drawer.open";
+    public const string EodRun = "eod.run";
+    public const string EodReopen = "eod.reopen";
 
-    /// <summary>
-    /// This is the only key that contains an underscore, in "view_all".
-    /// </summary>
     public const string UsersViewAll = "users.view_all";
     public const string UsersManage = "users.manage";
     public const string RolesManage = "roles.manage";
     public const string AuditView = "audit.view";
     public const string SettingsManage = "settings.manage";
     public const string BackupRestore = "backup.restore";
+    public const string BackupRun = "backup.run";
+    public const string HardwareManage = "hardware.manage";
+    public const string NfcManage = "nfc.manage";
 
     /// <summary>
     /// Unlike the other keys, this one sits under the "auth." prefix. No explicit role list
@@ -116,9 +131,17 @@ public static class Permissions
             [PaymentTake] = ("Take payments", "استلام الدفع"),
             [ShiftOpen] = ("Open shift", "فتح الوردية"),
             [ShiftClose] = ("Close shift", "إغلاق الوردية"),
+            [OrderVoidItem] = ("Void order items", "إلغاء أصناف الطلب"),
+            [PriceChange] = ("Change item prices", "تغيير سعر الصنف"),
+            [PaymentCancel] = ("Cancel payments", "إلغاء الدفعات"),
+            [RefundExecute] = ("Refund orders", "استرجاع الطلبات"),
+            [ReturnExecute] = ("Return refunded items to stock", "إرجاع الأصناف المستردة للمخزون"),
+            [ReceiptReprint] = ("Reprint receipts", "إعادة طباعة الإيصالات"),
+            [ShiftApproveVariance] = ("Approve shift variance", "اعتماد فرق الوردية"),
 
             [MenuView] = ("View menu", "عرض القائمة"),
             [MenuManage] = ("Manage menu", "إدارة القائمة"),
+            [RecipesManage] = ("Manage recipes", "إدارة الوصفات"),
             [InventoryView] = ("View inventory", "عرض المخزون"),
             [InventoryManage] = ("Manage inventory", "إدارة المخزون"),
             [StockAdjust] = ("Adjust stock", "تسوية المخزون"),
@@ -142,6 +165,7 @@ public static class Permissions
             [CustomersManage] = ("Manage customers", "إدارة العملاء"),
             [DeliveryView] = ("View deliveries", "عرض التوصيل"),
             [DeliveryManage] = ("Manage deliveries", "إدارة التوصيل"),
+            [LoyaltyManage] = ("Adjust loyalty points", "تعديل نقاط الولاء"),
 
             [ReportsView] = ("View reports", "عرض التقارير"),
             [ReportsFinancial] = ("View financial reports", "التقارير المالية"),
@@ -151,6 +175,10 @@ public static class Permissions
             [ExpensesView] = ("View expenses", "عرض المصروفات"),
             [ExpensesManage] = ("Manage expenses", "إدارة المصروفات"),
             [CashView] = ("View cash drawer", "عرض صندوق النقدية"),
+            [CashInOut] = ("Cash in / cash out", "إيداع وسحب نقدي"),
+            [DrawerOpen] = ("Open cash drawer", "فتح درج النقود"),
+            [EodRun] = ("Close the day", "إغلاق اليوم"),
+            [EodReopen] = ("Reopen a closed day", "إعادة فتح يوم مغلق"),
 
             [UsersViewAll] = ("View all staff", "عرض جميع الموظفين"),
             [UsersManage] = ("Manage users", "إدارة المستخدمين"),
@@ -158,13 +186,42 @@ public static class Permissions
             [AuditView] = ("View audit log", "سجل النشاط"),
             [SettingsManage] = ("Manage settings", "إدارة الإعدادات"),
             [BackupRestore] = ("Backup & restore", "نسخ واستعادة"),
+            [BackupRun] = ("Run backups", "إنشاء نسخة احتياطية"),
+            [HardwareManage] = ("Manage hardware", "إدارة الأجهزة"),
+            [NfcManage] = ("Manage NFC cards", "إدارة بطاقات NFC"),
 
             [NfcRead] = ("Sign in with NFC card", "تسجيل الدخول ببطاقة NFC"),
         };
 
     /// <summary>
     /// Builds a new list from the dictionary's keys on every read, so each caller gets its own
-    /// copy. With the 48 entries in Catalog, this returns 48 keys.
+    /// copy. With the 64 entries in Catalog, this returns 64 keys.
     /// </summary>
     public static IReadOnlyList<string> All => [.. Catalog.Keys];
+
+    /// <summary>True for a key the catalog holds; any other string grants nothing.</summary>
+    public static bool IsKnown(string permission) => Catalog.ContainsKey(permission);
+
+    /// <summary>
+    /// The catalog's keys by area, in catalog order, for the role editor's grid. The group key is
+    /// shown through the "PermGroup." label.
+    /// </summary>
+    public static IReadOnlyList<PermissionGroup> Groups { get; } =
+    [
+        new("Pos", [PosView, OrderCreate, OrderEdit, OrderHold, OrderCancel, OrderCancelApproved, DiscountApply,
+            DiscountOverride, PaymentTake, ShiftOpen, ShiftClose, OrderVoidItem, PriceChange, PaymentCancel,
+            RefundExecute, ReturnExecute, ReceiptReprint, ShiftApproveVariance]),
+        new("BackOffice", [MenuView, MenuManage, RecipesManage, InventoryView, InventoryManage, StockAdjust, WasteRecord,
+            LocationsManage, PurchasingView, PurchasingManage, SuppliersManage, PurchasePay, PurchaseReturn,
+            PurchaseReceive, OrdersView, OrdersManage]),
+        new("KitchenTables", [KitchenView, KitchenManage, TablesView, TablesManage]),
+        new("Customers", [CustomersView, CustomersManage, DeliveryView, DeliveryManage, LoyaltyManage]),
+        new("Reports", [ReportsView, ReportsFinancial, ReportsExport, DashboardView]),
+        new("Cash", [ExpensesView, ExpensesManage, CashView, CashInOut, DrawerOpen, EodRun, EodReopen]),
+        new("Admin", [UsersViewAll, UsersManage, RolesManage, AuditView, SettingsManage, BackupRestore, BackupRun,
+            HardwareManage, NfcManage, NfcRead]),
+    ];
 }
+
+/// <summary>One group of permission keys in the role editor.</summary>
+public sealed record PermissionGroup(string Key, IReadOnlyList<string> Permissions);

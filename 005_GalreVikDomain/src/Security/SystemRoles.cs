@@ -39,14 +39,14 @@ public static class SystemRoles
 
     /// <summary>
     /// Manager's grant is computed with Except and then materialised once with ToList. For example,
-    /// the 48 catalogued keys minus BackupRestore and RolesManage leave Manager with 46. Except
+    /// the 64 catalogued keys minus BackupRestore, BackupRun and RolesManage leave Manager with 61. Except
     /// also drops duplicates and keeps the source order.
     /// </summary>
     public static IReadOnlyList<Definition> Definitions { get; } =
     [
         new(Administrator, "Administrator", "مدير النظام", 100m, Permissions.All),
         new(Manager, "Manager", "مدير المطعم", 100m,
-            Permissions.All.Except([Permissions.BackupRestore, Permissions.RolesManage]).ToList()),
+            Permissions.All.Except([Permissions.BackupRestore, Permissions.BackupRun, Permissions.RolesManage]).ToList()),
         new(Cashier, "Cashier", "كاشير", 5m,
         [
             Permissions.PosView, Permissions.OrderCreate, Permissions.OrderEdit,
