@@ -7,7 +7,6 @@
 using GalreVik.Application.Abstractions;
 using GalreVik.Domain.Cash;
 using GalreVik.Domain.Orders;
-using GalreVik.Domain.Specifications;
 using Expr = System.Linq.Expressions.Expression;
 
 namespace GalreVik.Application.Reports;

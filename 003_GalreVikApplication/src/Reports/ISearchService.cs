@@ -1,6 +1,6 @@
 /*
  * Declares global search and its result shape. SearchAsync turns free text into SearchHit rows.
- * Each hit's Kind, plus whichever id or Number field it carries, tells the UI where to open it.
+ * Each hit's Kind, plus the Id it carries, tells the UI where to open it.
  */
 using GalreVik.Domain.Orders;
 
@@ -18,17 +18,12 @@ public interface ISearchService
     Task<List<SearchHit>> SearchAsync(string text, bool arabic, CancellationToken ct = default);
 }
 
-/// <summary>One search hit: the result kind, the display line, and the record identity for the route.</summary>
-public sealed record SearchHit(SearchKind Kind, string Display, Guid? OrderId = null,
-    Guid? RefundId = null, Guid? SupplierId = null, string? Number = null);
-
 /// <summary>Hit kinds; the route prefix is the WebView2 SEARCH_OPEN:&lt;kind&gt;:&lt;id&gt; contract
 /// (INTEROP.md) and the inventory/menu editors' deep-open contract (roadmap Step 99).</summary>
 public enum SearchKind
 {
     /// <summary>
-    /// Each member names the module a hit came from. Depending on the kind, a SearchHit carries
-    /// OrderId, RefundId, SupplierId or Number, and any of these left unset defaults to null.
+    /// Each member names the module a hit came from.
     /// </summary>
     Order,
     Refund,
