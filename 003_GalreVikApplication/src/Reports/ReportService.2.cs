@@ -82,7 +82,7 @@ public sealed partial class ReportService : IReportService
 
     public async Task<ReportResult> SlowMovingAsync()
     {
-        var items = await bfh.Store.QueryAsync<MenuItem>(i => i.IsActive);
+        var items = await core.Store.QueryAsync<MenuItem>(i => i.IsActive);
         // Active items with no sold lines are absent from this dictionary, and GetValueOrDefault
         // reads them as zero, so unsold items sort first.
         var sold = SoldLines.GroupBy(l => l.MenuItemId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
@@ -117,14 +117,14 @@ public sealed partial class ReportService : IReportService
             // For example, a unit cost of 3 on 4 units gives a cost of 12, and a net of 20 then
             // gives a margin of 8, which is 40% of net.
             var cost = Money.Round(g.Sum(l => l.UnitCost * l.Quantity), _d);
-            data.Rows.Add(g.First().DisplayName(bfk), g.Sum(l => l.Quantity), net, cost, net - cost, Pct(net - cost, net));
+            data.Rows.Add(g.First().DisplayName(arabic), g.Sum(l => l.Quantity), net, cost, net - cost, Pct(net - cost, net));
         }
         return data;
     }
 
     public async Task<ReportResult> CurrentStockAsync(bool lowOnly)
     {
-        var items = await bfh.Store.QueryAsync<InventoryItem>(i => i.IsActive);
+        var items = await core.Store.QueryAsync<InventoryItem>(i => i.IsActive);
         var data = New(
             new ReportColumn("Col.Sku", ColumnKind.Text),
             new ReportColumn("Col.Item", ColumnKind.Text),
@@ -149,7 +149,7 @@ public sealed partial class ReportService : IReportService
 
     public async Task<ReportResult> ValuationAsync()
     {
-        var items = await bfh.Store.QueryAsync<InventoryItem>(i => i.IsActive);
+        var items = await core.Store.QueryAsync<InventoryItem>(i => i.IsActive);
         var data = NewChart(0, 2,
             new ReportColumn("Col.Type", ColumnKind.Text),
             new ReportColumn("Col.Items", ColumnKind.Integer, true),
@@ -216,7 +216,7 @@ public sealed partial class ReportService : IReportService
             // filter ensures Discount is not null, which makes the ! operators below valid.
             foreach (var l in o.ActiveItems.Where(l => l.Discount is { Amount: > 0 }))
             {
-                data.Rows.Add(o.BusinessDate, o.Number, l.DisplayName(bfk), Describe(l.Discount!), l.Discount!.Reason ?? l.Discount.ReasonCode, o.CashierName,
+                data.Rows.Add(o.BusinessDate, o.Number, l.DisplayName(arabic), Describe(l.Discount!), l.Discount!.Reason ?? l.Discount.ReasonCode, o.CashierName,
                     l.Discount.AuthorizedByName, l.Discount.Amount);
             }
         }

@@ -6,7 +6,6 @@
  */
 using GalreVik.Application.Abstractions;
 using GalreVik.Domain.Cash;
-using GalreVik.Domain.Catalog;
 using GalreVik.Domain.Common;
 using GalreVik.Domain.Customers;
 using GalreVik.Domain.Inventory;
@@ -24,12 +23,12 @@ public sealed partial class ReportService : IReportService
     {
         public async Task LoadAsync(CancellationToken ct)
         {
-            _orders = await rc.Store.QueryAsync<Order>(o => o.BusinessDate >= from && o.BusinessDate <= to, ct);
+            _orders = await core.Store.QueryAsync<Order>(o => o.BusinessDate >= from && o.BusinessDate <= to, ct);
             // Refunded orders stay in sales; their refund amounts are subtracted later as a
             // separate row.
-            _sold = _orders.Where(o => o.Status == OrderStatus.Paid || o.Status == OrderStatus.Completed || o.Status == OrderStatus.Refunded).ToList();
-            _payments = await rc.Store.QueryAsync<Payment>(p => p.BusinessDate >= from && p.BusinessDate <= to && p.Status == PaymentStatus.Captured, ct);
-            _refunds = await rc.Store.QueryAsync<Refund>(r => r.BusinessDate >= from && r.BusinessDate <= to, ct);
+            _sold = _orders.Where(o => o.Status == OrderStatus.Paid || o.Status == OrderStatus.Completed).ToList();
+            _payments = await core.Store.QueryAsync<Payment>(p => p.BusinessDate >= from && p.BusinessDate <= to && p.Status == PaymentStatus.Completed, ct);
+            _refunds = await core.Store.QueryAsync<Refund>(r => r.BusinessDate >= from && r.BusinessDate <= to, ct);
         }
 
         // -------------------------------------------------- profit & loss
@@ -37,16 +36,16 @@ public sealed partial class ReportService : IReportService
         {
             // Expenses are filtered on Date rather than BusinessDate, and cancelled ones are
             // excluded.
-            var expenses = await rc.Store.QueryAsync<Expense>(e => e.Date >= from && e.Date <= to && !e.IsCancelled, default);
-            var wastes = await rc.Store.QueryAsync<WasteRecord>(w => w.BusinessDate >= from && w.BusinessDate <= to, default);
+            var expenses = await core.Store.QueryAsync<Expense>(e => e.Date >= from && e.Date <= to && !e.IsCancelled, default);
+            var wastes = await core.Store.QueryAsync<WasteRecord>(w => w.BusinessDate >= from && w.BusinessDate <= to, default);
 
             var r = New(new ReportColumn("Col.Item", ColumnKind.Text), new ReportColumn("Col.Amount", ColumnKind.Money));
             var gross = _sold.Sum(o => o.Subtotal);
-            var disc = _sold.Sum(o => o.DiscountTotal);
-            var svc = _sold.Sum(o => o.ServiceChargeTotal);
+            var disc = _sold.Sum(o => o.ItemDiscountTotal + o.OrderDiscountTotal);
+            var svc = _sold.Sum(o => o.ServiceCharge);
             var del = _sold.Sum(o => o.DeliveryFee);
-            var tax = _sold.Sum(o => o.TaxTotal);
-            var totalSales = _sold.Sum(o => o.GrandTotal);
+            var tax = _sold.Sum(o => o.Tax);
+            var totalSales = _sold.Sum(o => o.Total);
             var refunds = _refunds.Sum(x => x.Amount);
             // Tax is removed only when the first sold order is not tax-inclusive, and that order
             // decides for the whole range. For example, with sales of 110, refunds of 10 and tax
@@ -54,7 +53,7 @@ public sealed partial class ReportService : IReportService
             // sales, tax is 0, so nothing is removed.
             var netRevenue = totalSales - refunds - (_sold.FirstOrDefault()?.TaxInclusive == true ? 0m : tax);
             // Line costs are summed first, then rounded once using _d.
-            var cogs = Money.Round(SoldLines.Sum(l => l.LineCost), _d);
+            var cogs = Money.Round(SoldLines.Sum(l => l.UnitCost * l.Quantity), _d);
             var waste = wastes.Sum(w => w.EstimatedCost);
             var opex = expenses.Sum(e => e.Amount);
 

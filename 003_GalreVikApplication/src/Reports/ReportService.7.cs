@@ -1,7 +1,7 @@
 /*
  * Builds three date-range reports inside the nested Ctx helper: cash shifts, inventory movements
  * and waste records. Each method queries the store for records whose BusinessDate lies between
- * _from and _to, both bounds included. It creates a result with a fixed column set through New,
+ * from and to, both bounds included. It creates a result with a fixed column set through New,
  * then adds one row per record, newest first. The values in each row must stay in the same order
  * as the columns passed to New.
  */
@@ -17,8 +17,8 @@ public sealed partial class ReportService : IReportService
     {
         public async Task<ReportResult> CashSessions()
         {
-            // A shift dated exactly _from or exactly _to is included.
-            var shifts = await _svc.Store.QueryAsync<CashShift>(s => s.BusinessDate >= _from && s.BusinessDate <= _to);
+            // A shift dated exactly from or exactly to is included.
+            var shifts = await core.Store.QueryAsync<CashShift>(s => s.BusinessDate >= from && s.BusinessDate <= to);
             // Variance is the only column here whose third argument is true.
             var r = New(new ReportColumn("Col.Number",ColumnKind.Text,false),new ReportColumn("Col.Terminal",ColumnKind.Text,false),new ReportColumn("Col.OpenedBy",ColumnKind.Text,false),
                         new ReportColumn("Col.Opened",ColumnKind.DateTime,false),new ReportColumn("Col.Closed",ColumnKind.DateTime,false),new ReportColumn("Col.OpeningCash",ColumnKind.Money,false),
@@ -31,7 +31,7 @@ public sealed partial class ReportService : IReportService
 
         public async Task<ReportResult> Movements()
         {
-            var moves = await _svc.Store.QueryAsync<InventoryTransaction>(m => m.BusinessDate >= _from && m.BusinessDate <= _to);
+            var moves = await core.Store.QueryAsync<InventoryTransaction>(m => m.BusinessDate >= from && m.BusinessDate <= to);
             var r = New(new ReportColumn("Col.DateTime",ColumnKind.DateTime,false),new ReportColumn("Col.Item",ColumnKind.Text,false),new ReportColumn("Col.Type",ColumnKind.Text,false),
                         new ReportColumn("Col.Quantity",ColumnKind.Number,false),new ReportColumn("Col.UnitCost",ColumnKind.Money,false),new ReportColumn("Col.Value",ColumnKind.Money,true),
                         new ReportColumn("Col.Balance",ColumnKind.Number,false),new ReportColumn("Col.Reference",ColumnKind.Text,false),new ReportColumn("Col.User",ColumnKind.Text,false));
@@ -50,9 +50,9 @@ public sealed partial class ReportService : IReportService
 
         public async Task<ReportResult> Waste()
         {
-            var waste = await _svc.Store.QueryAsync<WasteRecord>(w => w.BusinessDate >= _from && w.BusinessDate <= _to);
+            var waste = await core.Store.QueryAsync<WasteRecord>(w => w.BusinessDate >= from && w.BusinessDate <= to);
             // ToDictionary throws if two waste reasons share a code.
-            var reasons = _svc.Pos.WasteReasons.ToDictionary(x => x.Code, Loc);
+            var reasons = core.Pos.WasteReasons.ToDictionary(x => x.Code, LocalName);
             var r = New(new ReportColumn("Col.Date",ColumnKind.Date,false),new ReportColumn("Col.Number",ColumnKind.Text,false),new ReportColumn("Col.Item",ColumnKind.Text,false),
                         new ReportColumn("Col.Quantity",ColumnKind.Number,false),new ReportColumn("Col.Unit",ColumnKind.Text,false),new ReportColumn("Col.Reason",ColumnKind.Text,false),
                         new ReportColumn("Col.Employee",ColumnKind.Text,false),new ReportColumn("Col.Cost",ColumnKind.Money,true));

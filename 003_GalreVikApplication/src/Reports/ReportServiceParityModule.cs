@@ -2,7 +2,7 @@
  * Builds the restaurant report tables inside the nested Ctx context, each method creating a result
  * with New or NewChart, adding one object array per row in column order, and returning it. The
  * day-based reports group the sold orders in _sold by BusinessDate, while the void report walks
- * every order in _orders. Authorizations and supplier balances query bfh.Store directly, and food
+ * every order in _orders. Authorizations and supplier balances query core.Store directly, and food
  * cost comes from the recipe service passed in. Menu and supplier display names go through Name.
  */
 using GalreVik.Domain.Audit;
@@ -133,7 +133,7 @@ public sealed partial class ReportService : IReportService
                     result.Rows.Add(new object[]
                     {
                         line.VoidedAt ?? order.CreatedAt, order.Number,
-                        line.DisplayName(bfk), line.Quantity, line.VoidReason,
+                        line.DisplayName(arabic), line.Quantity, line.VoidReason,
                         Money.Round(line.UnitTotal * line.Quantity, _d),
                     });
                 }
@@ -161,16 +161,16 @@ public sealed partial class ReportService : IReportService
         /** Manager authorizations in the selected range. */
         public async Task<ReportResult> AuthorizationsAsync()
         {
-            // The start is taken from the range of bfi and the exclusive end from the range of
-            // bfj. Both use the same business-day start hour, so the window spans whole business
+            // The start is taken from the range of from and the exclusive end from the range of
+            // to. Both use the same business-day start hour, so the window spans whole business
             // days.
             var (start, _) = GalreVik.Application.Common.BusinessCalendar.Range(
-                bfi, bfh.Pos.BusinessDayStartHour);
+                from, core.Pos.BusinessDayStartHour);
             var (_, exclusiveEnd) = GalreVik.Application.Common.BusinessCalendar.Range(
-                bfj, bfh.Pos.BusinessDayStartHour);
+                to, core.Pos.BusinessDayStartHour);
             // The store query keeps successful and failed authorizations inside the half-open
             // window, start inclusive and end exclusive.
-            var logs = await bfh.Store.QueryAsync<AuditLog>(a =>
+            var logs = await core.Store.QueryAsync<AuditLog>(a =>
                 (a.Action == "ManagerAuthorization"
                     || a.Action == "ManagerAuthorizationFailed")
                 && a.Timestamp >= start && a.Timestamp < exclusiveEnd);
@@ -237,9 +237,9 @@ public sealed partial class ReportService : IReportService
         {
             // Suppliers and returns are loaded with a null filter. Cancelled invoices are excluded
             // at the store.
-            var suppliers = await bfh.Store.QueryAsync<Supplier>(null);
-            var invoices = await bfh.Store.QueryAsync<PurchaseInvoice>(i => !i.IsCancelled);
-            var returns = await bfh.Store.QueryAsync<PurchaseReturn>(null);
+            var suppliers = await core.Store.QueryAsync<Supplier>(null);
+            var invoices = await core.Store.QueryAsync<PurchaseInvoice>(i => !i.IsCancelled);
+            var returns = await core.Store.QueryAsync<PurchaseReturn>(null);
             var result = New(new[]
             {
                 new ReportColumn("Col.Supplier", ColumnKind.Text),
