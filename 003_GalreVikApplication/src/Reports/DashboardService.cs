@@ -8,7 +8,6 @@
 using GalreVik.Application.Abstractions;
 using GalreVik.Application.Cash;
 using GalreVik.Application.Common;
-using GalreVik.Domain.Auth;
 using GalreVik.Domain.Cash;
 using GalreVik.Domain.Customers;
 using GalreVik.Domain.Inventory;
@@ -35,16 +34,16 @@ public sealed class DashboardService(ServiceCore core) : IDashboardService
         // orders carried over from earlier days.
         var orders = await Core.Store.QueryAsync<Order>(
             o => o.BusinessDate == today || o.BusinessDate == yesterday
-                 || o.Status == OrderStatus.Draft || o.Status == OrderStatus.Open, ct);
+                 || o.Status == OrderStatus.Open, ct);
         // Sales, order count, guests, discounts, hourly sales and top items all come from this
         // list.
         var sold = orders.Where(o => o.BusinessDate == today && Counted(o)).ToList();
         var payments = await Core.Store.QueryAsync<Payment>(
-            p => p.BusinessDate == today && p.Status == PaymentStatus.Posted, ct);
+            p => p.BusinessDate == today && p.Status == PaymentStatus.Completed, ct);
         var refunds = await Core.Store.QueryAsync<Refund>(r => r.BusinessDate == today, ct);
         var tables = await Core.Store.QueryAsync<DiningTable>(t => t.IsActive, ct);
         var tickets = await Core.Store.QueryAsync<KitchenTicket>(
-            t => t.Status != KitchenTicketStatus.Ready && t.Status != KitchenTicketStatus.Cancelled, ct);
+            t => t.Status != KitchenState.Ready && t.Status != KitchenState.Cancelled, ct);
         var stock = await Core.Store.QueryAsync<InventoryItem>(i => i.IsActive, ct);
         var shifts = await Core.Store.QueryAsync<CashShift>(s => s.Status == ShiftStatus.Open, ct);
         var deliveries = await Core.Store.QueryAsync<Delivery>(
@@ -76,7 +75,7 @@ public sealed class DashboardService(ServiceCore core) : IDashboardService
             Orders = sold.Count,
             AverageOrder = sold.Count == 0 ? 0 : Core.Round(sales / sold.Count),
             Guests = sold.Sum(o => o.Guests),
-            OpenOrders = orders.Count(o => (o.Status == OrderStatus.Open || o.Status == OrderStatus.Draft) && o.Items.Count > 0),
+            OpenOrders = orders.Count(o => o.Status == OrderStatus.Open && o.Items.Count > 0),
             OpenTables = tables.Count(t => t.Status == TableStatus.Occupied),
             TotalTables = tables.Count,
             KitchenActive = tickets.Count,
@@ -86,7 +85,7 @@ public sealed class DashboardService(ServiceCore core) : IDashboardService
             OutOfStock = stock.Count(i => i.IsOut),
             Refunds = refunds.Count,
             RefundAmount = refunds.Sum(r => r.Amount),
-            Voids = orders.Where(o => o.BusinessDate == today).SelectMany(o => o.Items).Count(i => i.Status == OrderLineStatus.Void)
+            Voids = orders.Where(o => o.BusinessDate == today).SelectMany(o => o.Items).Count(i => i.Status == OrderLineStatus.Voided)
                     + orders.Count(o => o.BusinessDate == today && o.Status == OrderStatus.Cancelled),
             Discounts = sold.Sum(o => o.ItemDiscountTotal + o.OrderDiscountTotal),
             PendingDeliveries = deliveries.Count(d => orders.Any(o => o.Id == d.OrderId && o.Items.Count > 0)
@@ -110,9 +109,9 @@ public sealed class DashboardService(ServiceCore core) : IDashboardService
 
     /// <summary>
     /// An order counts as a sale only when its payment state is Paid and its status is Paid or
-    /// Closed, so a fully paid order that is still open is left out.
+    /// Completed, so a fully paid order that is still open is left out.
     /// </summary>
     internal static bool Counted(Order o) =>
         o.PaymentState == PaymentState.Paid
-        && (o.Status == OrderStatus.Paid || o.Status == OrderStatus.Closed);
+        && (o.Status == OrderStatus.Paid || o.Status == OrderStatus.Completed);
 }

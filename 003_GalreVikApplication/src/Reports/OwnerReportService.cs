@@ -11,7 +11,6 @@ using System.Net.Mail;
 using System.Text;
 using GalreVik.Domain.Cash;
 using GalreVik.Domain.Common;
-using GalreVik.Domain.Enums;
 using GalreVik.Domain.Orders;
 using GalreVik.Domain.Settings;
 using GalreVik.Application.Abstractions;
@@ -61,7 +60,7 @@ public sealed class OwnerReportService : IOwnerReportService
     private async Task<List<TopItem>> TopSellersAsync(DateOnly date, bool ar, int count, CancellationToken ct)
     {
         var orders = await _core.Store.QueryAsync<Order>(o => o.BusinessDate == date
-            && o.PaymentState == OrderPaymentState.Paid, ct);
+            && o.PaymentState == PaymentState.Paid, ct);
         // Groups active items by menu item and ranks them by total quantity. For example, two
         // orders each with 2 of the same item rank it with 4. The name comes from the group's
         // first item, and ties keep the order in which the store returned them.
