@@ -4,7 +4,6 @@
  */
 using GalreVik.Application.Abstractions;
 using GalreVik.Application.Reports;
-using GalreVik.Domain.Accounting;
 using GalreVik.Domain.Common;
 using GalreVik.Domain.Inventory;
 using GalreVik.Domain.Purchasing;

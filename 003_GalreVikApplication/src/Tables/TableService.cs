@@ -23,20 +23,6 @@ namespace GalreVik.Application.Tables;
 /// </summary>
 public sealed record TableView(DiningTable Table, Order? Order, int OpenOrders);
 
-public interface ITableService
-{
-    Task<List<TableArea>> GetAreasAsync(CancellationToken ct = default);
-    Task<TableArea> SaveAreaAsync(TableArea area, CancellationToken ct = default);
-    Task<List<DiningTable>> GetTablesAsync(bool includeInactive = false, CancellationToken ct = default);
-    /// Live restaurant map with the open order for each table, if any.
-    Task<List<TableView>> GetMapAsync(CancellationToken ct = default);
-    Task<DiningTable> SaveTableAsync(DiningTable table, CancellationToken ct = default);
-    Task SaveLayoutAsync(IReadOnlyList<DiningTable> tables, CancellationToken ct = default);
-    Task SetStatusAsync(Guid tableId, TableStatus status, string? note = null, CancellationToken ct = default);
-    Task AssignWaiterAsync(Guid tableId, Guid? waiterId, CancellationToken ct = default);
-    Task SetNotesAsync(Guid tableId, string? notes, CancellationToken ct = default);
-}
-
 public sealed class TableService : ITableService
 {
     private readonly ServiceCore _core;
@@ -80,7 +66,7 @@ public sealed class TableService : ITableService
         // Inactive tables never appear on the map.
         var tables = await GetTablesAsync(false, ct);
         var open = await _core.Store.QueryAsync<Order>(
-            o => o.TableIds.Count > 0 && (o.Status == OrderStatus.Open || o.Status == OrderStatus.OnHold), ct);
+            o => o.TableIds.Count > 0 && (o.Status == OrderStatus.Open || o.Status == OrderStatus.Held), ct);
         return tables.Select(t =>
         {
             var orders = open.Where(o => o.TableIds.Contains(t.Id)).OrderBy(o => o.CreatedAt).ToList();
@@ -193,7 +179,7 @@ public sealed class TableService : ITableService
             tx.Update(t);
             // propagate to the live order at this table
             foreach (var o in await tx.QueryAsync<Order>(o => o.TableIds.Contains(tableId)
-                                                              && (o.Status == OrderStatus.Open || o.Status == OrderStatus.OnHold)))
+                                                              && (o.Status == OrderStatus.Open || o.Status == OrderStatus.Held)))
             {
                 o.WaiterId = waiter?.Id;
                 o.WaiterName = waiter?.FullName;
@@ -222,5 +208,5 @@ public sealed class TableService : ITableService
     /// </summary>
     internal static Task<bool> HasOpenOrderAsync(IDataTransaction tx, Guid tableId) =>
         tx.AnyAsync<Order>(o => o.TableIds.Contains(tableId)
-                                && (o.Status == OrderStatus.Open || o.Status == OrderStatus.OnHold));
+                                && (o.Status == OrderStatus.Open || o.Status == OrderStatus.Held));
 }
