@@ -17,5 +17,5 @@ public interface IExpenseService
     Task<Expense> CancelAsync(Guid expenseId, string reason, CancellationToken ct = default);
 
     /// <summary>Resolves the stored relative path to an absolute one.</summary>
-    string AttachmentPath(Expense expense);
+    string? AttachmentPath(Expense expense);
 }

@@ -32,7 +32,7 @@ public sealed class CustomerService : ICustomerService
     }
 
     /// <summary>Search by name/phone/e-mail. Empty text returns the most recently active customers.</summary>
-    public async Task<List<Customer>> SearchAsync(string text, CancellationToken ct = default)
+    public async Task<List<Customer>> SearchAsync(string? text, CancellationToken ct = default)
     {
         DemandView();
         // Loads every customer, so all filtering, sorting and capping below happen in memory.
@@ -50,7 +50,7 @@ public sealed class CustomerService : ICustomerService
     }
 
     /// <summary>Exact caller lookup by phone digits against either phone number; never a fuzzy match.</summary>
-    public async Task<Customer?> FindByPhoneAsync(string phone, CancellationToken ct = default)
+    public async Task<Customer?> FindByPhoneAsync(string? phone, CancellationToken ct = default)
     {
         DemandView();
         var digits = Phone(phone);
@@ -201,7 +201,7 @@ public static class Loyalty
     /// current session.
     /// </summary>
     public static Task PostAsync(IDataTransaction tx, ServiceCore core, Customer customer, Order? order, int points,
-        LoyaltyTransactionType type, decimal value, string? note)
+        LoyaltyTransactionType type, decimal value = 0, string? note = null)
     {
         customer.LoyaltyPoints += points;
         if (customer.LoyaltyPoints < 0) throw new BusinessException("Err.Loyalty.Insufficient");

@@ -88,7 +88,7 @@ public sealed class DeliveryService : IDeliveryService
                 throw new BusinessException("Err.Delivery.Final");
             // The order's own state is checked as well, since a cancelled or refunded order can
             // still have a delivery that is not final.
-            if (order.Status is OrderStatus.Cancelled or OrderStatus.Refunded)
+            if (order.Status is OrderStatus.Cancelled)
                 throw new BusinessException("Err.Order.NotOpen");
 
             // Dispatch needs a driver and at least one active item. The collectable amount is
@@ -136,7 +136,7 @@ public sealed class DeliveryService : IDeliveryService
     }
 
     public async Task<GalreVik.Domain.Customers.Delivery> UpdateDetailsAsync(Guid deliveryId,
-        string address, string phone, string? notes, CancellationToken ct = default)
+        string? address, string? phone, string? notes, CancellationToken ct = default)
     {
         // تُعدَّل بصلاحية الطلب أو صلاحية التوصيل — أيهما كان يكفي.
         if (!core.Auth.Has("delivery.manage")) core.Auth.Demand("order.edit");

@@ -10,7 +10,7 @@ namespace GalreVik.Application.Customers;
 public interface ICustomerService
 {
     /// <summary>Search by name or phone, ranked exact phone → phone prefix → name prefix → contains.</summary>
-    Task<List<Customer>> SearchAsync(string? text, CancellationToken ct = default);
+    Task<List<Customer>> SearchAsync(string? text = null, CancellationToken ct = default);
 
     /// <summary>
     /// A null result means no customer has that phone.

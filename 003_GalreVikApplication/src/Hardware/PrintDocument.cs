@@ -38,34 +38,34 @@ public sealed class PrintDocument
     /// <param name="text">The text.</param>
     /// <param name="align">Alignment.</param>
     /// <param name="bold">Whether to render it bold.</param>
-    /// <param name="size">The relative font size.</param>
+    /// <param name="scale">The relative font size.</param>
     /// <returns>This document.</returns>
-    public PrintDocument Text(string text, PrintAlign align = PrintAlign.Start, bool bold = false, double size = 1) { Blocks.Add(new PrintText(text, align, bold, size)); return this; }
+    public PrintDocument Text(string text, PrintAlign align = PrintAlign.Start, bool bold = false, double scale = 1) { Blocks.Add(new PrintText(text, align, bold, scale)); return this; }
 
     /// <summary>Adds a centered line.</summary>
     /// <param name="text">The text.</param>
     /// <param name="bold">Whether to render it bold.</param>
-    /// <param name="size">The relative font size.</param>
+    /// <param name="scale">The relative font size.</param>
     /// <returns>This document.</returns>
-    public PrintDocument Center(string text, bool bold = false, double size = 1) => Text(text, PrintAlign.Center, bold, size);
+    public PrintDocument Center(string text, bool bold = false, double scale = 1) => Text(text, PrintAlign.Center, bold, scale);
 
     /// <summary>Adds a key/value row (start … end).</summary>
     /// <param name="start">The left part.</param>
     /// <param name="end">The right part.</param>
     /// <param name="bold">Whether to render it bold.</param>
-    /// <param name="size">The relative font size.</param>
+    /// <param name="scale">The relative font size.</param>
     /// <returns>This document.</returns>
-    public PrintDocument Row(string start, string end, bool bold = false, double size = 1) { Blocks.Add(new PrintRow(start, end, bold, size)); return this; }
+    public PrintDocument Row(string start, string end, bool bold = false, double scale = 1) { Blocks.Add(new PrintRow(start, end, bold, scale)); return this; }
 
     ///<summary>Adds an order item row with optional modifier lines.</summary>
     /// <param name="quantity">The quantity text.</param>
     /// <param name="name">The item name.</param>
     /// <param name="amount">The price text.</param>
     /// <param name="details">Modifier/detail lines.</param>
-    /// <param name="strike">Whether the item is struck out (voided).</param>
+    /// <param name="void_">Whether the item is struck out (voided).</param>
     /// <returns>This document.</returns>
-    public PrintDocument Item(string quantity, string name, string amount, IEnumerable<string>? details = null, bool strike = false)
-    { Blocks.Add(new PrintItem(quantity, name, amount, details?.ToList() ?? [], strike)); return this; }
+    public PrintDocument Item(string quantity, string name, string amount, IEnumerable<string>? details = null, bool void_ = false)
+    { Blocks.Add(new PrintItem(quantity, name, amount, details?.ToList() ?? [], void_)); return this; }
 
     ///<summary>Adds a separator line.</summary>
     /// <param name="dashed">True for dashes, false for a double line.</param>

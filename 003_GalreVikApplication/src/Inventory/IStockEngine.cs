@@ -15,7 +15,7 @@ public interface IStockEngine
     /// invariants #3 and #4). Items with <c>TracksStock = false</c> post history but never a balance.</summary>
     Task<InventoryTransaction> PostAsync(IDataTransaction tx, Guid itemId, StockMovementType type,
         decimal quantity, decimal? unitCost, StockReference reference,
-        DateOnly? expiry = null, string? batchNo = null, bool enforceAvailability = false);
+        DateOnly? expiry = null, string? batchNo = null, bool enforceAvailability = false, bool allowShortfall = false);
 
     /// <summary>Explode an order's lines through recipes/modifiers and deduct stock at <see cref="OrderItem.UnitCost"/> (locked for sale).</summary>
     Task DeductSaleAsync(IDataTransaction tx, Order order);
@@ -36,7 +36,7 @@ public interface IStockEngine
     /// unit of this item consumes. Used to SNAPSHOT ingredient cost onto a line at sale time (DEVIATIONS §7)
     /// and by <see cref="DeductSaleAsync"/>.</summary>
     Task<Dictionary<Guid, decimal>> IngredientsForAsync(IDataTransaction tx, Guid menuItemId, Guid? variantId,
-        IEnumerable<(Guid modifierOptionId, Guid itemId, decimal quantity)> modifiers);
+        IEnumerable<(Guid GroupId, Guid OptionId, decimal Quantity)> modifiers);
 
     /// <summary>Unit converter over the live unit table, for costing computations.</summary>
     Task<UnitConverter> ConverterAsync(IDataTransaction tx);

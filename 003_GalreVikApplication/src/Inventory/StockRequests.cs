@@ -54,4 +54,4 @@ public sealed class MovementQuery
 
 /// <summary>A low-stock or expiring item.</summary>
 public sealed record StockAlert(InventoryItem Item, string Kind, decimal Quantity,
-    DateOnly? ExpiryDate);
+    DateOnly? ExpiryDate = null);

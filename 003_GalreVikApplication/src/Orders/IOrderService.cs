@@ -36,7 +36,7 @@ public interface IOrderService
     Task<Order> GetAsync(Guid orderId, CancellationToken ct = default);
 
     /// <summary>Lookup by the aggregate number the customer was told or shown on the receipt.</summary>
-    Task<Order> FindByNumberAsync(string number, CancellationToken ct = default);
+    Task<Order?> FindByNumberAsync(string number, CancellationToken ct = default);
 
     /// <summary>Order history for the blind reprint flow and refunds (permission-gated at the caller).</summary>
     Task<List<Order>> SearchAsync(OrderQuery query, CancellationToken ct = default);
@@ -79,11 +79,11 @@ public interface IOrderService
     /// <c>ApprovalToken</c> when nonzero; an owner token also satisfies the manager check (V12 §6.4).
     /// A fixed amount equal to the line subtotal is a complete (100%) discount and is approved at the
     /// complete-discount level (V12 §6.5).</summary>
-    Task<Order> SetLineDiscountAsync(Guid orderId, Guid lineId, DiscountInfo discount,
+    Task<Order> SetLineDiscountAsync(Guid orderId, Guid lineId, DiscountInfo? discount,
         Security.ApprovalToken? approval = null, CancellationToken ct = default);
 
     /// <summary>Set (or clear) the order-level discount, applied after line discounts (V12 §6.6).</summary>
-    Task<Order> SetOrderDiscountAsync(Guid orderId, DiscountInfo discount,
+    Task<Order> SetOrderDiscountAsync(Guid orderId, DiscountInfo? discount,
         Security.ApprovalToken? approval = null, CancellationToken ct = default);
 
     /// <summary>Replace a line's unit price, with the reason and an optional approval token.</summary>

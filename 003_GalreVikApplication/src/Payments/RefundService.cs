@@ -32,5 +32,5 @@ public sealed record RefundPreview(
 public sealed record RefundResult(
     Refund Refund,
     Order Order,
-    bool OpenDrawer,
-    bool AlreadyProcessed);
+    bool OpenDrawer = false,
+    bool AlreadyProcessed = false);

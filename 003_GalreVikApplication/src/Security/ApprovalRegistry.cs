@@ -49,12 +49,12 @@ public sealed class ApprovalRegistry
         // permission check. A grant is still valid at exactly ExpiresAt.
         if (!_grants.TryRemove(token.Value, out var grant) || grant.ExpiresAt < _clock.Now)
         {
-            throw new AuthorizationRequiredException(permissions);
+            throw new AuthorizationRequiredException("Err.AuthorizationRequired", permissions);
         }
 
         if (permissions.Any(p => !grant.Permissions.Contains(p)))
         {
-            throw new AuthorizationRequiredException(permissions);
+            throw new AuthorizationRequiredException("Err.AuthorizationRequired", permissions);
         }
 
         return grant.Outcome;

@@ -43,19 +43,19 @@ public sealed class AuthorizationService : IAuthorizationService
         if (!user.Has(permission)) throw new PermissionDeniedException(permission);
     }
 
-    public ApprovalOutcome? Require(ApprovalToken? approval, params string[] permissions)
+    public ApprovalOutcome? Require(ApprovalToken? approval, params string?[] permissions)
     {
         var user = session.Current ?? throw new BusinessException("Err.NotSignedIn");
         // Null entries are ignored and duplicates are removed. For ["Void", "Void", null], only
         // "Void" is checked.
-        var lacking = permissions.Where(p => p != null && !user.Has(p)).Select(p => p).Distinct().ToList();
+        var lacking = permissions.Where(p => p != null && !user.Has(p)).Select(p => p!).Distinct().ToList();
         // When nothing is lacking, null is returned, and any approval passed in is left unused and
         // unconsumed.
         if (lacking.Count == 0) return null;
 
         // The exception carries the lacking list, so the caller knows which rights an approver
         // must cover.
-        if (approval == null) throw new AuthorizationRequiredException(lacking);
+        if (approval == null) throw new AuthorizationRequiredException("Err.AuthorizationRequired", lacking);
         return registry.Consume(approval, lacking);
     }
 }

@@ -21,5 +21,5 @@ public interface IAuthorizationService
     /// approval (security addendum §2.10).
     /// </summary>
     /// <param name="permissions">Every listed permission is required.</param>
-    ApprovalOutcome Require(ApprovalToken approval, params string[] permissions);
+    ApprovalOutcome? Require(ApprovalToken? approval, params string?[] permissions);
 }

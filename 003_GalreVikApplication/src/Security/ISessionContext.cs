@@ -21,7 +21,7 @@ public interface ISessionContext
 
     event EventHandler? Changed;
 
-    void SetTerminal(Guid id, string? name);
+    void SetTerminal(Guid id, string name);
     void SignIn(UserSession session);
     void SignOut();
 

@@ -55,7 +55,7 @@ public sealed class UserService : IUserService
         var users = await _store.QueryAsync<User>(null, ct);
         var roles = await _store.QueryAsync<Role>(null, ct);
         // Only cards not marked lost count toward a user's card total.
-        var cards = await _store.QueryAsync<NfcCard>(c => c.Status != CardStatus.Lost, ct);
+        var cards = await _store.QueryAsync<NfcCard>(c => c.Status != NfcCardStatus.Removed, ct);
 
         // Lockout is read against local time: a LockedUntil still in the future counts as locked,
         // while a past or null value does not.
@@ -69,10 +69,10 @@ public sealed class UserService : IUserService
                 var assigned = roles.Where(r => u.RoleIds.Contains(r.Id)).ToList();
                 return new UserRow(
                     User: u,
-                    RoleSummaryEn: string.Join(", ", assigned.Select(r => r.NameEn)),
-                    RoleSummaryAr: string.Join("، ", assigned.Select(r => r.NameAr)),
-                    IsLockedOut: u.LockedUntil is { } until && until > now,
-                    CardCount: cards.Count(c => c.UserId == u.Id));
+                    RolesEn: string.Join(", ", assigned.Select(r => r.NameEn)),
+                    RolesAr: string.Join("، ", assigned.Select(r => r.NameAr)),
+                    IsLocked: u.LockedUntil is { } until && until > now,
+                    NfcCards: cards.Count(c => c.UserId == u.Id));
             })
             .ToList();
     }
