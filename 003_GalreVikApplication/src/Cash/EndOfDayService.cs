@@ -57,9 +57,9 @@ public sealed class EndOfDayService : IEndOfDayService
         // only from these.
         var sold = orders.Where(o =>
             o.PaymentState == PaymentState.Paid
-            && o.Status is OrderStatus.Paid or OrderStatus.Closed).ToList();
+            && o.Status is OrderStatus.Paid or OrderStatus.Completed).ToList();
         var payments = await tx.QueryAsync<Payment>(
-            p => p.BusinessDate == date && p.Status == PaymentStatus.Captured);
+            p => p.BusinessDate == date && p.Status == PaymentStatus.Completed);
         var refunds = await tx.QueryAsync<Refund>(r => r.BusinessDate == date);
         var shifts = await tx.QueryAsync<CashShift>(s => s.BusinessDate == date);
         var cash = await tx.QueryAsync<CashTransaction>(c => c.BusinessDate == date);
@@ -84,13 +84,13 @@ public sealed class EndOfDayService : IEndOfDayService
             Refunds = refunds.Sum(r => r.Amount),
             CashSales = payments.Where(p => p.Kind == PaymentKind.Cash).Sum(p => p.Amount),
             KnetSales = payments.Where(p => p.Kind == PaymentKind.Knet).Sum(p => p.Amount),
-            CardSales = payments.Where(p => p.Kind == PaymentKind.CreditCard).Sum(p => p.Amount),
+            CardSales = payments.Where(p => p.Kind == PaymentKind.Card).Sum(p => p.Amount),
             OtherSales = payments.Where(p => p.Kind == PaymentKind.Other).Sum(p => p.Amount),
             LoyaltySales = payments.Where(p => p.Kind == PaymentKind.Loyalty).Sum(p => p.Amount),
             CashRefunds = refunds.Where(r => r.Kind == PaymentKind.Cash).Sum(r => r.Amount),
             Expenses = expenses.Sum(e => e.Amount),
-            CashIn = cash.Where(c => c.Type == CashTransactionType.In).Sum(c => c.Amount),
-            CashOut = cash.Where(c => c.Type == CashTransactionType.Out).Sum(c => c.Amount),
+            CashIn = cash.Where(c => c.Type == CashTransactionType.CashIn).Sum(c => c.Amount),
+            CashOut = cash.Where(c => c.Type == CashTransactionType.CashOut).Sum(c => c.Amount),
             OpeningCash = shifts.Sum(s => s.OpeningCash),
             OpenShifts = shifts.Count(s => s.Status == ShiftStatus.Open),
             OpenOrders = orders.Count(o => o.Status is OrderStatus.Open or OrderStatus.Held && o.Items.Count > 0),
@@ -196,7 +196,7 @@ public sealed class EndOfDayService : IEndOfDayService
                         && (o.Status == OrderStatus.Open || o.Status == OrderStatus.Held));
                     if (!othersActive)
                     {
-                        table.Status = TableStatus.Free;
+                        table.Status = TableStatus.Available;
                         table.StatusChangedAt = tx.Now;
                         tx.Update(table);
                     }

@@ -10,12 +10,10 @@
 using GalreVik.Application.Abstractions;
 using GalreVik.Application.Audit;
 using GalreVik.Application.Common;
-using GalreVik.Application.Numbering;
 using GalreVik.Domain.Cash;
 using GalreVik.Domain.Payments;
 using GalreVik.Domain.Common;
 using GalreVik.Application.Security;
-using GalreVik.Domain.Pos;
 
 namespace GalreVik.Application.Cash;
 
@@ -130,9 +128,9 @@ public sealed class ShiftService : IShiftService
             NonCashSales = payments.Where(p => p.Kind != PaymentKind.Cash).Sum(p => p.Amount),
             CashRefunds = refunds.Where(r => r.Kind == PaymentKind.Cash).Sum(r => r.Amount),
             TotalRefunds = refunds.Sum(r => r.Amount),
-            CashIn = cash.Where(c => c.Type == CashTransactionType.In).Sum(c => c.Amount),
+            CashIn = cash.Where(c => c.Type == CashTransactionType.CashIn).Sum(c => c.Amount),
             CashOut = cash
-                .Where(c => c.Type == CashTransactionType.Out && c.ExpenseId == null)
+                .Where(c => c.Type == CashTransactionType.CashOut && c.ExpenseId == null)
                 .Sum(c => c.Amount),
             CashExpenses = expenses.Sum(e => e.Amount),
             OrderCount = payments.Select(p => p.OrderId).Distinct().Count(),
@@ -251,7 +249,7 @@ public sealed class ShiftService : IShiftService
                 ?? throw new BusinessException("Err.Shift.NotOpen");
 
             // You cannot remove more cash than the drawer holds.
-            if (type == CashTransactionType.Out)
+            if (type == CashTransactionType.CashOut)
             {
                 // The limit is the live ExpectedCash of the open shift. With expected 340,
                 // removing 340 passes but 340.01 fails. Cash in has no upper limit.
@@ -282,7 +280,7 @@ public sealed class ShiftService : IShiftService
             t.Insert(cash);
             // The audit entry points at the shift rather than the cash record, and its action name
             // follows the type.
-            await _core.Audit.WriteAsync(t, new AuditEntry(type == CashTransactionType.In ? "CashIn" : "CashOut")
+            await _core.Audit.WriteAsync(t, new AuditEntry(type == CashTransactionType.CashIn ? "CashIn" : "CashOut")
             {
                 EntityType = nameof(CashShift),
                 EntityId = shift.Id,
@@ -303,7 +301,7 @@ public sealed class ShiftService : IShiftService
     /// Opens the cash drawer without a sale: audited, optionally PIN-approved, and
     /// counted among the shift's drawer openings so no opening goes unexplained.
     /// </summary>
-    public async Task<CashTransaction> RecordManualDrawerOpenAsync(string reason,
+    public async Task<CashTransaction> RecordManualDrawerOpenAsync(string? reason,
         ApprovalToken? approval = null, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(reason))

@@ -104,7 +104,7 @@ public sealed class DemoDataService : IDemoDataService
                 // quantity, so the movement history agrees with Quantity from the first entry.
                 tx.Insert(new InventoryTransaction
                 {
-                    ItemId = item.Id, ItemName = en, Type = StockMovementType.Opening,
+                    ItemId = item.Id, ItemName = en, Type = StockMovementType.OpeningBalance,
                     Quantity = qty, UnitCost = cost, BalanceAfter = qty,
                     ReferenceType = "Demo", ReferenceNumber = "DEMO",
                     BusinessDate = _core.BusinessDate(tx.Now), UserId = _core.User.UserId, UserName = _core.User.Username,
@@ -124,14 +124,14 @@ public sealed class DemoDataService : IDemoDataService
             var tomato = Stock("ING-TOM", "Tomato", "طماطم", "KG", 8, 0.450m, 2, InventoryItemType.Ingredient, vegSup);
             var sauce = Stock("ING-SAU", "House Sauce", "صوص المطعم", "L", 10, 1.200m, 2, InventoryItemType.Ingredient, vegSup);
             var potato = Stock("ING-POT", "Frozen Fries", "بطاطس مجمدة", "KG", 40, 0.700m, 10, InventoryItemType.Ingredient, vegSup);
-            var cola = Stock("FIN-COLA", "Cola Can", "علبة كولا", "PCS", 96, 0.110m, 24, InventoryItemType.Finished, drinkSup,
+            var cola = Stock("FIN-COLA", "Cola Can", "علبة كولا", "PCS", 96, 0.110m, 24, InventoryItemType.FinishedProduct, drinkSup,
                 new PackUnit { UnitCode = "BOX", Factor = 24 });
-            var water = Stock("FIN-WAT", "Water Bottle", "قارورة ماء", "PCS", 60, 0.050m, 24, InventoryItemType.Finished, drinkSup,
+            var water = Stock("FIN-WAT", "Water Bottle", "قارورة ماء", "PCS", 60, 0.050m, 24, InventoryItemType.FinishedProduct, drinkSup,
                 new PackUnit { UnitCode = "BOX", Factor = 24 });
             var orange = Stock("ING-ORG", "Fresh Oranges", "برتقال طازج", "KG", 3, 0.500m, 5, InventoryItemType.Ingredient, vegSup);
             var cup = Stock("PKG-CUP", "Takeaway Cup", "كوب سفري", "PCS", 500, 0.015m, 100, InventoryItemType.Packaging, vegSup);
             var milk = Stock("ING-MLK", "Milk", "حليب", "L", 12, 0.400m, 4, InventoryItemType.Ingredient, vegSup);
-            var cake = Stock("ING-CHO", "Chocolate Cake", "كيكة شوكولاتة", "PCS", 16, 0.600m, 4, InventoryItemType.Finished, vegSup);
+            var cake = Stock("ING-CHO", "Chocolate Cake", "كيكة شوكولاتة", "PCS", 16, 0.600m, 4, InventoryItemType.FinishedProduct, vegSup);
 
             // ---------------- Categories / modifiers ----------------
             MenuCategory Category(string en, string ar, int order, string color, int station)
@@ -289,7 +289,7 @@ public sealed class DemoDataService : IDemoDataService
                 tx.Insert(new DiningTable
                 {
                     Name = i.ToString(), AreaId = hall.Id, Seats = i % 3 == 0 ? 6 : 4,
-                    Shape = i % 4 == 0 ? TableShape.Rectangle : TableShape.Circle,
+                    Shape = i % 4 == 0 ? TableShape.Rectangle : TableShape.Round,
                     X = 30 + (i - 1) % 4 * 160, Y = 30 + (i - 1) / 4 * 160,
                 });
             // The terrace tables form one row at Y=30, at X=30, 190, 350 and 510.

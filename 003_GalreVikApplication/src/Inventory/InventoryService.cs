@@ -139,7 +139,7 @@ public sealed class InventoryService : IInventoryService
                 tx.Insert(item);
                 if (opening > 0)
                 {
-                    await stock.PostAsync(tx, item.Id, StockMovementType.Opening, opening, item.AverageCost,
+                    await stock.PostAsync(tx, item.Id, StockMovementType.OpeningBalance, opening, item.AverageCost,
                         new StockReference("Opening", item.Id, item.Sku));
                 }
             }
@@ -477,7 +477,7 @@ public sealed class InventoryService : IInventoryService
             decimal cost;
             // Raw materials leave stock directly; menu items go through their recipe ingredients
             // below.
-            if (request.Source == WasteSource.RawMaterial)
+            if (request.Source == WasteSource.InventoryItem)
             {
                 var item = await tx.GetRequiredAsync<InventoryItem>(request.ItemId);
                 var converter = await stock.ConverterAsync(tx);

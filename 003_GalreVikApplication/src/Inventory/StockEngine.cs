@@ -54,7 +54,8 @@ public sealed class StockEngine : IStockEngine
         StockReference reference,
         DateOnly? expiry = null,
         string? batchNo = null,
-        bool enforceAvailability = false)
+        bool enforceAvailability = false,
+        bool allowShortfall = false)
     {
         // Zero is rejected because the sign is what carries the direction, so a zero movement has
         // no meaning.
@@ -65,8 +66,8 @@ public sealed class StockEngine : IStockEngine
 
         // Rejects only a removal that would push the balance below zero. For example, a balance of
         // 3 with quantity -5 gives -2, which throws when the caller enforces availability or the
-        // POS setting forbids negative stock.
-        if (quantity < 0 && item.Quantity + quantity < 0 && (enforceAvailability || !_core.Pos.AllowNegativeStock))
+        // POS setting forbids negative stock, unless the caller allows a shortfall.
+        if (quantity < 0 && item.Quantity + quantity < 0 && !allowShortfall && (enforceAvailability || !_core.Pos.AllowNegativeStock))
         {
             throw new BusinessException("Err.Stock.Insufficient", item.NameEn.Length > 0 ? item.NameEn : item.NameAr, item.Quantity, item.UnitCode);
         }
@@ -78,7 +79,7 @@ public sealed class StockEngine : IStockEngine
         // Only inbound movements of these four types with a known non-negative cost move the
         // average. Sales, returns and waste post at the current average without changing it.
         if (quantity > 0 && unitCost is >= 0
-            && type is StockMovementType.Purchase or StockMovementType.OpeningBalance or StockMovementType.ReceiveBack or StockMovementType.Adjustment)
+            && type is StockMovementType.Purchase or StockMovementType.OpeningBalance or StockMovementType.Return or StockMovementType.Adjustment)
         {
             // A negative balance counts as zero, so stock owed does not weigh on the new average.
             // Example: 10 on hand at 2.00 plus 5 received at 3.20 gives (20 + 16) / 15 = 2.4,
@@ -240,9 +241,8 @@ public sealed class StockEngine : IStockEngine
             foreach (var (itemId, quantity) in totals.Where(t => t.Value > 0))
             {
                 var item = await tx.GetRequiredAsync<InventoryItem>(itemId);
-                // Ingredients post as ingredient issues, and every other item type posts as a
-                // recipe deduction.
-                var type = item.Type == InventoryItemType.Ingredient ? StockMovementType.IngredientIssue : StockMovementType.RecipeDeduction;
+                // Every item type posts as a recipe consumption.
+                var type = StockMovementType.RecipeConsumption;
                 // With no unit cost, the movement posts at the item's current average.
                 // Availability is not enforced, so the negative-stock setting alone decides
                 // whether a shortfall throws.
@@ -293,7 +293,7 @@ public sealed class StockEngine : IStockEngine
         var waste = new WasteRecord
         {
             Number = number,
-            Source = WasteSource.Stock,
+            Source = WasteSource.InventoryItem,
             SourceItemId = line.MenuItemId,
             VariantId = line.VariantId,
             ItemName = line.DisplayName(false),

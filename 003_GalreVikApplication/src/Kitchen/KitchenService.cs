@@ -32,7 +32,7 @@ public sealed class KitchenService : IKitchenService
     /// Cancelled are not in it, so Array.IndexOf returns -1 for them.
     /// </summary>
     private static readonly KitchenState[] Flow =
-        [KitchenState.New, KitchenState.Accepted, KitchenState.Preparing, KitchenState.Ready, KitchenState.Served];
+        [KitchenState.New, KitchenState.Accepted, KitchenState.Preparing, KitchenState.Ready, KitchenState.Completed];
 
     public KitchenService(ServiceCore core) => this.core = core;
 
@@ -48,7 +48,7 @@ public sealed class KitchenService : IKitchenService
         var since = core.Clock.Now.AddHours(-24);
         var tickets = await core.Store.QueryAsync<KitchenTicket>(
             t => (stationId == null || t.StationId == stationId)
-                 && (includeFinished ? t.CreatedAt >= since : (t.Status != KitchenState.Served && t.Status != KitchenState.Cancelled)), ct);
+                 && (includeFinished ? t.CreatedAt >= since : (t.Status != KitchenState.Completed && t.Status != KitchenState.Cancelled)), ct);
         // Highest priority first, and within equal priority the oldest ticket first.
         return tickets.OrderByDescending(t => t.Priority).ThenBy(t => t.CreatedAt).ToList();
     }
@@ -58,7 +58,7 @@ public sealed class KitchenService : IKitchenService
         core.Auth.Demand("kitchen.manage");
         // Cancelling goes through the order methods, not this one, and None is not a working
         // state.
-        if (status is KitchenState.None or KitchenState.Cancelled)
+        if (status is KitchenState.NotSent or KitchenState.Cancelled)
             throw new BusinessException("Err.Kitchen.InvalidStatus");
 
         var (ticket, order) = await core.Store.TransactAsync(async tx =>
@@ -99,10 +99,10 @@ public sealed class KitchenService : IKitchenService
         var order = await core.Store.TransactAsync(async tx =>
         {
             var tickets = await tx.QueryAsync<KitchenTicket>(t =>
-                t.OrderId == orderId && t.Status != KitchenState.Served && t.Status != KitchenState.Cancelled);
+                t.OrderId == orderId && t.Status != KitchenState.Completed && t.Status != KitchenState.Cancelled);
             foreach (var ticket in tickets)
             {
-                Apply(ticket, KitchenState.Served, tx.Now);
+                Apply(ticket, KitchenState.Completed, tx.Now);
                 tx.Update(ticket);
             }
 
@@ -124,10 +124,10 @@ public sealed class KitchenService : IKitchenService
         // Same as CompleteOrderAsync but without SyncOrderAsync or events, so the caller must sync
         // the order and publish the events itself.
         var tickets = await tx.QueryAsync<KitchenTicket>(t =>
-            t.OrderId == order.Id && t.Status != KitchenState.Served && t.Status != KitchenState.Cancelled);
+            t.OrderId == order.Id && t.Status != KitchenState.Completed && t.Status != KitchenState.Cancelled);
         foreach (var ticket in tickets)
         {
-            Apply(ticket, KitchenState.Served, tx.Now);
+            Apply(ticket, KitchenState.Completed, tx.Now);
             tx.Update(ticket);
         }
     }
@@ -164,7 +164,7 @@ public sealed class KitchenService : IKitchenService
                 ticket.ReadyAt ??= now;
                 ticket.CompletedAt = null;
                 break;
-            case KitchenState.Served:
+            case KitchenState.Completed:
                 ticket.AcceptedAt ??= now;
                 ticket.StartedAt ??= now;
                 ticket.ReadyAt ??= now;
@@ -310,7 +310,7 @@ public sealed class KitchenService : IKitchenService
         // Served tickets are left alone, unlike in VoidLinesAsync, so food already delivered keeps
         // its record.
         var tickets = await tx.QueryAsync<KitchenTicket>(t =>
-            t.OrderId == order.Id && t.Status != KitchenState.Cancelled && t.Status != KitchenState.Served);
+            t.OrderId == order.Id && t.Status != KitchenState.Cancelled && t.Status != KitchenState.Completed);
         foreach (var ticket in tickets)
         {
             ticket.Status = KitchenState.Cancelled;
@@ -375,7 +375,7 @@ public sealed class KitchenService : IKitchenService
                 KitchenState.Accepted => "KitchenAccepted",
                 KitchenState.Preparing => "Preparing",
                 KitchenState.Ready => "Ready",
-                KitchenState.Served => "Served",
+                KitchenState.Completed => "Served",
                 _ => null
             };
             if (eventType != null)
@@ -399,14 +399,14 @@ public sealed class KitchenService : IKitchenService
                 var floor = order.KitchenState switch
                 {
                     KitchenState.Accepted or KitchenState.Preparing => DeliveryStatus.Preparing,
-                    KitchenState.Ready or KitchenState.Served => DeliveryStatus.ReadyForPickup,
+                    KitchenState.Ready or KitchenState.Completed => DeliveryStatus.Ready,
                     _ => delivery.Status
                 };
                 // The delivery only moves forward, and only while it is still Pending or
                 // Preparing. Once a courier stage is reached, or the kitchen steps back, the
                 // delivery is not changed. The comparison depends on the DeliveryStatus numeric
                 // order.
-                if (delivery.Status is DeliveryStatus.Pending or DeliveryStatus.Preparing
+                if (delivery.Status is DeliveryStatus.New or DeliveryStatus.Preparing
                     && floor > delivery.Status)
                 {
                     delivery.Status = floor;
@@ -433,7 +433,7 @@ public sealed class KitchenService : IKitchenService
     {
         var live = tickets.Where(t => t.Status != KitchenState.Cancelled).ToList();
         // No tickets at all gives None. Tickets that are all cancelled give Cancelled.
-        if (live.Count == 0) return tickets.Count > 0 ? KitchenState.Cancelled : KitchenState.None;
+        if (live.Count == 0) return tickets.Count > 0 ? KitchenState.Cancelled : KitchenState.NotSent;
         // Takes the lowest KitchenState value among live tickets. For tickets at Ready, Preparing
         // and Cancelled, the cancelled one is dropped and the result is Preparing.
         return live.Min(t => t.Status);

@@ -13,10 +13,9 @@ public static class OrderLifecycle
     {
         if (order.Status != OrderStatus.Open) return;
 
-        // An order with no kitchen work, or one already picked up or delivered,
-        // completes at once; otherwise no active item may still be sent.
-        bool kitchenDone = order.KitchenState is KitchenState.None
-            or KitchenState.PickedUp or KitchenState.Delivered;
+        // An order with no kitchen work completes at once; otherwise no active item may still be
+        // sent.
+        bool kitchenDone = order.KitchenState is KitchenState.NotSent;
 
         // All is true for an empty sequence, so an order with no active items completes whatever
         // its kitchen state.

@@ -140,7 +140,7 @@ public sealed class OrderService : IOrderService
         // Here "open" means Draft or Held only. An order that has moved on to Fire or a final
         // status drops out of this list.
         var open = await core.Store.QueryAsync<Order>(
-            o => (int)o.Status == (int)OrderStatus.Draft || (int)o.Status == (int)OrderStatus.Held, ct);
+            o => (int)o.Status == (int)OrderStatus.Open || (int)o.Status == (int)OrderStatus.Held, ct);
         return [.. open.OrderBy(o => o.CreatedAt)];
     }
 
@@ -642,7 +642,7 @@ public sealed class OrderService : IOrderService
         line.VoidedBy = core.User.UserId;
         line.VoidAuthorizedBy = outcome?.ApproverId;
         line.VoidedAt = now;
-        line.KitchenStatus = KitchenState.Voided;
+        line.KitchenStatus = KitchenState.Cancelled;
     }
 
     /// <summary>
@@ -965,7 +965,7 @@ public sealed class OrderService : IOrderService
         core.Auth.Demand("order.hold");
         return await MutateAsync(orderId, (tx, order) =>
         {
-            if (order.Status != OrderStatus.Draft) throw new BusinessException("Err.Order.NotOpen");
+            if (order.Status != OrderStatus.Open) throw new BusinessException("Err.Order.NotOpen");
             if (!order.ActiveItems.Any()) throw new BusinessException("Err.Order.Empty");
             order.Status = OrderStatus.Held;
             order.HeldAt = tx.Now;
@@ -982,7 +982,7 @@ public sealed class OrderService : IOrderService
         return await MutateAsync(orderId, (tx, order) =>
         {
             if (order.Status != OrderStatus.Held) throw new BusinessException("Err.Order.NotHeld");
-            order.Status = OrderStatus.Draft;
+            order.Status = OrderStatus.Open;
             order.AddEvent("Recalled", tx.Now, core.User.UserId, core.User.Username);
             return Task.CompletedTask;
         }, ct);
@@ -1027,7 +1027,7 @@ public sealed class OrderService : IOrderService
         foreach (var line in lines)
         {
             line.SentBatch = order.KitchenBatch;
-            line.KitchenStatus = KitchenState.Pending;
+            line.KitchenStatus = KitchenState.New;
         }
         var tickets = await kitchen.CreateTicketsAsync(tx, order, lines, order.KitchenBatch);
         // SentToKitchenAt keeps the first send time. Later batches leave it unchanged.
@@ -1054,11 +1054,10 @@ public sealed class OrderService : IOrderService
         // before the cancel.
         var order = await MutateAsync(orderId, async (tx, order) =>
         {
-            // Final orders and orders in Fire status cannot be cancelled here, and neither can
-            // orders with posted payments.
-            if (order.IsFinal || order.Status == OrderStatus.Fire)
+            // Final orders cannot be cancelled here, and neither can orders with posted payments.
+            if (order.IsFinal)
                 throw new BusinessException("Err.Order.NotOpen");
-            if (await tx.AnyAsync<Payment>(p => p.OrderId == order.Id && p.Status == PaymentStatus.Posted))
+            if (await tx.AnyAsync<Payment>(p => p.OrderId == order.Id && p.Status == PaymentStatus.Completed))
                 throw new BusinessException("Err.Order.HasPayments");
             // Checks every line, voided ones included. An order with any line ever sent counts as
             // a void and needs order.cancel.approved; otherwise it is a cancel needing order.cancel.
@@ -1076,12 +1075,12 @@ public sealed class OrderService : IOrderService
                         await stock.WasteOrderLineAsync(tx, order, line, line.Quantity, reason.ReasonCode);
                 foreach (var line in order.ActiveItems.ToList()) MarkVoided(line, reason, outcome, tx.Now);
             }
-            order.Status = sent ? OrderStatus.Void : OrderStatus.Cancelled;
+            order.Status = sent ? OrderStatus.Voided : OrderStatus.Cancelled;
             order.CancelledAt = tx.Now;
             order.CancelledBy = core.User.UserId;
             order.CancelReason = text;
             order.CancelAuthorizedBy = outcome?.ApproverId;
-            order.KitchenState = sent ? KitchenState.Voided : KitchenState.None;
+            order.KitchenState = sent ? KitchenState.Cancelled : KitchenState.NotSent;
             order.AddEvent(sent ? "Voided" : "Cancelled", tx.Now, core.User.UserId, core.User.Username, text);
             // Tables are freed unless another open order still holds them.
             await ReleaseTablesAsync(tx, order, order.TableIds);
@@ -1114,7 +1113,7 @@ public sealed class OrderService : IOrderService
         await MutateAsync(orderId, async (tx, order) =>
         {
             // Only a Draft with no lines at all, voided lines included, and no payments qualifies.
-            if (order.Status != OrderStatus.Draft || order.Items.Count > 0 || order.PaidAmount > 0)
+            if (order.Status != OrderStatus.Open || order.Items.Count > 0 || order.PaidAmount > 0)
                 throw new BusinessException("Err.Order.NotEmpty");
             // The creator may discard their own empty draft; discarding someone else's is
             // effectively a cancellation and needs the right.
@@ -1211,7 +1210,7 @@ public sealed class OrderService : IOrderService
             var source = await tx.GetRequiredAsync<Order>(sourceOrderId);
             foreach (var o in new[] { target, source })
             {
-                if (!(o.Status is OrderStatus.Draft or OrderStatus.Held)) throw new BusinessException("Err.Order.NotOpen");
+                if (!(o.Status is OrderStatus.Open or OrderStatus.Held)) throw new BusinessException("Err.Order.NotOpen");
                 if (o.PaidAmount > 0) throw new BusinessException("Err.Order.HasPayments");
             }
             // Source lines are renumbered after the target's highest number, so with target lines
@@ -1286,7 +1285,7 @@ public sealed class OrderService : IOrderService
     /// Split selected lines (and modifiers) into a new order on the same table. The rest
     /// stays on the original order.
     /// </summary>
-    public async Task<(Order Source, Order Created)> SplitAsync(
+    public async Task<(Order Source, Order New)> SplitAsync(
         Guid orderId, IReadOnlyDictionary<Guid, decimal> lineQuantities, CancellationToken ct = default)
     {
         // Each entry maps a line Id to the quantity moved out. There must be at least one entry,
@@ -1298,7 +1297,7 @@ public sealed class OrderService : IOrderService
         var source = await MutateAsync(orderId, async (tx, order) =>
         {
             // The source must be Draft or Held with nothing paid.
-            if (!(order.Status is OrderStatus.Draft or OrderStatus.Held)) throw new BusinessException("Err.Order.NotOpen");
+            if (!(order.Status is OrderStatus.Open or OrderStatus.Held)) throw new BusinessException("Err.Order.NotOpen");
             if (order.PaidAmount > 0) throw new BusinessException("Err.Order.HasPayments");
             var businessDate = core.BusinessDate(tx.Now);
             // The new order takes fresh order and queue numbers and copies tables, waiter, shift,
@@ -1377,11 +1376,11 @@ public sealed class OrderService : IOrderService
         foreach (var tableId in tableIds.ToList())
         {
             var stillBusy = await tx.AnyAsync<Order>(o => o.Id != order.Id && o.TableIds.Contains(tableId)
-                && (o.Status == OrderStatus.Draft || o.Status == OrderStatus.Held));
+                && (o.Status == OrderStatus.Open || o.Status == OrderStatus.Held));
             if (stillBusy) continue;
             var table = await tx.GetAsync<DiningTable>(tableId);
             if (table is null || table.Status != TableStatus.Occupied) continue;
-            table.Status = TableStatus.NotServed;
+            table.Status = TableStatus.Available;
             table.StatusChangedAt = tx.Now;
             tx.Update(table);
         }

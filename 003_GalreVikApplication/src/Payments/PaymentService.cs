@@ -7,6 +7,22 @@
  * stock, settles loyalty points and frees tables. CancelPaymentAsync marks a single tender
  * cancelled on an order that is not fully paid and takes its amount and points back off the order.
  */
+using GalreVik.Application.Abstractions;
+using GalreVik.Application.Audit;
+using GalreVik.Application.Common;
+using GalreVik.Application.Customers;
+using GalreVik.Application.Inventory;
+using GalreVik.Application.Kitchen;
+using GalreVik.Application.Orders;
+using GalreVik.Application.Security;
+using GalreVik.Domain.Cash;
+using GalreVik.Domain.Common;
+using GalreVik.Domain.Customers;
+using GalreVik.Domain.Orders;
+using GalreVik.Domain.Payments;
+using GalreVik.Domain.Settings;
+using GalreVik.Domain.Tables;
+
 namespace GalreVik.Application.Payments;
 
 /// <summary>
@@ -128,7 +144,7 @@ public sealed class PaymentService : IPaymentService
             var order = await tx.GetRequiredAsync<Order>(request.OrderId);
             // The error tells an already paid order apart from one that is closed or cancelled for
             // another reason.
-            if (order.Status is not (OrderStatus.Open or OrderStatus.Preparing))
+            if (order.Status is not OrderStatus.Open)
                 throw new BusinessException(order.PaymentState == PaymentState.Paid ? "Err.Order.Paid" : "Err.Order.NotOpen");
             if (!order.ActiveItems.Any()) throw new BusinessException("Err.Order.Empty");
             // A delivery order is collected at the door; it needs a customer
@@ -208,7 +224,7 @@ public sealed class PaymentService : IPaymentService
                 // already threw when no customer was attached.
                 if (p.LoyaltyPoints > 0)
                     await Loyalty.PostAsync(tx, Core, customer!, order, -p.LoyaltyPoints,
-                        LoyaltyTransactionType.Redeemed, p.Amount);
+                        LoyaltyTransactionType.Redeem, p.Amount);
             }
 
             // Example: Total 100, PaidAmount 40 and a new 60 give PaidAmount 100, so the order is
@@ -216,7 +232,7 @@ public sealed class PaymentService : IPaymentService
             order.PaidAmount += sentToAccounts;
             var paidInFull = order.PaidAmount >= order.Total;
             order.PaymentState = paidInFull ? PaymentState.Paid
-                                 : order.PaidAmount > 0 ? PaymentState.Partial : PaymentState.Unpaid;
+                                 : order.PaidAmount > 0 ? PaymentState.PartiallyPaid : PaymentState.Unpaid;
             // An order keeps the first shift that took money on it, and later payments in other
             // shifts do not move it.
             if (!order.ShiftId.HasValue && shift is not null) order.ShiftId = shift.Id;
@@ -225,7 +241,6 @@ public sealed class PaymentService : IPaymentService
             {
                 // Paying in advance is exactly when the kitchen should hear the
                 // order — there is nothing left to do before handing it over.
-                if (order.Status == OrderStatus.Preparing) order.Status = OrderStatus.Open;
                 if (Core.Pos.SendUnsentItemsOnPayment)
                     tickets.AddRange((await Orders.SendUnsentAsync(tx, order)).Select(t => t.Id));
                 order.Status = OrderStatus.Paid;
@@ -247,7 +262,7 @@ public sealed class PaymentService : IPaymentService
                     var earned = Loyalty.PointsEarned(sale, loyaltySettings);
                     if (earned > 0)
                     {
-                        await Loyalty.PostAsync(tx, Core, customer, order, earned, LoyaltyTransactionType.Earned);
+                        await Loyalty.PostAsync(tx, Core, customer, order, earned, LoyaltyTransactionType.Earn);
                         order.LoyaltyPointsEarned = earned;
                     }
                     // Spending statistics use the full order total, including any part paid with
@@ -265,12 +280,12 @@ public sealed class PaymentService : IPaymentService
                     var table = await tx.GetAsync<DiningTable>(tableId);
                     // Tables that are missing or not marked Occupied are left as they are.
                     if (table is null || table.Status != TableStatus.Occupied) continue;
-                    // A table shared with another Open or Preparing order stays occupied.
+                    // A table shared with another Open order stays occupied.
                     if (await tx.AnyAsync<Order>(o => o.Id != order.Id && o.TableIds.Contains(tableId)
-                                                      && (o.Status == OrderStatus.Open || o.Status == OrderStatus.Preparing)))
+                                                      && o.Status == OrderStatus.Open))
                         continue;
                     table.Status = Core.Pos.TableAfterPayment == TableAfterPayment.Available
-                        ? TableStatus.Available : TableStatus.WaitingForCleaning;
+                        ? TableStatus.Available : TableStatus.Cleaning;
                     table.StatusChangedAt = tx.Now;
                     tx.Update(table);
                 }
@@ -370,12 +385,12 @@ public sealed class PaymentService : IPaymentService
             // if the customer record is no longer found.
             if (payment.LoyaltyPoints > 0 && order.CustomerId is { } cid &&
                 await tx.GetAsync<Customer>(cid) is { } customer)
-                await Loyalty.PostAsync(tx, Core, customer, order, payment.LoyaltyPoints, LoyaltyTransactionType.Adjusted, payment.Amount, "payment cancelled");
+                await Loyalty.PostAsync(tx, Core, customer, order, payment.LoyaltyPoints, LoyaltyTransactionType.Adjust, payment.Amount, "payment cancelled");
 
             order.PaidAmount -= payment.Amount;
             // The order can never end up Paid here, because paid orders were refused above. Stock,
             // tables and kitchen state are not touched.
-            order.PaymentState = order.PaidAmount > 0 ? PaymentState.Partial : PaymentState.Unpaid;
+            order.PaymentState = order.PaidAmount > 0 ? PaymentState.PartiallyPaid : PaymentState.Unpaid;
 
             order.AddEvent("PaymentCancelled", tx.Now, Core.User.UserId, Core.User.Username,
                 OrderNote.Of("PaymentCancelled", OrderNote.Name(payment.MethodNameEn, payment.MethodNameAr), OrderNote.Money(payment.Amount), reason.Trim()));

@@ -133,7 +133,7 @@ public sealed class RefundService : IRefundService
         var settings = _core.Settings.Current<PaymentMethodsSettings>();
         var method = settings.Methods.FirstOrDefault(m => m.Code == request.MethodCode && m.IsActive)
             ?? throw new BusinessException("Err.Payment.Method");
-        if (method.Kind == PaymentKind.LoyaltyRedemption)
+        if (method.Kind == PaymentKind.Loyalty)
             throw new BusinessException("Err.Refund.LoyaltyMethod");
 
         var result = await _core.Store.TransactAsync(async tx =>
@@ -150,7 +150,7 @@ public sealed class RefundService : IRefundService
 
             var order = await tx.GetRequiredAsync<Order>(request.OrderId);
             // Only paid orders that are neither voided nor expired can be refunded.
-            if (order.PaymentState != PaymentState.Paid || order.Status is OrderStatus.Voided or OrderStatus.Expired)
+            if (order.PaymentState != PaymentState.Paid || order.Status is OrderStatus.Voided)
                 throw new BusinessException("Err.Refund.NotPaid");
             if (order.RefundState == RefundState.Full)
                 throw new BusinessException("Err.Refund.AlreadyFull");
@@ -254,7 +254,7 @@ public sealed class RefundService : IRefundService
                         if (toReverse > 0)
                         {
                             await Loyalty.PostAsync(tx, _core, customer, order, -toReverse,
-                                LoyaltyTransactionType.Reversal, 0, refund.Number);
+                                LoyaltyTransactionType.Reverse, 0, refund.Number);
                             refund.LoyaltyPointsReversed = toReverse;
                         }
                     }

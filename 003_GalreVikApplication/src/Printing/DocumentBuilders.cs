@@ -180,7 +180,7 @@ public static class DocumentBuilders
         doc.Separator();
 
         // Only Posted payments are printed, and a non-blank reference is appended after "#".
-        foreach (Payment p in payments.Where(p => p.Status == PaymentStatus.Posted))
+        foreach (Payment p in payments.Where(p => p.Status == PaymentStatus.Completed))
         {
             doc.Row(l.Name(p.MethodNameEn, p.MethodNameAr)
                     + (string.IsNullOrWhiteSpace(p.Reference) ? "" : " #" + p.Reference),
@@ -482,7 +482,7 @@ public static class DocumentBuilders
     {
         // The test page is always bilingual, whatever the receipt setting, so both scripts get
         // exercised.
-        PrintLanguage l = new(ReceiptLanguage.Bilingual, c.InterfaceArabic);
+        PrintLanguage l = new(ReceiptLanguage.Both, c.InterfaceArabic);
         PrintDocument doc = new()
         {
             Kind = "Test",

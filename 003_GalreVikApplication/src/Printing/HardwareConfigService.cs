@@ -73,10 +73,10 @@ public sealed class HardwareConfigService : IHardwareConfigService
         if (string.IsNullOrWhiteSpace(printer.Name)) throw new BusinessException("Err.Required", "Name");
         // Spooled and passthrough connections need a Windows printer name. NetworkRaw needs a host
         // and a port between 1 and 65535, so port 0 is rejected.
-        if (printer.Connection is PrinterConnection.SpoolWindows or PrinterConnection.DriverPassthru
+        if (printer.Connection is PrinterConnection.WindowsDriver or PrinterConnection.WindowsRawEscPos
             && string.IsNullOrWhiteSpace(printer.WindowsPrinterName))
             throw new BusinessException("Err.Printer.WindowsName");
-        if (printer.Connection == PrinterConnection.NetworkRaw
+        if (printer.Connection == PrinterConnection.NetworkEscPos
             && (string.IsNullOrWhiteSpace(printer.Host) || printer.Port is < 1 or > 65535))
             throw new BusinessException("Err.Printer.Network");
         if (printer.PaperWidthMm is < 40 or > 230) throw new BusinessException("Err.Printer.Width");
@@ -118,7 +118,7 @@ public sealed class HardwareConfigService : IHardwareConfigService
                 var receipt = new PrinterDevice
                 {
                     Name = "طابعة الفواتير · Receipt printer", Role = PrinterRole.Receipt,
-                    Connection = PrinterConnection.RawEscPos,
+                    Connection = PrinterConnection.WindowsRawEscPos,
                 };
                 tx.Insert(receipt);
 
@@ -130,7 +130,7 @@ public sealed class HardwareConfigService : IHardwareConfigService
                     Code = $"T{count + 1:00}",
                     Name = string.IsNullOrWhiteSpace(machineName) ? $"POS {count + 1}" : machineName,
                     ReceiptPrinterId = receipt.Id,
-                    DrawerConnection = DrawerConnection.ThroughPrinter,
+                    DrawerConnection = DrawerConnection.ViaReceiptPrinter,
                     DrawerPrinterId = receipt.Id,
                 };
                 tx.Insert(t);

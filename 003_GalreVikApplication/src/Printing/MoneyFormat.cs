@@ -32,7 +32,7 @@ public static class MoneyFormat
             return amount;
         }
         // Suffix gives "3.500 SYM", and any other position gives "SYM 3.500".
-        return currency.SymbolPosition == SymbolPosition.Suffix ? $"{amount} {symbol}" : $"{symbol} {amount}";
+        return currency.SymbolPosition == SymbolPosition.After ? $"{amount} {symbol}" : $"{symbol} {amount}";
     }
 }
 
@@ -43,7 +43,7 @@ public sealed class PrintLanguage
     {
         // Bilingual leaves Arabic false, so RightToLeft is true only for Arabic-only documents.
         Arabic = mode is ReceiptLanguage.Arabic || (mode is ReceiptLanguage.Interface && interfaceArabic);
-        Both = mode is ReceiptLanguage.Bilingual;
+        Both = mode is ReceiptLanguage.Both;
     }
 
     public bool Arabic { get; }

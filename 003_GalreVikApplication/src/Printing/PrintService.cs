@@ -368,7 +368,7 @@ public sealed class PrintService : IPrintService
         // receipt service, and a simulated connection is flagged on the page.
         core.Auth.Demand("hardware.manage");
         var printer = await core.Store.GetRequiredAsync<PrinterDevice>(printerId);
-        var doc = DocumentBuilders.TestPage(printer.Name, await ContextAsync(printer), printer.Connection == PrinterConnection.Simulated);
+        var doc = DocumentBuilders.TestPage(printer.Name, await ContextAsync(printer), printer.Connection == PrinterConnection.Simulation);
         var result = printer.Role == PrinterRole.Kitchen
             ? await kitchenPrinter.PrintAsync(doc, printer, ct)
             : await receiptPrinter.PrintAsync(doc, printer, ct);

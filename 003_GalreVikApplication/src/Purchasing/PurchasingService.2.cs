@@ -210,7 +210,7 @@ public sealed class PurchasingService : IPurchasingService
                 // Returns post a negative quantity with no expiry or batch and the last flag true;
                 // purchases post a positive quantity that carries the line's expiry date and batch
                 // number.
-                if (type == StockMovementType.PurchaseReturn)
+                if (type == StockMovementType.SupplierReturn)
                 {
                     await _stock.PostAsync(tx, item.Id, type, -stockQty, unitCost, reference, null, null, true);
                 }
@@ -295,7 +295,7 @@ public sealed class PurchasingService : IPurchasingService
         _core.Auth.Demand("purchasing.manage");
         // Draft and PartiallyReceived can't be requested here; they are set only by SaveOrderAsync
         // and ReceiveAsync.
-        if (status is not (PurchaseOrderStatus.Approved or PurchaseOrderStatus.Received or PurchaseOrderStatus.Cancelled))
+        if (status is not (PurchaseOrderStatus.Ordered or PurchaseOrderStatus.Received or PurchaseOrderStatus.Cancelled))
         {
             throw new BusinessException("Err.Purchase.Status");
         }
@@ -308,9 +308,9 @@ public sealed class PurchasingService : IPurchasingService
             // remaining quantities are not expected.
             bool allowed = status switch
             {
-                PurchaseOrderStatus.Approved => order.Status == PurchaseOrderStatus.Draft,
-                PurchaseOrderStatus.Cancelled => order.Status is not (PurchaseOrderStatus.PartiallyReceived or PurchaseOrderStatus.Received or PurchaseOrderStatus.Cancelled),
-                PurchaseOrderStatus.Received => order.Status == PurchaseOrderStatus.PartiallyReceived,
+                PurchaseOrderStatus.Ordered => order.Status == PurchaseOrderStatus.Draft,
+                PurchaseOrderStatus.Cancelled => order.Status is not (PurchaseOrderStatus.Partial or PurchaseOrderStatus.Received or PurchaseOrderStatus.Cancelled),
+                PurchaseOrderStatus.Received => order.Status == PurchaseOrderStatus.Partial,
                 _ => true
             };
             if (!allowed)
@@ -364,7 +364,7 @@ public sealed class PurchasingService : IPurchasingService
                 order = await tx.GetRequiredAsync<PurchaseOrder>(id);
                 // Receiving against an order is allowed from Draft, Approved or PartiallyReceived.
                 // The supplier is then taken from the order and request.SupplierId is ignored.
-                if (order.Status is not (PurchaseOrderStatus.Draft or PurchaseOrderStatus.Approved or PurchaseOrderStatus.PartiallyReceived))
+                if (order.Status is not (PurchaseOrderStatus.Draft or PurchaseOrderStatus.Ordered or PurchaseOrderStatus.Partial))
                 {
                     throw new BusinessException("Err.Purchase.Status");
                 }
@@ -390,7 +390,7 @@ public sealed class PurchasingService : IPurchasingService
 
                 // The order becomes Received only when every line is fully received. Any short
                 // line keeps it PartiallyReceived, including lines this receipt didn't touch.
-                order.Status = (order.Lines.All((PurchaseLine l) => l.ReceivedQuantity >= l.Quantity) ? PurchaseOrderStatus.Received : PurchaseOrderStatus.PartiallyReceived);
+                order.Status = (order.Lines.All((PurchaseLine l) => l.ReceivedQuantity >= l.Quantity) ? PurchaseOrderStatus.Received : PurchaseOrderStatus.Partial);
                 tx.Update(order);
             }
 
@@ -599,7 +599,7 @@ public sealed class PurchasingService : IPurchasingService
             {
                 // Drawer payments use the open shift on this session's terminal, taking the first
                 // match.
-                List<CashShift> list = await tx.QueryAsync((CashShift s) => s.Status == CashShiftStatus.Open && s.TerminalId == _core.Session.TerminalId);
+                List<CashShift> list = await tx.QueryAsync((CashShift s) => s.Status == ShiftStatus.Open && s.TerminalId == _core.Session.TerminalId);
                 CashShift shift = list.FirstOrDefault();
                 if (shift == null)
                 {
@@ -619,7 +619,7 @@ public sealed class PurchasingService : IPurchasingService
                 tx.Insert(new CashTransaction
                 {
                     ShiftId = shift.Id,
-                    Type = CashTransactionType.Out,
+                    Type = CashTransactionType.CashOut,
                     Amount = amount2,
                     ReasonCode = "supplier_payment",
                     Reason = $"{inv.SupplierName} {inv.SupplierInvoiceNumber}",
@@ -783,7 +783,7 @@ public sealed class PurchasingService : IPurchasingService
             tx.Insert(ret);
             // Stock leaves through PostLinesAsync as negative PurchaseReturn movements, with the
             // reason carried on the reference.
-            await PostLinesAsync(tx, ret.Lines, StockMovementType.PurchaseReturn, new StockReference("PurchaseReturn", ret.Id, ret.Number, ret.Reason));
+            await PostLinesAsync(tx, ret.Lines, StockMovementType.SupplierReturn, new StockReference("PurchaseReturn", ret.Id, ret.Number, ret.Reason));
             await _core.Audit.WriteAsync(tx, new AuditEntry("PurchaseReturn")
             {
                 EntityType = "PurchaseReturn",

@@ -46,7 +46,7 @@ public sealed class AttendanceService : IAttendanceService
         var hash = await cardHasher.HashAsync(uid);
         return await store.TransactAsync(async tx =>
         {
-            var cards = await tx.QueryAsync<NfcCard>(c => c.UidHash == hash && c.Status == CardStatus.Active);
+            var cards = await tx.QueryAsync<NfcCard>(c => c.UidHash == hash && c.Status == NfcCardStatus.Active);
             var card = cards.FirstOrDefault();
             if (card is null)                                             // unknown card — log, commit, reject
             {
@@ -60,7 +60,7 @@ public sealed class AttendanceService : IAttendanceService
             // itself is checked.
             card.LastUsedAt = tx.Now;
             tx.Update(card);
-            return await ClockAsync(tx, user, AuthMethod.NfcCard);
+            return await ClockAsync(tx, user, AuthMethod.Nfc);
         }, ct);
     }
 
