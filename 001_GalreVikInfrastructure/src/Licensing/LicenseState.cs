@@ -10,11 +10,11 @@ namespace GalreVik.Infrastructure.Licensing;
 /// <summary>Outcome of evaluating the license on this machine, on this day.</summary>
 /// <param name="Status">Overall verdict.</param>
 /// <param name="License">The key's content, when one was read (for display and diagnosis).</param>
-/// <param name="DaysLeft">Subscription days remaining while Active, or grace days while in Grace.</param>
+/// <param name="DaysLeft">Subscription days remaining while Valid, or grace days while in Grace.</param>
 public sealed record LicenseState(LicenseStatus Status, LicenseData? License, int DaysLeft)
 {
     /// <summary>Whether the register may be used (sell, print, create data).</summary>
-    public bool CanSell => Status is LicenseStatus.Trial or LicenseStatus.Active or LicenseStatus.Expiring or LicenseStatus.Grace;
+    public bool CanSell => Status is LicenseStatus.Trial or LicenseStatus.Valid or LicenseStatus.Expiring or LicenseStatus.Grace;
 }
 
 /// <summary>Thresholds that turn a raw key + clock reading into a <see cref="LicenseState"/>.</summary>
@@ -29,7 +29,7 @@ public static class LicenseRules
     /// <summary>Whether the key never expires (its end date is <see cref="DateOnly.MaxValue"/>).</summary>
     public static bool IsLifetime(LicenseData license) => license.EndsOn == DateOnly.MaxValue;
 
-    /// <summary>Applies the no-key state onto the engine's first-run trial: in-trial is <c>Trial</c>, a rolled-back clock stays a clock rollback, otherwise <c>TrialExpired</c>. A key always wins elsewhere.</summary>
+    /// <summary>Applies the no-key state onto the engine's first-run trial: in-trial is <c>Trial</c>, a rolled-back clock stays a clock rollback, otherwise <c>TrialEnded</c>. A key always wins elsewhere.</summary>
     public static LicenseState WithTrial(LicenseState state, TrialStatus trial)
     {
         // Any verdict other than Missing passes through unchanged, including Invalid for a key
@@ -40,14 +40,14 @@ public static class LicenseRules
             return new LicenseState(LicenseStatus.Trial, null, trial.DaysLeft);
         // A trial that has run out and a rolled-back clock are different conditions:
         // the latter needs a key today, not just a few calendar days.
-        return new LicenseState(trial.Reason == "clock" ? LicenseStatus.ClockBack : LicenseStatus.TrialExpired, null, 0);
+        return new LicenseState(trial.Reason == "clock" ? LicenseStatus.ClockBack : LicenseStatus.TrialEnded, null, 0);
     }
 
     /// <summary>Verdict for the key read from disk (if any) on <paramref name="today"/>.</summary>
-    public static LicenseState Evaluate(LicenseData? license, bool hadKey, string machineCode, DateOnly today, DateOnly? lastSeen)
+    public static LicenseState Evaluate(LicenseData? license, bool hasKey, string machineCode, DateOnly today, DateOnly? lastSeen)
     {
         if (license is null)
-            return new LicenseState(hadKey ? LicenseStatus.Invalid : LicenseStatus.Missing, null, 0);
+            return new LicenseState(hasKey ? LicenseStatus.Invalid : LicenseStatus.Missing, null, 0);
         // Both sides are normalized, so a key whose code was entered with dashes or lowercase
         // still matches.
         if (MachineCode.Normalize(license.MachineCode) != MachineCode.Normalize(machineCode))
@@ -58,11 +58,11 @@ public static class LicenseRules
         if (today < license.StartsOn)
             return new LicenseState(LicenseStatus.NotStarted, license, 0);
         // Example: EndsOn day 100 and today 70 give 30 days left, reported as Expiring, while
-        // today 69 gives 31 and Active. A lifetime key always returns here, so the grace
+        // today 69 gives 31 and Valid. A lifetime key always returns here, so the grace
         // arithmetic below never adds days to DateOnly.MaxValue.
         var daysLeft = license.EndsOn.DayNumber - today.DayNumber;
         if (daysLeft >= 0)
-            return new LicenseState(daysLeft <= WarnDays ? LicenseStatus.Expiring : LicenseStatus.Active, license, daysLeft);
+            return new LicenseState(daysLeft <= WarnDays ? LicenseStatus.Expiring : LicenseStatus.Valid, license, daysLeft);
         // Example: with EndsOn day 100, today 103 gives graceLeft 107 − 103 = 4 (Grace). Today 107
         // is still Grace with 0 days, and today 108 is Expired.
         var graceLeft = license.EndsOn.AddDays(GraceDays).DayNumber - today.DayNumber;

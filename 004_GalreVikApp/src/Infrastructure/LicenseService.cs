@@ -92,7 +92,7 @@ public sealed class LicenseService : ILicenseGate
 
         // The trial counts days on this machine — but only when there is no key at all:
         // a broken key never consumes trial days.
-        if (state.Status == LicenseStatus.NoKey) state = LicenseRules.WithTrial(state, _trial());
+        if (state.Status == LicenseStatus.Missing) state = LicenseRules.WithTrial(state, _trial());
 
         // A turned-back clock must not advance the no-turning-back record (sn-04 §3.5.6).
         if (state.Status is not LicenseStatus.ClockBack) _store.RecordSeen(today);

@@ -41,28 +41,28 @@ public sealed partial class LicensePanelVm : ObservableObject
         // The resource key is the status name appended to License.Status., giving one key per
         // LicenseStatus value.
         StatusText = L.T("License.Status." + s.Status);
-        // Only Ok maps to Ok; the four listed statuses map to Warn, and any other status falls to
+        // Only Valid maps to Ok; the three listed statuses map to Warn, and any other status falls to
         // Bad.
-        StatusKind = s.Status is LicenseStatus.Ok ? "Ok"
-            : s.Status is LicenseStatus.Expired or LicenseStatus.Grace or LicenseStatus.MissingFeature or LicenseStatus.ClockTampered ? "Warn"
+        StatusKind = s.Status is LicenseStatus.Valid ? "Ok"
+            : s.Status is LicenseStatus.Expired or LicenseStatus.Grace or LicenseStatus.ClockBack ? "Warn"
             : "Bad";
         // Ventana indefinida (sin fin): no hay fecha ni días que mostrar.
         var isLifetime = s.License is { } lt && LicenseRules.IsLifetime(lt);
-        // A lifetime Ok licence shows the lifetime text instead of a day count; statuses outside
+        // A lifetime Valid licence shows the lifetime text instead of a day count; statuses outside
         // the listed ones leave DaysText null.
         DaysText = s.Status switch
         {
-            LicenseStatus.Ok when isLifetime => L.T("License.Lifetime"),
-            LicenseStatus.Ok or LicenseStatus.Expired or LicenseStatus.ClockTampered => L.F("License.DaysLeft", s.DaysLeft),
+            LicenseStatus.Valid when isLifetime => L.T("License.Lifetime"),
+            LicenseStatus.Valid or LicenseStatus.Expired or LicenseStatus.ClockBack => L.F("License.DaysLeft", s.DaysLeft),
             LicenseStatus.Grace => L.F("License.GraceLeft", s.DaysLeft),
             _ => null,
         };
         HasLicense = s.License is not null;
         if (s.License is not { } lic)
         {
-            // With no licence, progress is shown only for ClockTampered, as DaysLeft over 14
+            // With no licence, progress is shown only for ClockBack, as DaysLeft over 14
             // clamped to 0–100; for example, DaysLeft 7 gives 50.
-            Progress = s.Status == LicenseStatus.ClockTampered
+            Progress = s.Status == LicenseStatus.ClockBack
                 ? Math.Clamp(100.0 * s.DaysLeft / 14.0, 0, 100)
                 : 0;
             return;
@@ -73,7 +73,7 @@ public sealed partial class LicensePanelVm : ObservableObject
         // DaysLeft + 1 matches the inclusive total: on a 30-day period with DaysLeft 14, progress
         // is 100 * 15 / 30 = 50.
         Progress = isLifetime ? 100
-            : s.Status is LicenseStatus.Ok or LicenseStatus.Expired
+            : s.Status is LicenseStatus.Valid or LicenseStatus.Expired
                 ? Math.Clamp(100.0 * (s.DaysLeft + 1) / total, 0, 100) : 0;
         Customer = lic.Customer;
         Restaurant = lic.Restaurant;
