@@ -43,7 +43,7 @@ public sealed class CashDrawerService : ICashDrawerService
                 case DrawerConnection.Simulation:
                     _events.Publish(new SimulatedOutput("Drawer", "", $"{terminal.Name}: cash drawer opened (simulation)", terminal.Name, ""));
                     return HardwareResult.Ok(simulated: true);
-                case DrawerConnection.SerialPort:
+                case DrawerConnection.Serial:
                     if (string.IsNullOrWhiteSpace(terminal.DrawerSerialPort))
                         return HardwareResult.Fail("Err.Drawer.NotConfigured");
                     // The blocking open and write run on the thread pool; the token only stops a
@@ -57,7 +57,7 @@ public sealed class CashDrawerService : ICashDrawerService
                         port.Write(pulse, 0, pulse.Length);
                     }, ct);
                     return HardwareResult.Ok();
-                case DrawerConnection.ThroughPrinter:
+                case DrawerConnection.ViaReceiptPrinter:
                 {
                     if (printer is null)
                         return HardwareResult.Fail("Err.Drawer.NoPrinter");
@@ -66,7 +66,7 @@ public sealed class CashDrawerService : ICashDrawerService
                     var pulse = EscPos.Initialize.Concat(EscPos.DrawerKick(terminal.DrawerPin)).ToArray();
                     switch (printer.Connection)
                     {
-                        case PrinterConnection.Network:
+                        case PrinterConnection.NetworkEscPos:
                             await NetworkSender.SendAsync(printer.Host ?? "", printer.Port, pulse, ct);
                             return HardwareResult.Ok();
                         case PrinterConnection.Simulation:
@@ -97,14 +97,14 @@ public sealed class CashDrawerService : ICashDrawerService
             case DrawerConnection.None:
                 return new DeviceStatus(DeviceState.NotConfigured);
             case DrawerConnection.Simulation:
-                return new DeviceStatus(DeviceState.Simulated);
-            case DrawerConnection.SerialPort:
+                return new DeviceStatus(DeviceState.Simulation);
+            case DrawerConnection.Serial:
                 // Only checks that the name is among the enumerated ports, ignoring case; the port
-                // is not opened, so one held elsewhere still reads as Connected.
+                // is not opened, so one held elsewhere still reads as Ready.
                 return GetSerialPorts().Contains(terminal.DrawerSerialPort ?? "", StringComparer.OrdinalIgnoreCase)
-                    ? new DeviceStatus(DeviceState.Connected, terminal.DrawerSerialPort)
-                    : new DeviceStatus(DeviceState.Unavailable, terminal.DrawerSerialPort);
-            // ThroughPrinter and any unlisted connection report the printer's own status.
+                    ? new DeviceStatus(DeviceState.Ready, terminal.DrawerSerialPort)
+                    : new DeviceStatus(DeviceState.Offline, terminal.DrawerSerialPort);
+            // ViaReceiptPrinter and any unlisted connection report the printer's own status.
             default:
                 return printer is null
                     ? new DeviceStatus(DeviceState.NotConfigured)

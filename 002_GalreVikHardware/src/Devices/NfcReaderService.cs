@@ -29,7 +29,7 @@ public sealed class NfcReaderService : INfcReaderService, IDisposable
     /// new one, so an older thread only ever sees its own cancelled token.
     /// </summary>
     private CancellationTokenSource? _loop;
-    private DeviceStatus _status = new(DeviceState.Absent);
+    private DeviceStatus _status = new(DeviceState.NotConfigured);
     private readonly object _gate = new();
 
     private const int ScopeUser = 0;
@@ -65,14 +65,14 @@ public sealed class NfcReaderService : INfcReaderService, IDisposable
             // Cancels the previous PC/SC thread, which stops at its next token check; it is not
             // waited for.
             StopLoop();
-            // PC/SC mode starts as Connecting; the loop later moves it to Connected, Failed or
-            // back to Connecting.
+            // PC/SC mode starts as Offline; the loop later moves it to Ready, Error or back to
+            // Offline.
             _status = Mode switch
             {
-                NfcReaderMode.Disabled => new DeviceStatus(DeviceState.Absent),
-                NfcReaderMode.Simulation => new DeviceStatus(DeviceState.Simulated),
-                NfcReaderMode.Keyboard => new DeviceStatus(DeviceState.Connected, "keyboard"),
-                _ => new DeviceStatus(DeviceState.Connecting)
+                NfcReaderMode.Disabled => new DeviceStatus(DeviceState.NotConfigured),
+                NfcReaderMode.Simulation => new DeviceStatus(DeviceState.Simulation),
+                NfcReaderMode.KeyboardWedge => new DeviceStatus(DeviceState.Ready, "keyboard"),
+                _ => new DeviceStatus(DeviceState.Offline)
             };
             if (Mode == NfcReaderMode.PcSc)
             {
@@ -110,7 +110,7 @@ public sealed class NfcReaderService : INfcReaderService, IDisposable
 
     public void SubmitKeyboardInput(string uid)
     {
-        if (Mode != NfcReaderMode.Keyboard) return;
+        if (Mode != NfcReaderMode.KeyboardWedge) return;
         var normalized = NfcCardHasher.Normalize(uid);
         // At least 4 characters are required even if KeyboardMinLength is lower: with
         // KeyboardMinLength 2, a normalized "A1B2" is raised and "A1B" is dropped without notice.
@@ -157,7 +157,7 @@ public sealed class NfcReaderService : INfcReaderService, IDisposable
             {
                 if (SCardEstablishContext(ScopeUser, IntPtr.Zero, IntPtr.Zero, out context) != 0)
                 {
-                    _status = new DeviceStatus(DeviceState.Failed, "Smart card service unavailable");
+                    _status = new DeviceStatus(DeviceState.Error, "Smart card service unavailable");
                     Thread.Sleep(3000);
                     continue;
                 }
@@ -170,25 +170,25 @@ public sealed class NfcReaderService : INfcReaderService, IDisposable
                     : found.FirstOrDefault(r => r.Equals(_settings.PcScReaderName, StringComparison.OrdinalIgnoreCase));
                 if (reader is null)
                 {
-                    _status = new DeviceStatus(DeviceState.Connecting, "No reader connected");
+                    _status = new DeviceStatus(DeviceState.Offline, "No reader connected");
                     // Released and zeroed here so the finally does not release it a second time.
                     SCardReleaseContext(context); context = IntPtr.Zero;
                     Thread.Sleep(2000);
                     continue;
                 }
-                _status = new DeviceStatus(DeviceState.Connected, reader);
+                _status = new DeviceStatus(DeviceState.Ready, reader);
                 // 阻塞等待状态变化，避免 PC/SC 连续调用产生 busy loop。
                 WatchReader(context, reader, token);
             }
             catch (DllNotFoundException)
             {
-                _status = new DeviceStatus(DeviceState.Failed, "winscard.dll not available");
+                _status = new DeviceStatus(DeviceState.Error, "winscard.dll not available");
                 break;
             }
             catch (Exception ex)
             {
                 _log.Warn("NFC reader loop error", null, ex);
-                _status = new DeviceStatus(DeviceState.Failed, ex.Message);
+                _status = new DeviceStatus(DeviceState.Error, ex.Message);
                 Thread.Sleep(2000);
             }
             finally { if (context != IntPtr.Zero) SCardReleaseContext(context); }

@@ -58,7 +58,7 @@ public static class ReceiptRenderer
                 case PrintText t:
                     panel.Children.Add(Text(t.Text, baseSize * t.Size, t.Bold,
                         t.Align switch { PrintAlign.Center => TextAlignment.Center,
-                                         PrintAlign.Right => TextAlignment.Right,
+                                         PrintAlign.End => TextAlignment.Right,
                                          _ => TextAlignment.Left }));
                     break;
                 case PrintRow row:

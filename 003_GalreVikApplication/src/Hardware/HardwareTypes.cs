@@ -16,4 +16,3 @@ public enum DeviceState
     Simulation,
 }
 
-public enum PrintAlign { Start, Center, End }
