@@ -1,12 +1,11 @@
 /*
- * A container with the hardware registration and the few core singletons the device services take
- * (paths on a temporary root, event bus, clock, logger), recording every SimulatedOutput published.
- * The full core registration replaces these singletons once it exists.
+ * A container with the core and hardware registrations on a temporary data root (nothing started,
+ * nobody signed in), recording every SimulatedOutput published. Tests that need the program as it
+ * starts use TestHost.
  */
 using GalreVik.Application.Abstractions;
 using GalreVik.Hardware;
 using GalreVik.Infrastructure;
-using GalreVik.Infrastructure.Logging;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GalreVik.Tests.Hardware;
@@ -21,10 +20,7 @@ public sealed class HardwareHost : IDisposable
     public HardwareHost()
     {
         var services = new ServiceCollection();
-        services.AddSingleton<IAppPaths>(new AppPaths(false, _dir));
-        services.AddSingleton<IEventBus, EventBus>();
-        services.AddSingleton<IClock, SystemClock>();
-        services.AddSingleton<IAppLogger, FileAppLogger>();
+        services.AddAgRestaurantCore(new AppPaths(false, _dir));
         services.AddAgRestaurantHardware();
         _services = services.BuildServiceProvider();
         Get<IEventBus>().Subscribe<SimulatedOutput>(Outputs.Add);

@@ -10,6 +10,7 @@ using GalreVik.Infrastructure.Licensing;
 
 namespace GalreVik.Tests.Infrastructure;
 
+[Collection(EnvironmentCollection.Name)]
 public sealed class LicensingTests : IDisposable
 {
     // The program's public key (004 LicenseService.PublicKey).
