@@ -16,6 +16,12 @@ public static class Edition
     public const string DemoAdminUser = "admin";
     public const string DemoAdminPassword = "Demo1234x";
 
+    /// <summary>اسم البرنامج كما يظهر في الرسائل.</summary>
+    public const string ProductName = "AG WELRAREN";
+
+    /// <summary>أيام التجربة — مدة <see cref="GalreVik.Infrastructure.TrialLicense"/> نفسها.</summary>
+    public const int TrialDays = GalreVik.Infrastructure.TrialLicense.TrialDays;
+
     /// <summary>الحد الصلب لأيام التجربة من بيانات الإصدار، وإلا 45 يومًا.</summary>
     public static int TrialHardLimitDays
     {

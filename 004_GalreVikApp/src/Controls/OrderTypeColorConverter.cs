@@ -4,7 +4,7 @@
  */
 using System.Globalization;
 using System.Windows.Data;
-using GalreVik.Domain.Enums;
+using GalreVik.Domain.Orders;
 
 namespace GalreVik.App.Controls;
 

@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Markup;
 using GalreVik.Application.Printing;
 using GalreVik.Domain.Common;
-using GalreVik.Domain.Enums;
 
 namespace GalreVik.App.Infrastructure;
 

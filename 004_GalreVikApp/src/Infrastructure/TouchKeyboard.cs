@@ -303,6 +303,18 @@ public static partial class TouchKeyboard
         void Location(out Rect prcInputPaneScreenRect);
     }
 
+    /// <summary>TabTip's COM server, behind <see cref="ITipInvocation"/>.</summary>
+    [ComImport, Guid("4CE576FA-83DC-4F88-951C-9D0782B4E376")]
+    private class UIHostNoLaunch
+    {
+    }
+
+    /// <summary>CLSID_FrameworkInputPane, behind <see cref="IFrameworkInputPane"/>.</summary>
+    [ComImport, Guid("D5120AA3-46BA-44C5-822D-CA8092C1FC72")]
+    private class FrameworkInputPane
+    {
+    }
+
     /// <summary>
     /// Sequential layout of four ints in Left, Top, Right, Bottom order, matching the Win32 RECT
     /// that the input pane fills.

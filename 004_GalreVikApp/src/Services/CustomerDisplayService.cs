@@ -16,7 +16,7 @@ using GalreVik.Application.Common;
 using GalreVik.Domain.Orders;
 using GalreVik.Domain.Settings;
 
-namespace GalreVik.App.Services;
+namespace GalreVik.App.ViewModels;
 
 /// <summary>
 /// شاشة العميل: بمجرد تفعيلها تُفتح على الشاشة الثانية (تمديد سطح المكتب) تلقائيًا

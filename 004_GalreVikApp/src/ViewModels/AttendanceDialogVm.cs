@@ -10,7 +10,6 @@ using System.Collections.ObjectModel;
 using GalreVik.App.Infrastructure;
 using GalreVik.App.ViewModels.Dialogs;
 using GalreVik.Application.Hardware;
-using GalreVik.Application.Localization;
 using GalreVik.Application.Security;
 using GalreVik.Application.Staff;
 using GalreVik.Domain.Settings;
