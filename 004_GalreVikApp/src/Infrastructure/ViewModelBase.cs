@@ -72,7 +72,7 @@ public abstract partial class DialogVm : ViewModelBase
     public virtual double DialogWidth => 560;
     public virtual bool CanCancel => true;
 
-    protected void Close(object? result)
+    protected void Close(object? result = null)
     {
         // The dialog leaves the stack before its task completes, so code awaiting Completion
         // already sees it gone.

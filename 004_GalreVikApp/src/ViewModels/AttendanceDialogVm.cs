@@ -56,8 +56,8 @@ public sealed partial class AttendanceDialogVm : DialogVm
     public override double DialogWidth => 520;
 
     public bool IsSimulation => _nfc.Mode == NfcReaderMode.Simulation;
-    public bool HasCardReader => _nfc.Mode != NfcReaderMode.None;
-    public bool IsKeyboardReader => _nfc.Mode == NfcReaderMode.Keyboard;
+    public bool HasCardReader => _nfc.Mode != NfcReaderMode.Disabled;
+    public bool IsKeyboardReader => _nfc.Mode == NfcReaderMode.KeyboardWedge;
 
     [RelayCommand]
     private void SubmitCard()
@@ -71,7 +71,7 @@ public sealed partial class AttendanceDialogVm : DialogVm
     private async Task LoadUsersAsync()
     {
         try { foreach (var u in (await Ui.Services.GetRequiredService<IAuthenticationService>().GetPinUsersAsync()).Where(u => u.HasPin)) PinUsers.Add(u); }
-        catch (Exception e) { Ui.Log?.Warn("Could not list users", exception: e); }
+        catch (Exception e) { Ui.Log?.Warn("Could not list users", ex: e); }
         if (!HasCardReader) UsePin = true;
     }
 

@@ -49,7 +49,7 @@ public sealed partial class LoginVm(IAuthenticationService auth, ISettingsServic
     /// Card login needs both the security setting and a configured reader; with mode None it stays
     /// hidden even if the setting is on.
     /// </summary>
-    public bool AllowCard => _settings.Current<SecuritySettings>().AllowNfcLogin && _nfc.Mode != NfcReaderMode.None;
+    public bool AllowCard => _settings.Current<SecuritySettings>().AllowNfcLogin && _nfc.Mode != NfcReaderMode.Disabled;
     public bool IsSimulation => _nfc.Mode == NfcReaderMode.Simulation;
     public bool IsKeyboardReader => _nfc.Mode == NfcReaderMode.KeyboardWedge;
     public bool IsDemo => _paths.IsDemo;  // show the jump to the real database?
@@ -80,7 +80,7 @@ public sealed partial class LoginVm(IAuthenticationService auth, ISettingsServic
         }
         catch (Exception ex)
         {
-            Ui.Log?.Warn("Could not list users", exception: ex);
+            Ui.Log?.Warn("Could not list users", ex: ex);
         }
 
         // Removing before adding keeps repeated LoadAsync calls from stacking handlers, which
@@ -235,7 +235,7 @@ public sealed partial class LoginVm(IAuthenticationService auth, ISettingsServic
         var nameAr = form.Add(new TextFieldVm { Label = L.T("NewDemo.NameAr"), Hint = L.T("NewDemo.NameHint"), Span = 2 });
         var nameEn = form.Add(new TextFieldVm { Label = L.T("NewDemo.NameEn"), LeftToRight = true, Span = 2 });
         var result = await Ui.ShowAsync(new FormDialogVm(L.T("NewDemo.Title"), form, () => Task.CompletedTask,
-            width: 520, saveLabel: "NewDemo.Start"));
+            width: 520, saveKey: "NewDemo.Start"));
         if (result is not true)
         {
             return;

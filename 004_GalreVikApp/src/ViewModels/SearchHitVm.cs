@@ -39,12 +39,10 @@ public sealed class SearchHitVm
     /// <summary>Segoe MDL2 glyph per record kind.</summary>
     public string Icon => Hit.Kind switch
     {
-        SearchKind.Document => "\uE8FD",
+        SearchKind.Order or SearchKind.Refund or SearchKind.PurchaseInvoice => "\uE8FD",
         SearchKind.Supplier => "\uE7A7",
-        SearchKind.Account => "\uE8F1",
-        SearchKind.Item => "\uE7B8",         // Package
+        SearchKind.MenuItem or SearchKind.InventoryItem => "\uE7B8",         // Package
         SearchKind.Customer => "\uE77B",     // Contact
-        SearchKind.Asset => "\uE825",
         _ => "\uE8A5"
     };
 }

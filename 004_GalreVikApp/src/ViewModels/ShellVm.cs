@@ -176,7 +176,7 @@ public sealed partial class ShellVm : ViewModelBase
 
         // Bus events may arrive off the UI thread, so both handlers post their work to it before
         // touching bound properties.
-        events.Subscribe<ShiftChanged>(_ => UiThread.Post(() => _ = RefreshShiftAsync()));
+        events.Subscribe<ShiftChanged>(e => UiThread.Post(() => _ = RefreshShiftAsync()));
         events.Subscribe<SettingsChanged>(_ => UiThread.Post(RefreshHeader));
 
         L.LanguageChanged += (_, _) =>
@@ -388,7 +388,7 @@ public sealed partial class ShellVm : ViewModelBase
 
         // A forced password change is shown after the landing page, over it.
         if (user.MustChangePassword)
-            await Ui.ShowAsync(new ChangePasswordDialogVm(requiredFirstChange: true));
+            await Ui.ShowAsync(new ChangePasswordDialogVm(forced: true));
     }
 
     // ---- Navigation ----------------------------------------------------------
@@ -488,7 +488,7 @@ public sealed partial class ShellVm : ViewModelBase
     }
 
     [RelayCommand]
-    private Task ChangePassword() => Ui.ShowAsync(new ChangePasswordDialogVm(requiredFirstChange: false));
+    private Task ChangePassword() => Ui.ShowAsync(new ChangePasswordDialogVm(forced: false));
 
     [RelayCommand]
     private Task ChangePin() => Ui.ShowAsync(new ChangePinDialogVm());
@@ -554,15 +554,15 @@ public sealed partial class ShellVm : ViewModelBase
         switch (hit.Hit.Kind)
         {
             case SearchKind.Order:
-            case SearchKind.Invoice:
-                // Orders and invoices open in a dialog over the current page, without navigating
-                // away.
+            case SearchKind.Refund:
+                // Orders and refunds (by their order) open in a dialog over the current page,
+                // without navigating away.
                 await Ui.ShowAsync(new Pages.OrderDetailsDialogVm(hit.Hit.Id));
                 break;
             case SearchKind.MenuItem:
                 await NavigateAsync("menu", hit.Hit.Id);
                 break;
-            case SearchKind.StockItem:
+            case SearchKind.InventoryItem:
                 await NavigateAsync("inventory", hit.Hit.Id);
                 break;
             case SearchKind.Customer:
@@ -571,7 +571,7 @@ public sealed partial class ShellVm : ViewModelBase
             case SearchKind.Supplier:
                 await NavigateAsync("suppliers", hit.Hit.Id);
                 break;
-            case SearchKind.Purchase:
+            case SearchKind.PurchaseInvoice:
                 await NavigateAsync("purchasing", 2);
                 break;
         }

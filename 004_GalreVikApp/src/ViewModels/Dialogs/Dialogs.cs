@@ -67,7 +67,7 @@ public sealed partial class ManagerAuthDialogVm : DialogVm
 
     public string ActionText { get; }
     public bool IsSimulation => _nfc.Mode == Domain.Settings.NfcReaderMode.Simulation;
-    public bool IsKeyboardReader => _nfc.Mode == Domain.Settings.NfcReaderMode.Keyboard;
+    public bool IsKeyboardReader => _nfc.Mode == Domain.Settings.NfcReaderMode.KeyboardWedge;
     public override double DialogWidth => 520;
     public bool AllowPassword => Methods.Contains(AuthMethod.Password);
     public bool AllowPin => Methods.Contains(AuthMethod.Pin);

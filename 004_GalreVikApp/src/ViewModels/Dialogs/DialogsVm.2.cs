@@ -31,7 +31,7 @@ public sealed partial class DiscountDialogVm : DialogVm
         BaseText = Fmt.MoneySymbol(baseAmount);
         // Fixed-amount mode is used only when the current discount is a fixed amount, so a new
         // discount starts in percent mode.
-        IsPercent = current is not { Kind: DiscountKind.FixedAmount };
+        IsPercent = current is not { Kind: DiscountKind.Amount };
         Value = current == null ? "" : Fmt.Number(current.Value);
         HasCurrent = current != null;
         foreach (var r in Ui.Services.GetRequiredService<ISettingsService>().Current<PosSettings>().DiscountReasons.Where(r => r.IsActive))
@@ -67,7 +67,7 @@ public sealed partial class DiscountDialogVm : DialogVm
         // An empty, unparsable, zero or negative value clears the preview instead of showing a
         // zero discount.
         if (!Fmt.TryParseDecimal(Value, out var v) || v <= 0) { ResultText = ""; return; }
-        var d = OrderCalculator.DiscountAmount(new DiscountInfo { Kind = IsPercent ? DiscountKind.Percent : DiscountKind.FixedAmount, Value = v }, _base, Fmt.Currency.Decimals);
+        var d = OrderCalculator.DiscountAmount(new DiscountInfo { Kind = IsPercent ? DiscountKind.Percent : DiscountKind.Amount, Value = v }, _base, Fmt.Currency.Decimals);
         // The preview subtracts the rounded discount from the base, so it shows the total the
         // order would get.
         ResultText = "-" + Fmt.Money(d) + "  →  " + Fmt.MoneySymbol(_base - d);
@@ -92,7 +92,7 @@ public sealed partial class DiscountDialogVm : DialogVm
         if (Reason == null) { Error = L.T("Err.Reason.Required"); return; }
         Close(new DiscountResult(new DiscountInfo
         {
-            Kind = IsPercent ? DiscountKind.Percent : DiscountKind.FixedAmount,
+            Kind = IsPercent ? DiscountKind.Percent : DiscountKind.Amount,
             Value = v,
             ReasonCode = Reason.Code,
             Reason = string.IsNullOrWhiteSpace(Note) ? Reason.Text : Reason.Text + ": " + Note.Trim()
@@ -132,7 +132,7 @@ public sealed partial class RecallDialogVm : DialogVm
             // it also drops orders that already have a payment. Sorting puts held orders first,
             // then the newest.
             foreach (var o in orders.Where(o => o.Id != _exclude && o.Items.Count > 0 && (_exclude == null || o.PaidAmount == 0))
-                                    .OrderByDescending(o => o.Status == OrderStatus.OnHold).ThenByDescending(o => o.CreatedAt))
+                                    .OrderByDescending(o => o.Status == OrderStatus.Held).ThenByDescending(o => o.CreatedAt))
                 Orders.Add(new OrderSummaryVm(o));
         }
         catch (Exception ex) { Error = Ui.ErrorText(ex); }
@@ -159,7 +159,7 @@ public sealed class OrderSummaryVm
     public string Total => Fmt.Money(Order.Total);
     public string Time => Fmt.Time(Order.CreatedAt);
     public string Status => Loc.Instance.Enum(Order.Status);
-    public string StatusKind => Order.Status == OrderStatus.OnHold ? "Warn" : "Info";
+    public string StatusKind => Order.Status == OrderStatus.Held ? "Warn" : "Info";
     public string Cashier => Order.CashierName;
     /// <summary>
     /// This counts ActiveItems, while the recall filter checks Items.Count.
@@ -193,12 +193,12 @@ public sealed partial class MethodButtonVm(PaymentMethodDefinition method) : Obs
     public string Name => Loc.Instance.Name(Method.NameEn, Method.NameAr);
 
     /// <summary>
-    /// Card and Transfer share a glyph, and any other kind falls back to the last glyph.
+    /// Card and Other share a glyph, and any other kind falls back to the last glyph.
     /// </summary>
     public string Icon => Method.Kind switch
     {
-        PaymentKind.Cash => "\uE8EF", PaymentKind.Card or PaymentKind.Transfer => "\uE8C7",
-        PaymentKind.Credit => "\uE734", _ => "\uE8A5"
+        PaymentKind.Cash => "\uE8EF", PaymentKind.Card or PaymentKind.Other => "\uE8C7",
+        PaymentKind.Loyalty => "\uE734", _ => "\uE8A5"
     };
 
     /// <summary>

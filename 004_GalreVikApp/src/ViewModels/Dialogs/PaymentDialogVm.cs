@@ -113,11 +113,11 @@ public sealed partial class PaymentDialogVm : DialogVm
         Money.Round(points * _loyalty.PointValue, Fmt.Currency.Decimals);
     public bool IsCash => Method?.Method.AllowsChange ?? false;
     /// <summary>
-    /// Voucher and external-terminal card kinds show the reference field even when the method does
+    /// Card kinds show the reference field even when the method does
     /// not require one. AddLine refuses a blank reference only when RequiresReference is set.
     /// </summary>
     public bool NeedsReference => Method?.Method.RequiresReference == true
-        || Method?.Method.Kind is PaymentKind.CardManualVoucher or PaymentKind.CardExternalTerminal;
+        || Method?.Method.Kind is PaymentKind.Card;
 
     public bool IsLoyalty => Method?.Method.Kind == PaymentKind.Loyalty;
     public string AmountLabel => L.T(IsCash ? "Pay.Received" : "Pay.Amount");

@@ -47,7 +47,7 @@ public sealed class TableChoiceVm
     public string StatusKey => Table.Status.ToString();
 
     /// Free, Reserved or Cleaning and not already carrying an open order.
-    public bool Available => Table.Status is TableStatus.Free or TableStatus.Reserved or TableStatus.Cleaning
+    public bool Available => Table.Status is TableStatus.Available or TableStatus.Reserved or TableStatus.Cleaning
                               && _view.Order is null;
 
     public string Seats => Loc.Instance.F("Tables.Seats", Table.Seats);
