@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using GalreVik.App.Controls;
 using GalreVik.App.Infrastructure;
 using GalreVik.Application.Customers;
-using GalreVik.Application.Sales;
 using GalreVik.Application.Staff;
 using GalreVik.Domain.Common;
 using GalreVik.Domain.Customers;

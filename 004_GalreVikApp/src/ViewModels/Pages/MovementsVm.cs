@@ -10,6 +10,7 @@ using GalreVik.Application.Inventory;
 using Microsoft.Extensions.DependencyInjection;
 using GalreVik.App.Infrastructure;
 using GalreVik.Application.Common;
+using GalreVik.Domain.Common;
 using GalreVik.Domain.Inventory;
 using GalreVik.Domain.Settings;
 

@@ -8,18 +8,12 @@
 using System.IO;
 using System.Windows;
 using GalreVik.App.Infrastructure;
-using GalreVik.App.Services;
 using GalreVik.App.Views;
 using GalreVik.Application.Audit;
 using GalreVik.Application.Common;
-using GalreVik.Application.Invoicing;
-using GalreVik.Application.Stock;
 using GalreVik.Domain.Audit;
-using GalreVik.Domain.Billing;
 using GalreVik.Domain.Inventory;
-using GalreVik.Domain.Shared;
 using Microsoft.Extensions.DependencyInjection;
-using MenuItem = GalreVik.App.Infrastructure.MenuItem;
 
 namespace GalreVik.App.ViewModels.Pages {
 

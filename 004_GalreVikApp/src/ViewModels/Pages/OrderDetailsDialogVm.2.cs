@@ -19,12 +19,7 @@ using GalreVik.App.ViewModels.Dialogs;
 using GalreVik.Application.Payments;
 using GalreVik.Application.Printing;
 using GalreVik.Application.Security;
-using OrderEvent = GalreVik.Domain.Orders.OrderEvent;
 using GalreVik.Domain.Payments;
-using CommunityToolkit.Mvvm.ComponentModel;
-using Microsoft.Extensions.DependencyInjection;
-using GalreVik.Domain.Common;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using GalreVik.Domain.Common;
 

@@ -4,10 +4,8 @@
  */
 using System.Windows;
 using GalreVik.App.Infrastructure;
-using GalreVik.App.ViewModels.Documents;
 using GalreVik.Application.Orders;
 using GalreVik.Application.Security;
-using GalreVik.Domain.Catalog;
 using GalreVik.Domain.Orders;
 
 namespace GalreVik.App.ViewModels.Pages;

@@ -5,10 +5,8 @@
  * action, plus an open-at-till action only when the user holds "pos.view".
  */
 using GalreVik.App.Infrastructure;
-using GalreVik.App.ViewModels.Documents;
 using GalreVik.Application.Orders;
 using GalreVik.Application.Security;
-using GalreVik.Domain.Catalog;
 using GalreVik.Domain.Orders;
 
 namespace GalreVik.App.ViewModels.Pages;

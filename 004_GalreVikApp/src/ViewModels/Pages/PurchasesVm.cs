@@ -9,11 +9,9 @@
 using System.Collections.ObjectModel;
 using GalreVik.App.Infrastructure;
 using GalreVik.Application;
-using GalreVik.Application.Catalog;
 using GalreVik.Application.Common;
 using GalreVik.Application.Purchasing;
 using GalreVik.Application.Security;
-using GalreVik.Domain.Catalog;
 using GalreVik.Domain.Purchasing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;

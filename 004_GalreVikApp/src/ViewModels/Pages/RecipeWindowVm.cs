@@ -4,12 +4,8 @@
  * variant id and a price.
  */
 using GalreVik.App.Infrastructure;
-using GalreVik.Application.Catalog;
-using GalreVik.Application.Recipes;
 using GalreVik.Application.Security;
-using GalreVik.Domain.Catalog;
 using GalreVik.Domain.Menu;
-using GalreVik.Domain.Recipes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;

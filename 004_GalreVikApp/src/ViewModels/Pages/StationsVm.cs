@@ -6,6 +6,7 @@
  * before calling the menu service. The list is reloaded only when the dialog reports success.
  */
 using GalreVik.App.Infrastructure;
+using GalreVik.Application.Common;
 using GalreVik.Application.Menu;
 using GalreVik.Application.Printing;
 using GalreVik.Application.Security;

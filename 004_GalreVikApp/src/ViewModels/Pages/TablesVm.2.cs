@@ -14,7 +14,6 @@ using GalreVik.Application.Tables;
 using GalreVik.Domain.Orders;
 using GalreVik.Domain.Security;
 using GalreVik.Domain.Tables;
-using GalreVik.Infrastructure.DependencyInjection;
 using GalreVik.App.Infrastructure;
 using GalreVik.App.ViewModels.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
