@@ -34,23 +34,18 @@ public sealed partial class ReportsVm : PageVm
     [
         ("Rep.Group.BI",
         [
-            ReportKind.Kpi,
-            ReportKind.SalesGrowth,
-            ReportKind.TopItems,
-            ReportKind.TopCategories,
+            ReportKind.BestSelling,
+            ReportKind.SalesByCategory,
             ReportKind.HourlySales,
             ReportKind.DailySales,
-            ReportKind.ReturnRateByItem,
-            ReportKind.VoidRate,
-            ReportKind.DiscountImpact,
-            ReportKind.MenuProfitability,
-            ReportKind.CashierPerf,
-            ReportKind.TableTurnover,
-            ReportKind.PeakOrders,
+            ReportKind.ItemProfitability,
+            ReportKind.EmployeeActivity,
+            ReportKind.GrossMargin,
+            ReportKind.Revenue,
         ]),
-        ("Rep.Group.Sales", [ReportKind.DailySales, ReportKind.ChannelSales, ReportKind.Orders, ReportKind.Payments, ReportKind.Returns, ReportKind.Voids, ReportKind.SalesByCategory, ReportKind.SalesByItem, ReportKind.CashierSales, ReportKind.Overrides, ReportKind.Unpaid]),
-        ("Rep.Group.Operational", [ReportKind.OperatingFunel, ReportKind.OperatingByWorkerShift, ReportKind.SupervisorOversight, ReportKind.SupervisorMonthlyAverages, ReportKind.ActiveMenu, ReportKind.YieldCosting]),
-        ("Rep.Group.Inventory", [ReportKind.LowStock, ReportKind.StockMovement, ReportKind.Waste, ReportKind.ExpiringBatches]),
+        ("Rep.Group.Sales", [ReportKind.DailySales, ReportKind.SalesByOrderType, ReportKind.SalesByPaymentMethod, ReportKind.Refunds, ReportKind.Voids, ReportKind.SalesByCategory, ReportKind.SalesByItem, ReportKind.SalesByEmployee, ReportKind.Authorizations, ReportKind.MonthlySales, ReportKind.SlowMoving, ReportKind.Discounts, ReportKind.Tax, ReportKind.TopCustomers]),
+        ("Rep.Group.Operational", [ReportKind.FoodCost, ReportKind.Shifts, ReportKind.DrawerOpenings, ReportKind.Expenses, ReportKind.Attendance, ReportKind.AttendanceLog, ReportKind.DeliveryPerformance]),
+        ("Rep.Group.Inventory", [ReportKind.LowStock, ReportKind.StockMovement, ReportKind.Waste, ReportKind.CurrentStock, ReportKind.InventoryValuation, ReportKind.SupplierBalances]),
     ];
 
     private readonly IReportService _reports;
@@ -146,9 +141,9 @@ public sealed partial class ReportsVm : PageVm
                 HeaderKey = c.Key,
                 Text = o => ((RowVm)o).Cells[i],
                 Star = c.Kind == ColumnKind.Text,
-                Align = c.Kind is ColumnKind.Number or ColumnKind.Money or ColumnKind.Percent or ColumnKind.Count
-                    ? CellAlign.Trailing
-                    : CellAlign.Leading,
+                Align = c.Kind is ColumnKind.Number or ColumnKind.Money or ColumnKind.Percent or ColumnKind.Integer
+                    ? CellAlign.End
+                    : CellAlign.Start,
                 Width = c.Kind == ColumnKind.Text ? 0 : c.Kind == ColumnKind.DateTime ? 140 : 110,
             }).ToList();
 
