@@ -153,14 +153,14 @@ public sealed partial class CashVm : PageVm
     }
 
     [RelayCommand]
-    private async Task CashIn() => await CashMoveAsync(CashTransactionType.PettyCashIn);
+    private async Task CashIn() => await CashMoveAsync(CashTransactionType.CashIn);
 
     [RelayCommand]
-    private async Task CashOut() => await CashMoveAsync(CashTransactionType.PettyCashOut);
+    private async Task CashOut() => await CashMoveAsync(CashTransactionType.CashOut);
 
     private async Task CashMoveAsync(CashTransactionType type)
     {
-        var amount = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T(type == CashTransactionType.PettyCashIn ? "Cash.CashIn" : "Cash.CashOut"), null, IsDecimal: true));
+        var amount = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T(type == CashTransactionType.CashIn ? "Cash.CashIn" : "Cash.CashOut"), null, allowDecimal: true));
         // Cancel, zero and negative amounts all stop here before any reason is asked for.
         if (amount is null or <= 0) return;
         var reason = await Ui.ShowAsync<ReasonResult?>(new PromptDialogVm(L.T("Common.Reason"), L.T("Common.Reason"), Choices: _settings.Current<PosSettings>().CashReasons));

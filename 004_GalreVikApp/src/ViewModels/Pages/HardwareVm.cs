@@ -104,8 +104,8 @@ public sealed partial class HardwareVm : PageVm
     private void UpdateDrawerFields()
     {
         var mode = drawerMode.Get<DrawerConnection>();
-        drawerPrinter.IsVisible = mode == DrawerConnection.Printer;
-        drawerPin.IsVisible = mode is DrawerConnection.Printer or DrawerConnection.Serial;
+        drawerPrinter.IsVisible = mode == DrawerConnection.ViaReceiptPrinter;
+        drawerPin.IsVisible = mode is DrawerConnection.ViaReceiptPrinter or DrawerConnection.Serial;
         serial.IsVisible = mode == DrawerConnection.Serial;
         baud.IsVisible = mode == DrawerConnection.Serial;
     }
@@ -146,7 +146,7 @@ public sealed partial class HardwareVm : PageVm
             Apply(drawerCard, await this.drawer.GetStatusAsync(), terminal is null ? null : L.Enum(terminal.DrawerConnection));
             Apply(nfcCard, nfc.GetStatus(), L.Enum(nfc.Mode));
             var barcode = settings.Current<BarcodeSettings>();
-            Apply(scannerCard, new DeviceStatus(barcode.Enabled ? DeviceState.Ok : DeviceState.NotConfigured, L.T("Hw.KeyboardWedge")), null);
+            Apply(scannerCard, new DeviceStatus(barcode.Enabled ? DeviceState.Ready : DeviceState.NotConfigured, L.T("Hw.KeyboardWedge")), null);
 
             foreach (var row in Printers)
             {
@@ -160,8 +160,8 @@ public sealed partial class HardwareVm : PageVm
 
     private static string Kind(DeviceState state) => state switch
     {
-        DeviceState.Ok => "Ok",
-        DeviceState.NotSupported => "Warn",
+        DeviceState.Ready => "Ok",
+        DeviceState.Offline => "Warn",
         DeviceState.NotConfigured => "Muted",
         _ => "Bad"
     };
@@ -216,7 +216,7 @@ public sealed partial class HardwareVm : PageVm
     }
 
     [RelayCommand]
-    private Task AddPrinter() => EditPrinterAsync(new PrinterDevice { Name = "", Connection = PrinterConnection.SystemDriver });
+    private Task AddPrinter() => EditPrinterAsync(new PrinterDevice { Name = "", Connection = PrinterConnection.WindowsDriver });
 
     [RelayCommand]
     private Task EditPrinter(PrinterRowVm? row)
@@ -244,9 +244,9 @@ public sealed partial class HardwareVm : PageVm
         void SyncVisibility()
         {
             var type = connection.Get<PrinterConnection>();
-            windows.IsVisible = type <= PrinterConnection.SystemDriver;
-            port.IsVisible = host.IsVisible = type == PrinterConnection.NetworkTcp;
-            cut.IsVisible = type is PrinterConnection.SystemDriver or PrinterConnection.NetworkTcp;
+            windows.IsVisible = type <= PrinterConnection.WindowsRawEscPos;
+            port.IsVisible = host.IsVisible = type == PrinterConnection.NetworkEscPos;
+            cut.IsVisible = type is PrinterConnection.WindowsDriver or PrinterConnection.NetworkEscPos;
         }
         connection.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ChoiceFieldVm.Selected)) SyncVisibility(); };
         SyncVisibility();

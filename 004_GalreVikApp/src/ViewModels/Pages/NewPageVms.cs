@@ -37,7 +37,7 @@ public sealed partial class ScanCardDialogVm : DialogVm {
     /// </summary>
     public bool IsDisabled => _reader.Mode == GalreVik.Domain.Settings.NfcReaderMode.Disabled;
     public bool IsSimulation => _reader.Mode == GalreVik.Domain.Settings.NfcReaderMode.Simulation;
-    public bool IsKeyboard => _reader.Mode == GalreVik.Domain.Settings.NfcReaderMode.Keyboard;
+    public bool IsKeyboard => _reader.Mode == GalreVik.Domain.Settings.NfcReaderMode.KeyboardWedge;
     public override double DialogWidth => 460;
 
     /// <summary>

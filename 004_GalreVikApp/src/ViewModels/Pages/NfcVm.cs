@@ -42,9 +42,9 @@ public sealed class NfcVm : ListPageVm<NfcCardRow>
         // A card that has never been used shows an empty cell.
         Columns.Add(Col("Nfc.LastUsed", c => c.Card.LastUsedAt is { } u ? Fmt.DateTime(u) : "", 140));
         Columns.Add(Col("Common.Created", c => Fmt.Date(c.Card.CreatedAt), 100));
-        // Only Active cards get the Ok tone; Disabled and Revoked cards are shown as muted.
+        // Only Active cards get the Ok tone; Disabled and Removed cards are shown as muted.
         Columns.Add(Col("Col.Status", c => L.Enum(c.Card.Status), 100,
-            tone: c => c.Card.Status == NfcCardStatus.Active ? "Ok" : "Muted"));
+            badge: c => c.Card.Status == NfcCardStatus.Active ? "Ok" : "Muted"));
 
         Action("Nfc.Assign", "\uE710", AssignAsync, true);
         // Selection actions receive the selected row as `c`.
@@ -56,7 +56,7 @@ public sealed class NfcVm : ListPageVm<NfcCardRow>
             // and the user.
             if (await Ui.ConfirmAsync(L.T("Nfc.Remove"),
                     L.F("Nfc.RemoveConfirm", c.Card.UidHint, c.UserName), true))
-                await StatusAsync(c, NfcCardStatus.Revoked);
+                await StatusAsync(c, NfcCardStatus.Removed);
         }, false);
         Action("Nfc.Test", "\uE9D9", TestAsync, false);
 
@@ -156,12 +156,12 @@ public sealed partial class NfcStatusVm : ObservableObject
         // text alone or "state — detail".
         StatusText = loc.Enum(status.State) + (string.IsNullOrWhiteSpace(status.Detail)
             ? "" : $" — {status.Detail}");
-        // Any state other than Active, Unavailable or Disabled maps to Bad.
+        // Any state other than Ready, Offline or NotConfigured maps to Bad.
         StatusKind = status.State switch
         {
-            DeviceState.Active => "Ok",
-            DeviceState.Unavailable => "Warn",
-            DeviceState.Disabled => "Muted",
+            DeviceState.Ready => "Ok",
+            DeviceState.Offline => "Warn",
+            DeviceState.NotConfigured => "Muted",
             _ => "Bad",
         };
     }

@@ -225,7 +225,7 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
     private async Task CancelPayment(Payment payment)
     {
         // Only active payments can be cancelled.
-        if (Order is null || payment.Status != PaymentStatus.Active) return;
+        if (Order is null || payment.Status != PaymentStatus.Completed) return;
         var reason = await Ui.ShowAsync<string>(new PromptDialogVm(L.T("Orders.CancelPayment"), L.T("Common.Reason"), null, null, true, false));
         // An empty or dismissed reason prompt stops the cancellation.
         if (string.IsNullOrWhiteSpace(reason)) return;

@@ -35,13 +35,13 @@ public sealed class OrdersVm : ListPageVm<Order>
         Columns.Add(Col("Col.TableCustomer", o => o.TableLabel ?? o.CustomerName ?? "", 0, fill: true));
         Columns.Add(Col("Col.Cashier", o => o.CashierName, 130));
         Columns.Add(Col("Col.Total", o => Fmt.Money(o.Total), 100, align: CellAlign.End));
-        // Paid and Delivered are tagged "Ok", Active "Info" and OnHold "Warn". Every other status,
+        // Paid is tagged "Ok", Open "Info" and Held "Warn". Every other status,
         // such as Cancelled or Voided, is tagged "Bad".
         Columns.Add(Col("Col.Status", o => L.Enum(o.Status), 110, tag: o => o.Status switch
         {
-            OrderStatus.Paid or OrderStatus.Delivered => "Ok",
-            OrderStatus.Active => "Info",
-            OrderStatus.OnHold => "Warn",
+            OrderStatus.Paid => "Ok",
+            OrderStatus.Open => "Info",
+            OrderStatus.Held => "Warn",
             _ => "Bad",
         }));
         // Orders with RefundState.None get an empty cell and a null tag.

@@ -68,15 +68,13 @@ public sealed class OrderLineVm(OrderItem line)
             return string.Join("\n", parts);
         }
     }
-    public string? KitchenBadge => Line.KitchenStatus == KitchenState.NotRequired ? null : Loc.Instance.Enum(Line.KitchenStatus);
+    public string? KitchenBadge => Line.KitchenStatus == KitchenState.NotSent ? null : Loc.Instance.Enum(Line.KitchenStatus);
     /// <summary>
-    /// Any state not listed, including NotRequired, maps to "Info".
+    /// Any state not listed, including NotSent, maps to "Info".
     /// </summary>
     public string KitchenBadgeKind => Line.KitchenStatus switch
     {
-        KitchenState.Printed or KitchenState.Seen => "Ok",
-        KitchenState.Reprinted or KitchenState.Failed => "Warn",
-        KitchenState.Voided => "Bad",
+        KitchenState.Cancelled => "Bad",
         _ => "Info",
     };
 }

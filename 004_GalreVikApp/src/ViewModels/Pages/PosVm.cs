@@ -177,7 +177,7 @@ public sealed partial class PosVm : PageVm
     /// </summary>
     public bool CanOpenDrawer => true;
 
-    public string KitchenText => Order is not null && Order.KitchenState != KitchenState.None
+    public string KitchenText => Order is not null && Order.KitchenState != KitchenState.NotSent
         ? L.Enum(Order.KitchenState)
         : "";
 

@@ -29,7 +29,7 @@ public sealed partial class PrinterRowVm : ObservableObject
     /// </summary>
     public string Target => Printer.Connection switch
     {
-        PrinterConnection.Network => $"{Printer.Host}:{Printer.Port}",
+        PrinterConnection.NetworkEscPos => $"{Printer.Host}:{Printer.Port}",
         PrinterConnection.Simulation => Loc.Instance.T("Hw.SimulationTarget"),
         _ => Printer.WindowsPrinterName ?? ""
     };

@@ -30,9 +30,9 @@ public sealed class PurchaseOrdersVm : ListPageVm<PurchaseOrder>
         // falls through to "Accent".
         Columns.Add(Col("Col.Status", o => L.Enum(o.Status), 140, badge: o => o.Status switch
         {
-            PurchaseOrderStatus.Closed => "Ok",
-            PurchaseOrderStatus.PartiallyReceived => "Warn",
-            PurchaseOrderStatus.Sent => "Info",
+            PurchaseOrderStatus.Received => "Ok",
+            PurchaseOrderStatus.Partial => "Warn",
+            PurchaseOrderStatus.Ordered => "Info",
             PurchaseOrderStatus.Cancelled => "Muted",
             _ => "Accent"   // مسودة
         }));
@@ -50,9 +50,9 @@ public sealed class PurchaseOrdersVm : ListPageVm<PurchaseOrder>
             SelectionAction("Common.Edit", "\uE70F", EditAsync);
             // These three actions only pass the target status on, and whether that transition is
             // allowed is left to SetOrderStatusAsync.
-            SelectionAction("Pur.MarkOrdered", "\uE73E", o => StatusAsync(o, PurchaseOrderStatus.Sent));
+            SelectionAction("Pur.MarkOrdered", "\uE73E", o => StatusAsync(o, PurchaseOrderStatus.Ordered));
             SelectionAction("Common.Cancel", "\uE711", o => StatusAsync(o, PurchaseOrderStatus.Cancelled));
-            SelectionAction("Pur.Close", "\uE8FB", o => StatusAsync(o, PurchaseOrderStatus.Closed));
+            SelectionAction("Pur.Close", "\uE8FB", o => StatusAsync(o, PurchaseOrderStatus.Received));
         }
         if (authz.Has("purchase.receive"))
             SelectionAction("Pur.Receive", "\uE896", async o =>

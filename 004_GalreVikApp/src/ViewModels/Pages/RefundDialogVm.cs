@@ -58,7 +58,7 @@ public sealed partial class RefundDialogVm : DialogVm
             Reasons.Add(new ReasonOption(r.Code, L.Name(r.NameEn, r.NameAr)));
 
         foreach (var m in Ui.Services.GetRequiredService<IPaymentService>().ActiveMethods()
-                     .Where(m => m.Kind != PaymentKind.StoreCredit))
+                     .Where(m => m.Kind != PaymentKind.Loyalty))
             Methods.Add(new Option(m.Code, L.Name(m.NameEn, m.NameAr)));
 
         // Not awaited, so until it finishes Method stays null and none of the fee counts as
@@ -95,7 +95,7 @@ public sealed partial class RefundDialogVm : DialogVm
         var payments = await Ui.Services.GetRequiredService<IPaymentService>().GetPaymentsAsync(_order.Id);
         // Takes the largest completed payment that is not store credit; if there is none, or its
         // method is not in Methods, the first listed method is chosen.
-        var main = payments.Where(p => p.Status == PaymentStatus.Completed && p.Kind != PaymentKind.StoreCredit)
+        var main = payments.Where(p => p.Status == PaymentStatus.Completed && p.Kind != PaymentKind.Loyalty)
             .OrderByDescending(p => p.Amount).FirstOrDefault();
         Method = Methods.FirstOrDefault(m => Equals(m.Value, main?.MethodCode)) ?? Methods.FirstOrDefault();
 

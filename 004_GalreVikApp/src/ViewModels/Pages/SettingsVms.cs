@@ -139,10 +139,10 @@ public sealed partial class PaymentMethodRowVm : ObservableObject
     public PaymentMethodDefinition Method { get; }
     public bool IsSystem => Method.IsSystem;
     /// <summary>
-    /// CustomerCredit is left out of the kinds a row can pick.
+    /// Loyalty is left out of the kinds a row can pick.
     /// </summary>
     public IEnumerable<PaymentKind> Kinds { get; } =
-        Enum.GetValues<PaymentKind>().Where(k => k != PaymentKind.CustomerCredit);
+        Enum.GetValues<PaymentKind>().Where(k => k != PaymentKind.Loyalty);
 
     /// <summary>
     /// System methods always keep their stored Kind. AllowsChange stays true only when the kind is

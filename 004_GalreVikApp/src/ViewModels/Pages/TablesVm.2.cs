@@ -127,11 +127,11 @@ public sealed partial class TablesVm : PageVm
         Selected = table;
         if (EditMode) return;
         // An existing order opens in the POS; otherwise a new order starts only for a table that
-        // is not Disabled and only with the order.create permission; in every other case nothing
+        // is not OutOfService and only with the order.create permission; in every other case nothing
         // happens.
         if (table.Order is not null)
             await Ui.NavigateAsync("pos", new PosOpenOrder(table.Order.Id));
-        else if (table.Table.Status != TableStatus.Disabled && _authz.Has("order.create"))
+        else if (table.Table.Status != TableStatus.OutOfService && _authz.Has("order.create"))
             await Ui.NavigateAsync("pos", new PosNewTableOrder(table.Table.Id));
     }
 
@@ -278,10 +278,10 @@ public sealed partial class TablesVm : PageVm
             table.IsActive = active.Value;
             // A rectangular table is kept wider than tall: height 80 and width 60 become width
             // 136.
-            if (table.Shape == TableShape.Rec && table.Width <= table.Height) table.Width = table.Height * 1.7;
+            if (table.Shape == TableShape.Rectangle && table.Width <= table.Height) table.Width = table.Height * 1.7;
             // Other shapes become square on the larger side, capped at 140: 200x80 becomes
             // 140x140; if neither side is above 0 both become 110.
-            if (table.Shape != TableShape.Rec) table.Width = table.Height = Math.Max(table.Width, table.Height) is > 0 and var side ? Math.Min(side, 140) : 110;
+            if (table.Shape != TableShape.Rectangle) table.Width = table.Height = Math.Max(table.Width, table.Height) is > 0 and var side ? Math.Min(side, 140) : 110;
             await _tables.SaveTableAsync(table);
         }, width: 520);
         if (await Ui.ShowAsync(dialog) is true) await LoadAsync();

@@ -109,7 +109,7 @@ public sealed partial class TicketVm : ObservableObject
     public bool PrintFailed => Ticket.PrintError is not null;
 
     /// <summary>
-    /// Ready can be marked from New, Accepted or InProgress, but Complete only from Ready. Undo is
+    /// Ready can be marked from New, Accepted or Preparing, but Complete only from Ready. Undo is
     /// offered for every listed state except New.
     /// </summary>
     public bool CanAccept => Ticket.Status == KitchenState.New;
@@ -117,12 +117,12 @@ public sealed partial class TicketVm : ObservableObject
     public bool CanStart => Ticket.Status is KitchenState.New or KitchenState.Accepted;
 
     public bool CanReady => Ticket.Status is KitchenState.New or KitchenState.Accepted
-                                           or KitchenState.InProgress;
+                                           or KitchenState.Preparing;
 
     public bool CanComplete => Ticket.Status == KitchenState.Ready;
 
-    public bool CanUndo => Ticket.Status is KitchenState.Accepted or KitchenState.InProgress
-                                          or KitchenState.Ready or KitchenState.Complete;
+    public bool CanUndo => Ticket.Status is KitchenState.Accepted or KitchenState.Preparing
+                                          or KitchenState.Ready or KitchenState.Completed;
 
     /// <summary>How long it has been waiting/making, and whether that is late already.</summary>
     [ObservableProperty] private string _elapsed = "";
@@ -146,7 +146,7 @@ public sealed partial class TicketVm : ObservableObject
 
         // Ready and complete tickets are Done whatever the time. Otherwise late is tested before
         // warn, so 30 minutes in the example above gives Late.
-        Urgency = Ticket.Status is KitchenState.Ready or KitchenState.Complete ? "Done"
+        Urgency = Ticket.Status is KitchenState.Ready or KitchenState.Completed ? "Done"
                 : elapsed >= late ? "Late"
                 : elapsed >= warn ? "Warn"
                 : "Normal";

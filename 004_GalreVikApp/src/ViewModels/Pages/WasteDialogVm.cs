@@ -45,8 +45,8 @@ public sealed partial class WasteDialogVm : DialogVm
 
         var f = vm.Form;
         vm._source = f.Add(new ChoiceFieldVm { Label = L.T("Waste.Source"), Span = 2 }).With([
-            new Option(WasteSource.Ingredient, L.T("Waste.Ingredient")),
-            new Option(WasteSource.MenuItem, L.T("Waste.MenuItem"))], WasteSource.Ingredient);
+            new Option(WasteSource.InventoryItem, L.T("Waste.Ingredient")),
+            new Option(WasteSource.MenuItem, L.T("Waste.MenuItem"))], WasteSource.InventoryItem);
         vm._item = f.Add(new ChoiceFieldVm { Label = L.T("Col.Item"), Span = 2 }).With(
             vm._stock.Select(i => new Option(i.Id, $"{L.Name(i.NameEn, i.NameAr)} ({i.Sku})")), preselected?.Id);
         // Starts hidden because the source defaults to Ingredient. An item without variants gives
@@ -125,7 +125,7 @@ public sealed partial class WasteDialogVm : DialogVm
                 }
                 : new WasteRequest
                 {
-                    Source = WasteSource.Ingredient,
+                    Source = WasteSource.InventoryItem,
                     ItemId = _item.Get<Guid>(), Quantity = _qty.Value,
                     UnitCode = _unit.Get<string>() ?? "",
                     ReasonCode = _reason.Get<string>(), Notes = _notes.Trimmed
