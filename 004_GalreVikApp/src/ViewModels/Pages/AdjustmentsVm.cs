@@ -22,7 +22,7 @@ public sealed class AdjustmentsVm : ListPageVm<StockAdjustment>
     {
         _inventory = inventory;
         Columns.Add(Col("Col.Date", a => Fmt.DateTime(a.CreatedAt), 140));
-        Columns.Add(Col("Col.Number", a => a.Number, 110, cellBold: true));
+        Columns.Add(Col("Col.Number", a => a.Number, 110));
         // Transfers show the transfer label joined to their TransferLocation by a middle dot;
         // every other row shows the plain adjustment label.
         Columns.Add(Col("Col.Type", a => a.IsTransfer ? $"{L.T("Inv.Transfer")} · {a.TransferLocation}" : L.T("Inv.Adjustment"), 180));
@@ -32,7 +32,7 @@ public sealed class AdjustmentsVm : ListPageVm<StockAdjustment>
         Columns.Add(Col("Col.Items", a => string.Join("، ", a.Lines.Select(l => $"{l.ItemName} {(l.Difference > 0 ? "+" : "")}{Fmt.Qty(l.Difference)}")), 0, true));
         Columns.Add(Col("Col.Reason", a => a.Reason, 160));
         Columns.Add(Col("Col.User", a => a.UserName, 120));
-        Columns.Add(Col("Col.Value", a => Fmt.Money(a.ValueChange), 100, CellAlign.End));
+        Columns.Add(Col("Col.Value", a => Fmt.Money(a.ValueChange), 100, align: CellAlign.End));
 
         // Without this permission the page still lists adjustments but offers no actions.
         if (authz.Has("stock.adjust"))

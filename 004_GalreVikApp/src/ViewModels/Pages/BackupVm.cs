@@ -123,7 +123,7 @@ public sealed partial class BackupVm : PageVm
         Encrypted = _backup.EncryptionEnabled;
         // Compares the effective folder with each detected cloud folder. The first one that
         // contains it is named in the status text; if none does, the status says local only.
-        CloudFolderVm inCloud = CloudFolders.FirstOrDefault(c => CloudFolderVm.IsInside(Folder, c));
+        CloudFolderVm inCloud = CloudFolders.FirstOrDefault(c => CloudFolderVm.IsInside(Folder, [c]));
         CloudStatus = inCloud == null
             ? ViewModelBase.L.T("Backup.LocalOnly")
             : ViewModelBase.L.F("Backup.InCloud", inCloud.Name);

@@ -131,10 +131,10 @@ public sealed partial class CashVm : PageVm
         ShiftLines.Add(new SummaryLineVm(L.T("Cash.CashOut"), "-" + Fmt.Money(s.CashOut)));
         ShiftLines.Add(new SummaryLineVm(L.T("Cash.Expenses"), "-" + Fmt.Money(s.CashExpenses)));
         // Expected cash is the only row shown with a currency symbol and the accent style.
-        ShiftLines.Add(new SummaryLineVm(L.T("Cash.Expected"), Fmt.MoneySymbol(s.ExpectedCash), strong: true, kind: "Accent"));
+        ShiftLines.Add(new SummaryLineVm(L.T("Cash.Expected"), Fmt.MoneySymbol(s.ExpectedCash), Strong: true, Kind: "Accent"));
         foreach (var (code, amount) in s.SalesByMethod)
-            ShiftLines.Add(new SummaryLineVm(methods.GetValueOrDefault(code, code), Fmt.Money(amount), kind: "Muted"));
-        ShiftLines.Add(new SummaryLineVm(L.T("Cash.TotalSales"), Fmt.Money(s.TotalSales), strong: true));
+            ShiftLines.Add(new SummaryLineVm(methods.GetValueOrDefault(code, code), Fmt.Money(amount), Kind: "Muted"));
+        ShiftLines.Add(new SummaryLineVm(L.T("Cash.TotalSales"), Fmt.Money(s.TotalSales), Strong: true));
         ShiftLines.Add(new SummaryLineVm(L.T("Cash.Orders"), s.OrderCount.ToString()));
         ShiftLines.Add(new SummaryLineVm(L.T("Cash.DrawerOpenings"), $"{s.DrawerOpenings} ({L.T("Cash.Manual")}: {s.ManualDrawerOpenings})"));
     }
@@ -145,10 +145,10 @@ public sealed partial class CashVm : PageVm
     private async Task OpenShift()
     {
         // The opening amount only has to be non-null, so zero reaches OpenAsync unchanged.
-        var amount = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T("Cash.OpeningCash"), null, IsDecimal: true));
+        var amount = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T("Cash.OpeningCash"), null, allowDecimal: true));
         if (amount is null) return;
         // The page reloads only when RunAsync reports true.
-        if (await RunAsync(() => _shifts.OpenAsync(amount.Value), "Cash.ShiftOpened"))
+        if (await RunAsync(() => _shifts.OpenAsync(amount.Value, null), "Cash.ShiftOpened"))
             await LoadAsync();
     }
 
@@ -163,7 +163,7 @@ public sealed partial class CashVm : PageVm
         var amount = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T(type == CashTransactionType.CashIn ? "Cash.CashIn" : "Cash.CashOut"), null, allowDecimal: true));
         // Cancel, zero and negative amounts all stop here before any reason is asked for.
         if (amount is null or <= 0) return;
-        var reason = await Ui.ShowAsync<ReasonResult?>(new PromptDialogVm(L.T("Common.Reason"), L.T("Common.Reason"), Choices: _settings.Current<PosSettings>().CashReasons));
+        var reason = await Ui.ShowAsync<ReasonResult?>(new PromptDialogVm(L.T("Common.Reason"), L.T("Common.Reason"), reasons: _settings.Current<PosSettings>().CashReasons));
         if (reason is null) return;
         try
         {
@@ -410,8 +410,8 @@ public sealed partial class CashVm : PageVm
         var date = DateOnly.FromDateTime(EodDate);
         // Marked danger, and cancelling stops before notes are asked for.
         if (!await Ui.ConfirmAsync(L.T("Eod.Title"), L.F("Eod.Confirm", Fmt.Date(date)), danger: true)) return;
-        // AllowEmpty is false, and a null result from the dialog cancels.
-        var notes = await Ui.ShowAsync<string?>(new PromptDialogVm(L.T("Eod.Title"), L.T("Common.Notes"), AllowEmpty: false));
+        // Required is true, and a null result from the dialog cancels.
+        var notes = await Ui.ShowAsync<string?>(new PromptDialogVm(L.T("Eod.Title"), L.T("Common.Notes"), required: true));
         if (notes is null) return;
         try
         {

@@ -33,7 +33,7 @@ public sealed class CustomersVm : ListPageVm<Customer>
         _loyalty = settings.Current<LoyaltySettings>().Enabled;
 
         Columns.Add(Col("Col.Name", c => c.Name));
-        Columns.Add(Col("Col.Phone", c => c.Phone, 120, phone: true));
+        Columns.Add(Col("Col.Phone", c => c.Phone, 120, mono: true));
         // Shows the address flagged as default, formatted per the UI language; a customer without
         // one gets an empty cell.
         Columns.Add(Col("Col.Address", c => c.Addresses.FirstOrDefault(a => a.IsDefault)

@@ -116,13 +116,13 @@ public sealed partial class DashboardVm : PageVm
             foreach (var (h, v) in d.Hourly) Hourly.Add(new ChartPoint($"{h:00}", v, Fmt.Money(v)));
 
             TopItems.Clear();
-            foreach (var it in d.TopItems) TopItems.Add(new ListLineVm(L.Name(it.NameEn, it.NameAr), Fmt.Money(it.Total), Fmt.Qty(it.Quantity) + "×", "Muted"));
+            foreach (var it in d.TopItems) TopItems.Add(new ListLineVm(L.Name(it.Name, it.NameAr), Fmt.Money(it.Amount), Fmt.Qty(it.Qty) + "×", "Muted"));
 
             Methods.Clear();
-            foreach (var m in d.ByMethod) Methods.Add(new ListLineVm(L.Name(m.NameEn, m.NameAr), Fmt.Money(m.Amount)));
+            foreach (var m in d.ByMethod) Methods.Add(new ListLineVm(L.Name(m.Name, m.NameAr), Fmt.Money(m.Amount)));
 
             Shifts.Clear();
-            foreach (var s in d.OpenShifts) Shifts.Add(new ListLineVm(s.Number + " · " + s.Cashier, Fmt.Time(s.OpenedAt), L.T("Cash.Open"), "Ok"));
+            foreach (var s in d.OpenShifts) Shifts.Add(new ListLineVm(s.Register + " · " + s.OpenedBy, Fmt.Time(s.Since), L.T("Cash.Open"), "Ok"));
 
             // Alerts is cleared even without inventory rights, so no earlier alerts remain on
             // screen.

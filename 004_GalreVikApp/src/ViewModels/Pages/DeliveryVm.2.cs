@@ -40,11 +40,11 @@ public sealed partial class DeliveryVm : PageVm
         // A DeliveryChanged or KitchenChanged event reloads the whole board. The reload is posted
         // to the UI thread because LoadAsync rebuilds collections bound to the view, and the event
         // may be raised on another thread.
-        _sub1 = events.Subscribe<DeliveryChanged>(_ =>
+        _sub1 = events.Subscribe<DeliveryChanged>(e =>
         {
             UiThread.Post(() => _ = LoadAsync());
         });
-        _sub2 = events.Subscribe<KitchenChanged>(_ =>
+        _sub2 = events.Subscribe<KitchenChanged>(e =>
         {
             UiThread.Post(() => _ = LoadAsync());
         });

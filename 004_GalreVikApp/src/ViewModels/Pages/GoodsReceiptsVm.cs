@@ -20,12 +20,12 @@ public sealed class GoodsReceiptsVm : ListPageVm<GoodsReceipt>
         _purchasing = purchasing;
         Columns.Add(Col("Col.Number", r => r.Number, 110, false, CellAlign.Start, null, true));
         Columns.Add(Col("Col.Date", r => Fmt.Date(r.Date), 100));
-        Columns.Add(Col("Col.Supplier", r => L.Name(r.SupplierName, r.SupplierNameAr), 0, ellipsis: true));
+        Columns.Add(Col("Col.Supplier", r => L.Name(r.SupplierName, r.SupplierNameAr), 0));
         Columns.Add(Col("Pur.Order", r => r.PurchaseOrderNumber, 100));
         Columns.Add(Col("Pur.SupplierInvoice", r => r.SupplierInvoiceNumber, 120));
         // Each line is shown as name, quantity and unit code, joined with an Arabic comma, for
         // example "Bolt 5 PCS، Nut 10 PCS", and a receipt with no lines gives an empty cell.
-        Columns.Add(Col("Col.Items", r => string.Join("، ", r.Lines.Select(l => $"{l.ItemName} {Fmt.Qty(l.Quantity)} {l.UnitCode}")), 0, ellipsis: true));
+        Columns.Add(Col("Col.Items", r => string.Join("، ", r.Lines.Select(l => $"{l.ItemName} {Fmt.Qty(l.Quantity)} {l.UnitCode}")), 0));
         Columns.Add(Col("Col.Total", r => Fmt.Money(r.Total), 110, align: CellAlign.End));
         // Invoiced depends only on PurchaseInvoiceId, so null shows "No" with a Warn badge and any
         // id shows "Yes" with Ok.

@@ -59,8 +59,8 @@ public sealed class InventoryItemsVm : ListPageVm<InventoryItem>
     {
         _inventory = inventory;
         _authz = authz;
-        Columns.Add(Col("Col.Sku", i => i.Sku, width: 110, canLink: true));
-        Columns.Add(Col("Col.Name", i => L.Name(i.NameEn, i.NameAr), fill: true));
+        Columns.Add(Col("Col.Sku", i => i.Sku, width: 110));
+        Columns.Add(Col("Col.Name", i => L.Name(i.NameEn, i.NameAr), star: true));
         Columns.Add(Col("Col.Type", i => L.Enum(i.Type), width: 130));
         Columns.Add(Col("Col.Quantity", i => Fmt.Qty(i.Quantity), width: 100,
             align: CellAlign.End));
@@ -77,7 +77,7 @@ public sealed class InventoryItemsVm : ListPageVm<InventoryItem>
         // the same order so text and colour always agree.
         Columns.Add(Col("Col.Status", i => !i.IsActive ? L.T("Common.Inactive")
             : i.IsOut ? L.T("Stock.Out") : i.IsLow ? L.T("Stock.Low") : L.T("Stock.Ok"),
-            width: 100, style: i => !i.IsActive ? "Muted" : i.IsOut ? "Bad" : i.IsLow ? "Warn" : "Ok"));
+            width: 100, badge: i => !i.IsActive ? "Muted" : i.IsOut ? "Bad" : i.IsLow ? "Warn" : "Ok"));
         if (authz.Has("inventory.manage"))
         {
             // The new item has an empty Sku, which is what makes EditAsync treat it as new; PCS is
@@ -230,9 +230,9 @@ public sealed class StockAlertsVm : ListPageVm<Application.Inventory.StockAlert>
         // The label key is built from Kind; Out and Expired are styled Bad and every other kind
         // Warn.
         Columns.Add(Col("Col.Status", a => L.T("Stock." + a.Kind), width: 120,
-            style: a => a.Kind is "Out" or "Expired" ? "Bad" : "Warn"));
-        Columns.Add(Col("Col.Sku", a => a.Item.Sku, width: 110, canLink: true));
-        Columns.Add(Col("Col.Name", a => L.Name(a.Item.NameEn, a.Item.NameAr), fill: true));
+            badge: a => a.Kind is "Out" or "Expired" ? "Bad" : "Warn"));
+        Columns.Add(Col("Col.Sku", a => a.Item.Sku, width: 110));
+        Columns.Add(Col("Col.Name", a => L.Name(a.Item.NameEn, a.Item.NameAr), star: true));
         // Quantity is shown with the item's unit code because alerts mix units.
         Columns.Add(Col("Col.Quantity", a => Fmt.Qty(a.Quantity) + " " + a.Item.UnitCode,
             width: 130, align: CellAlign.End));

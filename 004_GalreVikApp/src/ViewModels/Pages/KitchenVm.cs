@@ -63,7 +63,7 @@ public sealed partial class KitchenVm : PageVm
         _authz = authz;
 
         // Push updates from other stations; poll as a safety net.
-        _subscription = events.Subscribe<KitchenChanged>(_ => UiThread.Post(() => _ = RefreshAsync()));
+        _subscription = events.Subscribe<KitchenChanged>(e => UiThread.Post(() => _ = RefreshAsync()));
 
         _tick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         _tick.Tick += (_, _) => { foreach (var t in Tickets) t.Tick(); };

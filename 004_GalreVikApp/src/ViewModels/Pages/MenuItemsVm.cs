@@ -28,7 +28,7 @@ public sealed class MenuItemsVm : ListPageVm<MenuItem>
         _menu = menu;
         _authz = authz;
 
-        Columns.Add(Col("Col.Name", i => L.Name(i.NameEn, i.NameAr), 0, fill: true));
+        Columns.Add(Col("Col.Name", i => L.Name(i.NameEn, i.NameAr), 0, star: true));
         Columns.Add(Col("Col.Category", i => _categories.GetValueOrDefault(i.CategoryId, ""), 150));
         Columns.Add(Col("Col.Sku", i => i.Sku, 100, mono: true));
         Columns.Add(Col("Col.Barcode", i => i.Barcode, 130, mono: true));
@@ -41,7 +41,7 @@ public sealed class MenuItemsVm : ListPageVm<MenuItem>
         // Inactive takes precedence over out-of-stock, so an inactive out-of-stock item shows
         // Inactive with the Muted tone.
         Columns.Add(Col("Col.Status", i => !i.IsActive ? L.T("Common.Inactive") : i.IsOutOfStock ? L.T("Menu.OutOfStock") : L.T("Common.Active"),
-            110, tone: i => !i.IsActive ? "Muted" : i.IsOutOfStock ? "Bad" : "Ok"));
+            110, badge: i => !i.IsActive ? "Muted" : i.IsOutOfStock ? "Bad" : "Ok"));
 
         if (authz.Has("menu.manage"))
         {

@@ -22,7 +22,7 @@ public sealed class ModifierGroupsVm : ListPageVm<ModifierGroup>
     {
         _menu = menu;
         _authz = authz;
-        Columns.Add(Col("Col.Name", g => L.Name(g.NameEn, g.NameAr), 0, twoLine: true));
+        Columns.Add(Col("Col.Name", g => L.Name(g.NameEn, g.NameAr), 0));
         // Builds the rules from up to three localized parts joined by " · ", for example required,
         // multiple and a maximum of 3. The "up to" part is null, and is then filtered out, unless
         // the maximum is above 0 and multiple choices are allowed.
@@ -35,8 +35,8 @@ public sealed class ModifierGroupsVm : ListPageVm<ModifierGroup>
         // Only active options are listed, and a price is added in brackets only when it is above
         // 0.
         Columns.Add(Col("Mod.Options", g => string.Join("، ", g.Options.Where(o => o.IsActive)
-            .Select(o => L.Name(o.NameEn, o.NameAr) + (o.Price > 0 ? " (+" + Fmt.Money(o.Price) + ")" : ""))), 0, twoLine: true));
-        Columns.Add(Col("Col.Status", g => L.T(g.IsActive ? "Common.Active" : "Common.Inactive"), 100, tone: g => g.IsActive ? "Ok" : "Muted"));
+            .Select(o => L.Name(o.NameEn, o.NameAr) + (o.Price > 0 ? " (+" + Fmt.Money(o.Price) + ")" : ""))), 0));
+        Columns.Add(Col("Col.Status", g => L.T(g.IsActive ? "Common.Active" : "Common.Inactive"), 100, badge: g => g.IsActive ? "Ok" : "Muted"));
         if (authz.Has("menu.manage"))
         {
             // A new group starts with one blank option row for the user to fill in.

@@ -139,20 +139,20 @@ public sealed class AuditVm : ListPageVm<AuditLog> {
         // "Failed" or "Locked" anywhere in the action name is checked first and gives "Bad". The
         // listed sensitive actions give "Warn", and everything else gives "Muted".
         Columns.Add(Col("Audit.Action", a => L.T("Audit." + a.Action), width: 170,
-            color: a => a.Action.Contains("Failed") || a.Action.Contains("Locked") ? "Bad"
+            badge: a => a.Action.Contains("Failed") || a.Action.Contains("Locked") ? "Bad"
                      : a.Action is AuditActions.ManagerAuthorization or AuditActions.Refund or AuditActions.Return
                         or AuditActions.ManualDrawerOpen or AuditActions.LargeDiscount or AuditActions.ItemVoided
                         or AuditActions.OrderVoided
                             ? "Warn" : "Muted"));
         Columns.Add(Col("Col.Reference", a => a.EntityRef, width: 140));
-        Columns.Add(Col("Col.Description", a => a.Description, flex: true));
+        Columns.Add(Col("Col.Description", a => a.Description, star: true));
         // Empty when nobody authorized the action, otherwise "name (method)".
         Columns.Add(Col("Col.AuthorizedBy", a => a.AuthorizedByName is null ? "" : $"{a.AuthorizedByName} ({a.AuthMethod})", width: 160));
         Columns.Add(Col("Col.Reason", a => a.Reason, width: 140));
         Columns.Add(Col("Col.Terminal", a => a.TerminalName, width: 110));
 
         // The Details action and EditAsync show the same text from Details.
-        SelectionAction("Audit.Details", "\uE8A5", async a => await Ui.InfoAsync(L.T("Audit." + a.Action), Details(a)), requireOne: true);
+        SelectionAction("Audit.Details", "\uE8A5", async a => await Ui.InfoAsync(L.T("Audit." + a.Action), Details(a)));
         Action("Audit.Verify", "\uE73E", VerifyAsync);
     }
 

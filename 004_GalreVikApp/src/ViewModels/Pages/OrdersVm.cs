@@ -32,12 +32,12 @@ public sealed class OrdersVm : ListPageVm<Order>
         Columns.Add(Col("Col.DateTime", o => Fmt.DateTime(o.CreatedAt), 140));
         Columns.Add(Col("Col.OrderType", o => L.Enum(o.Type), 100));
         // The table label wins over the customer name, and the cell is empty when both are null.
-        Columns.Add(Col("Col.TableCustomer", o => o.TableLabel ?? o.CustomerName ?? "", 0, fill: true));
+        Columns.Add(Col("Col.TableCustomer", o => o.TableLabel ?? o.CustomerName ?? "", 0, star: true));
         Columns.Add(Col("Col.Cashier", o => o.CashierName, 130));
         Columns.Add(Col("Col.Total", o => Fmt.Money(o.Total), 100, align: CellAlign.End));
         // Paid is tagged "Ok", Open "Info" and Held "Warn". Every other status,
         // such as Cancelled or Voided, is tagged "Bad".
-        Columns.Add(Col("Col.Status", o => L.Enum(o.Status), 110, tag: o => o.Status switch
+        Columns.Add(Col("Col.Status", o => L.Enum(o.Status), 110, badge: o => o.Status switch
         {
             OrderStatus.Paid => "Ok",
             OrderStatus.Open => "Info",
@@ -46,9 +46,9 @@ public sealed class OrdersVm : ListPageVm<Order>
         }));
         // Orders with RefundState.None get an empty cell and a null tag.
         Columns.Add(Col("Col.Refund", o => o.RefundState == RefundState.None ? "" : L.Enum(o.RefundState), 110,
-            tag: o => o.RefundState == RefundState.None ? null : "Purple"));
+            badge: o => o.RefundState == RefundState.None ? null : "Purple"));
 
-        SelectionAction("Orders.Details", "\uE8A5", o => Ui.ShowAsync(new OrderDetailsDialogVm(o.Id)), bar: true);
+        SelectionAction("Orders.Details", "\uE8A5", o => Ui.ShowAsync(new OrderDetailsDialogVm(o.Id)));
         // For an order whose IsEditable is false, the action returns a completed task without
         // navigating.
         if (authz.Has("pos.view"))

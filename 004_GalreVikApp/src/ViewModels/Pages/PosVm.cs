@@ -87,9 +87,9 @@ public sealed partial class PosVm : PageVm
 
         // The bus callbacks post to the UI thread before touching bound collections. Their tasks
         // are discarded, so ReloadMenuAsync and RefreshShiftAsync catch their own exceptions.
-        _subscriptions.Add(events.Subscribe<MenuChanged>(_ => UiThread.Post(() => _ = ReloadMenuAsync())));
+        _subscriptions.Add(events.Subscribe<MenuChanged>(e => UiThread.Post(() => _ = ReloadMenuAsync())));
         _subscriptions.Add(events.Subscribe<KitchenChanged>(e => UiThread.Post(() => OnKitchenChanged(e))));
-        _subscriptions.Add(events.Subscribe<ShiftChanged>(_ => UiThread.Post(() => _ = RefreshShiftAsync())));
+        _subscriptions.Add(events.Subscribe<ShiftChanged>(e => UiThread.Post(() => _ = RefreshShiftAsync())));
         // Unhooked in OnLeave. After that this instance no longer reacts to scans.
         _scanner.Scanned += OnScanned;
     }
@@ -631,7 +631,7 @@ public sealed partial class PosVm : PageVm
         AddItemRequest? request;
         if (variant is null && (variants.Count > 1 || groups.Count > 0 || item.OpenPrice))
         {
-            var dialog = new ModifierDialogVm(item, groups) { Quantity = quantity };
+            var dialog = new ModifierDialogVm(item, groups, null) { Quantity = quantity };
             request = await Ui.ShowAsync<AddItemRequest?>(dialog);
         }
         else
@@ -681,7 +681,7 @@ public sealed partial class PosVm : PageVm
             return;
         }
 
-        var value = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T("Pos.QuantityNext"), maximum: max));
+        var value = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T("Pos.QuantityNext"), null, max: max));
         if (value is > 0 and <= max)
         {
             PendingQuantity = value.Value;
@@ -727,17 +727,17 @@ public sealed partial class PosVm : PageVm
 
         // Returns true even for out-of-stock items so the caller treats the code as handled and
         // clears the text.
-        if (found.Value.item.IsOutOfStock)
+        if (found.Value.Item.IsOutOfStock)
         {
-            Ui.Toast(L.F("Err.Menu.OutOfStock", L.Name(found.Value.item.NameEn, found.Value.item.NameAr)), ToastKind.Warning);
+            Ui.Toast(L.F("Err.Menu.OutOfStock", L.Name(found.Value.Item.NameEn, found.Value.Item.NameAr)), ToastKind.Warning);
             return true;
         }
 
         // Falls back to the item's default variant. Passing any variant makes AddMenuItemAsync
         // skip the modifier dialog, while a null variant may still open it.
-        var variant = found.Value.variant
-                      ?? found.Value.item.Variants.FirstOrDefault(v => v.IsDefault);
-        await AddMenuItemAsync(found.Value.item, variant);
+        var variant = found.Value.Variant
+                      ?? found.Value.Item.Variants.FirstOrDefault(v => v.IsDefault);
+        await AddMenuItemAsync(found.Value.Item, variant);
         return true;
     }
 
@@ -777,7 +777,7 @@ public sealed partial class PosVm : PageVm
 
         // Starts at the current quantity and accepts up to 9999. Zero or a cancel leaves the line
         // alone.
-        var value = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T("Pos.Quantity"), line.Line.Quantity, true, maximum: max));
+        var value = await Ui.ShowAsync<decimal?>(new KeypadDialogVm(L.T("Pos.Quantity"), line.Line.Quantity, true, max: max));
         if (value is > 0)
         {
             await ChangeQuantityAsync(line, value.Value);

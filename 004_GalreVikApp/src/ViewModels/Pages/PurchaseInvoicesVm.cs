@@ -143,7 +143,7 @@ public sealed class PurchaseInvoicesVm : ListPageVm<PurchaseInvoice>
     public PurchaseInvoicesVm(IPurchasingService purchasing, IAuthorizationService authz)
     {
         _purchasing = purchasing;
-        Columns.Add(Col("Col.Number", i => i.Number, bold: true));
+        Columns.Add(Col("Col.Number", i => i.Number));
         Columns.Add(Col("Col.Date", i => Fmt.Date(i.Date)));
         Columns.Add(Col("Col.Supplier", i => L.Name(i.SupplierName, i.SupplierNameAr), 0, true));
         Columns.Add(Col("Pur.SupplierInvoice", i => i.SupplierInvoiceNumber, 120));
@@ -156,7 +156,7 @@ public sealed class PurchaseInvoicesVm : ListPageVm<PurchaseInvoice>
         Columns.Add(Col("Col.Status",
             i => i.IsCancelled ? L.T("Common.Cancelled") : L.Enum(i.PaymentStatus),
             120,
-            accentSelector: i => i.IsCancelled ? "Muted" : i.PaymentStatus switch
+            badge: i => i.IsCancelled ? "Muted" : i.PaymentStatus switch
             {
                 SupplierPaymentStatus.Paid => "Ok",
                 SupplierPaymentStatus.Partial => "Warn",
@@ -181,7 +181,7 @@ public sealed class PurchaseInvoicesVm : ListPageVm<PurchaseInvoice>
             SelectionAction("Common.Cancel", "\uE711", async i =>
             {
                 var reason = await Ui.ShowAsync<string?>(new Dialogs.PromptDialogVm(
-                    L.T("Pur.CancelInvoice"), L.T("Common.Reason"), null, null, multiLine: true));
+                    L.T("Pur.CancelInvoice"), L.T("Common.Reason"), null, null, multiline: true));
                 // A blank or dismissed prompt does nothing. The list reloads only when RunAsync
                 // reports success.
                 if (string.IsNullOrWhiteSpace(reason)) return;

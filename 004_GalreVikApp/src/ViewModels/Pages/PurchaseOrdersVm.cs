@@ -22,7 +22,7 @@ public sealed class PurchaseOrdersVm : ListPageVm<PurchaseOrder>
         _purchasing = purchasing;
         Columns.Add(Col("Col.Number", o => o.Number, 110, false, CellAlign.Start, null, true));
         Columns.Add(Col("Col.Date", o => Fmt.Date(o.Date), 100));
-        Columns.Add(Col("Col.Supplier", o => L.Name(o.SupplierName, o.SupplierNameAr), 0, ellipsis: true));
+        Columns.Add(Col("Col.Supplier", o => L.Name(o.SupplierName, o.SupplierNameAr), 0));
         Columns.Add(Col("Pur.Expected", o => o.ExpectedDate is { } d ? Fmt.Date(d) : "", 100));
         Columns.Add(Col("Col.Items", o => o.Lines.Count.ToString(), 70, align: CellAlign.Center));
         Columns.Add(Col("Col.Total", o => Fmt.Money(o.Total), 110, align: CellAlign.End));

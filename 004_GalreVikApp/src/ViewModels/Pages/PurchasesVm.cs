@@ -27,11 +27,11 @@ public sealed class PurchaseReturnsVm : ListPageVm<PurchaseReturn>
         _purchasing = purchasing;
         Columns.Add(Col("Col.Number", x => x.Number, 100, false, CellAlign.Start, null, true));
         Columns.Add(Col("Col.Date", x => Fmt.Date(x.Date), 100));
-        Columns.Add(Col("Col.Supplier", x => L.Name(x.SupplierName, x.SupplierNameAr), fill: true));
+        Columns.Add(Col("Col.Supplier", x => L.Name(x.SupplierName, x.SupplierNameAr), star: true));
         Columns.Add(Col("Pur.Invoice", x => x.PurchaseInvoiceNumber, 100));
         // Each line shows as name, quantity and unit, and lines are joined with an Arabic comma,
         // so a return with no lines shows an empty cell.
-        Columns.Add(Col("Col.Items", x => string.Join("، ", x.Lines.Select(l => $"{l.ItemName} {Fmt.Qty(l.Quantity)} {l.UnitCode}")), fill: true));
+        Columns.Add(Col("Col.Items", x => string.Join("، ", x.Lines.Select(l => $"{l.ItemName} {Fmt.Qty(l.Quantity)} {l.UnitCode}")), star: true));
         Columns.Add(Col("Col.Reason", x => x.Reason, 160));
         Columns.Add(Col("Col.Total", x => Fmt.Money(x.Total), 100, false, CellAlign.End));
         // The create action is added only with purchasing.manage, and the list reloads only after
@@ -52,13 +52,13 @@ public sealed class SuppliersVm : ListPageVm<Supplier>
     {
         _purchasing = purchasing;
         _authz = authz;
-        Columns.Add(Col("Col.Name", x => L.Name(x.NameEn, x.NameAr), fill: true));
+        Columns.Add(Col("Col.Name", x => L.Name(x.NameEn, x.NameAr), star: true));
         Columns.Add(Col("Supp.Contact", x => x.ContactPerson, 140));
         Columns.Add(Col("Col.Phone", x => x.Phone, 120, false, CellAlign.Start, null, true));
         Columns.Add(Col("Col.Email", x => x.Email, 180));
         // The status text and the row kind both follow IsActive, the same flag that IsMuted uses
         // below.
-        Columns.Add(Col("Col.Status", x => L.T(x.IsActive ? "Common.Active" : "Common.Inactive"), 100, kindSelector: x => x.IsActive ? "Ok" : "Muted"));
+        Columns.Add(Col("Col.Status", x => L.T(x.IsActive ? "Common.Active" : "Common.Inactive"), 100, badge: x => x.IsActive ? "Ok" : "Muted"));
         // Add and Edit need suppliers.manage, but every user gets the statement action.
         if (authz.Has("suppliers.manage"))
         {

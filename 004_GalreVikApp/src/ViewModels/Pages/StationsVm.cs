@@ -32,13 +32,13 @@ public sealed class StationsVm : ListPageVm<KitchenStation>
     {
         _menu = menu;
         _authz = authz;
-        Columns.Add(Col("Common.NameEn", s => s.NameEn, 0, twoLine: true));
-        Columns.Add(Col("Common.NameAr", s => s.NameAr, 0, twoLine: true));
+        Columns.Add(Col("Common.NameEn", s => s.NameEn, 0));
+        Columns.Add(Col("Common.NameAr", s => s.NameAr, 0));
         // A station without a printer shows the screen-only label; a printer id that is missing
         // from the map gives a null cell.
         Columns.Add(Col("Menu.Printer", s => s.PrinterId is { } p ? _printers.GetValueOrDefault(p) : L.T("Kitchen.ScreenOnly"), 220));
         Columns.Add(Col("Common.DisplayOrder", s => s.DisplayOrder.ToString(), 90, align: CellAlign.Center));
-        Columns.Add(Col("Col.Status", s => L.T(s.IsActive ? "Common.Active" : "Common.Inactive"), 100, tone: s => s.IsActive ? "Ok" : "Muted"));
+        Columns.Add(Col("Col.Status", s => L.T(s.IsActive ? "Common.Active" : "Common.Inactive"), 100, badge: s => s.IsActive ? "Ok" : "Muted"));
         if (authz.Has("menu.manage"))
         {
             // A new station is placed after the loaded ones: with 4 stations, it gets order 5.
@@ -64,7 +64,7 @@ public sealed class StationsVm : ListPageVm<KitchenStation>
     protected override async Task EditAsync(KitchenStation s)
     {
         if (!_authz.Has("menu.manage")) return;
-        var printers = await Choices.PrintersAsync(Ui.Services.GetRequiredService<IHardwareConfigService>(), nothing: true);
+        var printers = await Choices.PrintersAsync(Ui.Services.GetRequiredService<IHardwareConfigService>(), includeNone: true);
         // The first choice is replaced with a null-valued screen-only entry, so choosing it saves
         // PrinterId as null.
         printers[0] = new Option(null, L.T("Kitchen.ScreenOnly"));

@@ -37,10 +37,10 @@ public sealed partial class StockMoveDialogVm : DialogVm
             _ => "Inv.ManualEntry",
         }) };
 
-        // Inactive items are requested too (activeOnly: false), so they can still be picked on a
+        // Inactive items are requested too (includeInactive: true), so they can still be picked on a
         // line.
         vm._items = [.. await Ui.Services.GetRequiredService<IInventoryService>()
-            .GetItemsAsync(activeOnly: false)];
+            .GetItemsAsync(includeInactive: true)];
         vm.Lines.Add(new MoveLineVm(vm._items));
         return vm;
     }

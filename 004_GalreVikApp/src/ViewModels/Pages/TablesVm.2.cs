@@ -43,7 +43,7 @@ public sealed partial class TablesVm : PageVm
         _authz = authz;
         // The reload is posted to the UI thread because LoadAsync changes the bound Areas
         // collection; it is started without being awaited.
-        _subscription = events.Subscribe<TablesChanged>(_ => UiThread.Post(() =>
+        _subscription = events.Subscribe<TablesChanged>(e => UiThread.Post(() =>
         {
             if (!EditMode) _ = LoadAsync();
         }));

@@ -24,8 +24,8 @@ public sealed class UnitsVm : ListPageVm<UnitOfMeasure>
         _inventory = inventory;
         _authz = authz;
 
-        Columns.Add(Col("Col.Code", u => u.Code, 90, bold: true));
-        Columns.Add(Col("Col.Name", u => L.Name(u.NameEn, u.NameAr), fill: true));
+        Columns.Add(Col("Col.Code", u => u.Code, 90));
+        Columns.Add(Col("Col.Name", u => L.Name(u.NameEn, u.NameAr), star: true));
         Columns.Add(Col("Units.Dimension", u => L.Enum(u.Dimension), 120));
         // Packaging units show a per-item label instead of their factor.
         Columns.Add(Col("Units.Factor", u => u.IsPackaging ? L.T("Units.PerItem")
@@ -34,7 +34,7 @@ public sealed class UnitsVm : ListPageVm<UnitOfMeasure>
         // System units get the Muted tone and custom units the Info tone.
         Columns.Add(Col("Col.Status", u => u.IsSystem ? L.T("Units.System") : L.T("Units.Custom"),
                         100,
-                        tone: u => u.IsSystem ? "Muted" : "Info"));
+                        badge: u => u.IsSystem ? "Muted" : "Info"));
 
         if (authz.Has("inventory.manage"))
         {

@@ -46,7 +46,7 @@ namespace GalreVik.App.ViewModels.Pages
         {
             _users = users;
 
-            Columns.Add(Col("Users.Username", u => u.User.Username, 130, false, leftToRight: true));
+            Columns.Add(Col("Users.Username", u => u.User.Username, 130, false, mono: true));
             Columns.Add(Col("Users.FullName", u => u.User.DisplayName(L.IsArabic), 0, true));
             Columns.Add(Col("Users.Roles", u => L.IsArabic ? u.RolesAr : u.RolesEn, 0, true));
             // Shows only whether a PIN hash exists, never the hash itself; a null hash reads as
@@ -61,7 +61,7 @@ namespace GalreVik.App.ViewModels.Pages
                     ? L.T("Users.Locked")
                     : L.T(u.User.IsActive ? "Common.Active" : "Common.Inactive"),
                 100, false,
-                tone: u => u.IsLocked ? "Bad" : u.User.IsActive ? "Ok" : "Muted"));
+                badge: u => u.IsLocked ? "Bad" : u.User.IsActive ? "Ok" : "Muted"));
 
             // Passing null opens the shared editor in create mode.
             Action("Users.Add", "\uE710", () => EditUserAsync(null), primary: true);
@@ -122,7 +122,7 @@ namespace GalreVik.App.ViewModels.Pages
             // already has that role, and none are checked in create mode.
             foreach (var r in roles.Where(r => r.IsActive))
                 roleField.Options.Add(new CheckOption(r.Id, L.Name(r.NameEn, r.NameAr),
-                    checkedValue: u?.RoleIds.Contains(r.Id) ?? false));
+                    isChecked: u?.RoleIds.Contains(r.Id) ?? false));
 
             // For an existing user this section is a reset: a password is required only when
             // creating, and a blank password or PIN is sent as null.
@@ -183,9 +183,9 @@ namespace GalreVik.App.ViewModels.Pages
             Columns.Add(Col("Roles.Permissions", r => r.Permissions.Count.ToString(), 110, false, CellAlign.Center));
             Columns.Add(Col("Roles.MaxDiscount", r => Fmt.Percent(r.MaxDiscountPercent), 120, false, CellAlign.End));
             Columns.Add(Col("Col.Type", r => L.T(r.IsSystem ? "Roles.System" : "Roles.Custom"), 110, false,
-                tone: r => r.IsSystem ? "Muted" : "Info"));
+                badge: r => r.IsSystem ? "Muted" : "Info"));
             Columns.Add(Col("Col.Status", r => L.T(r.IsActive ? "Common.Active" : "Common.Inactive"), 100, false,
-                tone: r => r.IsActive ? "Ok" : "Muted"));
+                badge: r => r.IsActive ? "Ok" : "Muted"));
 
             // Without roles.manage no add, edit, copy or delete actions are registered, so the tab
             // is read-only.
