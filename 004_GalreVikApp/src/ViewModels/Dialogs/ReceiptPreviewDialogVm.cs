@@ -37,7 +37,6 @@ public sealed partial class ReceiptPreviewDialogVm : DialogVm
             var (ok, result) = await Ui.WithApprovalAsync(t => Ui.Services!.GetRequiredService<IPrintService>().PrintReceiptAsync(_orderId, t), Title);
             if (!ok || result is null) return;
             Ui.Toast(result.Success ? L.T(result.Simulated ? "Pay.ReceiptSimulated" : "Pay.ReceiptPrinted") : L.T(result.ErrorKey ?? "Err.Printer.Failed"), result.Success ? ToastKind.Success : ToastKind.Error);
-            if (result.Success) Close(true);
         }
         catch (Exception ex) { Error = Ui.ErrorText(ex); }
     }
