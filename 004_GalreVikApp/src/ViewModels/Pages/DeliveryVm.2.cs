@@ -40,11 +40,11 @@ public sealed partial class DeliveryVm : PageVm
         // A DeliveryChanged or KitchenChanged event reloads the whole board. The reload is posted
         // to the UI thread because LoadAsync rebuilds collections bound to the view, and the event
         // may be raised on another thread.
-        _sub1 = events.Subscribe<DeliveryChanged>(_ =>
+        _sub1 = events.Subscribe<DeliveryChanged>(e =>
         {
             UiThread.Post(() => _ = LoadAsync());
         });
-        _sub2 = events.Subscribe<KitchenChanged>(_ =>
+        _sub2 = events.Subscribe<KitchenChanged>(e =>
         {
             UiThread.Post(() => _ = LoadAsync());
         });
@@ -78,13 +78,13 @@ public sealed partial class DeliveryVm : PageVm
                 Drivers.Add(d);
             }
 
-            // Columns are rebuilt from scratch on every load. Pending and Assigned share the New
-            // column, and Delivered and Cancelled share Done; an entry whose status is in none of
+            // Columns are rebuilt from scratch on every load. New entries fill the New column, and
+            // Delivered and Cancelled share Done; an entry whose status is in none of
             // the arrays gets no card.
             Columns.Clear();
             (string Key, DeliveryStatus[] Statuses)[] defs =
             {
-                ("Delivery.ColNew", new[] { DeliveryStatus.Pending, DeliveryStatus.Assigned }),
+                ("Delivery.ColNew", new[] { DeliveryStatus.New }),
                 ("Delivery.ColReady", new[] { DeliveryStatus.Ready }),
                 ("Delivery.ColOut", new[] { DeliveryStatus.OutForDelivery }),
                 ("Delivery.ColDone", new[] { DeliveryStatus.Delivered, DeliveryStatus.Cancelled }),

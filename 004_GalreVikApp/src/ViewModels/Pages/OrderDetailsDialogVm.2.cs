@@ -19,12 +19,7 @@ using GalreVik.App.ViewModels.Dialogs;
 using GalreVik.Application.Payments;
 using GalreVik.Application.Printing;
 using GalreVik.Application.Security;
-using OrderEvent = GalreVik.Domain.Orders.OrderEvent;
 using GalreVik.Domain.Payments;
-using CommunityToolkit.Mvvm.ComponentModel;
-using Microsoft.Extensions.DependencyInjection;
-using GalreVik.Domain.Common;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using GalreVik.Domain.Common;
 
@@ -230,7 +225,7 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
     private async Task CancelPayment(Payment payment)
     {
         // Only active payments can be cancelled.
-        if (Order is null || payment.Status != PaymentStatus.Active) return;
+        if (Order is null || payment.Status != PaymentStatus.Completed) return;
         var reason = await Ui.ShowAsync<string>(new PromptDialogVm(L.T("Orders.CancelPayment"), L.T("Common.Reason"), null, null, true, false));
         // An empty or dismissed reason prompt stops the cancellation.
         if (string.IsNullOrWhiteSpace(reason)) return;
