@@ -78,13 +78,13 @@ public sealed partial class DeliveryVm : PageVm
                 Drivers.Add(d);
             }
 
-            // Columns are rebuilt from scratch on every load. New entries fill the New column, and
-            // Delivered and Cancelled share Done; an entry whose status is in none of
+            // Columns are rebuilt from scratch on every load. New and Preparing entries fill the New
+            // column, and Delivered and Cancelled share Done; an entry whose status is in none of
             // the arrays gets no card.
             Columns.Clear();
             (string Key, DeliveryStatus[] Statuses)[] defs =
             {
-                ("Delivery.ColNew", new[] { DeliveryStatus.New }),
+                ("Delivery.ColNew", new[] { DeliveryStatus.New, DeliveryStatus.Preparing }),
                 ("Delivery.ColReady", new[] { DeliveryStatus.Ready }),
                 ("Delivery.ColOut", new[] { DeliveryStatus.OutForDelivery }),
                 ("Delivery.ColDone", new[] { DeliveryStatus.Delivered, DeliveryStatus.Cancelled }),
