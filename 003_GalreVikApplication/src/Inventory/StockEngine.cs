@@ -293,7 +293,7 @@ public sealed class StockEngine : IStockEngine
         var waste = new WasteRecord
         {
             Number = number,
-            Source = WasteSource.InventoryItem,
+            Source = WasteSource.MenuItem,
             SourceItemId = line.MenuItemId,
             VariantId = line.VariantId,
             ItemName = line.DisplayName(false),

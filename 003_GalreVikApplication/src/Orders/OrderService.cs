@@ -1142,10 +1142,9 @@ public sealed class OrderService : IOrderService
     {
         var moved = await MutateAsync(orderId, async (tx, order) =>
         {
-            // Transfer applies only to dine-in orders. Picking a table the order already holds
-            // changes nothing.
+            // A table the order already holds changes nothing. An order of another type takes the
+            // table here before SetDetailsAsync makes it dine-in.
             DemandEdit(order);
-            if (order.Type != OrderType.DineIn) throw new BusinessException("Err.Order.NotDineIn");
             if (order.TableIds.Contains(newTableId)) return;
             // The new table must be active, in service and free of other open orders.
             var table = await tx.GetRequiredAsync<DiningTable>(newTableId);

@@ -1025,7 +1025,7 @@ public sealed partial class PosVm : PageVm
         }
 
         // With no order, choosing a table starts a dine-in order on it. Otherwise the current
-        // order moves to the table.
+        // order moves to the table, and an order of another type becomes dine-in there.
         if (Order is null)
         {
             OrderType = OrderType.DineIn;
@@ -1036,7 +1036,8 @@ public sealed partial class PosVm : PageVm
 
         if (Order.Type != OrderType.DineIn)
         {
-            await RunAsync(async () => SetOrder(await _orders.TransferTableAsync(Order.Id, table.Value)));
+            await RunAsync(async () => SetOrder(await _orders.SetDetailsAsync(
+                (await _orders.TransferTableAsync(Order.Id, table.Value)).Id, new OrderDetails { Type = OrderType.DineIn })));
             return;
         }
 
