@@ -83,7 +83,7 @@ public sealed class SalesOrderTests
         var order = (await s.Orders.SendToKitchenAsync((await s.TakeawayAsync(Sales.Line(s.Burger, 3))).Id)).Order;
         var line = order.Items[0].Id;
         await s.Refused("Err.Reason.Required", () => s.Orders.ChangeQuantityAsync(order.Id, line, 1, new VoidRequest(null, null)));
-        await s.Refused("Err.Order.LineSent", () => s.Orders.UpdateLineAsync(order.Id, line, null, "x"));
+        await s.Refused("Err.Order.LineSent", () => s.Orders.UpdateLineAsync(order.Id, line, null!, "x"));
         var ask = await s.Refused<AuthorizationRequiredException>("Err.AuthorizationRequired",
             () => s.Orders.ChangeQuantityAsync(order.Id, line, 1, Dropped));
         Assert.Equal(["order.void_item"], ask.Permissions);
@@ -181,6 +181,7 @@ public sealed class SalesOrderTests
         order = await s.Orders.HoldAsync(order.Id);
         Assert.Equal(OrderStatus.Held, order.Status);
         Assert.Equal(order.Id, (await s.Orders.GetHeldOrdersAsync()).Single().Id);
+        Assert.Contains(await s.Orders.GetOpenOrdersAsync(), o => o.Id == order.Id && o.Status == OrderStatus.Held);
 
         order = await s.Orders.RecallAsync(order.Id);
         Assert.Equal((OrderStatus.Open, 1), (order.Status, order.Items.Count));

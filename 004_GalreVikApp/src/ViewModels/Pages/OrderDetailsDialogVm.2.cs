@@ -60,11 +60,11 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
     }
 
     /// <summary>
-    /// A paid order that is not fully refunded and is Open or Completed qualifies, for example a
+    /// A paid order that is not fully refunded and is Paid or Completed qualifies, for example a
     /// Completed order with a partial refund; a Cancelled order never does.
     /// </summary>
     public bool CanRefund => Order is { PaymentState: PaymentState.Paid, RefundState: not RefundState.Full }
-        && Order.Status is OrderStatus.Open or OrderStatus.Completed;
+        && Order.Status is OrderStatus.Paid or OrderStatus.Completed;
 
     /// <summary>
     /// Any positive PaidAmount is enough even when PaymentState is not Paid; with a null Order the
