@@ -13,9 +13,9 @@ public static class OrderLifecycle
     {
         if (order.Status != OrderStatus.Paid) return;
 
-        // An order with no kitchen work completes at once; otherwise no active item may still be
-        // sent.
-        bool kitchenDone = order.KitchenState is KitchenState.NotSent;
+        // An order with no kitchen work, or one the kitchen has finished, completes at once;
+        // otherwise no active item may still be sent.
+        bool kitchenDone = order.KitchenState is KitchenState.NotSent or KitchenState.Completed;
 
         // All is true for an empty sequence, so an order with no active items completes whatever
         // its kitchen state.
