@@ -89,6 +89,7 @@ public sealed class EndOfDayService : IEndOfDayService
             LoyaltySales = payments.Where(p => p.Kind == PaymentKind.Loyalty).Sum(p => p.Amount),
             CashRefunds = refunds.Where(r => r.Kind == PaymentKind.Cash).Sum(r => r.Amount),
             Expenses = expenses.Sum(e => e.Amount),
+            CashExpenses = expenses.Where(e => e.PaidFromDrawer).Sum(e => e.Amount),
             CashIn = cash.Where(c => c.Type == CashTransactionType.CashIn).Sum(c => c.Amount),
             CashOut = cash.Where(c => c.Type == CashTransactionType.CashOut).Sum(c => c.Amount),
             OpeningCash = shifts.Sum(s => s.OpeningCash),

@@ -178,7 +178,7 @@ public sealed class OwnerReportService : IOwnerReportService
         // difference.
         var drawer = new StringBuilder();
         drawer.Append(Row(L("Opening cash", "النقدية الافتتاحية"), Money(r.OpeningCash)));
-        if (r.Expenses > 0) drawer.Append(Row(L("Expenses from drawer", "مصروفات من الدرج"), Money(r.Expenses)));
+        if (r.CashExpenses > 0) drawer.Append(Row(L("Expenses from drawer", "مصروفات من الدرج"), Money(r.CashExpenses)));
         drawer.Append(Row(L("Expected cash", "النقدية المتوقعة"), Money(r.ExpectedCash)));
         drawer.Append(Row(L("Counted cash", "النقدية الفعلية"), Money(r.ActualCash)));
         drawer.Append(Row(L("Variance", "الفرق"), Money(variance), bold: true, color: varianceColor));

@@ -77,6 +77,8 @@ public sealed class EndOfDayReport
     public decimal LoyaltySales { get; set; }
     public decimal CashRefunds { get; set; }
     public decimal Expenses { get; set; }
+    /// <summary>The part of <see cref="Expenses"/> paid from the drawer.</summary>
+    public decimal CashExpenses { get; set; }
     public decimal CashIn { get; set; }
     public decimal CashOut { get; set; }
 
