@@ -41,10 +41,10 @@ public sealed partial class LicensePanelVm : ObservableObject
         // The resource key is the status name appended to License.Status., giving one key per
         // LicenseStatus value.
         StatusText = L.T("License.Status." + s.Status);
-        // Only Valid maps to Ok; the three listed statuses map to Warn, and any other status falls to
+        // Only Valid maps to Ok; the four listed statuses map to Warn, and any other status falls to
         // Bad.
         StatusKind = s.Status is LicenseStatus.Valid ? "Ok"
-            : s.Status is LicenseStatus.Expired or LicenseStatus.Grace or LicenseStatus.ClockBack ? "Warn"
+            : s.Status is LicenseStatus.Expired or LicenseStatus.Grace or LicenseStatus.ClockBack or LicenseStatus.Trial ? "Warn"
             : "Bad";
         // Ventana indefinida (sin fin): no hay fecha ni días que mostrar.
         var isLifetime = s.License is { } lt && LicenseRules.IsLifetime(lt);
@@ -53,16 +53,16 @@ public sealed partial class LicensePanelVm : ObservableObject
         DaysText = s.Status switch
         {
             LicenseStatus.Valid when isLifetime => L.T("License.Lifetime"),
-            LicenseStatus.Valid or LicenseStatus.Expired or LicenseStatus.ClockBack => L.F("License.DaysLeft", s.DaysLeft),
+            LicenseStatus.Valid or LicenseStatus.Expired or LicenseStatus.ClockBack or LicenseStatus.Trial => L.F("License.DaysLeft", s.DaysLeft),
             LicenseStatus.Grace => L.F("License.GraceLeft", s.DaysLeft),
             _ => null,
         };
         HasLicense = s.License is not null;
         if (s.License is not { } lic)
         {
-            // With no licence, progress is shown only for ClockBack, as DaysLeft over 14
+            // With no licence, progress is shown only for the trial, as DaysLeft over 14
             // clamped to 0–100; for example, DaysLeft 7 gives 50.
-            Progress = s.Status == LicenseStatus.ClockBack
+            Progress = s.Status == LicenseStatus.Trial
                 ? Math.Clamp(100.0 * s.DaysLeft / 14.0, 0, 100)
                 : 0;
             return;
