@@ -1,7 +1,7 @@
 /*
  * The settings service and its stored row: one SettingsRecord per section (Data/Settings.json, keyed
  * by the section's type name), an in-memory copy per section read from those rows, copies to edit,
- * the two saves (each refreshes the copy and publishes SettingsChanged), the checked save's rule, and
+ * the two saves (each refreshes the copy and publishes SettingsChanged), the checked save's rules, and
  * the pricing rules and decimals billing reads.
  */
 using System.Collections.Concurrent;
@@ -93,11 +93,45 @@ public sealed class SettingsService(IDataStore store, IEventBus events) : ISetti
 
     public int Decimals => Current<CurrencySettings>().Decimals;
 
-    /// <summary>The VAT rate is refused outside 0–30 with Err.Tax.Rate naming the field.</summary>
+    /// <summary>
+    /// The VAT rate is refused outside 0–30 with Err.Tax.Rate, a missing name, order type or
+    /// currency code with Err.Required, and a number outside the range its settings form allows
+    /// with Err.Settings.Range; each names the field (a sequence by its key).
+    /// </summary>
     public Task SaveCheckedAsync<T>(T value, CancellationToken ct = default) where T : class, ISettingsSection, new()
     {
         if (value is TaxSettings { DefaultRate: < 0 or > 30 })
             throw new BusinessException("Err.Tax.Rate", nameof(TaxSettings.DefaultRate));
+        var missing = value switch
+        {
+            RestaurantProfile p when string.IsNullOrWhiteSpace(p.NameEn) && string.IsNullOrWhiteSpace(p.NameAr) => "Name",
+            PosSettings { EnabledOrderTypes.Count: 0 } => nameof(PosSettings.EnabledOrderTypes),
+            CurrencySettings c when string.IsNullOrWhiteSpace(c.Code) => nameof(CurrencySettings.Code),
+            _ => null,
+        };
+        if (missing is not null) throw new BusinessException("Err.Required", missing);
+        foreach (var (field, number, min, max) in Ranges(value))
+            if (number < min || number > max) throw new BusinessException("Err.Settings.Range", field, min, max);
         return SaveAsync(value, ct);
     }
+
+    /// <summary>The ranges the settings page's number fields allow (SettingsVm).</summary>
+    static IEnumerable<(string, decimal, decimal, decimal)> Ranges(ISettingsSection section) => section switch
+    {
+        PosSettings p =>
+        [
+            (nameof(p.BusinessDayStartHour), p.BusinessDayStartHour, 0, 12), (nameof(p.ServiceChargePercent), p.ServiceChargePercent, 0, 100),
+            (nameof(p.AutoLockMinutes), p.AutoLockMinutes, 0, 240), (nameof(p.KitchenWarnMinutes), p.KitchenWarnMinutes, 1, 240),
+            (nameof(p.KitchenLateMinutes), p.KitchenLateMinutes, 1, 480), (nameof(p.ExpiryAlertDays), p.ExpiryAlertDays, 0, 60),
+        ],
+        ReceiptSettings r => [(nameof(r.Copies), r.Copies, 1, 5), (nameof(r.FontScale), (decimal)r.FontScale, 0.7m, 1.6m)],
+        CurrencySettings c => [(nameof(c.Decimals), c.Decimals, 0, 4)],
+        NumberingSettings n => n.Formats.Select(f => (f.Key, (decimal)f.Value.Padding, 1m, 12m)),
+        SecuritySettings s =>
+        [
+            (nameof(s.MinPasswordLength), s.MinPasswordLength, 6, 64), (nameof(s.LockoutThreshold), s.LockoutThreshold, 0, 20),
+            (nameof(s.LockoutMinutes), s.LockoutMinutes, 1, 1440), (nameof(s.ApprovalValiditySeconds), s.ApprovalValiditySeconds, 15, 600),
+        ],
+        _ => [],
+    };
 }
