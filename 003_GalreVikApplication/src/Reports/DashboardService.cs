@@ -43,7 +43,7 @@ public sealed class DashboardService(ServiceCore core) : IDashboardService
         var refunds = await Core.Store.QueryAsync<Refund>(r => r.BusinessDate == today, ct);
         var tables = await Core.Store.QueryAsync<DiningTable>(t => t.IsActive, ct);
         var tickets = await Core.Store.QueryAsync<KitchenTicket>(
-            t => t.Status != KitchenState.Ready && t.Status != KitchenState.Cancelled, ct);
+            t => t.Status != KitchenState.Ready && t.Status != KitchenState.Completed && t.Status != KitchenState.Cancelled, ct);
         var stock = await Core.Store.QueryAsync<InventoryItem>(i => i.IsActive, ct);
         var shifts = await Core.Store.QueryAsync<CashShift>(s => s.Status == ShiftStatus.Open, ct);
         var deliveries = await Core.Store.QueryAsync<Delivery>(

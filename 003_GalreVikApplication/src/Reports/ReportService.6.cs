@@ -47,11 +47,10 @@ public sealed partial class ReportService : IReportService
             var tax = _sold.Sum(o => o.Tax);
             var totalSales = _sold.Sum(o => o.Total);
             var refunds = _refunds.Sum(x => x.Amount);
-            // Tax is removed only when the first sold order is not tax-inclusive, and that order
-            // decides for the whole range. For example, with sales of 110, refunds of 10 and tax
-            // of 10, the result is 90 when tax is exclusive and 100 when it is inclusive. With no
-            // sales, tax is 0, so nothing is removed.
-            var netRevenue = totalSales - refunds - (_sold.FirstOrDefault()?.TaxInclusive == true ? 0m : tax);
+            // Order totals and refunds hold their tax whether prices include it or not, so the tax
+            // less the refunded tax is removed. For example, sales of 110 with tax 10 and a refund
+            // of 11 holding tax 1 give 100 − 10 = 90.
+            var netRevenue = totalSales - refunds - (tax - _refunds.Sum(x => x.TaxAmount));
             // Line costs are summed first, then rounded once using _d.
             var cogs = Money.Round(SoldLines.Sum(l => l.UnitCost * l.Quantity), _d);
             var waste = wastes.Sum(w => w.EstimatedCost);
