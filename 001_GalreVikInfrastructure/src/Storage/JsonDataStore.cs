@@ -37,11 +37,11 @@ public sealed class JsonDataStore(IAppPaths paths, IClock clock, ISessionContext
     public Task<List<T>> QueryAsync<T>(Expression<Func<T, bool>>? filter = null, CancellationToken ct = default) where T : Entity
     {
         var f = filter?.Compile() ?? (_ => true);
-        return Task.FromResult(Load(typeof(T)).Rows.Cast<T>().Where(f).Select(Clone).ToList());
+        return Task.FromResult(Load(typeof(T)).Rows.Cast<T>().Where(f).Select(Json.Clone).ToList());
     }
 
     public Task<T?> GetAsync<T>(Guid id, CancellationToken ct = default) where T : Entity =>
-        Task.FromResult(Load(typeof(T)).ById.TryGetValue(id, out var row) ? Clone((T)row) : null);
+        Task.FromResult(Load(typeof(T)).ById.TryGetValue(id, out var row) ? Json.Clone((T)row) : null);
 
     public Task<int> CountAsync<T>(Expression<Func<T, bool>>? filter = null, CancellationToken ct = default) where T : Entity =>
         Task.FromResult(filter is null ? Load(typeof(T)).Rows.Count : Load(typeof(T)).Rows.Cast<T>().Count(filter.Compile()));
@@ -111,8 +111,6 @@ public sealed class JsonDataStore(IAppPaths paths, IClock clock, ISessionContext
         foreach (var r in rows) byId[r.Id] = r;
         return new Table(rows, byId);
     }
-
-    static T Clone<T>(T row) where T : Entity => JsonSerializer.Deserialize<T>(JsonSerializer.SerializeToUtf8Bytes(row, Options), Options)!;
 
     static Entity Clone(Entity row, Type t) => (Entity)JsonSerializer.Deserialize(JsonSerializer.SerializeToUtf8Bytes(row, t, Options), t, Options)!;
 
@@ -208,13 +206,13 @@ public sealed class JsonDataStore(IAppPaths paths, IClock clock, ISessionContext
         public Task<List<T>> QueryAsync<T>(Expression<Func<T, bool>>? filter = null) where T : Entity
         {
             var f = filter?.Compile() ?? (_ => true);
-            return Task.FromResult(Visible<T>().Where(v => f(v.Row)).Select(v => v.Own ? v.Row : Clone(v.Row)).ToList());
+            return Task.FromResult(Visible<T>().Where(v => f(v.Row)).Select(v => v.Own ? v.Row : Json.Clone(v.Row)).ToList());
         }
 
         public Task<T?> GetAsync<T>(Guid id) where T : Entity
         {
             if (Pending.TryGetValue(typeof(T), out var changes) && changes.TryGetValue(id, out var c)) return Task.FromResult((T?)c.Row);
-            return Task.FromResult(store.Load(typeof(T)).ById.TryGetValue(id, out var row) ? Clone((T)row) : null);
+            return Task.FromResult(store.Load(typeof(T)).ById.TryGetValue(id, out var row) ? Json.Clone((T)row) : null);
         }
 
         public Task<bool> AnyAsync<T>(Expression<Func<T, bool>> filter) where T : Entity
