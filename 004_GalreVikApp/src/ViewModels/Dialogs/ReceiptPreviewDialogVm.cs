@@ -1,6 +1,6 @@
 /*
  * Shows an order's receipt as plain text before (or instead of) printing it, and prints it on
- * request through the same approval wrapper as a reprint from the order details.
+ * request through PrintAsync, the approval-wrapped print the order details' reprint uses too.
  */
 using GalreVik.App.Infrastructure;
 using GalreVik.Application.Hardware;
@@ -32,12 +32,20 @@ public sealed partial class ReceiptPreviewDialogVm : DialogVm
     [RelayCommand]
     private async Task Print()
     {
-        try
-        {
-            var (ok, result) = await Ui.WithApprovalAsync(t => Ui.Services!.GetRequiredService<IPrintService>().PrintReceiptAsync(_orderId, t), Title);
-            if (!ok || result is null) return;
-            Ui.Toast(result.Success ? L.T(result.Simulated ? "Pay.ReceiptSimulated" : "Pay.ReceiptPrinted") : L.T(result.ErrorKey ?? "Err.Printer.Failed"), result.Success ? ToastKind.Success : ToastKind.Error);
-        }
+        try { await PrintAsync(_orderId, Title); }
         catch (Exception ex) { Error = Ui.ErrorText(ex); }
+    }
+
+    /// <summary>
+    /// Prints the order's receipt through Ui.WithApprovalAsync with the order number, and toasts the
+    /// outcome: a simulated print apart from a real one, a failure by its error key or the general
+    /// printer-failed key. False, without a toast, when no approval or no result came back.
+    /// </summary>
+    internal static async Task<bool> PrintAsync(Guid orderId, string number)
+    {
+        var (ok, result) = await Ui.WithApprovalAsync(t => Ui.Services!.GetRequiredService<IPrintService>().PrintReceiptAsync(orderId, t), number);
+        if (!ok || result is null) return false;
+        Ui.Toast(result.Success ? L.T(result.Simulated ? "Pay.ReceiptSimulated" : "Pay.ReceiptPrinted") : L.T(result.ErrorKey ?? "Err.Printer.Failed"), result.Success ? ToastKind.Success : ToastKind.Error);
+        return true;
     }
 }

@@ -181,15 +181,9 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
         if (Order is null) return;
         try
         {
-            // The receipt print runs through Ui.WithApprovalAsync with the order number, which
-            // returns a flag and the print result. A false flag or a null result ends the command
-            // without a toast.
-            var (ok, result) = await Ui.WithApprovalAsync(t => Ui.Services.GetRequiredService<IPrintService>().PrintReceiptAsync(Order.Id, t), Order.Number);
-            if (!ok || result is null) return;
-            // On success the toast tells a simulated print apart from a real one; on failure it
-            // uses the result's error key, or a general printer-failed key when there is none.
-            Ui.Toast(result.Success ? L.T(result.Simulated ? "Pay.ReceiptSimulated" : "Pay.ReceiptPrinted") : L.T(result.ErrorKey ?? "Err.Printer.Failed"), result.Success ? ToastKind.Success : ToastKind.Error);
-            await LoadAsync();
+            // The same print and toast as the receipt preview's; without an approval or a result
+            // the order is not reloaded.
+            if (await ReceiptPreviewDialogVm.PrintAsync(Order.Id, Order.Number)) await LoadAsync();
         }
         catch (Exception ex) { Error = Ui.ErrorText(ex); }
     }
