@@ -86,7 +86,7 @@ public sealed class DeliveryService : IDeliveryService
             var order = await tx.GetRequiredAsync<Order>(delivery.OrderId);
             if (delivery.Status is DeliveryStatus.Delivered or DeliveryStatus.Cancelled)
                 throw new BusinessException("Err.Delivery.Final");
-            // The order's own state is checked as well, since a cancelled or refunded order can
+            // The order's own state is checked as well, since a cancelled order can
             // still have a delivery that is not final.
             if (order.Status is OrderStatus.Cancelled)
                 throw new BusinessException("Err.Order.NotOpen");

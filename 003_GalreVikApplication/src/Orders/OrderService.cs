@@ -137,8 +137,8 @@ public sealed class OrderService : IOrderService
     public async Task<List<Order>> GetOpenOrdersAsync(CancellationToken ct = default)
     {
         core.Auth.Demand("pos.view");
-        // Here "open" means Draft or Held only. An order that has moved on to Fire or a final
-        // status drops out of this list.
+        // Here "open" means Open or Held only. An order that has moved on to a final status drops
+        // out of this list.
         var open = await core.Store.QueryAsync<Order>(
             o => (int)o.Status == (int)OrderStatus.Open || (int)o.Status == (int)OrderStatus.Held, ct);
         return [.. open.OrderBy(o => o.CreatedAt)];
@@ -960,7 +960,7 @@ public sealed class OrderService : IOrderService
     /// </summary>
     public async Task<Order> HoldAsync(Guid orderId, CancellationToken ct = default)
     {
-        // Only a Draft with at least one active line can be held. HeldAt drives the ordering in
+        // Only an Open order with at least one active line can be held. HeldAt drives the ordering in
         // GetHeldOrdersAsync.
         core.Auth.Demand("order.hold");
         return await MutateAsync(orderId, (tx, order) =>
@@ -976,7 +976,7 @@ public sealed class OrderService : IOrderService
 
     public async Task<Order> RecallAsync(Guid orderId, CancellationToken ct = default)
     {
-        // Recall needs order.hold or order.edit. The order goes back to Draft, and HeldAt is left
+        // Recall needs order.hold or order.edit. The order goes back to Open, and HeldAt is left
         // as it was.
         if (!core.Auth.Has("order.hold")) core.Auth.Demand("order.edit");
         return await MutateAsync(orderId, (tx, order) =>
@@ -1112,7 +1112,7 @@ public sealed class OrderService : IOrderService
     {
         await MutateAsync(orderId, async (tx, order) =>
         {
-            // Only a Draft with no lines at all, voided lines included, and no payments qualifies.
+            // Only an Open order with no lines at all, voided lines included, and no payments qualifies.
             if (order.Status != OrderStatus.Open || order.Items.Count > 0 || order.PaidAmount > 0)
                 throw new BusinessException("Err.Order.NotEmpty");
             // The creator may discard their own empty draft; discarding someone else's is
@@ -1205,7 +1205,7 @@ public sealed class OrderService : IOrderService
         var merged = await MutateAsync(targetOrderId, async (tx, target) =>
         {
             // The source is loaded inside the target's transaction, so both orders change
-            // atomically. Both must be Draft or Held with nothing paid.
+            // atomically. Both must be Open or Held with nothing paid.
             var source = await tx.GetRequiredAsync<Order>(sourceOrderId);
             foreach (var o in new[] { target, source })
             {
@@ -1295,7 +1295,7 @@ public sealed class OrderService : IOrderService
         Order? created = null;
         var source = await MutateAsync(orderId, async (tx, order) =>
         {
-            // The source must be Draft or Held with nothing paid.
+            // The source must be Open or Held with nothing paid.
             if (!(order.Status is OrderStatus.Open or OrderStatus.Held)) throw new BusinessException("Err.Order.NotOpen");
             if (order.PaidAmount > 0) throw new BusinessException("Err.Order.HasPayments");
             var businessDate = core.BusinessDate(tx.Now);
@@ -1366,8 +1366,8 @@ public sealed class OrderService : IOrderService
     }
 
     /// <summary>
-    /// A table is freed only when no other Draft or Held order lists it. Only Occupied tables move
-    /// to NotServed. Missing tables and tables in other states are skipped, and ToList takes a
+    /// A table is freed only when no other Open or Held order lists it. Only Occupied tables move
+    /// to Available. Missing tables and tables in other states are skipped, and ToList takes a
     /// snapshot of the IDs before the loop.
     /// </summary>
     private async Task ReleaseTablesAsync(IDataTransaction tx, Order order, IEnumerable<Guid> tableIds, bool excludeOrder = false)

@@ -149,7 +149,7 @@ public sealed class RefundService : IRefundService
             }
 
             var order = await tx.GetRequiredAsync<Order>(request.OrderId);
-            // Only paid orders that are neither voided nor expired can be refunded.
+            // Only paid orders that are not voided can be refunded.
             if (order.PaymentState != PaymentState.Paid || order.Status is OrderStatus.Voided)
                 throw new BusinessException("Err.Refund.NotPaid");
             if (order.RefundState == RefundState.Full)

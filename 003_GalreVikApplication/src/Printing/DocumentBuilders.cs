@@ -179,7 +179,7 @@ public static class DocumentBuilders
         Totals(doc, order, c, l);
         doc.Separator();
 
-        // Only Posted payments are printed, and a non-blank reference is appended after "#".
+        // Only completed payments are printed, and a non-blank reference is appended after "#".
         foreach (Payment p in payments.Where(p => p.Status == PaymentStatus.Completed))
         {
             doc.Row(l.Name(p.MethodNameEn, p.MethodNameAr)

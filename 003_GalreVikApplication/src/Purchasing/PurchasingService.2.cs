@@ -293,7 +293,7 @@ public sealed class PurchasingService : IPurchasingService
     public async Task<PurchaseOrder> SetOrderStatusAsync(Guid orderId, PurchaseOrderStatus status, CancellationToken ct = default)
     {
         _core.Auth.Demand("purchasing.manage");
-        // Draft and PartiallyReceived can't be requested here; they are set only by SaveOrderAsync
+        // Draft and Partial can't be requested here; they are set only by SaveOrderAsync
         // and ReceiveAsync.
         if (status is not (PurchaseOrderStatus.Ordered or PurchaseOrderStatus.Received or PurchaseOrderStatus.Cancelled))
         {
@@ -303,8 +303,8 @@ public sealed class PurchasingService : IPurchasingService
         return await _core.Store.TransactAsync(async delegate (IDataTransaction tx)
         {
             PurchaseOrder order = await tx.GetRequiredAsync<PurchaseOrder>(orderId);
-            // Allowed moves: Draft to Approved; to Cancelled from any status not yet receiving or
-            // already cancelled; PartiallyReceived to Received, which closes an order whose
+            // Allowed moves: Draft to Ordered; to Cancelled from any status not yet receiving or
+            // already cancelled; Partial to Received, which closes an order whose
             // remaining quantities are not expected.
             bool allowed = status switch
             {
@@ -362,7 +362,7 @@ public sealed class PurchasingService : IPurchasingService
             {
                 Guid id = orderId.GetValueOrDefault();
                 order = await tx.GetRequiredAsync<PurchaseOrder>(id);
-                // Receiving against an order is allowed from Draft, Approved or PartiallyReceived.
+                // Receiving against an order is allowed from Draft, Ordered or Partial.
                 // The supplier is then taken from the order and request.SupplierId is ignored.
                 if (order.Status is not (PurchaseOrderStatus.Draft or PurchaseOrderStatus.Ordered or PurchaseOrderStatus.Partial))
                 {
@@ -389,7 +389,7 @@ public sealed class PurchasingService : IPurchasingService
                 }
 
                 // The order becomes Received only when every line is fully received. Any short
-                // line keeps it PartiallyReceived, including lines this receipt didn't touch.
+                // line keeps it Partial, including lines this receipt didn't touch.
                 order.Status = (order.Lines.All((PurchaseLine l) => l.ReceivedQuantity >= l.Quantity) ? PurchaseOrderStatus.Received : PurchaseOrderStatus.Partial);
                 tx.Update(order);
             }

@@ -46,7 +46,7 @@ public sealed class TableChoiceVm
     /// </summary>
     public string StatusKey => Table.Status.ToString();
 
-    /// Free, Reserved or Cleaning and not already carrying an open order.
+    /// Available, Reserved or Cleaning and not already carrying an open order.
     public bool Available => Table.Status is TableStatus.Available or TableStatus.Reserved or TableStatus.Cleaning
                               && _view.Order is null;
 
