@@ -107,8 +107,8 @@ public sealed class PrintService : IPrintService
     public async Task<OutputResult> PrintReceiptAsync(Guid orderId, ApprovalToken? approval = null, CancellationToken ct = default)
     {
         var order = await core.Store.GetRequiredAsync<Order>(orderId);
-        // Decided from the count before printing. A receipt that has already been printed once is
-        // treated as a copy from then on.
+        // Decided from the count before printing. Only receipts printed once the order is paid are
+        // counted, so a bill printed before payment leaves the paid receipt the original.
         var isCopy = order.ReceiptPrintCount > 0;
         ApprovalOutcome? outcome = null;
         if (isCopy)
@@ -149,7 +149,7 @@ public sealed class PrintService : IPrintService
             if (result.Success)
             {
                 var fresh = await tx.GetRequiredAsync<Order>(orderId);
-                fresh.ReceiptPrintCount++;
+                if (fresh.PaidAt is not null) fresh.ReceiptPrintCount++;
                 fresh.AddEvent(
                     isCopy ? "ReceiptReprinted" : "ReceiptPrinted",
                     tx.Now,

@@ -77,14 +77,15 @@ public sealed class SalesPaymentTests
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Burger));
+        await s.CashierAsync();
         var print = s.Host.Get<IPrintService>();
         var bill = (await print.BuildReceiptPreviewAsync(order.Id)).ToPlainText();
         Assert.Contains("Burger", bill);
         Assert.Contains("2.000", bill);
+        Assert.True((await print.PrintReceiptAsync(order.Id)).Success);
         var done = await s.PayAsync(order.Id, new PaymentLine("cash", 2.000m, 2.000m));
         Assert.DoesNotContain("COPY", File.ReadAllText(done.Receipt.Detail!));
 
-        await s.CashierAsync();
         var ask = await s.Refused<AuthorizationRequiredException>("Err.AuthorizationRequired", () => print.PrintReceiptAsync(order.Id));
         Assert.Equal(["receipt.reprint"], ask.Permissions);
         var copy = await print.PrintReceiptAsync(order.Id, await s.ApproveAsync("receipt.reprint"));
