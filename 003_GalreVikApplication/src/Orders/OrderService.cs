@@ -223,6 +223,7 @@ public sealed class OrderService : IOrderService
                     table.Status = TableStatus.Occupied;
                     table.StatusChangedAt = tx.Now;
                     table.ReservedFor = null;
+                    table.ReservedAt = null;
                     tx.Update(table);
                     order.TableIds.Add(table.Id);
                     labels.Add(table.Name);
@@ -1160,9 +1161,11 @@ public sealed class OrderService : IOrderService
             order.TableIds = [table.Id];
             order.TableLabel = table.Name;
             await ReleaseTablesAsync(tx, order, oldIds, excludeOrder: true);
-            // The new table is marked Occupied. Its reservation is left as it was.
+            // The new table is marked Occupied with its reservation cleared.
             table.Status = TableStatus.Occupied;
             table.StatusChangedAt = tx.Now;
+            table.ReservedFor = null;
+            table.ReservedAt = null;
             tx.Update(table);
             order.AddEvent("TableChanged", tx.Now, core.User.UserId, core.User.Username, oldLabel + " → " + table.Name);
             // Tickets are relabelled so kitchen screens and reprints show the new table.

@@ -54,6 +54,7 @@ public sealed class TablesJobTests
         var order = await f.OrderAsync(t3);
 
         await f.Tables.SetStatusAsync(t5.Id, TableStatus.Reserved, "Ahmad 8pm");
+        await f.Tables.SetStatusAsync(t4.Id, TableStatus.Reserved, "Sara 7pm");
         await f.Orders.TransferTableAsync(order.Id, t4.Id);
         await f.Tables.AssignWaiterAsync(t4.Id, waiter.Id);
         await f.Tables.SetNotesAsync(t4.Id, "  by the window ");
@@ -64,6 +65,9 @@ public sealed class TablesJobTests
         Assert.Equal((TableStatus.Available, null), (v3.Table.Status, v3.Order));
         Assert.Equal((TableStatus.Occupied, "4", "by the window"), (v4.Table.Status, v4.Order!.TableLabel, v4.Table.Notes));
         Assert.Equal((waiter.Id, waiter.FullName, 3), (v4.Order.WaiterId, v4.Order.WaiterName, v4.Order.Guests));
+        Assert.Equal((null, null), (v4.Table.ReservedFor, v4.Table.ReservedAt));
+        await f.OrderAsync(t5);
+        Assert.Equal((null, null), ((await ViewAsync(f, t5)).Table.ReservedFor, (await ViewAsync(f, t5)).Table.ReservedAt));
     }
 
     [Fact]
