@@ -3,6 +3,7 @@
  * it — category, copied attachment, payment from the drawer only with enough expected cash.
  */
 using GalreVik.Application.Cash;
+using GalreVik.Application.Security;
 using GalreVik.Domain.Cash;
 using GalreVik.Domain.Common;
 
@@ -27,14 +28,17 @@ public sealed class ExpensesTests
 
         var source = Path.Combine(host.Dir, "bill.PDF");
         await File.WriteAllTextAsync(source, "%PDF");
-        var expense = await svc.CreateAsync(Cleaning(0.4m, true), source);
+        var user = (await host.Get<IUserService>().GetActiveUsersAsync()).First();
+        var paid = Cleaning(0.4m, true);
+        paid.EmployeeId = user.Id;
+        var expense = await svc.CreateAsync(paid, source);
         Assert.StartsWith("EXP-", expense.Number);
         Assert.Equal(shift.Id, expense.ShiftId);
         Assert.Equal("%PDF", await File.ReadAllTextAsync(svc.AttachmentPath(expense)!));
         Assert.Equal(0.6m, (await shifts.GetSummaryAsync(shift.Id)).ExpectedCash);
 
         var today = DateOnly.FromDateTime(DateTime.Today);
-        Assert.Equal(expense.Id, (await svc.GetAsync(today, today)).Single().Id);
+        Assert.Equal((expense.Id, user.FullName), (await svc.GetAsync(today, today)).Select(e => (e.Id, e.EmployeeName)).Single());
         Assert.True((await svc.CancelAsync(expense.Id, "duplicate")).IsCancelled);
         Assert.Equal(1m, (await shifts.GetSummaryAsync(shift.Id)).ExpectedCash);
         Assert.Equal("Err.Expense.Cancelled", (await Assert.ThrowsAsync<BusinessException>(() => svc.CancelAsync(expense.Id, "again"))).Code);

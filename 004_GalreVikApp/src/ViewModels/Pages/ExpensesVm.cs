@@ -1,7 +1,7 @@
 /*
  * Lists the expenses of the date range in its filter and reloads whenever the filter changes.
  * Users holding "expenses.manage" can record an expense through a form dialog, with an optional
- * attached file the service copies in, and cancel the selected expense with a reason; cancelled
+ * employee and an optional attached file the service copies in, and cancel the selected expense with a reason; cancelled
  * expenses stay in the list, muted. The list reloads only after a successful save or cancel.
  */
 using GalreVik.App.Infrastructure;
@@ -76,6 +76,11 @@ public sealed class ExpensesVm : ListPageVm<Expense>
         var date = form.Add(new DateFieldVm { Label = L.T("Col.Date"), Required = true, Value = Ui.BusinessToday });
         var description = form.Add(new TextFieldVm { Label = L.T("Col.Description"), Span = 2 });
         var reference = form.Add(new TextFieldVm { Label = L.T("Col.Reference"), LeftToRight = true });
+        // The optional employee the expense concerns; the service fills in the name.
+        var users = await Ui.Services.GetRequiredServiceSafe<IUserService>().GetActiveUsersAsync();
+        var employee = form.Add(new ChoiceFieldVm { Label = L.T("Col.Employee") })
+            .With([new Option(null, L.T("Common.None")),
+                   .. users.OrderBy(u => u.FullName).Select(u => new Option(u.Id, u.DisplayName(L.IsArabic)))]);
         var drawer = form.Add(new BoolFieldVm { Label = L.T("Exp.FromDrawer") });
         var file = form.Add(new FileFieldVm { Label = L.T("Exp.Attachment"), Span = 2,
             Filter = "Images, PDF|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.pdf" });
@@ -88,6 +93,7 @@ public sealed class ExpensesVm : ListPageVm<Expense>
                 Description = description.Trimmed,
                 Reference = reference.Trimmed,
                 PaidFromDrawer = drawer.Value,
+                EmployeeId = employee.Get<Guid?>(),
             }, file.Path), width: 560)) is true)
             await LoadAsync();
     }
