@@ -105,7 +105,7 @@ public sealed class OwnerReportService : IOwnerReportService
         if (r.Discounts > 0) sb.AppendLine($"{L("Discounts", "الخصومات")}: {Money(r.Discounts)}");
         if (r.Expenses > 0) sb.AppendLine($"{L("Expenses", "المصروفات")}: {Money(r.Expenses)}");
         sb.AppendLine($"{L("Cash variance", "فرق الدرج")}: {Money(r.Variance)}");
-        if (top.Count > 0) sb.AppendLine($"{L("Best sellers", "الأكثر مبيعاً")}: {string.Join("، ", top.Select(t => $"{t.Name} ×{t.Quantity:0.##}"))}");
+        if (top.Count > 0) sb.AppendLine($"{L("Best sellers", "الأكثر مبيعاً")}: {string.Join(L(", ", "، "), top.Select(t => $"{t.Name} ×{t.Quantity:0.##}"))}");
         // TrimEnd drops the newline left by the last AppendLine.
         return sb.ToString().TrimEnd();
 

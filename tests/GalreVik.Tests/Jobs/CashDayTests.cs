@@ -169,7 +169,8 @@ public sealed class CashDayTests
         await using var host = await TestHost.StartAsync();
         var shifts = host.Get<IShiftService>();
         var day = (await shifts.OpenAsync(20, null)).BusinessDate;
-        await host.SaleAsync(2.600m);
+        await host.SaleAsync(1.300m);
+        await host.SaleAsync(1.300m);
         var expenses = host.Get<IExpenseService>();
         await expenses.CreateAsync(new Expense { CategoryCode = "other", Amount = 3.000m, Date = day, PaidFromDrawer = false });
         await expenses.CreateAsync(new Expense { CategoryCode = "other", Amount = 1.000m, Date = day, PaidFromDrawer = true });
@@ -199,6 +200,7 @@ public sealed class CashDayTests
         Assert.Equal("1.000", Regex.Match(mail, @"Expenses from drawer</td>.*?>([\d.]+) KD").Groups[1].Value);
         Assert.Contains($"({close.Number})", text);
         Assert.Matches(@"Net sales: .*2\.600", text);
+        Assert.Contains("Best sellers: Shawarma ×1, Shawarma ×1", text);
         Assert.Equal("https://wa.me/96550001234?text=" + Uri.EscapeDataString(text), owner.WhatsAppLink(text));
         Assert.StartsWith("whatsapp://send?phone=96550001234&text=", owner.WhatsAppAppLink(text));
         await owner.SendTestEmailAsync(); // the form's "send test email"
