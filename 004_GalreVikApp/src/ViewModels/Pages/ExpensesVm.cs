@@ -1,8 +1,9 @@
 /*
  * Lists the expenses of the date range in its filter and reloads whenever the filter changes.
  * Users holding "expenses.manage" can record an expense through a form dialog, with an optional
- * employee and an optional attached file the service copies in, and cancel the selected expense with a reason; cancelled
- * expenses stay in the list, muted. The list reloads only after a successful save or cancel.
+ * employee and an optional attached file the service copies in, and cancel the selected expense
+ * with a reason; cancelled expenses stay in the list, muted. The list reloads only after a
+ * successful save or cancel.
  */
 using GalreVik.App.Infrastructure;
 using GalreVik.App.ViewModels.Dialogs;
