@@ -410,7 +410,8 @@ public sealed class InventoryService : IInventoryService
                 // units one stock unit holds; e.g. 1000 line units per stock unit at 0.002 gives
                 // 2.
                 var cost = line.UnitCost != null && qty > 0
-                    ? converter.Convert(1m, item.UnitCode, line.UnitCode, item) * line.UnitCost.Value
+                    ? converter.Convert(1m, item.UnitCode,
+                        string.IsNullOrEmpty(line.UnitCode) ? item.UnitCode : line.UnitCode, item) * line.UnitCost.Value
                     : (decimal?)null;
 
                 var recorded = await stock.PostAsync(tx, item.Id, type, qty, cost, reference,
