@@ -33,6 +33,8 @@ public sealed class MenuService : IMenuService
     /// first one built.
     /// </summary>
     private readonly SemaphoreSlim _cacheGate = new(1, 1);
+    /// <summary>Bumped on every clear, so a build that started before a clear is not kept.</summary>
+    private int _generation;
 
     /// <summary>Item ids ranked by units sold over the window (cashier quick-access).</summary>
     public async Task<List<Guid>> GetTopSellingItemIdsAsync(
@@ -62,6 +64,7 @@ public sealed class MenuService : IMenuService
             // Checked again because another caller may have finished building while this one
             // waited at the gate.
             if (_cache is not null) return _cache;
+            var gen = Volatile.Read(ref _generation);
             var categories = await core.Store.QueryAsync<MenuCategory>(c => c.IsActive, ct);
             var items = await core.Store.QueryAsync<MenuItem>(i => i.IsActive, ct);
             var groups = await core.Store.QueryAsync<ModifierGroup>(g => g.IsActive, ct);
@@ -70,7 +73,7 @@ public sealed class MenuService : IMenuService
             var stations = await core.Store.QueryAsync<KitchenStation>(null, ct);
             // An active item whose category is inactive is left out of the till menu.
             var activeCategoryIds = categories.Select(c => c.Id).ToHashSet();
-            _cache = new PosMenu
+            var menu = new PosMenu
             {
                 Categories = [.. categories.OrderBy(c => c.DisplayOrder).ThenBy(c => c.NameEn)],
                 Items = [.. items.Where(i => activeCategoryIds.Contains(i.CategoryId))
@@ -78,7 +81,9 @@ public sealed class MenuService : IMenuService
                 ModifierGroups = groups.ToDictionary(g => g.Id),
                 Stations = stations.ToDictionary(s => s.Id)
             };
-            return _cache;
+            Interlocked.Exchange(ref _cache, menu);
+            if (gen != Volatile.Read(ref _generation)) Interlocked.CompareExchange(ref _cache, null, menu);
+            return menu;
         }
         finally { _cacheGate.Release(); }
     }
@@ -382,11 +387,10 @@ public sealed class MenuService : IMenuService
     private async Task SaveAsync<T>(IDataTransaction tx, T entity, string kind) where T : Entity, IBilingualName
     {
         // Insert or update is decided by whether a row with this Id is already stored. On update,
-        // the stored Version is copied onto the incoming entity, so the update carries the stored
-        // row's version rather than the one the caller loaded.
+        // the entity keeps the Version the caller loaded, so the store's concurrency check sees it.
         var existing = await tx.GetAsync<T>(entity.Id);
         if (existing is null) tx.Insert(entity);
-        else { entity.Version = existing.Version; tx.Update(entity); }
+        else { tx.Update(entity); }
         // The audit reference falls back to the Arabic name when the English name is empty.
         await core.Audit.WriteAsync(tx, new AuditEntry("MenuChange")
         {
@@ -400,6 +404,7 @@ public sealed class MenuService : IMenuService
     {
         // Clears this instance's snapshot directly; the published event clears it through the
         // subscription too.
+        Interlocked.Increment(ref _generation);
         _cache = null;
         core.Events.Publish(new MenuChanged());
     }
@@ -410,6 +415,6 @@ public sealed class MenuService : IMenuService
         this.paths = paths;
         // Any MenuChanged publication, including this instance's own, empties the snapshot, so the
         // next till read rebuilds it from the store.
-        core.Events.Subscribe<MenuChanged>(_ => _cache = null);
+        core.Events.Subscribe<MenuChanged>(_ => { Interlocked.Increment(ref _generation); _cache = null; });
     }
 }

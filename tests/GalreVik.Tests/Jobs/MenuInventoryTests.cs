@@ -113,6 +113,13 @@ public sealed class MenuInventoryTests
         Assert.Equal("Err.Menu.CategoryRequired", await Refused(() => menu.SaveItemAsync(new MenuItem { NameEn = "Juice" })));
         Assert.Equal("Err.Menu.DuplicateCode", await Refused(() => menu.SaveItemAsync(new MenuItem
         { NameEn = "Juice", CategoryId = cat.Id, Variants = [new() { NameEn = "Big", Barcode = " c1 " }] })));
+
+        // Two managers open Tea; the first one's save is not overwritten by the other's older copy.
+        var first = (await menu.GetItemsAsync()).Single(i => i.NameEn == "Tea");
+        var second = (await menu.GetItemsAsync()).Single(i => i.NameEn == "Tea");
+        first.Price = 0.4m;
+        await menu.SaveItemAsync(first);
+        Assert.Equal("Err.Concurrency", await Refused(() => menu.SaveItemAsync(second)));
     }
 
     // J28: StationsVm / CategoriesVm → SaveStationAsync / SaveCategoryAsync; the next sale's ticket goes to the category's station.
