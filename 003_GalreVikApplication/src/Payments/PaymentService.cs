@@ -187,9 +187,14 @@ public sealed class PaymentService : IPaymentService
                 if (customer is null) throw new BusinessException("Err.Loyalty.NoCustomer");
                 if (customer.LoyaltyPoints < redeemed) throw new BusinessException("Err.Loyalty.Insufficient");
                 // The cap is MaxRedeemPercent of the order total and is compared against the money
-                // value of the loyalty lines, not against the point count.
+                // value of the loyalty lines plus earlier completed loyalty payments on the order,
+                // not against the point count.
                 var maxValue = Money.Percent(order.Total, loyaltySettings.MaxRedeemPercent, d);
-                if (validated.Where(v => v.Method.Kind == PaymentKind.Loyalty).Sum(v => v.Line.Amount) > maxValue)
+                var priorLoyalty = (await tx.QueryAsync<Payment>(p => p.OrderId == order.Id
+                                                                  && p.Status == PaymentStatus.Completed
+                                                                  && p.Kind == PaymentKind.Loyalty))
+                                   .Sum(p => p.Amount);
+                if (priorLoyalty + validated.Where(v => v.Method.Kind == PaymentKind.Loyalty).Sum(v => v.Line.Amount) > maxValue)
                     throw new BusinessException("Err.Loyalty.MaxPercent", loyaltySettings.MaxRedeemPercent);
             }
 

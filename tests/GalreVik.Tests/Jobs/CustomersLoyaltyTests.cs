@@ -97,15 +97,17 @@ public sealed class CustomersLoyaltyTests
         Assert.Equal(6, (await host.Get<ICustomerService>().SearchAsync()).Single().LoyaltyPoints);
     }
 
-    [Theory] // J42: redemption below the minimum, above the maximum share of the bill
-    [InlineData(99, "Err.Loyalty.Minimum")]
-    [InlineData(600, "Err.Loyalty.MaxPercent")]
-    public async Task Redemption_outside_its_limits_is_refused(int points, string code)
+    [Theory] // J42: redemption below the minimum, above the maximum share of the bill alone or with an earlier one
+    [InlineData(0, 99, "Err.Loyalty.Minimum")]
+    [InlineData(0, 600, "Err.Loyalty.MaxPercent")]
+    [InlineData(300, 300, "Err.Loyalty.MaxPercent")]
+    public async Task Redemption_outside_its_limits_is_refused(int earlier, int points, string code)
     {
         await using var host = await TestHost.StartAsync();
         var customer = await WithPointsAsync(host, 1000);
         await host.OpenShiftAsync(0);
         var order = await host.OrderAsync(10, customer.Id);
+        if (earlier > 0) order = (await host.PayAsync(order, new PaymentLine("loyalty", earlier * 0.01m, LoyaltyPoints: earlier))).Order;
         var e = await Assert.ThrowsAsync<BusinessException>(() => host.PayAsync(order, new PaymentLine("loyalty", points * 0.01m, LoyaltyPoints: points)));
         Assert.Equal(code, e.Code);
     }
