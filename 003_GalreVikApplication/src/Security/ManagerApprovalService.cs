@@ -216,10 +216,10 @@ public sealed class ManagerApprovalService : IManagerApprovalService
                 Reason = request.Reason
             });
 
-            // The grant keeps all of the approver's resolved permissions, not just the requested
-            // ones, and lasts at least 15 seconds: a setting of 5 still gives 15.
+            // The grant keeps only the requested permissions, which the approver was checked to
+            // hold, and lasts at least 15 seconds: a setting of 5 still gives 15.
             return _registry.Issue(
-                outcome, resolved.Permissions, TimeSpan.FromSeconds(Math.Max(15, security.ApprovalValiditySeconds)),
+                outcome, request.Permissions.ToHashSet(), TimeSpan.FromSeconds(Math.Max(15, security.ApprovalValiditySeconds)),
                 requester.UserId);
 
             // Writes a failure audit entry with the permissions, method and detail, then throws

@@ -311,6 +311,8 @@ public sealed class SecurityJobsTests
         Assert.Throws<AuthorizationRequiredException>(() => authz.Require(null, wanted));
 
         var byPassword = await approvals.ApproveAsync(Ask(AuthMethod.Password, " ADMIN ", TestHost.AdminPassword));
+        Assert.Throws<AuthorizationRequiredException>(() => authz.Require(byPassword, Permissions.PaymentCancel));
+        byPassword = await approvals.ApproveAsync(Ask(AuthMethod.Password, " ADMIN ", TestHost.AdminPassword));
         Assert.Equal(admin, authz.Require(byPassword, wanted)!.ApproverId);
         var byCard = await approvals.ApproveAsync(Ask(AuthMethod.Nfc, card: uid));
         Assert.Equal(AuthMethod.Nfc, authz.Require(byCard, wanted)!.Method);
