@@ -153,6 +153,12 @@ public sealed class UserService : IUserService
                 throw new BusinessException("Err.User.CannotDeactivateSelf");
             user.IsActive = edit.IsActive;
 
+            // Setting credentials on a user who already holds roles.manage requires roles.manage
+            // as well, or the caller could sign in as that user and escape the guard above.
+            if ((!string.IsNullOrEmpty(edit.Password) || !string.IsNullOrEmpty(edit.Pin))
+                && permissionsBefore.Contains("roles.manage"))
+                _authz.Demand("roles.manage");
+
             // MustChangePassword and PasswordChangedAt change only when a new password is
             // supplied.
             if (!string.IsNullOrEmpty(edit.Password))

@@ -190,9 +190,13 @@ public sealed class SecurityJobsTests
 
         await host.Refused("Err.User.LastAdministrator", () => users.SaveUserAsync(Admin(true, RoleId(SystemRoles.Manager))));
         await host.Refused("Err.User.CannotDeactivateSelf", () => users.SaveUserAsync(Admin(false, RoleId(SystemRoles.Administrator))));
-        await host.AddUserAsync("boss", "Manager123", SystemRoles.Manager);
+        var boss = await host.AddUserAsync("boss", "Manager123", SystemRoles.Manager);
         await host.SignInAsync("boss", "Manager123");
         await host.Refused("Err.User.LastAdministrator", () => users.SaveUserAsync(Admin(false, RoleId(SystemRoles.Administrator))));
+        // A manager sets a manager's PIN, but not the administrator's, which would let them sign in as one.
+        await users.SaveUserAsync(new UserEdit { Id = boss.Id, Username = "boss", FullName = "boss", RoleIds = [RoleId(SystemRoles.Manager)], Pin = "8642" });
+        await host.Refused("Err.Permission", () => users.SaveUserAsync(new UserEdit
+            { Id = admin.UserId, Username = admin.Username, FullName = admin.FullName, RoleIds = [RoleId(SystemRoles.Administrator)], Pin = "9753" }));
         Assert.True((await host.Get<IDataStore>().GetRequiredAsync<User>(admin.UserId)).IsActive);
 
         // With a second administrator the first may step down.
