@@ -204,7 +204,20 @@ public static class PasswordAssist
 {
     public static readonly DependencyProperty BoundPasswordProperty =
         DependencyProperty.RegisterAttached("BoundPassword", typeof(string), typeof(PasswordAssist),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged, AttachOnCoerce));
+
+    /// <summary>
+    /// Hooks the box up whenever a value is set, even one equal to the current value.
+    /// </summary>
+    private static object AttachOnCoerce(DependencyObject d, object baseValue)
+    {
+        if (d is PasswordBox box)
+        {
+            box.PasswordChanged -= Changed;
+            box.PasswordChanged += Changed;
+        }
+        return baseValue;
+    }
 
     /// <summary>
     /// Set only while Changed writes the box's password back, so the change callback can tell that
