@@ -29,9 +29,16 @@ public abstract partial class TabsPageVm : PageVm
         // An int parameter picks the tab by index. Out-of-range or non-int values keep the current
         // selection.
         if (parameter is int index && index >= 0 && index < Tabs.Count)
-            SelectedTab = Tabs[index];              // fires OnSelectedTabChanged -> load
+        {
+            _loaded.Add(Tabs[index]);               // marked first so OnSelectedTabChanged skips it
+            SelectedTab = Tabs[index];
+        }
         // The first tab is chosen only when nothing is selected yet.
-        SelectedTab ??= Tabs.FirstOrDefault();
+        if (SelectedTab == null && Tabs.FirstOrDefault() is { } first)
+        {
+            _loaded.Add(first);
+            SelectedTab = first;
+        }
         if (SelectedTab != null)
         {
             _loaded.Add(SelectedTab);
