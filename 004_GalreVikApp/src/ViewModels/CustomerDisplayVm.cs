@@ -31,7 +31,7 @@ public sealed partial class CustomerDisplayVm : ObservableObject
     /// <summary>
     /// DispatcherTimer repeats until stopped, so the tick stops it before anything else.
     /// </summary>
-    public CustomerDisplayVm() => _thanksTimer.Tick += (_, _) => { _thanksTimer.Stop(); ShowOrder(null); };
+    public CustomerDisplayVm() => _thanksTimer.Tick += (_, _) => { _thanksTimer.Stop(); ShowThanks = false; ShowOrder(null); };
 
     public void ShowOrder(Order? order)
     {
