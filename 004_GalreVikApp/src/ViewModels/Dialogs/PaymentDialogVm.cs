@@ -213,7 +213,7 @@ public sealed partial class PaymentDialogVm : DialogVm
             if (!int.TryParse(Points, out var pts) || pts <= 0) { Error = L.T("Val.Number"); return; }
             // Sólo puntos: la diferencia con el importe a cobrar la pone el cajero con otro
             // método en el mismo cobro, como en cualquiera combinado.
-            if (pts > _customerPoints) { Error = L.T("Err.Loyalty.Insufficient"); return; }
+            if (pts > _customerPoints - Lines.Sum(l => l.Points)) { Error = L.T("Err.Loyalty.Insufficient"); return; }
 
             // Caps the money value at what remains while still recording every point entered.
             // Example: 300 points worth 12.00 against 8.00 remaining give a line of 8.00 carrying
