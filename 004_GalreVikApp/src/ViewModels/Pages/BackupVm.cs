@@ -195,7 +195,8 @@ public sealed partial class BackupVm : PageVm
     {
         //  Carpeta de la nube → se apunta ahí;
         //  si además no está activo el cifrado, se ofrece activarlo.
-        _folderField.Value = Path.Combine(cloud.Path, "AG WELRAREN Backups" + (ViewModelBase.Ui.Services.GetRequiredService<GalreVik.Application.Abstractions.IAppPaths>().IsDemo ? " (Demo)" : ""));
+        string cloudFolder = Path.Combine(cloud.Path, "AG WELRAREN Backups" + (ViewModelBase.Ui.Services.GetRequiredService<GalreVik.Application.Abstractions.IAppPaths>().IsDemo ? " (Demo)" : ""));
+        _folderField.Value = cloudFolder;
         // Encryption is offered only when it is off. Declining still goes on to save.
         bool advice = !Encrypted;
         if (advice)
@@ -205,6 +206,7 @@ public sealed partial class BackupVm : PageVm
         if (advice)
         {
             await SetPassword();
+            _folderField.Value = cloudFolder;
         }
         await SaveSettings();
     }
