@@ -1283,8 +1283,15 @@ public sealed partial class PosVm : PageVm
         }
 
         // The receipt document is built before the preview dialog opens.
-        var document = await _print.BuildReceiptPreviewAsync(Order.Id);
-        await Ui.ShowAsync(new ReceiptPreviewDialogVm(document, Order.Id));
+        try
+        {
+            var document = await _print.BuildReceiptPreviewAsync(Order.Id);
+            await Ui.ShowAsync(new ReceiptPreviewDialogVm(document, Order.Id));
+        }
+        catch (Exception ex)
+        {
+            await Ui.ShowErrorAsync(ex);
+        }
     }
 
     [RelayCommand]
