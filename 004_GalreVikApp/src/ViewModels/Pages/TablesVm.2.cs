@@ -235,9 +235,9 @@ public sealed partial class TablesVm : PageVm
                 return t.Table;
             }).ToList();
             var ok = await RunAsync(() => _tables.SaveLayoutAsync(tables), "Tables.LayoutSaved");
-            // If the save fails, edit mode stays on; the map is reloaded either way.
+            // If the save fails, edit mode stays on and the map is not reloaded, keeping the moves.
             if (ok) EditMode = false;
-            await LoadAsync();
+            if (ok) await LoadAsync();
         }
         else EditMode = true;
     }
