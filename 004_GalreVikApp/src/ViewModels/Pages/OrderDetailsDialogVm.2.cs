@@ -192,8 +192,12 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
     private async Task Preview()
     {
         if (Order is null) return;
-        var doc = await Ui.Services.GetRequiredService<IPrintService>().BuildReceiptPreviewAsync(Order.Id);
-        await Ui.ShowAsync(new ReceiptPreviewDialogVm(doc, Order.Id));
+        try
+        {
+            var doc = await Ui.Services.GetRequiredService<IPrintService>().BuildReceiptPreviewAsync(Order.Id);
+            await Ui.ShowAsync(new ReceiptPreviewDialogVm(doc, Order.Id));
+        }
+        catch (Exception ex) { Error = Ui.ErrorText(ex); }
     }
 
     [RelayCommand]
