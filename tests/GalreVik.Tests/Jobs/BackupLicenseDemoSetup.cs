@@ -1,5 +1,5 @@
 /*
- * Test setup for the demo job (issue 16, J69): the demo-only build's container on a new demo root
+ * Test setup for the demo job: the demo-only build's container on a new demo root
  * (<dir>/root/Demo, as App.OnStartup makes it with Edition.DemoOnly), started as App.OnStartup and
  * ShellVm.StartAsync start it: settings loaded, the seed when users exist, this terminal, and on the
  * first start the demo restaurant (CreateDemoRestaurantAsync: setup, admin signed in, demo data,

@@ -1,7 +1,7 @@
 /*
- * Jobs J65–J69 of issue 16 through the services the program registers (TestHost; DemoHost for the
- * demo-only first start): back up now, automatic and encrypted backups and the backup folder (J65),
- * restore (J66), the trial (J67), key activation refused in this build (J68) and the demo data (J69),
+ * Jobs through the services the program registers (TestHost; DemoHost for the
+ * demo-only first start): back up now, automatic and encrypted backups and the backup folder,
+ * restore, the trial, key activation refused in this build and the demo data,
  * called as BackupVm, LicensePanelVm, ShellVm and DemoPanelVm call them.
  */
 using GalreVik.App.Infrastructure;
@@ -27,7 +27,7 @@ public sealed class BackupLicenseDemoTests
     const string BackupPassword = "Backup-pass1";
 
     [Fact]
-    public async Task J65_back_up_now_automatic_when_due_and_pruned_encrypted_and_into_the_folder_set()
+    public async Task Back_up_now_automatic_when_due_and_pruned_encrypted_and_into_the_folder_set()
     {
         await using var host = await TestHost.StartAsync();
         var (backup, settings) = (host.Get<IBackupService>(), host.Get<ISettingsService>());
@@ -73,7 +73,7 @@ public sealed class BackupLicenseDemoTests
     }
 
     [Fact]
-    public async Task J66_restore_takes_a_safety_backup_and_puts_back_the_backed_up_data_and_settings()
+    public async Task Restore_takes_a_safety_backup_and_puts_back_the_backed_up_data_and_settings()
     {
         await using var host = await TestHost.StartAsync();
         var (backup, settings, tables) = (host.Get<IBackupService>(), host.Get<ISettingsService>(), host.Get<ITableService>());
@@ -113,7 +113,7 @@ public sealed class BackupLicenseDemoTests
     }
 
     [Fact]
-    public async Task J67_a_fresh_install_sells_within_its_14_day_trial()
+    public async Task A_fresh_install_sells_within_its_14_day_trial()
     {
         if (OperatingSystem.IsWindows()) return;   // TestHost keeps the open gate there
         await using var host = await TestHost.StartAsync(hardLimitDays: TrialLicense.MaxDaysAfterBuild);
@@ -126,7 +126,7 @@ public sealed class BackupLicenseDemoTests
     }
 
     [Fact]
-    public async Task J67_a_trial_past_its_first_use_end_stops_selling_while_data_and_reports_stay_open()
+    public async Task A_trial_past_its_first_use_end_stops_selling_while_data_and_reports_stay_open()
     {
         if (OperatingSystem.IsWindows()) return;
         await using var first = await TestHost.StartAsync();
@@ -148,7 +148,7 @@ public sealed class BackupLicenseDemoTests
     }
 
     [Fact]
-    public async Task J67_a_clock_turned_back_behind_the_last_run_is_caught_and_stops_selling()
+    public async Task A_clock_turned_back_behind_the_last_run_is_caught_and_stops_selling()
     {
         if (OperatingSystem.IsWindows()) return;
         await using var first = await TestHost.StartAsync();
@@ -162,7 +162,7 @@ public sealed class BackupLicenseDemoTests
     }
 
     [Fact]
-    public async Task J68_this_build_refuses_every_pasted_key_and_keeps_the_trial()
+    public async Task This_build_refuses_every_pasted_key_and_keeps_the_trial()
     {
         if (OperatingSystem.IsWindows()) return;
         await using var host = await TestHost.StartAsync();
@@ -175,7 +175,7 @@ public sealed class BackupLicenseDemoTests
     }
 
     [Fact]
-    public async Task J69_the_demo_builds_first_start_creates_the_demo_restaurant_whose_accounts_sign_in_once()
+    public async Task The_demo_builds_first_start_creates_the_demo_restaurant_whose_accounts_sign_in_once()
     {
         await using var demo = await DemoHost.StartAsync();
         var profile = demo.Get<ISettingsService>().Current<RestaurantProfile>();
@@ -198,7 +198,7 @@ public sealed class BackupLicenseDemoTests
     }
 
     [Fact]
-    public async Task J69_demo_data_is_refused_outside_the_demo_root()
+    public async Task Demo_data_is_refused_outside_the_demo_root()
     {
         await using var host = await TestHost.StartAsync();
         Assert.False(host.Get<IDemoDataService>().IsAvailable);

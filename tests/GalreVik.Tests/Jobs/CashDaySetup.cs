@@ -1,5 +1,5 @@
 /*
- * Test setup for the cash shift, end-of-day and owner-report jobs (issue 14): the terminal's receipt
+ * Test setup for the cash shift, end-of-day and owner-report jobs: the terminal's receipt
  * printer switched to Simulation, a paid cash sale, a manager's PIN approval, and a tiny SMTP server
  * on the loopback that stands in for the owner's mail server.
  */

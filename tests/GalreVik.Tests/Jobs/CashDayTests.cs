@@ -1,5 +1,5 @@
 /*
- * Jobs J44–J48 (issue 14) through the services CashVm, CloseShiftDialogVm and the Settings ▸ Owner form
+ * Jobs through the services CashVm, CloseShiftDialogVm and the Settings ▸ Owner form
  * call: a shift opened with its float, cash in/out with approval and the drawer, the X and Z shift reports
  * on the Simulation printer, the shift closed on a count with its variance, the business day closed and
  * reopened, and the owner report e-mailed to a loopback SMTP stub and linked for WhatsApp.
@@ -21,7 +21,7 @@ namespace GalreVik.Tests.Jobs;
 
 public sealed class CashDayTests
 {
-    [Fact] // J44
+    [Fact]
     public async Task Shift_opens_with_its_float_once_per_terminal()
     {
         await using var host = await TestHost.StartAsync();
@@ -35,7 +35,7 @@ public sealed class CashDayTests
         await host.Refused("Err.Shift.AlreadyOpen", () => shifts.OpenAsync(5, null));
     }
 
-    [Fact] // J45
+    [Fact]
     public async Task Cashier_takes_cash_out_with_a_managers_approval_and_the_drawer_opens()
     {
         await using var host = await TestHost.StartAsync();
@@ -60,7 +60,7 @@ public sealed class CashDayTests
         Assert.Equal(15m, (await shifts.GetSummaryAsync(shift.Id)).ExpectedCash);
     }
 
-    [Fact] // J46
+    [Fact]
     public async Task X_report_of_the_open_shift_and_Z_report_of_the_closed_one_print_the_expected_cash()
     {
         await using var host = await TestHost.StartAsync();
@@ -82,7 +82,7 @@ public sealed class CashDayTests
         Assert.Matches(@"Counted cash\s.*22\.600", z);
     }
 
-    [Fact] // J47
+    [Fact]
     public async Task Shift_closes_on_a_denomination_count_with_no_variance()
     {
         await using var host = await TestHost.StartAsync();
@@ -104,7 +104,7 @@ public sealed class CashDayTests
         await host.Refused("Err.Shift.NotOpen", () => shifts.CloseAsync(new CloseShiftRequest(0)));
     }
 
-    [Theory] // J47: expected 20.000, threshold 1.000 — a variance at the threshold passes, above it asks a manager
+    [Theory] // Expected 20.000, threshold 1.000 — a variance at the threshold passes, above it asks a manager
     [InlineData("19.000", false)]
     [InlineData("18.999", true)]
     public async Task A_variance_above_the_threshold_needs_a_managers_approval(string counted, bool asks)
@@ -128,7 +128,7 @@ public sealed class CashDayTests
         Assert.Equal(asks ? boss.Id : null, closed.VarianceApprovedBy);
     }
 
-    [Fact] // J48
+    [Fact]
     public async Task Day_closes_only_without_open_shifts_or_orders_and_reopens()
     {
         await using var host = await TestHost.StartAsync();
@@ -163,7 +163,7 @@ public sealed class CashDayTests
         Assert.Equal("SH-000002", (await shifts.OpenAsync(0, null)).Number);
     }
 
-    [Fact] // J48: the owner report, e-mailed through SMTP (password kept protected) and linked for WhatsApp
+    [Fact] // The owner report, e-mailed through SMTP (password kept protected) and linked for WhatsApp
     public async Task Owner_report_is_emailed_and_linked_for_WhatsApp()
     {
         await using var host = await TestHost.StartAsync();

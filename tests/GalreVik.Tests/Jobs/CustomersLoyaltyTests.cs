@@ -1,5 +1,5 @@
 /*
- * Jobs J41–J42 (issue 13): customers with addresses and history, as CustomerEditorVm and
+ * Jobs: customers with addresses and history, as CustomerEditorVm and
  * CustomerHistoryDialogVm call ICustomerService, and the loyalty rules: settings, manual
  * adjustment and the minimum/maximum of a redemption as PaymentService enforces them.
  */
@@ -31,7 +31,7 @@ public sealed class CustomersLoyaltyTests
         return await host.Get<ICustomerService>().AdjustPointsAsync(customer.Id, points, "welcome");
     }
 
-    [Fact] // J41
+    [Fact]
     public async Task Customer_is_saved_with_addresses_and_its_history_lists_its_orders()
     {
         await using var host = await TestHost.StartAsync();
@@ -53,7 +53,7 @@ public sealed class CustomersLoyaltyTests
         Assert.Equal(order.Id, (await svc.GetOrdersAsync(customer.Id)).Single().Id);
     }
 
-    [Theory] // J41 mistakes: a phone held by another customer, too short a phone, no name
+    [Theory] // Mistakes: a phone held by another customer, too short a phone, no name
     [InlineData("Other", "9900-1122", "Err.Customer.DuplicatePhone")]
     [InlineData("Other", "12345", "Err.Customer.Phone")]
     [InlineData(" ", "55667788", "Err.Required")]
@@ -66,7 +66,7 @@ public sealed class CustomersLoyaltyTests
         Assert.Equal(code, e.Code);
     }
 
-    [Fact] // J42: settings and manual adjustment
+    [Fact] // Settings and manual adjustment
     public async Task Points_are_adjusted_with_a_reason_and_recorded_in_the_ledger()
     {
         await using var host = await TestHost.StartAsync();
@@ -86,7 +86,7 @@ public sealed class CustomersLoyaltyTests
         Assert.Equal("Err.Reason.Required", (await Assert.ThrowsAsync<BusinessException>(() => Adjust(5, " "))).Code);
     }
 
-    [Fact] // J42: earning on a paid sale
+    [Fact] // Earning on a paid sale
     public async Task Paid_sale_earns_points_for_its_customer()
     {
         await using var host = await TestHost.StartAsync();
@@ -97,7 +97,7 @@ public sealed class CustomersLoyaltyTests
         Assert.Equal(6, (await host.Get<ICustomerService>().SearchAsync()).Single().LoyaltyPoints);
     }
 
-    [Theory] // J42: redemption below the minimum, above the maximum share of the bill alone or with an earlier one
+    [Theory] // Redemption below the minimum, above the maximum share of the bill alone or with an earlier one
     [InlineData(0, 99, "Err.Loyalty.Minimum")]
     [InlineData(0, 600, "Err.Loyalty.MaxPercent")]
     [InlineData(300, 300, "Err.Loyalty.MaxPercent")]
@@ -112,7 +112,7 @@ public sealed class CustomersLoyaltyTests
         Assert.Equal(code, e.Code);
     }
 
-    [Fact] // J42, application-gaps §5.2: points are earned only on the part not paid with points
+    [Fact] // Points are earned only on the part not paid with points
     public async Task Sale_paid_partly_with_points_earns_on_the_rest_only()
     {
         await using var host = await TestHost.StartAsync();

@@ -1,5 +1,5 @@
 /*
- * Jobs J49, J07 and J64 (issue 15): the dashboard as DashboardVm loads it, the command-palette
+ * Jobs: the dashboard as DashboardVm loads it, the command-palette
  * search as ShellVm runs it, and the audit trail as AuditVm filters and verifies it.
  */
 using System.Text.Json.Nodes;
@@ -29,7 +29,7 @@ namespace GalreVik.Tests.Jobs;
 
 public sealed class DashboardSearchAuditTests
 {
-    [Fact] // J49
+    [Fact]
     public async Task Dashboard_shows_today_against_yesterday_and_only_live_kitchen_load()
     {
         await using var host = await TestHost.StartAsync();
@@ -74,10 +74,10 @@ public sealed class DashboardSearchAuditTests
         Assert.Equal(12.5m, d.ExpectedCash);
 
         await host.SignInWithAsync(Permissions.ReportsView);
-        Assert.Equal("Err.Permission", await Issue15Setup.RefusalAsync(() => host.Get<IDashboardService>().GetAsync()));
+        Assert.Equal("Err.Permission", await ReportsSetup.RefusalAsync(() => host.Get<IDashboardService>().GetAsync()));
     }
 
-    [Fact] // J07
+    [Fact]
     public async Task Search_finds_each_kind_under_its_view_permission()
     {
         await using var host = await TestHost.StartAsync();
@@ -87,7 +87,7 @@ public sealed class DashboardSearchAuditTests
         var supplier = await host.Get<IPurchasingService>().SaveSupplierAsync(new Supplier { NameEn = "Cola Co" });
         var invoice = await host.Get<IPurchasingService>().CreateInvoiceAsync(new InvoiceRequest
         {
-            SupplierId = supplier.Id, Date = DateOnly.FromDateTime(DateTime.Today), SupplierInvoiceNumber = "COLA-7", Lines = [Issue13Setup.Line(syrup, 1, 2)],
+            SupplierId = supplier.Id, Date = DateOnly.FromDateTime(DateTime.Today), SupplierInvoiceNumber = "COLA-7", Lines = [BackOfficeSetup.Line(syrup, 1, 2)],
         });
         await host.Get<IShiftService>().OpenAsync(0, null);
         var order = await host.SettleAsync(await host.RingUpAsync(cola, 2, fan.Id));
@@ -106,13 +106,13 @@ public sealed class DashboardSearchAuditTests
         Assert.Equal([SearchKind.InventoryItem], (await search.SearchAsync("cola", false)).Select(h => h.Kind));
     }
 
-    [Fact] // J64
+    [Fact]
     public async Task Audit_trail_filters_and_its_chain_reports_a_hand_edited_row()
     {
         var host = await TestHost.StartAsync();
         try
         {
-            await Issue15Setup.RefusalAsync(() => host.SignInAsync("ghost", "nothing1"));
+            await ReportsSetup.RefusalAsync(() => host.SignInAsync("ghost", "nothing1"));
             await host.Get<IShiftService>().OpenAsync(3, "float");
             var audit = host.Get<IAuditService>();
             var today = DateTime.Today;
@@ -136,7 +136,7 @@ public sealed class DashboardSearchAuditTests
             Assert.Equal((false, failed.Sequence), (broken.IsValid, broken.FirstBrokenSequence));
 
             await host.SignInWithAsync(Permissions.ReportsView);
-            Assert.Equal("Err.Permission", await Issue15Setup.RefusalAsync(() => host.Get<IAuditService>().VerifyAsync()));
+            Assert.Equal("Err.Permission", await ReportsSetup.RefusalAsync(() => host.Get<IAuditService>().VerifyAsync()));
         }
         finally { await host.DisposeAsync(); }
     }

@@ -1,5 +1,5 @@
 /*
- * Jobs J25–J26 (issue 11) through the services DeliveryVm and DriversDialogVm call: a delivery
+ * Jobs through the services DeliveryVm and DriversDialogVm call: a delivery
  * order on the board, a driver assigned, dispatched with the amount to collect fixed, delivered
  * only once paid; drivers added, edited and deactivated.
  */
@@ -23,7 +23,7 @@ public sealed class DeliveryJobTests
     }
 
     [Fact]
-    public async Task J25_a_delivery_is_assigned_dispatched_with_its_balance_to_collect_and_delivered_once_paid()
+    public async Task A_delivery_is_assigned_dispatched_with_its_balance_to_collect_and_delivered_once_paid()
     {
         await using var f = await Floor.StartAsync();
         var delivery = f.Get<IDeliveryService>();
@@ -77,7 +77,7 @@ public sealed class DeliveryJobTests
     }
 
     [Fact]
-    public async Task J26_a_driver_is_added_edited_and_once_deactivated_is_no_longer_offered_nor_assignable()
+    public async Task A_driver_is_added_edited_and_once_deactivated_is_no_longer_offered_nor_assignable()
     {
         await using var f = await Floor.StartAsync();
         var delivery = f.Get<IDeliveryService>();

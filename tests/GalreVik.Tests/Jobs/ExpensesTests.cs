@@ -1,5 +1,5 @@
 /*
- * Job J43 (issue 13): expenses recorded and cancelled through IExpenseService as ExpensesVm calls
+ * Job: expenses recorded and cancelled through IExpenseService as ExpensesVm calls
  * it — category, copied attachment, payment from the drawer only with enough expected cash.
  */
 using GalreVik.Application.Cash;
@@ -17,7 +17,7 @@ public sealed class ExpensesTests
         Description = "Cleaning", PaidFromDrawer = fromDrawer,
     };
 
-    [Fact] // J43
+    [Fact]
     public async Task Expense_from_the_drawer_is_recorded_with_its_attachment_and_cancelled()
     {
         await using var host = await TestHost.StartAsync();
@@ -44,7 +44,7 @@ public sealed class ExpensesTests
         Assert.Equal("Err.Expense.Cancelled", (await Assert.ThrowsAsync<BusinessException>(() => svc.CancelAsync(expense.Id, "again"))).Code);
     }
 
-    [Theory] // J43 mistakes: no category, drawer without a shift, a file type not accepted
+    [Theory] // Mistakes: no category, drawer without a shift, a file type not accepted
     [InlineData("", false, null, "Err.Required")]
     [InlineData("other", true, null, "Err.Shift.NotOpen")]
     [InlineData("other", false, ".txt", "Err.Attachment.Type")]

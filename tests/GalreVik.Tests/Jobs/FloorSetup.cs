@@ -1,5 +1,5 @@
 /*
- * Test setup for the floor, kitchen and delivery jobs (issue 11): a started host with an open
+ * Test setup for the floor, kitchen and delivery jobs: a started host with an open
  * shift, a "Grill" station, a category and an item routed to it, tables on the seeded area,
  * orders with that item, and payment in full as the POS takes it (checkout, cash).
  */

@@ -1,8 +1,8 @@
 /*
- * Jobs of issue 16 through the services the program registers (TestHost), called as the Hardware,
- * POS/Cash and Settings pages call them: this terminal and its devices (J55), device tests and
- * status (J56), the no-sale drawer opening (J57), and the settings sections with their checked
- * save (J59–J63).
+ * Jobs through the services the program registers (TestHost), called as the Hardware,
+ * POS/Cash and Settings pages call them: this terminal and its devices, device tests and
+ * status, the no-sale drawer opening, and the settings sections with their checked
+ * save.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -28,7 +28,7 @@ namespace GalreVik.Tests.Jobs;
 public sealed class HardwareSettingsJobTests
 {
     [Fact]
-    public async Task J55_the_first_start_makes_this_terminal_and_the_page_edits_its_printers_drawer_and_readers()
+    public async Task The_first_start_makes_this_terminal_and_the_page_edits_its_printers_drawer_and_readers()
     {
         await using var first = await TestHost.StartAsync();
         var config = first.Get<IHardwareConfigService>();
@@ -68,11 +68,11 @@ public sealed class HardwareSettingsJobTests
         Assert.Equal("62812345", scanned);
     }
 
-    [Theory] // J55: a printer the page would save wrongly
+    [Theory] // A printer the page would save wrongly
     [InlineData(PrinterConnection.NetworkEscPos, 80, "Err.Printer.Network")]
     [InlineData(PrinterConnection.WindowsDriver, 80, "Err.Printer.WindowsName")]
     [InlineData(PrinterConnection.Simulation, 300, "Err.Printer.Width")]
-    public async Task J55_a_printer_without_its_address_or_with_a_wrong_width_is_refused(PrinterConnection connection, int width, string code)
+    public async Task A_printer_without_its_address_or_with_a_wrong_width_is_refused(PrinterConnection connection, int width, string code)
     {
         await using var host = await TestHost.StartAsync();
         await host.Refused(code, () => host.Get<IHardwareConfigService>().SavePrinterAsync(
@@ -80,7 +80,7 @@ public sealed class HardwareSettingsJobTests
     }
 
     [Fact]
-    public async Task J56_test_pages_a_drawer_test_and_the_status_of_each_device()
+    public async Task Test_pages_a_drawer_test_and_the_status_of_each_device()
     {
         await using var host = await TestHost.StartAsync();
         var config = host.Get<IHardwareConfigService>();
@@ -122,7 +122,7 @@ public sealed class HardwareSettingsJobTests
     }
 
     [Fact]
-    public async Task J57_a_no_sale_opening_is_approved_recorded_on_the_shift_and_audited_though_the_drawer_fails()
+    public async Task A_no_sale_opening_is_approved_recorded_on_the_shift_and_audited_though_the_drawer_fails()
     {
         await using var host = await TestHost.StartAsync();
         var boss = await host.AddUserAsync("boss", "Manager123", SystemRoles.Manager, "1357");
@@ -149,7 +149,7 @@ public sealed class HardwareSettingsJobTests
     }
 
     [Fact]
-    public async Task J59_the_restaurant_profile_and_logo_head_the_receipt()
+    public async Task The_restaurant_profile_and_logo_head_the_receipt()
     {
         await using var host = await TestHost.StartAsync();
         var settings = host.Get<ISettingsService>();
@@ -172,7 +172,7 @@ public sealed class HardwareSettingsJobTests
     }
 
     [Fact]
-    public async Task J60_a_disabled_order_type_and_the_open_shift_rule_decide_new_orders()
+    public async Task A_disabled_order_type_and_the_open_shift_rule_decide_new_orders()
     {
         await using var host = await TestHost.StartAsync();
         var settings = host.Get<ISettingsService>();
@@ -190,7 +190,7 @@ public sealed class HardwareSettingsJobTests
     }
 
     [Fact]
-    public async Task J61_numbering_cash_rounding_and_the_receipt_footer_reach_the_next_order()
+    public async Task Numbering_cash_rounding_and_the_receipt_footer_reach_the_next_order()
     {
         await using var host = await TestHost.StartAsync();
         var settings = host.Get<ISettingsService>();
@@ -213,7 +213,7 @@ public sealed class HardwareSettingsJobTests
     }
 
     [Fact]
-    public async Task J62_a_new_payment_method_asks_for_its_reference_and_a_new_void_reason_is_offered()
+    public async Task A_new_payment_method_asks_for_its_reference_and_a_new_void_reason_is_offered()
     {
         await using var host = await TestHost.StartAsync();
         var settings = host.Get<ISettingsService>();
@@ -235,7 +235,7 @@ public sealed class HardwareSettingsJobTests
     }
 
     [Fact]
-    public async Task J63_pin_sign_in_turned_off_a_longer_password_and_a_lockout_after_one_failure()
+    public async Task Pin_sign_in_turned_off_a_longer_password_and_a_lockout_after_one_failure()
     {
         await using var host = await TestHost.StartAsync();
         var settings = host.Get<ISettingsService>();
@@ -250,7 +250,7 @@ public sealed class HardwareSettingsJobTests
         await host.Refused("Err.Login.Locked", () => auth.LoginAsync("sara", "wrong1"));
     }
 
-    [Theory] // J59–J63: each section refuses a value its page does not allow, naming the field
+    [Theory] // Each section refuses a value its page does not allow, naming the field
     [InlineData("EnabledOrderTypes", "Err.Required")]
     [InlineData("KitchenWarnMinutes", "Err.Settings.Range")]
     [InlineData("Copies", "Err.Settings.Range")]

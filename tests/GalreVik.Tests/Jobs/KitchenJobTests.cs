@@ -1,5 +1,5 @@
 /*
- * Job J24 (issue 11) through the services KitchenVm calls: tickets by station, the steps forward
+ * Job through the services KitchenVm calls: tickets by station, the steps forward
  * and Undo one step back with the order's kitchen state following, the POS told when the order is
  * ready, and a reprint carrying the REPRINT banner.
  */
@@ -26,7 +26,7 @@ public sealed class KitchenJobTests
     }
 
     [Fact]
-    public async Task J24_a_cook_takes_a_grill_ticket_from_accept_to_complete_the_order_follows_and_the_POS_hears_it_is_ready()
+    public async Task A_cook_takes_a_grill_ticket_from_accept_to_complete_the_order_follows_and_the_POS_hears_it_is_ready()
     {
         await using var f = await Floor.StartAsync();
         var (order, _) = await SentAsync(f);

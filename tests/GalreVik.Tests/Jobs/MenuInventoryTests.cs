@@ -1,5 +1,5 @@
 /*
- * Jobs J27–J35 (issue 12): the menu (items, categories and stations, modifier groups, the QR
+ * Jobs: the menu (items, categories and stations, modifier groups, the QR
  * menu), recipes and food cost, stock items and units, counts and moves, waste, alerts and the
  * movement ledger — each run through the services the pages and dialogs call.
  */
@@ -56,9 +56,9 @@ public sealed class MenuInventoryTests
         return paid.Order;
     }
 
-    // J27: MenuItemEditorVm.Save → ImportImageAsync + SaveItemAsync; MenuItemsVm "Menu.ToggleStock" → SetOutOfStockAsync; PosVm → AddItemAsync.
+    // MenuItemEditorVm.Save → ImportImageAsync + SaveItemAsync; MenuItemsVm "Menu.ToggleStock" → SetOutOfStockAsync; PosVm → AddItemAsync.
     [Fact]
-    public async Task J27_MenuItem_SavedWithVariantsImageTaxAndStation_SellsThenOutOfStockIsRefused()
+    public async Task MenuItem_SavedWithVariantsImageTaxAndStation_SellsThenOutOfStockIsRefused()
     {
         await using var h = await TestHost.StartAsync();
         var menu = h.Get<IMenuService>();
@@ -98,7 +98,7 @@ public sealed class MenuInventoryTests
     }
 
     [Fact]
-    public async Task J27_MenuItem_Mistakes_AreRefused()
+    public async Task MenuItem_Mistakes_AreRefused()
     {
         await using var h = await TestHost.StartAsync();
         var menu = h.Get<IMenuService>();
@@ -122,9 +122,9 @@ public sealed class MenuInventoryTests
         Assert.Equal("Err.Concurrency", await Refused(() => menu.SaveItemAsync(second)));
     }
 
-    // J28: StationsVm / CategoriesVm → SaveStationAsync / SaveCategoryAsync; the next sale's ticket goes to the category's station.
+    // StationsVm / CategoriesVm → SaveStationAsync / SaveCategoryAsync; the next sale's ticket goes to the category's station.
     [Fact]
-    public async Task J28_CategoryStation_RoutesTheTicketToThatStation()
+    public async Task CategoryStation_RoutesTheTicketToThatStation()
     {
         await using var h = await TestHost.StartAsync();
         var menu = h.Get<IMenuService>();
@@ -140,9 +140,9 @@ public sealed class MenuInventoryTests
         Assert.Equal("Err.Menu.DuplicateCategory", await Refused(() => Category(h, " drinks ")));
     }
 
-    // J29: ModifierGroupEditorVm (IngredientsDialogVm for an option) → SaveModifierGroupAsync; the option's ingredient leaves stock when sold.
+    // ModifierGroupEditorVm (IngredientsDialogVm for an option) → SaveModifierGroupAsync; the option's ingredient leaves stock when sold.
     [Fact]
-    public async Task J29_ModifierOption_WithIngredient_IsOfferedAndDrawsItsStock()
+    public async Task ModifierOption_WithIngredient_IsOfferedAndDrawsItsStock()
     {
         await using var h = await TestHost.StartAsync();
         var menu = h.Get<IMenuService>();
@@ -165,7 +165,7 @@ public sealed class MenuInventoryTests
     [Theory]
     [InlineData(false, 0, "Err.Modifier.NoOptions")]
     [InlineData(true, 2, "Err.Modifier.MinMax")]
-    public async Task J29_ModifierGroup_ThatCannotBeSatisfied_IsRefused(bool withOption, int min, string code)
+    public async Task ModifierGroup_ThatCannotBeSatisfied_IsRefused(bool withOption, int min, string code)
     {
         await using var h = await TestHost.StartAsync();
         var group = new ModifierGroup
@@ -173,9 +173,9 @@ public sealed class MenuInventoryTests
         Assert.Equal(code, await Refused(() => h.Get<IMenuService>().SaveModifierGroupAsync(group)));
     }
 
-    // J30: QrMenuDialogVm.Generate → SaveCheckedAsync(QrMenuSettings) → IQrMenuService.ExportAsync(folder).
+    // QrMenuDialogVm.Generate → SaveCheckedAsync(QrMenuSettings) → IQrMenuService.ExportAsync(folder).
     [Fact]
-    public async Task J30_QrMenuExport_WritesMenuCardsAndQr_WithoutOutOfStockItems()
+    public async Task QrMenuExport_WritesMenuCardsAndQr_WithoutOutOfStockItems()
     {
         await using var h = await TestHost.StartAsync();
         var settings = h.Get<ISettingsService>();
@@ -211,9 +211,9 @@ public sealed class MenuInventoryTests
         Assert.Equal("Err.Qr.Url", await Refused(() => h.Get<IQrMenuService>().ExportAsync(folder)));
     }
 
-    // J31: RecipesVm → GetItemsAsync, GetRecipesAsync, EditIngredients → SaveRecipeAsync, CostAsync (cost, food cost % of the target price).
+    // RecipesVm → GetItemsAsync, GetRecipesAsync, EditIngredients → SaveRecipeAsync, CostAsync (cost, food cost % of the target price).
     [Fact]
-    public async Task J31_Recipe_PerVariant_IsCostedFromAverageCostsAndDrawsStockWhenSold()
+    public async Task Recipe_PerVariant_IsCostedFromAverageCostsAndDrawsStockWhenSold()
     {
         await using var h = await TestHost.StartAsync();
         var recipes = h.Get<IRecipeService>();
@@ -245,7 +245,7 @@ public sealed class MenuInventoryTests
     }
 
     [Fact]
-    public async Task J31_Recipe_Mistakes_AreRefused()
+    public async Task Recipe_Mistakes_AreRefused()
     {
         await using var h = await TestHost.StartAsync();
         var recipes = h.Get<IRecipeService>();
@@ -262,9 +262,9 @@ public sealed class MenuInventoryTests
         Assert.Equal("PCS", Assert.Single(await recipes.GetRecipesAsync(fries.Id)).Ingredients[0].UnitCode);
     }
 
-    // J32: UnitsVm → SaveUnitAsync; InventoryItemsVm "Inv.AddItem" → SaveItemAsync(item, openingQty).
+    // UnitsVm → SaveUnitAsync; InventoryItemsVm "Inv.AddItem" → SaveItemAsync(item, openingQty).
     [Fact]
-    public async Task J32_StockItem_WithOpeningStockAndPackUnit_IsSavedAndValued()
+    public async Task StockItem_WithOpeningStockAndPackUnit_IsSavedAndValued()
     {
         await using var h = await TestHost.StartAsync();
         var inventory = h.Get<IInventoryService>();
@@ -286,7 +286,7 @@ public sealed class MenuInventoryTests
     }
 
     [Fact]
-    public async Task J32_StockItemAndUnit_Mistakes_AreRefused()
+    public async Task StockItemAndUnit_Mistakes_AreRefused()
     {
         await using var h = await TestHost.StartAsync();
         var inventory = h.Get<IInventoryService>();
@@ -304,9 +304,9 @@ public sealed class MenuInventoryTests
         Assert.Equal((UnitDimension.Mass, "Kilo"), (await inventory.GetUnitsAsync()).Single(u => u.Code == "KG") is var u ? (u.Dimension, u.NameEn) : default);
     }
 
-    // J33: StockCountDialogVm → AdjustAsync; StockMoveDialogVm → ManualEntryAsync / TransferAsync.
+    // StockCountDialogVm → AdjustAsync; StockMoveDialogVm → ManualEntryAsync / TransferAsync.
     [Fact]
-    public async Task J33_CountManualEntryAndTransfer_PostNumberedAdjustments()
+    public async Task CountManualEntryAndTransfer_PostNumberedAdjustments()
     {
         await using var h = await TestHost.StartAsync();
         var inventory = h.Get<IInventoryService>();
@@ -329,9 +329,9 @@ public sealed class MenuInventoryTests
         Assert.Equal("Err.Lines.Empty", await Refused(() => inventory.ManualEntryAsync([], "x")));
     }
 
-    // J34: WasteDialogVm.Save → RecordWasteAsync (ingredient in a unit of its own, or a menu item through its recipe); WasteVm → GetWasteAsync.
+    // WasteDialogVm.Save → RecordWasteAsync (ingredient in a unit of its own, or a menu item through its recipe); WasteVm → GetWasteAsync.
     [Fact]
-    public async Task J34_Waste_OfAnIngredientAndOfAMenuItem_LeavesStockAtEstimatedCost()
+    public async Task Waste_OfAnIngredientAndOfAMenuItem_LeavesStockAtEstimatedCost()
     {
         await using var h = await TestHost.StartAsync();
         var inventory = h.Get<IInventoryService>();
@@ -354,9 +354,9 @@ public sealed class MenuInventoryTests
         Assert.Equal("Err.Reason.Required", await Refused(() => inventory.RecordWasteAsync(new WasteRequest { ItemId = tomato.Id, Quantity = 1 })));
     }
 
-    // J34 (application-gaps §5.4): a sent line voided as waste is recorded against its menu item.
+    // A sent line voided as waste is recorded against its menu item.
     [Fact]
-    public async Task J34_VoidedSentLine_IsWastedAsAMenuItem()
+    public async Task VoidedSentLine_IsWastedAsAMenuItem()
     {
         await using var h = await TestHost.StartAsync();
         var potato = await Stock(h, "ING-POT", "KG", 10, 0.2m);
@@ -373,9 +373,9 @@ public sealed class MenuInventoryTests
         Assert.Equal((WasteSource.MenuItem, fries.Id, 0.03m), (waste.Source, waste.SourceItemId, waste.EstimatedCost));
     }
 
-    // J35: StockAlertsVm → GetAlertsAsync; MovementsVm / MovementsDialogVm → GetMovementsAsync.
+    // StockAlertsVm → GetAlertsAsync; MovementsVm / MovementsDialogVm → GetMovementsAsync.
     [Fact]
-    public async Task J35_Alerts_ShowLowOutAndExpiring_AndTheLedgerShowsASaleWithItsBalance()
+    public async Task Alerts_ShowLowOutAndExpiring_AndTheLedgerShowsASaleWithItsBalance()
     {
         await using var h = await TestHost.StartAsync();
         var inventory = h.Get<IInventoryService>();

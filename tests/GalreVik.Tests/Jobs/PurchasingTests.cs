@@ -1,5 +1,5 @@
 /*
- * Jobs J36–J40 (issue 13): purchase orders, receiving, supplier invoices and payments, supplier
+ * Jobs: purchase orders, receiving, supplier invoices and payments, supplier
  * returns and the supplier statement, run through IPurchasingService as the purchasing pages call it.
  */
 using GalreVik.Application.Cash;
@@ -22,7 +22,7 @@ public sealed class PurchasingTests
         var beef = await host.StockItemAsync("Beef");
         var order = await svc.SaveOrderAsync(new PurchaseOrder
         {
-            SupplierId = supplier.Id, Date = DateOnly.FromDateTime(DateTime.Today), Lines = [Issue13Setup.Line(beef, 10, 2.8m)],
+            SupplierId = supplier.Id, Date = DateOnly.FromDateTime(DateTime.Today), Lines = [BackOfficeSetup.Line(beef, 10, 2.8m)],
         });
         return (svc, beef, order);
     }
@@ -41,7 +41,7 @@ public sealed class PurchasingTests
 
     static async Task<BusinessException> Refused(Func<Task> act) => await Assert.ThrowsAsync<BusinessException>(act);
 
-    [Fact] // J36
+    [Fact]
     public async Task Order_is_drafted_then_marked_ordered_and_no_longer_editable()
     {
         await using var host = await TestHost.StartAsync();
@@ -65,16 +65,16 @@ public sealed class PurchasingTests
         Assert.Equal("Err.Purchase.Status", (await Refused(() => svc.SetOrderStatusAsync(order.Id, status))).Code);
     }
 
-    [Fact] // J36 mistake: no supplier chosen
+    [Fact] // Mistake: no supplier chosen
     public async Task Order_without_supplier_is_refused()
     {
         await using var host = await TestHost.StartAsync();
         var beef = await host.StockItemAsync("Beef");
-        var e = await Refused(() => host.Get<IPurchasingService>().SaveOrderAsync(new PurchaseOrder { Lines = [Issue13Setup.Line(beef, 1, 1)] }));
+        var e = await Refused(() => host.Get<IPurchasingService>().SaveOrderAsync(new PurchaseOrder { Lines = [BackOfficeSetup.Line(beef, 1, 1)] }));
         Assert.Equal("Err.Supplier.Required", e.Code);
     }
 
-    [Fact] // J37
+    [Fact]
     public async Task Receiving_part_of_an_order_brings_stock_in_and_leaves_it_partial_until_closed()
     {
         await using var host = await TestHost.StartAsync();
@@ -92,7 +92,7 @@ public sealed class PurchasingTests
         Assert.Equal(PurchaseOrderStatus.Received, (await svc.SetOrderStatusAsync(order.Id, PurchaseOrderStatus.Received)).Status);
     }
 
-    [Fact] // J37: the rest of the order closes it
+    [Fact] // The rest of the order closes it
     public async Task Receiving_the_rest_marks_the_order_received()
     {
         await using var host = await TestHost.StartAsync();
@@ -102,7 +102,7 @@ public sealed class PurchasingTests
         Assert.Equal(PurchaseOrderStatus.Received, (await svc.GetOrdersAsync()).Single().Status);
     }
 
-    [Fact] // J37 direct: average cost and an expiry lot
+    [Fact] // Average cost and an expiry lot
     public async Task Direct_receipt_updates_average_cost_and_opens_a_lot_with_expiry()
     {
         await using var host = await TestHost.StartAsync();
@@ -126,7 +126,7 @@ public sealed class PurchasingTests
         Assert.All(lots, l => Assert.Equal((expiry, "B1"), (l.ExpiryDate, l.BatchNo)));
     }
 
-    [Fact] // J38
+    [Fact]
     public async Task Invoice_from_receipt_is_paid_in_part_then_from_the_drawer()
     {
         await using var host = await TestHost.StartAsync();
@@ -155,7 +155,7 @@ public sealed class PurchasingTests
         Assert.Equal("Err.Payment.Exceeds", (await Refused(() => svc.AddPaymentAsync(invoice.Id, 1, "Cash", null, false))).Code);
     }
 
-    [Fact] // J38: cancel, and the refusals it rests on
+    [Fact] // Cancel, and the refusals it rests on
     public async Task Invoice_cancel_releases_its_receipts_but_not_when_paid_or_direct()
     {
         await using var host = await TestHost.StartAsync();
@@ -175,7 +175,7 @@ public sealed class PurchasingTests
 
         var direct = await svc.CreateInvoiceAsync(new InvoiceRequest
         {
-            SupplierId = order.SupplierId, SupplierInvoiceNumber = "S-3", Lines = [Issue13Setup.Line(beef, 2, 3)], Discount = 1, Tax = 0.5m,
+            SupplierId = order.SupplierId, SupplierInvoiceNumber = "S-3", Lines = [BackOfficeSetup.Line(beef, 2, 3)], Discount = 1, Tax = 0.5m,
         });
         Assert.Equal((6m, 5.5m, true), (direct.Subtotal, direct.Total, direct.ReceivedStock));
         Assert.Equal(8m, (await host.Get<IDataStore>().GetRequiredAsync<InventoryItem>(beef.Id)).Quantity);
@@ -183,7 +183,7 @@ public sealed class PurchasingTests
         Assert.Equal("Err.Required", (await Refused(() => svc.CreateInvoiceAsync(new InvoiceRequest { SupplierId = order.SupplierId }))).Code);
     }
 
-    [Fact] // J39 and J40
+    [Fact]
     public async Task Return_takes_stock_out_and_the_statement_nets_invoices_payments_and_returns()
     {
         await using var host = await TestHost.StartAsync();
@@ -192,7 +192,7 @@ public sealed class PurchasingTests
         var invoice = await svc.CreateInvoiceAsync(new InvoiceRequest { SupplierId = order.SupplierId, SupplierInvoiceNumber = "S-1", GoodsReceiptIds = [receipt.Id] });
         await svc.AddPaymentAsync(invoice.Id, 10, "Bank transfer", null, false);
 
-        var ret = await svc.CreateReturnAsync(order.SupplierId, invoice.Id, [Issue13Setup.Line(beef, 1, 2.8m)], "spoiled");
+        var ret = await svc.CreateReturnAsync(order.SupplierId, invoice.Id, [BackOfficeSetup.Line(beef, 1, 2.8m)], "spoiled");
         Assert.Equal((2.800m, invoice.Number), (ret.Total, ret.PurchaseInvoiceNumber));
         Assert.Equal(5m, (await host.Get<IDataStore>().GetRequiredAsync<InventoryItem>(beef.Id)).Quantity);
 
@@ -201,14 +201,14 @@ public sealed class PurchasingTests
         Assert.Equal((1, 1, 1, 1), (s.Orders.Count, s.Receipts.Count, s.Invoices.Count, s.ReturnsList.Count));
 
         Assert.Equal("Err.Purchase.ReturnExceeds",
-            (await Refused(() => svc.CreateReturnAsync(order.SupplierId, invoice.Id, [Issue13Setup.Line(beef, 6, 2.8m)], "x"))).Code);
+            (await Refused(() => svc.CreateReturnAsync(order.SupplierId, invoice.Id, [BackOfficeSetup.Line(beef, 6, 2.8m)], "x"))).Code);
         Assert.Equal("Err.Stock.Insufficient",
-            (await Refused(() => svc.CreateReturnAsync(order.SupplierId, null, [Issue13Setup.Line(beef, 6, 1)], "x"))).Code);
+            (await Refused(() => svc.CreateReturnAsync(order.SupplierId, null, [BackOfficeSetup.Line(beef, 6, 1)], "x"))).Code);
         Assert.Equal("Err.Reason.Required",
-            (await Refused(() => svc.CreateReturnAsync(order.SupplierId, null, [Issue13Setup.Line(beef, 1, 1)], ""))).Code);
+            (await Refused(() => svc.CreateReturnAsync(order.SupplierId, null, [BackOfficeSetup.Line(beef, 1, 1)], ""))).Code);
     }
 
-    [Fact] // J40
+    [Fact]
     public async Task Supplier_is_added_and_its_name_must_be_given_and_unique()
     {
         await using var host = await TestHost.StartAsync();

@@ -1,5 +1,5 @@
 /*
- * Job J50 (issue 15): every report IReportService runs, as ReportsVm runs it, over one day of real
+ * Job: every report IReportService runs, as ReportsVm runs it, over one day of real
  * trading (tax-inclusive sales by cash and card, a refund, waste, a drawer opening, cash in, an
  * expense, a closed shift and attendance); the permissions; the export's audit row.
  */
@@ -57,7 +57,7 @@ public sealed class ReportsTests(TradingDay day) : IClassFixture<TradingDay>
     /// <summary>Column 0 of the row whose label is <paramref name="label"/>, then column <paramref name="col"/>.</summary>
     static object? Cell(ReportResult r, string label, int col) => r.Rows.Single(x => Equals(x[0], label))[col];
 
-    [Fact] // J50: every kind runs and gives its shape
+    [Fact] // Every kind runs and gives its shape
     public async Task Every_report_runs_with_rows_totals_and_chart_fitting_its_columns()
     {
         foreach (var kind in Enum.GetValues<ReportKind>())
@@ -73,7 +73,7 @@ public sealed class ReportsTests(TradingDay day) : IClassFixture<TradingDay>
             Assert.NotEmpty((await day.RunAsync(kind)).Rows);
     }
 
-    [Fact] // J50: the sales summary, by item and by payment method agree with the day's sales and refund
+    [Fact] // The sales summary, by item and by payment method agree with the day's sales and refund
     public async Task Sales_reports_show_the_days_sales_and_refund()
     {
         var daily = (await day.RunAsync(ReportKind.DailySales)).Rows.Single();
@@ -89,7 +89,7 @@ public sealed class ReportsTests(TradingDay day) : IClassFixture<TradingDay>
         Assert.Equal([1, 1.1m, 0m, 1.1m, 20m], methods.Rows.Single(x => x[2] is 1.1m)[1..]);
     }
 
-    [Fact] // J50: profit and loss counts revenue net of the VAT the tax-inclusive prices hold (net of refunded VAT)
+    [Fact] // Profit and loss counts revenue net of the VAT the tax-inclusive prices hold (net of refunded VAT)
     public async Task Profit_and_loss_takes_vat_out_of_revenue()
     {
         var pl = await day.RunAsync(ReportKind.Revenue);
@@ -101,7 +101,7 @@ public sealed class ReportsTests(TradingDay day) : IClassFixture<TradingDay>
         Assert.Equal(1m, Cell(pl, "Fin.NetProfit", 1));
     }
 
-    [Fact] // J50: the drawer-openings report lists the drawer openings, not every cash move
+    [Fact] // The drawer-openings report lists the drawer openings, not every cash move
     public async Task Drawer_openings_lists_only_drawer_openings()
     {
         var r = await day.RunAsync(ReportKind.DrawerOpenings);
@@ -109,7 +109,7 @@ public sealed class ReportsTests(TradingDay day) : IClassFixture<TradingDay>
         Assert.Equal("change", r.Rows[0][4]);
     }
 
-    [Fact] // J50 permissions: financial kinds need reports.financial; export needs reports.export and is audited
+    [Fact] // Permissions: financial kinds need reports.financial; export needs reports.export and is audited
     public async Task Reports_are_gated_and_the_export_is_audited()
     {
         await using var host = await TestHost.StartAsync();
@@ -124,7 +124,7 @@ public sealed class ReportsTests(TradingDay day) : IClassFixture<TradingDay>
         Assert.True(reports.CanRun(ReportKind.DailySales));
         Assert.False(reports.CanRun(ReportKind.Revenue));
         Assert.False(host.Get<IAuthorizationService>().Has(Permissions.ReportsExport));
-        Assert.Equal("Err.Permission", await Issue15Setup.RefusalAsync(() => reports.RunAsync(ReportKind.Revenue, today, today, false)));
+        Assert.Equal("Err.Permission", await ReportsSetup.RefusalAsync(() => reports.RunAsync(ReportKind.Revenue, today, today, false)));
         Assert.Empty((await reports.RunAsync(ReportKind.DailySales, today, today.AddDays(-3), false)).Rows);  // a reversed range runs swapped
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Point-of-sale jobs J08–J13, J16 and J17 (issue 10) as PosVm runs them through IOrderService:
+ * Point-of-sale jobs as PosVm runs them through IOrderService:
  * ringing up, line edits and voids, discounts and price overrides, order details, kitchen send,
  * hold/recall, cancel/void/discard, split and merge.
  */
@@ -25,7 +25,7 @@ public sealed class SalesOrderTests
     static readonly VoidRequest Dropped = new("other", "dropped");
 
     [Fact]
-    public async Task J08_ring_up_prices_from_the_menu_with_variant_modifier_barcode_and_merges_identical_lines()
+    public async Task Ring_up_prices_from_the_menu_with_variant_modifier_barcode_and_merges_identical_lines()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Burger, 1, s.Large, new ModifierSelection(s.Extras.Id, s.Cheese.Id)));
@@ -42,7 +42,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J08_refuses_a_missing_or_busy_table_an_out_of_stock_item_a_closed_day_and_no_open_shift()
+    public async Task Refuses_a_missing_or_busy_table_an_out_of_stock_item_a_closed_day_and_no_open_shift()
     {
         await using var s = await Sales.StartAsync();
         await s.Refused("Err.Order.TableRequired", () => s.Orders.CreateAsync(new NewOrderRequest { Type = OrderType.DineIn }));
@@ -60,7 +60,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J09_unsent_lines_change_quantity_variant_modifiers_and_note_and_are_removed()
+    public async Task Unsent_lines_change_quantity_variant_modifiers_and_note_and_are_removed()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Burger), Sales.Line(s.Water));
@@ -76,7 +76,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J09_a_sent_line_is_voided_with_a_reason_and_approval_reducing_its_ticket_and_wasting_its_food()
+    public async Task A_sent_line_is_voided_with_a_reason_and_approval_reducing_its_ticket_and_wasting_its_food()
     {
         await using var s = await Sales.StartAsync();
         await s.CashierAsync();
@@ -104,7 +104,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J10_discounts_within_the_cashiers_maximum_apply_and_larger_ones_and_price_overrides_need_approval()
+    public async Task Discounts_within_the_cashiers_maximum_apply_and_larger_ones_and_price_overrides_need_approval()
     {
         await using var s = await Sales.StartAsync();
         await s.CashierAsync();
@@ -128,7 +128,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J11_details_attach_a_new_customer_guests_note_fee_priority_and_move_a_takeaway_to_a_table()
+    public async Task Details_attach_a_new_customer_guests_note_fee_priority_and_move_a_takeaway_to_a_table()
     {
         await using var s = await Sales.StartAsync();
         var customers = s.Host.Get<ICustomerService>();
@@ -154,7 +154,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J12_send_makes_one_ticket_per_station_printed_on_the_simulation_printer_and_a_second_send_has_nothing()
+    public async Task Send_makes_one_ticket_per_station_printed_on_the_simulation_printer_and_a_second_send_has_nothing()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Burger, 2), Sales.Line(s.Cola));
@@ -173,7 +173,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J13_a_held_order_leaves_the_counter_and_is_recalled_with_its_lines()
+    public async Task A_held_order_leaves_the_counter_and_is_recalled_with_its_lines()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Cola));
@@ -190,7 +190,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J16_cancel_frees_the_table_void_of_a_sent_order_needs_approval_and_an_empty_order_is_discarded()
+    public async Task Cancel_frees_the_table_void_of_a_sent_order_needs_approval_and_an_empty_order_is_discarded()
     {
         await using var s = await Sales.StartAsync();
         await s.CashierAsync();
@@ -215,7 +215,7 @@ public sealed class SalesOrderTests
     }
 
     [Fact]
-    public async Task J17_split_moves_a_quantity_to_a_new_order_and_a_merged_unpaid_order_can_still_be_paid()
+    public async Task Split_moves_a_quantity_to_a_new_order_and_a_merged_unpaid_order_can_still_be_paid()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Cola, 3), Sales.Line(s.Water));

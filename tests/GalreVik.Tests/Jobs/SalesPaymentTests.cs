@@ -1,5 +1,5 @@
 /*
- * Point-of-sale jobs J14, J15 and J18–J20 (issue 10) as PosVm, PaymentDialogVm, OrdersVm and the
+ * Point-of-sale jobs as PosVm, PaymentDialogVm, OrdersVm and the
  * order-details dialog run them: checkout, receipts and reprints, order search and details,
  * cancelling a payment, refunds.
  */
@@ -31,7 +31,7 @@ public sealed class SalesPaymentTests
     }
 
     [Fact]
-    public async Task J14_split_tender_gives_change_sends_deducts_frees_the_table_prints_opens_the_drawer_once_and_completes_later()
+    public async Task Split_tender_gives_change_sends_deducts_frees_the_table_prints_opens_the_drawer_once_and_completes_later()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.OrderAsync(OrderType.DineIn, Sales.Line(s.Burger, 2, s.Large), Sales.Line(s.Cola));
@@ -56,7 +56,7 @@ public sealed class SalesPaymentTests
     }
 
     [Fact]
-    public async Task J14_loyalty_points_pay_part_of_the_bill_and_points_are_earned_on_the_rest()
+    public async Task Loyalty_points_pay_part_of_the_bill_and_points_are_earned_on_the_rest()
     {
         await using var s = await Sales.StartAsync();
         var ali = await CustomerWithLoyaltyAsync(s);
@@ -73,7 +73,7 @@ public sealed class SalesPaymentTests
     }
 
     [Fact]
-    public async Task J15_bill_preview_receipt_and_an_approved_reprint_marked_copy()
+    public async Task Bill_preview_receipt_and_an_approved_reprint_marked_copy()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Burger));
@@ -95,7 +95,7 @@ public sealed class SalesPaymentTests
     }
 
     [Fact]
-    public async Task J18_past_orders_are_found_by_date_status_and_number_with_payments_and_history_that_decodes()
+    public async Task Past_orders_are_found_by_date_status_and_number_with_payments_and_history_that_decodes()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Burger), Sales.Line(s.Cola));
@@ -130,7 +130,7 @@ public sealed class SalesPaymentTests
     }
 
     [Fact]
-    public async Task J19_an_approved_cancel_takes_a_partial_payment_back_and_a_paid_order_needs_a_refund()
+    public async Task An_approved_cancel_takes_a_partial_payment_back_and_a_paid_order_needs_a_refund()
     {
         await using var s = await Sales.StartAsync();
         var order = await s.TakeawayAsync(Sales.Line(s.Burger));
@@ -152,7 +152,7 @@ public sealed class SalesPaymentTests
     }
 
     [Fact]
-    public async Task J20_an_approved_cash_refund_returns_line_tax_and_fee_reverses_points_restocks_and_prints_a_slip()
+    public async Task An_approved_cash_refund_returns_line_tax_and_fee_reverses_points_restocks_and_prints_a_slip()
     {
         await using var s = await Sales.StartAsync();
         await s.Host.Get<ISettingsService>().SaveAsync(new TaxSettings { Enabled = true, DefaultRate = 5 });

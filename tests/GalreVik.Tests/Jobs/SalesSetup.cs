@@ -1,5 +1,5 @@
 /*
- * Setup for the point-of-sale job tests (issue 10): a started TestHost with a small menu — a Grill
+ * Setup for the point-of-sale job tests: a started TestHost with a small menu — a Grill
  * and a Bar station sharing a Simulation kitchen printer, a Burger (Regular 2.000 / Large 2.400,
  * an Extras group with Cheese 0.250, a recipe of 0.2 kg beef, 0.3 kg for Large), a Cola 0.350 with
  * a barcode and a Water 0.200 — one dining table, the terminal's receipt printer (which drives the

@@ -1,8 +1,8 @@
 /*
- * Jobs of issue 9 through the services the program registers (TestHost): first-run setup (J01),
- * sign-in by password, PIN and card with lockout (J02), own password/PIN change (J03), logout (J04),
- * language switch (J05), attendance (J06), users (J51), roles (J52), NFC cards (J53) and manager
- * approval (J54), called as the view models call them.
+ * Jobs through the services the program registers (TestHost): first-run setup,
+ * sign-in by password, PIN and card with lockout, own password/PIN change, logout,
+ * language switch, attendance, users, roles, NFC cards and manager
+ * approval, called as the view models call them.
  */
 using GalreVik.Application.Abstractions;
 using GalreVik.Application.Cash;
@@ -23,7 +23,7 @@ namespace GalreVik.Tests.Jobs;
 public sealed class SecurityJobsTests
 {
     [Fact]
-    public async Task J01_setup_creates_the_administrator_restaurant_and_language_once()
+    public async Task Setup_creates_the_administrator_restaurant_and_language_once()
     {
         await using var host = await TestHost.StartAsync();
         var auth = host.Get<IAuthenticationService>();
@@ -40,7 +40,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J02_sign_in_by_password_pin_and_card()
+    public async Task Sign_in_by_password_pin_and_card()
     {
         await using var host = await TestHost.StartAsync();
         var auth = host.Get<IAuthenticationService>();
@@ -59,7 +59,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J02_J51_failures_count_lock_the_account_persist_and_unlock_lets_in()
+    public async Task Failures_count_lock_the_account_persist_and_unlock_lets_in()
     {
         await using var host = await TestHost.StartAsync();
         var security = host.Get<ISettingsService>().Copy<SecuritySettings>();
@@ -83,7 +83,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J03_forced_first_password_change_then_own_pin_change()
+    public async Task Forced_first_password_change_then_own_pin_change()
     {
         await using var host = await TestHost.StartAsync();
         var cashier = (await host.Get<IUserService>().GetRolesAsync()).First(r => r.SystemKey == SystemRoles.Cashier);
@@ -105,7 +105,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J04_logout_ends_the_session_once_and_is_audited()
+    public async Task Logout_ends_the_session_once_and_is_audited()
     {
         await using var host = await TestHost.StartAsync();
         var auth = host.Get<IAuthenticationService>();
@@ -116,7 +116,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J05_language_switch_is_saved_published_and_kept_after_a_restart()
+    public async Task Language_switch_is_saved_published_and_kept_after_a_restart()
     {
         await using var first = await TestHost.StartAsync();
         var changed = new List<string>();
@@ -132,7 +132,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J06_clock_in_by_pin_and_out_by_card_refusing_a_second_tap_within_a_minute()
+    public async Task Clock_in_by_pin_and_out_by_card_refusing_a_second_tap_within_a_minute()
     {
         await using var host = await TestHost.StartAsync();
         var ali = await host.AddUserAsync("ali", "Waiter123", SystemRoles.Waiter, "3579");
@@ -159,7 +159,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J51_users_are_added_given_other_roles_reset_and_their_pin_cleared()
+    public async Task Users_are_added_given_other_roles_reset_and_their_pin_cleared()
     {
         await using var host = await TestHost.StartAsync();
         var users = host.Get<IUserService>();
@@ -178,7 +178,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J51_the_last_administrator_can_not_lose_the_role_or_be_deactivated()
+    public async Task The_last_administrator_can_not_lose_the_role_or_be_deactivated()
     {
         await using var host = await TestHost.StartAsync();
         var users = host.Get<IUserService>();
@@ -206,7 +206,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J52_roles_are_saved_from_the_permission_grid_and_system_or_used_roles_are_not_deleted()
+    public async Task Roles_are_saved_from_the_permission_grid_and_system_or_used_roles_are_not_deleted()
     {
         await using var host = await TestHost.StartAsync();
         var users = host.Get<IUserService>();
@@ -236,7 +236,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J53_cards_are_enrolled_tested_disabled_enabled_and_removed()
+    public async Task Cards_are_enrolled_tested_disabled_enabled_and_removed()
     {
         await using var host = await TestHost.StartAsync();
         var cards = host.Get<INfcCardService>();
@@ -265,7 +265,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J54_a_cashiers_large_discount_is_approved_once_by_a_managers_pin()
+    public async Task A_cashiers_large_discount_is_approved_once_by_a_managers_pin()
     {
         await using var host = await TestHost.StartAsync();
         var boss = await host.AddUserAsync("boss", "Manager123", SystemRoles.Manager, "1357");
@@ -291,7 +291,7 @@ public sealed class SecurityJobsTests
     }
 
     [Fact]
-    public async Task J54_approval_by_password_or_card_as_settings_allow_and_only_by_a_holder_of_the_rights()
+    public async Task Approval_by_password_or_card_as_settings_allow_and_only_by_a_holder_of_the_rights()
     {
         await using var host = await TestHost.StartAsync();
         var ali = await host.AddUserAsync("ali", "Waiter123", SystemRoles.Waiter, "3579");
@@ -324,7 +324,7 @@ public sealed class SecurityJobsTests
     }
 }
 
-/// <summary>Setup and checks the issue-9 job tests share.</summary>
+/// <summary>Setup and checks the security job tests share.</summary>
 static class SecurityJobs
 {
     /// <summary>Asserts the call is refused with the business code <paramref name="code"/>.</summary>

@@ -1,5 +1,5 @@
 /*
- * Jobs J21–J23 (issue 11) through the services TablesVm calls: a table opened from the floor map,
+ * Jobs through the services TablesVm calls: a table opened from the floor map,
  * a table in service (status and reservation, move, merge, waiter, notes, guests) and the floor
  * layout edited and saved, with the refusals those calls rest on.
  */
@@ -15,7 +15,7 @@ public sealed class TablesJobTests
     static async Task<TableView> ViewAsync(Floor f, DiningTable t) => (await f.Tables.GetMapAsync()).Single(v => v.Table.Id == t.Id);
 
     [Fact]
-    public async Task J21_a_free_table_opened_from_the_map_holds_a_dine_in_order_and_shows_occupied_with_its_total()
+    public async Task A_free_table_opened_from_the_map_holds_a_dine_in_order_and_shows_occupied_with_its_total()
     {
         await using var f = await Floor.StartAsync();
         var t3 = await f.TableAsync("3");
@@ -46,7 +46,7 @@ public sealed class TablesJobTests
     }
 
     [Fact]
-    public async Task J22_a_table_in_service_is_reserved_moved_and_given_a_waiter_notes_and_guests()
+    public async Task A_table_in_service_is_reserved_moved_and_given_a_waiter_notes_and_guests()
     {
         await using var f = await Floor.StartAsync();
         var waiter = await f.Host.AddUserAsync("demo.waiter", "Waiter123", SystemRoles.Waiter);
@@ -107,7 +107,7 @@ public sealed class TablesJobTests
     }
 
     [Fact]
-    public async Task J23_an_area_and_a_table_are_added_renamed_moved_and_the_layout_persists_after_a_restart()
+    public async Task An_area_and_a_table_are_added_renamed_moved_and_the_layout_persists_after_a_restart()
     {
         var f = await Floor.StartAsync();
         // TablesVm.AddArea, AddTable (EditTableAsync: round → square on the larger side), RenameArea.

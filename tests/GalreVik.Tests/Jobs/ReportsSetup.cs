@@ -1,5 +1,5 @@
 /*
- * Test-only setup for the dashboard, report, search and audit jobs (issue 15): menu items, paid
+ * Test-only setup for the dashboard, report, search and audit jobs: menu items, paid
  * sales by a chosen method and a user holding only the permissions a test names.
  */
 using GalreVik.Application.Menu;
@@ -14,7 +14,7 @@ using GalreVik.Domain.Security;
 
 namespace GalreVik.Tests.Jobs;
 
-static class Issue15Setup
+static class ReportsSetup
 {
     /// <summary>A menu item in a new category, routed to <paramref name="stationId"/> when given.</summary>
     public static async Task<MenuItem> DishAsync(this TestHost host, string name, decimal price, Guid? stationId = null)

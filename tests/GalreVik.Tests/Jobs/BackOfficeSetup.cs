@@ -1,5 +1,5 @@
 /*
- * Test-only setup for the purchasing, customer/loyalty and expense jobs (issue 13): stock items,
+ * Test-only setup for the purchasing, customer/loyalty and expense jobs: stock items,
  * suppliers, an open shift and a paid sale built through the services the program registers.
  */
 using GalreVik.Application.Cash;
@@ -16,7 +16,7 @@ using GalreVik.Domain.Purchasing;
 
 namespace GalreVik.Tests.Jobs;
 
-static class Issue13Setup
+static class BackOfficeSetup
 {
     public static Task<InventoryItem> StockItemAsync(this TestHost host, string name, bool trackExpiry = false) =>
         host.Get<IInventoryService>().SaveItemAsync(new InventoryItem
