@@ -131,7 +131,7 @@ public sealed class ZipBackupService(IAppPaths paths, IDataStore store, JsonData
         var password = StoredPassword();
         if (password != null)
         {
-            var encrypted = Path.ChangeExtension(file, ".agvb");
+            var encrypted = Path.ChangeExtension(file, BackupCrypto.Extension);
             await File.WriteAllBytesAsync(encrypted, BackupCrypto.Encrypt(await File.ReadAllBytesAsync(file, ct), password), ct);
             File.Delete(file);
             file = encrypted;
@@ -145,7 +145,7 @@ public sealed class ZipBackupService(IAppPaths paths, IDataStore store, JsonData
         return new BackupInfo(file, manifest.CreatedAt, new FileInfo(file).Length, automatic, manifest.Version, manifest.Records);
     }
 
-    internal static bool BackupExists(string f) => File.Exists(f) || File.Exists(Path.ChangeExtension(f, ".agvb"));
+    internal static bool BackupExists(string f) => File.Exists(f) || File.Exists(Path.ChangeExtension(f, BackupCrypto.Extension));
 
     void PruneAutomatic(string folder)
     {

@@ -42,8 +42,8 @@ public sealed class KeyboardBarcodeScanner : IBarcodeScannerService
     public bool ProcessEnter(long timestampMs)
     {
         if (!_settings.Enabled || _buffer.Length == 0) return false;
-        var total = timestampMs - _lastKey;
-        bool fastEnough = total <= Math.Max(15, _settings.MaxKeyIntervalMs) * 2;
+        var enterGap = timestampMs - _lastKey;
+        bool fastEnough = enterGap <= Math.Max(15, _settings.MaxKeyIntervalMs) * 2;
         // Average gap across the burst, e.g. 10 characters over 90 ms give 10 ms each, compared
         // with MaxKeyIntervalMs without the 15 ms floor.
         bool consistentSpeed = _buffer.Length < 2 || (double)(_lastKey - _firstKey) / (_buffer.Length - 1) <= _settings.MaxKeyIntervalMs;

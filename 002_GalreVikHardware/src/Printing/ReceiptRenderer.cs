@@ -48,7 +48,7 @@ public static class ReceiptRenderer
                                      FlowDirection = document.RightToLeft
                                          ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
                                      Language = NeutralLanguage };
-        TextElement(panel, baseSize);
+        SetTextDefaults(panel, baseSize);
 
         foreach (var block in document.Blocks)
         {
@@ -142,15 +142,15 @@ public static class ReceiptRenderer
                     var bitmap = LoadImage(img.Png);
                     if (bitmap != null)
                     {
-                        var bigImage = new Image { Source = bitmap };
+                        var image = new Image { Source = bitmap };
                         // Millimetres map to dots against a printable width of paper width minus
                         // 8, floored at 40: a 50 mm image on 80 mm paper at 576 dots gets
                         // 50*576/72 = 400, capped at the full width.
-                        bigImage.Width = Math.Min(width, img.WidthMm * width / Math.Max(40, document.WidthMm - 8));
-                        bigImage.Stretch = Stretch.Uniform;
-                        bigImage.HorizontalAlignment = HorizontalAlignment.Center;
-                        bigImage.Margin = new Thickness(0, 0, 0, 6);
-                        panel.Children.Add(bigImage);
+                        image.Width = Math.Min(width, img.WidthMm * width / Math.Max(40, document.WidthMm - 8));
+                        image.Stretch = Stretch.Uniform;
+                        image.HorizontalAlignment = HorizontalAlignment.Center;
+                        image.Margin = new Thickness(0, 0, 0, 6);
+                        panel.Children.Add(image);
                     }
                     break;
             }
@@ -159,7 +159,7 @@ public static class ReceiptRenderer
         return panel;
     }
 
-    private static void TextElement(StackPanel panel, double size)
+    private static void SetTextDefaults(StackPanel panel, double size)
     {
         TextBlock.SetFontFamily(panel, Font);
         TextBlock.SetFontSize(panel, size);
