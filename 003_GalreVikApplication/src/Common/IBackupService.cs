@@ -8,7 +8,7 @@ namespace GalreVik.Application.Common;
 
 /// <summary>
 /// Backups, restore and database copy (spec §28). A backup is a single
-/// self-contained file ("AGV_Welraren_Backup_YYYYMMDD_HHMM.avb") carrying a
+/// self-contained file ("AGV_Welraren_Backup_YYYYMMDD_HHMM.zip") carrying a
 /// SHA-256 checksum; the database itself can additionally be copied as a
 /// plain, SQLite-readable file ("copie completă a bazei de date").
 /// </summary>

@@ -15,7 +15,7 @@ public interface INfcReaderService : IDisposable
     /// A card tap. Customers: resolves the loyalty card and returns the customer.
     /// Drivers: resolves the driver card, starts a shift and returns null (drivers
     /// have no account). Either way the reading is logged locally (spec §21.1) and
-    /// the card's NFCCardUIDHash is never logged.
+    /// the card's UidHash is never logged.
     /// </summary>
     event EventHandler<NfcCardScannedEventArgs> CardScanned;
 

@@ -6,13 +6,13 @@ using GalreVik.Domain.Payments;
 namespace GalreVik.Application.Inventory;
 
 /// <summary>
-/// The ONLY owner of <c>inventory.StockBalance</c> (ARCHITECTURE §6A, DATABASE §6). Every workflow that
+/// The ONLY owner of <c>InventoryItem.Quantity</c> (ARCHITECTURE §6A, DATABASE §6). Every workflow that
 /// needs stock to move does it through here, so balances and the ledger can never drift apart.
 /// </summary>
 public interface IStockEngine
 {
-    /// <summary>Post one movement. Inserts the ledger line and adjusts the balance atomically (slice-1
-    /// invariants #3 and #4). Items with <c>TracksStock = false</c> post history but never a balance.</summary>
+    /// <summary>Post one movement. Inserts the ledger line and adjusts the balance atomically.
+    /// Items with <c>TracksStock = false</c> post history but never a balance.</summary>
     Task<InventoryTransaction> PostAsync(IDataTransaction tx, Guid itemId, StockMovementType type,
         decimal quantity, decimal? unitCost, StockReference reference,
         DateOnly? expiry = null, string? batchNo = null, bool enforceAvailability = false, bool allowShortfall = false);
