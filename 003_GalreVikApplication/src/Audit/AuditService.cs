@@ -154,11 +154,11 @@ public sealed class AuditService : IAuditService
         {
             bool gap = a.Sequence != expected;
             bool hashMismatch = !string.Equals(ComputeHash(a), a.Hash);
-            bool chain = a.PrevHash != prev;
+            bool chainBroken = a.PrevHash != prev;
             // Stops at the first record whose number skips, whose content no longer matches its
             // hash, or whose PrevHash differs from the previous record's hash. It reports that
             // record's sequence.
-            if (gap || hashMismatch || chain)
+            if (gap || hashMismatch || chainBroken)
                 return new AuditVerification(false, records.Count, a.Sequence);
 
             prev = a.Hash;

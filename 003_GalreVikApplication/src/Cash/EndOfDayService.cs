@@ -26,9 +26,9 @@ public sealed class EndOfDayService : IEndOfDayService
     /// Shared ServiceCore; every method reaches the store, authorization, current user, numbering,
     /// audit and events through it.
     /// </summary>
-    private readonly ServiceCore _;
+    private readonly ServiceCore _core;
 
-    public EndOfDayService(ServiceCore core) => _ = core;
+    public EndOfDayService(ServiceCore core) => _core = core;
 
     /// <summary>Read-only report for a day.</summary>
     /// <param name="date">The business day to report on.</param>
@@ -38,10 +38,10 @@ public sealed class EndOfDayService : IEndOfDayService
     {
         // A user with eod.run may preview without cash.view; anyone else falls back to the
         // cash.view demand.
-        if (!_.Auth.Has("eod.run")) _.Auth.Demand("cash.view");
+        if (!_core.Auth.Has("eod.run")) _core.Auth.Demand("cash.view");
         // Running inside a transaction gives one consistent snapshot of every query BuildAsync
         // makes.
-        return _.Store.TransactAsync(tx => BuildAsync(tx, date), ct);
+        return _core.Store.TransactAsync(tx => BuildAsync(tx, date), ct);
     }
 
     /// <summary>The report, computed inside a transaction so it is a consistent snapshot.</summary>
@@ -145,11 +145,11 @@ public sealed class EndOfDayService : IEndOfDayService
     {
         // Checks, sweep, record insert and audit entry share one transaction, so a failure at any
         // step leaves the day unchanged.
-        var close = await _.Store.TransactAsync(async tx =>
+        var close = await _core.Store.TransactAsync(async tx =>
         {
             // The business date of the transaction's clock bounds the close, so today and earlier
             // days can be closed.
-            if (date > _.BusinessDate(tx.Now))
+            if (date > _core.BusinessDate(tx.Now))
                 throw new BusinessException("Err.Day.Future");
             // Only a close that has not been reopened blocks; a reopened day can be closed again
             // with a new record.
@@ -164,7 +164,7 @@ public sealed class EndOfDayService : IEndOfDayService
 
             // Approval is checked only after the day passes validation; a null result makes the
             // fields below fall back to the current user.
-            var ok = _.Auth.Require(approval, "eod.run");
+            var outcome = _core.Auth.Require(approval, "eod.run");
 
             // Sweep open or held orders that never received a line: cancel them and free
             // any table they still hold, unless another active order sits at it.
@@ -178,9 +178,9 @@ public sealed class EndOfDayService : IEndOfDayService
             {
                 empty.Status = OrderStatus.Cancelled;
                 empty.CancelledAt = tx.Now;
-                empty.CancelledBy = _.User.UserId;
+                empty.CancelledBy = _core.User.UserId;
                 empty.CancelReason = "empty order (end of day)";
-                empty.AddEvent("Cancelled", tx.Now, _.User.UserId, _.User.Username,
+                empty.AddEvent("Cancelled", tx.Now, _core.User.UserId, _core.User.Username,
                     OrderNote.Of("EmptyOrder"));
                 tx.Update(empty);
 
@@ -208,34 +208,34 @@ public sealed class EndOfDayService : IEndOfDayService
             // used if the close commits.
             var row = new DayClose
             {
-                Number = await _.Numbers.NextAsync(tx, "day_close"),
+                Number = await _core.Numbers.NextAsync(tx, "day_close"),
                 BusinessDate = date,
                 ClosedAt = tx.Now,
-                ClosedBy = _.User.UserId,
-                ClosedByName = _.User.FullName,
-                ApprovedBy = ok?.ApproverId ?? _.User.UserId,
-                ApprovedByName = ok?.ApproverName ?? _.User.FullName,
+                ClosedBy = _core.User.UserId,
+                ClosedByName = _core.User.FullName,
+                ApprovedBy = outcome?.ApproverId ?? _core.User.UserId,
+                ApprovedByName = outcome?.ApproverName ?? _core.User.FullName,
                 Notes = notes?.Trim(),
                 Report = report
             };
             tx.Insert(row);
             // The audit line records net sales, order count and variance as they stood when the
             // day closed.
-            await _.Audit.WriteAsync(tx, new AuditEntry("EndOfDay")
+            await _core.Audit.WriteAsync(tx, new AuditEntry("EndOfDay")
             {
                 EntityType = "DayClose",
                 EntityId = row.Id,
                 EntityRef = row.Number,
                 Description =
                     $"{date:yyyy-MM-dd}: net {report.NetSales}, orders {report.OrderCount}, variance {report.Variance}",
-                Approval = ok
+                Approval = outcome
             });
             return row;
         }, ct);
 
         // Published only after the transaction has returned, so listeners never see a close that
         // was rolled back.
-        _.Events.Publish(new ShiftChanged());
+        _core.Events.Publish(new ShiftChanged());
         return close;
     }
 
@@ -246,7 +246,7 @@ public sealed class EndOfDayService : IEndOfDayService
         // The reason is checked before any transaction starts; a blank or whitespace reason is
         // rejected.
         if (string.IsNullOrWhiteSpace(reason)) throw new BusinessException("Err.Reason.Required");
-        var close = await _.Store.TransactAsync(async tx =>
+        var close = await _core.Store.TransactAsync(async tx =>
         {
             // Finds the close that is still in force; if the day was never closed or is already
             // reopened, it fails.
@@ -256,28 +256,28 @@ public sealed class EndOfDayService : IEndOfDayService
                 ?? throw new BusinessException("Err.Day.NotClosed");
             // Reopening needs the separate eod.reopen right, checked only once a close record
             // exists.
-            var ok = _.Auth.Require(approval, "eod.reopen");
+            var outcome = _core.Auth.Require(approval, "eod.reopen");
             // Setting ReopenedAt is what lets CloseDayAsync close this date again, and the
             // original close data stays on the row.
             row.ReopenedAt = tx.Now;
-            row.ReopenedBy = _.User.UserId;
-            row.ReopenedByName = _.User.FullName;
-            row.ReopenApprovedByName = ok?.ApproverName ?? _.User.FullName;
+            row.ReopenedBy = _core.User.UserId;
+            row.ReopenedByName = _core.User.FullName;
+            row.ReopenApprovedByName = outcome?.ApproverName ?? _core.User.FullName;
             row.ReopenReason = reason.Trim();
             tx.Update(row);
-            await _.Audit.WriteAsync(tx, new AuditEntry("DayReopened")
+            await _core.Audit.WriteAsync(tx, new AuditEntry("DayReopened")
             {
                 EntityType = "DayClose",
                 EntityId = row.Id,
                 EntityRef = row.Number,
                 Description = $"{date:yyyy-MM-dd} reopened",
                 Reason = row.ReopenReason,
-                Approval = ok
+                Approval = outcome
             });
             return row;
         }, ct);
         // As with closing, listeners hear of the reopen only after its transaction has finished.
-        _.Events.Publish(new ShiftChanged());
+        _core.Events.Publish(new ShiftChanged());
         return close;
     }
 
@@ -285,10 +285,10 @@ public sealed class EndOfDayService : IEndOfDayService
     public async Task<List<DayClose>> GetClosesAsync(CancellationToken ct = default)
     {
         // Same permission rule as PreviewAsync.
-        if (!_.Auth.Has("eod.run")) _.Auth.Demand("cash.view");
+        if (!_core.Auth.Has("eod.run")) _core.Auth.Demand("cash.view");
         // A null filter loads every close record and sorts them in memory; a day closed, reopened
         // and closed again appears once per close.
-        return (await _.Store.QueryAsync<DayClose>(null, ct))
+        return (await _core.Store.QueryAsync<DayClose>(null, ct))
             .OrderByDescending(d => d.BusinessDate).ToList();
     }
 }

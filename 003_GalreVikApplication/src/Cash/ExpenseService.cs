@@ -18,12 +18,12 @@ namespace GalreVik.Application.Cash;
 
 public sealed class ExpenseService : IExpenseService
 {
-    private readonly ServiceCore _c;
+    private readonly ServiceCore _core;
     private readonly IAppPaths _paths;
 
     public ExpenseService(ServiceCore core, IAppPaths paths)
     {
-        _c = core;
+        _core = core;
         _paths = paths;
     }
 
@@ -42,11 +42,11 @@ public sealed class ExpenseService : IExpenseService
     {
         // A user holding "expenses.view" skips the demand for "expenses.manage", so either
         // permission lets the query run.
-        if (!_c.Auth.Has("expenses.view"))
-            _c.Auth.Demand("expenses.manage");
+        if (!_core.Auth.Has("expenses.view"))
+            _core.Auth.Demand("expenses.manage");
         // Both bounds are inclusive, so passing the same date for from and to lists that single
         // day.
-        var list = await _c.Store.QueryAsync<Expense>(
+        var list = await _core.Store.QueryAsync<Expense>(
             e => e.Date >= from && e.Date <= to, ct);
         // Newest dates come first, and expenses on the same day are ordered by CreatedAt, newest
         // first.
@@ -70,14 +70,14 @@ public sealed class ExpenseService : IExpenseService
         Expense expense, string? attachmentSource = null,
         CancellationToken ct = default)
     {
-        _c.Auth.Demand("expenses.manage");
+        _core.Auth.Demand("expenses.manage");
         if (expense.Amount <= 0)
             throw new BusinessException("Err.Value.Positive");
         if (string.IsNullOrWhiteSpace(expense.CategoryCode))
             throw new BusinessException("Err.Required", "Category");
         // Rounding happens before the drawer check and the audit text, so both use the stored
         // amount.
-        expense.Amount = _c.Round(expense.Amount);
+        expense.Amount = _core.Round(expense.Amount);
 
         if (attachmentSource is not null)
         {
@@ -98,10 +98,10 @@ public sealed class ExpenseService : IExpenseService
             expense.AttachmentFile = name;
         }
 
-        var saved = await _c.Store.TransactAsync(async tx =>
+        var saved = await _core.Store.TransactAsync(async tx =>
         {
             // The number is drawn on the same transaction as the insert.
-            expense.Number = await _c.Numbers.NextAsync(tx, "expense");
+            expense.Number = await _core.Numbers.NextAsync(tx, "expense");
 
             if (expense.PaidFromDrawer)
             {
@@ -109,14 +109,13 @@ public sealed class ExpenseService : IExpenseService
                 // used.
                 var openShifts = await tx.QueryAsync<CashShift>(
                     s => s.Status == ShiftStatus.Open
-                        && s.TerminalId == _c.Session.TerminalId);
+                        && s.TerminalId == _core.Session.TerminalId);
                 var shift = openShifts.FirstOrDefault()
                     ?? throw new BusinessException("Err.Shift.NotOpen");
-                decimal paid = expense.Amount;
                 var summary = await ShiftService.ComputeAsync(tx, shift);
                 // For example, with 50.00 expected in the drawer, an expense of 50.00 passes and
                 // one of 50.01 is refused.
-                if (paid > summary.ExpectedCash)
+                if (expense.Amount > summary.ExpectedCash)
                     throw new BusinessException("Err.Cash.Insufficient");
                 expense.ShiftId = shift.Id;
             }
@@ -129,7 +128,7 @@ public sealed class ExpenseService : IExpenseService
             }
 
             tx.Insert(expense);
-            await _c.Audit.WriteAsync(tx, new AuditEntry("Expense")
+            await _core.Audit.WriteAsync(tx, new AuditEntry("Expense")
             {
                 EntityType = "Expense", EntityId = expense.Id,
                 EntityRef = expense.Number,
@@ -142,18 +141,18 @@ public sealed class ExpenseService : IExpenseService
         // Listeners are notified only after TransactAsync has returned, and only when the drawer
         // was touched.
         if (expense.PaidFromDrawer)
-            _c.Events.Publish(new ShiftChanged());
+            _core.Events.Publish(new ShiftChanged());
         return saved;
     }
 
     public async Task<Expense> CancelAsync(
         Guid expenseId, string reason, CancellationToken ct = default)
     {
-        _c.Auth.Demand("expenses.manage");
+        _core.Auth.Demand("expenses.manage");
         if (string.IsNullOrWhiteSpace(reason))
             throw new BusinessException("Err.Reason.Required");
 
-        return await _c.Store.TransactAsync(async tx =>
+        return await _core.Store.TransactAsync(async tx =>
         {
             var expense = await tx.GetRequiredAsync<Expense>(expenseId);
             if (expense.IsCancelled)
@@ -169,10 +168,10 @@ public sealed class ExpenseService : IExpenseService
             expense.IsCancelled = true;
             // The trimmed reason goes both onto the expense and into the audit entry.
             expense.CancelReason = reason.Trim();
-            expense.CancelledBy = _c.User.UserId;
+            expense.CancelledBy = _core.User.UserId;
             expense.CancelledAt = tx.Now;
             tx.Update(expense);
-            await _c.Audit.WriteAsync(tx, new AuditEntry("ExpenseCancelled")
+            await _core.Audit.WriteAsync(tx, new AuditEntry("ExpenseCancelled")
             {
                 EntityType = "Expense", EntityId = expense.Id,
                 EntityRef = expense.Number, Reason = reason.Trim()

@@ -51,9 +51,8 @@ public sealed class ShiftService : IShiftService
             var terminal = _core.Session.TerminalId;
             // The existence check and the insert share one transaction, so the
             // one-open-shift-per-terminal rule is checked together with the write.
-            var existing = await tx.AnyAsync<CashShift>(
-                s => s.Status == ShiftStatus.Open && s.TerminalId == terminal);
-            if (existing)
+            if (await tx.AnyAsync<CashShift>(
+                s => s.Status == ShiftStatus.Open && s.TerminalId == terminal))
                 throw new BusinessException("Err.Shift.AlreadyOpen");
 
             // The business date comes from the transaction clock. A day close for that date blocks
@@ -241,7 +240,7 @@ public sealed class ShiftService : IShiftService
         if (amount <= 0) throw new BusinessException("Err.Value.Positive");
         if (string.IsNullOrWhiteSpace(reasonCode)) throw new BusinessException("Err.Reason.Required");
 
-        var tx = await _core.Store.TransactAsync(async t =>
+        var result = await _core.Store.TransactAsync(async t =>
         {
             var terminal = _core.Session.TerminalId;
             var shift = (await t.QueryAsync<CashShift>(s =>
@@ -293,8 +292,7 @@ public sealed class ShiftService : IShiftService
         }, ct);
 
         _core.Events.Publish(new ShiftChanged());
-        // Despite its name, tx holds the inserted cash transaction, not a data transaction.
-        return tx;
+        return result;
     }
 
     /// <summary>

@@ -235,13 +235,13 @@ public sealed class DemoDataService : IDemoDataService
 
             // The variants are kept in variables because their Ids are needed for the per-variant
             // recipes that follow.
-            var variantCombo = new ItemVariant { NameEn = "Regular", NameAr = "عادي", Price = 1.750m, IsDefault = true };
+            var variantRegular = new ItemVariant { NameEn = "Regular", NameAr = "عادي", Price = 1.750m, IsDefault = true };
             var variantLarge = new ItemVariant { NameEn = "Large", NameAr = "كبير", Price = 2.250m };
             var classic = Item(burgers, "BRG-01", "6281000000011", "Classic Burger", "برجر كلاسيك", 1.750m,
-                10, new[] { cooking.Id, addons.Id, without.Id }, variantCombo, variantLarge);
+                10, new[] { cooking.Id, addons.Id, without.Id }, variantRegular, variantLarge);
             // The Regular and Large recipes differ only in quantities, for example 150 G against
             // 220 G of beef.
-            Recipe(classic, variantCombo.Id, (bun, 1m, "PCS"), (beef, 150m, "G"), (lettuce, 20m, "G"), (tomato, 30m, "G"), (sauce, 20m, "ML"));
+            Recipe(classic, variantRegular.Id, (bun, 1m, "PCS"), (beef, 150m, "G"), (lettuce, 20m, "G"), (tomato, 30m, "G"), (sauce, 20m, "ML"));
             Recipe(classic, variantLarge.Id, (bun, 1m, "PCS"), (beef, 220m, "G"), (lettuce, 30m, "G"), (tomato, 40m, "G"), (sauce, 30m, "ML"));
 
             var cheeseBurger = Item(burgers, "BRG-02", "6281000000028", "Cheese Burger", "تشيز برجر", 1.950m,
@@ -261,10 +261,10 @@ public sealed class DemoDataService : IDemoDataService
                 new ItemVariant { NameEn = "Large", NameAr = "كبير", Price = 0.900m });
             Recipe(fries, null, (potato, 150m, "G"));
 
-            var cola1 = Item(drinks, "DRK-01", "5449000000996", "Cola", "كولا", 0.350m, 0, null);
-            Recipe(cola1, null, (cola, 1m, "PCS"));
-            var water1 = Item(drinks, "DRK-02", "6281000000042", "Water", "ماء", 0.200m, 0, null);
-            Recipe(water1, null, (water, 1m, "PCS"));
+            var colaItem = Item(drinks, "DRK-01", "5449000000996", "Cola", "كولا", 0.350m, 0, null);
+            Recipe(colaItem, null, (cola, 1m, "PCS"));
+            var waterItem = Item(drinks, "DRK-02", "6281000000042", "Water", "ماء", 0.200m, 0, null);
+            Recipe(waterItem, null, (water, 1m, "PCS"));
             var juice = Item(drinks, "DRK-03", null, "Fresh Orange Juice", "عصير برتقال طازج", 1.000m, 4, null);
             Recipe(juice, null, (orange, 400m, "G"), (cup, 1m, "PCS"));
             var shake = Item(drinks, "DRK-04", null, "Milkshake", "ميلك شيك", 1.250m, 5, null);

@@ -62,10 +62,10 @@ public sealed class PrintDocument
     /// <param name="name">The item name.</param>
     /// <param name="amount">The price text.</param>
     /// <param name="details">Modifier/detail lines.</param>
-    /// <param name="void_">Whether the item is struck out (voided).</param>
+    /// <param name="voided">Whether the item is struck out (voided).</param>
     /// <returns>This document.</returns>
-    public PrintDocument Item(string quantity, string name, string amount, IEnumerable<string>? details = null, bool void_ = false)
-    { Blocks.Add(new PrintItem(quantity, name, amount, details?.ToList() ?? [], void_)); return this; }
+    public PrintDocument Item(string quantity, string name, string amount, IEnumerable<string>? details = null, bool voided = false)
+    { Blocks.Add(new PrintItem(quantity, name, amount, details?.ToList() ?? [], voided)); return this; }
 
     ///<summary>Adds a separator line.</summary>
     /// <param name="dashed">True for dashes, false for a double line.</param>

@@ -569,7 +569,7 @@ public sealed class InventoryService : IInventoryService
         var movements = await core.Store.QueryAsync<InventoryTransaction>(
             m => m.BusinessDate >= from && m.BusinessDate <= to
                  && (query.ItemId == null || m.ItemId == query.ItemId)
-                 && (query.Type == null || (int)m.Type == (int?)query.Type), ct);
+                 && (query.Type == null || m.Type == query.Type), ct);
         // Max is applied after sorting, so the newest movements are the ones kept.
         return movements.OrderByDescending(m => m.CreatedAt).Take(query.Max).ToList();
     }

@@ -189,12 +189,12 @@ public sealed class StockEngine : IStockEngine
 
         // A chosen modifier option carries its own recipe — sized by how much of that topping
         // this unit actually has, not just "one".
-        var options = new Dictionary<Guid, ModifierGroup>();
+        var groups = new Dictionary<Guid, ModifierGroup>();
         // Each group is loaded once. Unknown groups or options are skipped, and the modifier's
         // quantity scales its ingredients, so a topping at quantity 2 draws twice its recipe.
         foreach (var (groupId, optionId, quantity) in modifiers)
         {
-            if (!options.TryGetValue(groupId, out var group)) options[groupId] = group = await tx.GetAsync<ModifierGroup>(groupId);
+            if (!groups.TryGetValue(groupId, out var group)) groups[groupId] = group = await tx.GetAsync<ModifierGroup>(groupId);
             var option = group?.Options.FirstOrDefault(o => o.Id == optionId);
             if (option is null) continue;
             foreach (var ingredient in option.Ingredients) await Add(ingredient, quantity);
@@ -242,11 +242,10 @@ public sealed class StockEngine : IStockEngine
             {
                 var item = await tx.GetRequiredAsync<InventoryItem>(itemId);
                 // Every item type posts as a recipe consumption.
-                var type = StockMovementType.RecipeConsumption;
                 // With no unit cost, the movement posts at the item's current average.
                 // Availability is not enforced, so the negative-stock setting alone decides
                 // whether a shortfall throws.
-                await PostAsync(tx, itemId, type, -Math.Round(quantity, 6), null, reference);
+                await PostAsync(tx, itemId, StockMovementType.RecipeConsumption, -Math.Round(quantity, 6), null, reference);
             }
         }
 

@@ -68,11 +68,11 @@ public sealed class KitchenService : IKitchenService
                 throw new BusinessException("Err.Kitchen.Cancelled");
 
             var currentIndex = Array.IndexOf(Flow, ticket.Status);
-            var requiredIndex = Array.IndexOf(Flow, status);
+            var requestedIndex = Array.IndexOf(Flow, status);
             // Forward jumps of any size are allowed, but backwards only one step. From Ready (3),
             // moving to Preparing (2) passes because 2 is not less than 2, while moving to New (0)
             // throws. A ticket whose status is outside Flow gets index -1, so any target passes.
-            if (requiredIndex < currentIndex - 1)
+            if (requestedIndex < currentIndex - 1)
                 throw new BusinessException("Err.Kitchen.InvalidStatus");
 
             Apply(ticket, status, tx.Now);

@@ -198,8 +198,8 @@ render();
             // Otherwise the cheapest active one is shown, and the "from" flag is set only when
             // there are two or more: variants 12.5 and 9 give 9 with from=true, while a single
             // variant 7 gives 7 with from=false.
-            var options = item.Variants.Where(v => v.IsActive).ToList();
-            var from = options.Count == 0 ? item.Price : options.Min(v => v.Price);
+            var activeVariants = item.Variants.Where(v => v.IsActive).ToList();
+            var from = activeVariants.Count == 0 ? item.Price : activeVariants.Min(v => v.Price);
             items.Add(new
             {
                 cat = item.CategoryId.ToString("N"),
@@ -208,7 +208,7 @@ render();
                 den = item.DescriptionEn,
                 dar = item.DescriptionAr,
                 price = MoneyFormat.Amount(from, currency.Decimals),
-                from = options.Count > 1,
+                from = activeVariants.Count > 1,
                 image,
             });
         }

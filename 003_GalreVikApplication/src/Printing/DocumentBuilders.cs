@@ -341,9 +341,9 @@ public static class DocumentBuilders
             {
                 name += " (" + variant + ")";
             }
-            // Voided items stay on the ticket, flagged through void_ and labelled VOID in the
+            // Voided items stay on the ticket, flagged through voided and labelled VOID in the
             // amount column.
-            doc.Item(Qty(it.Quantity) + "x", name, it.Voided ? l.T("VOID", "ملغي") : "", extra, void_: it.Voided);
+            doc.Item(Qty(it.Quantity) + "x", name, it.Voided ? l.T("VOID", "ملغي") : "", extra, voided: it.Voided);
         }
         // Order-wide notes print in bold after the items, following a separator.
         if (!string.IsNullOrWhiteSpace(ticket.OrderNotes))
