@@ -56,10 +56,10 @@ public static class GridColumns
             // i fixes this column's position in the binding and sort paths; the third definition,
             // for example, binds to Cells[2].
             var i = index++;
-            var themed = new TextBlock();
+            var header = new TextBlock();
             // A resource reference, unlike a plain value, updates the header whenever the resource
             // under HeaderKey is replaced.
-            themed.SetResourceReference(TextBlock.TextProperty, def.HeaderKey);
+            header.SetResourceReference(TextBlock.TextProperty, def.HeaderKey);
             // For star columns, a Width of 0 gives 1*, a Width of 300 gives 3*, and results below
             // 1 are raised to 1; other columns size to their content and use Width as their
             // minimum.
@@ -111,7 +111,7 @@ public static class GridColumns
             // Width as their MinWidth.
             grid.Columns.Add(new DataGridTemplateColumn
             {
-                Header = themed,
+                Header = header,
                 Width = width,
                 MinWidth = def.Star ? 20 : def.Width,
                 CellTemplate = cell,

@@ -20,7 +20,7 @@ public abstract partial class ListPageBase : PageVm
     /// <summary>The rows shown in the grid, after search.</summary>
     public ObservableCollection<RowVm> Rows { get; } = new();
 
-    /// <summary>What the footer button runs; an entry with <see cref="PageAction.IsPrimary"/> gets the accent.</summary>
+    /// <summary>What the footer button runs; an entry with <see cref="PageAction.Primary"/> gets the accent.</summary>
     public ObservableCollection<PageAction> Actions { get; } = new();
 
     /// <summary>The grid's columns.</summary>
@@ -138,7 +138,7 @@ public abstract class ListPageVm<T> : ListPageBase where T : class
             // again as a new object with Id 7 still selects the row holding Id 7. If nothing
             // matches, SelectedRow becomes null and the selection actions are disabled.
             if (selected != null)
-                SelectedRow = Rows.FirstOrDefault(r => r.Item == (object)selected || Same(r.Item, selected));
+                SelectedRow = Rows.FirstOrDefault(r => r.Item == selected || Same(r.Item, selected));
         });
     }
 

@@ -123,7 +123,7 @@ public sealed class Loc : GalreVik.Application.Printing.IUiLanguage
     /// <summary>Resolves one key, in the active language (a missing key is the key itself).</summary>
     public string T(string key) => _strings.TryGetValue(key, out var values) ? values[Array.IndexOf(Languages, Language)] : key;
 
-    /// <summary>Whether a key is defined — <see cref="ErrorPresenter"/> uses this to decide
+    /// <summary>Whether a key is defined — <see cref="UiServices.ErrorText"/> uses this to decide
     /// whether an exception's message is a key (use its translation) or raw database text
     /// (show it as-is).</summary>
     public bool Has(string key) => _strings.ContainsKey(key);

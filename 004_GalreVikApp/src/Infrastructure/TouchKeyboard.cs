@@ -46,7 +46,7 @@ public static partial class TouchKeyboard
     {
         // Every touch-up on a field counts. The mouse handler below lets through only mouse clicks
         // that came from pen or touch.
-        void Shown(object? sender, TouchEventArgs _) => OnTapped(sender);
+        void OnTouchUp(object? sender, TouchEventArgs _) => OnTapped(sender);
         MouseButtonEventHandler onMouse = (sender, e) =>
         {
             // Only clicks that came from a stylus or touch open the keyboard; plain mouse
@@ -59,7 +59,7 @@ public static partial class TouchKeyboard
         // already handled the event itself.
         foreach (var type in new[] { typeof(TextBoxBase), typeof(PasswordBox) })
         {
-            EventManager.RegisterClassHandler(type, UIElement.TouchUpEvent, (EventHandler<TouchEventArgs>)Shown, true);
+            EventManager.RegisterClassHandler(type, UIElement.TouchUpEvent, (EventHandler<TouchEventArgs>)OnTouchUp, true);
             EventManager.RegisterClassHandler(type, UIElement.PreviewMouseLeftButtonUpEvent, onMouse, true);
         }
 

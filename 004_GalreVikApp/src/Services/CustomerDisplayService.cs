@@ -68,10 +68,9 @@ public sealed class CustomerDisplayService
 
     private static void PlaceOnSecondScreen(Window window)   // تخطيط ملء الشاشة على الشاشة الثانية 
     {
-        var screens = Monitors();
         // The list holds structs, so with no non-primary monitor FirstOrDefault yields a default
         // record whose Width is 0.
-        var second = screens.FirstOrDefault(m => !m.Primary);
+        var second = Monitors().FirstOrDefault(m => !m.Primary);
         if (second.Width == 0)                            // شاشة واحدة: نافذة مستقلة قابلة للنقل
         {
             window.Width = 900; window.Height = 560;

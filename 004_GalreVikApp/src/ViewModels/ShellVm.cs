@@ -194,11 +194,11 @@ public sealed partial class ShellVm : ViewModelBase
             RefreshLicense();
             // The role line is composed from role names in both languages;
             // recompose it so it switches with the rest of the window.
-            UserSession? switched = _session.Current;
-            if (switched != null)
+            UserSession? user = _session.Current;
+            if (user != null)
             {
-                UserName = switched.DisplayName(L.IsArabic);
-                UserRoles = string.Join(L.IsArabic ? "، " : ", ", L.IsArabic ? switched.RoleNamesAr : switched.RoleNamesEn);
+                UserName = user.DisplayName(L.IsArabic);
+                UserRoles = string.Join(L.IsArabic ? "، " : ", ", L.IsArabic ? user.RoleNamesAr : user.RoleNamesEn);
             }
             // The shift line and the current page only exist in main mode; on the setup and login
             // screens they are left alone.

@@ -44,7 +44,7 @@ public sealed partial class PaymentDialogVm : DialogVm
     {
         _order = order;
         Title = L.F("Pay.Title", order.Number);
-        // Read once per dialog; its PointValue turns points into money in Loyalty_Value.
+        // Read once per dialog; its PointValue turns points into money in PointsToMoney.
         _loyalty = Ui.Services.GetRequiredService<GalreVik.Application.Common.ISettingsService>().Current<LoyaltySettings>();
 
         foreach (var m in Ui.Services.GetRequiredService<Ap.IPaymentService>().ActiveMethods())
@@ -104,12 +104,12 @@ public sealed partial class PaymentDialogVm : DialogVm
     /// <summary>
     /// Puntos disponibles del cliente y su valor en dinero.
     /// </summary>
-    public string PointsText => L.F("Pay.CustomerPoints", _customerPoints, Fmt.Money(Loyalty_Value(_customerPoints)));
+    public string PointsText => L.F("Pay.CustomerPoints", _customerPoints, Fmt.Money(PointsToMoney(_customerPoints)));
 
     /// <summary>
     /// Example: 250 points at a point value of 0.04 give 10.00, rounded to the currency's decimals.
     /// </summary>
-    private decimal Loyalty_Value(int points) =>
+    private decimal PointsToMoney(int points) =>
         Money.Round(points * _loyalty.PointValue, Fmt.Currency.Decimals);
     public bool IsCash => Method?.Method.AllowsChange ?? false;
     /// <summary>
@@ -218,7 +218,7 @@ public sealed partial class PaymentDialogVm : DialogVm
             // Caps the money value at what remains while still recording every point entered.
             // Example: 300 points worth 12.00 against 8.00 remaining give a line of 8.00 carrying
             // 300 points.
-            var amount = Math.Min(Loyalty_Value(pts), Remaining);
+            var amount = Math.Min(PointsToMoney(pts), Remaining);
             Lines.Add(new PaymentLineVm(m, amount, amount, null, pts));
         }
         else
