@@ -543,7 +543,7 @@ public sealed class OrderService : IOrderService
             if (quantity > line.Quantity) throw new BusinessException("Err.Order.SentLineIncrease");
             if (voidReason == null || string.IsNullOrWhiteSpace(voidReason.ReasonCode))
                 throw new BusinessException("Err.Reason.Required");
-            var outcome2 = core.Auth.Require(approval, "order.void_item");
+            var voidOutcome = core.Auth.Require(approval, "order.void_item");
             // The removed amount is split off rather than deleted. For a line of 5 cut to 3, the
             // line keeps 3 and stays active, and a copy holding 2 is added as a voided line with
             // the next LineNo. The void stays visible on the order this way.
@@ -554,12 +554,12 @@ public sealed class OrderService : IOrderService
             tail.Id = Guid.NewGuid();
             tail.LineNo = order.Items.Max(i => i.LineNo) + 1;
             tail.Quantity = removed;
-            MarkVoided(tail, voidReason, outcome2, tx.Now);
+            MarkVoided(tail, voidReason, voidOutcome, tx.Now);
             line.Quantity = quantity;
             order.Items.Add(tail);
             // The ticket is reduced through the original line's Id, which is the one the kitchen
             // ticket knows. Waste and audit use the voided tail line.
-            await AfterVoidAsync(tx, order, tail, removed, voidReason, outcome2, kitchenLineId: line.Id);
+            await AfterVoidAsync(tx, order, tail, removed, voidReason, voidOutcome, kitchenLineId: line.Id);
         }, ct);
     }
 
@@ -627,9 +627,9 @@ public sealed class OrderService : IOrderService
             // A sent line is voided in place with its full quantity: it stays on the order marked
             // Voided, and its ticket line is reduced by the whole quantity.
             if (string.IsNullOrWhiteSpace(reason.ReasonCode)) throw new BusinessException("Err.Reason.Required");
-            var outcome2 = core.Auth.Require(approval, "order.void_item");
-            MarkVoided(line, reason, outcome2, tx.Now);
-            await AfterVoidAsync(tx, order, line, line.Quantity, reason, outcome2);
+            var voidOutcome = core.Auth.Require(approval, "order.void_item");
+            MarkVoided(line, reason, voidOutcome, tx.Now);
+            await AfterVoidAsync(tx, order, line, line.Quantity, reason, voidOutcome);
         }, ct);
 
     /// <summary>
@@ -1001,8 +1001,7 @@ public sealed class OrderService : IOrderService
         var order = await MutateAsync(orderId, async (tx, order) =>
         {
             DemandEdit(order);
-            var sent = await SendUnsentAsync(tx, order);
-            tickets.AddRange(sent);
+            tickets.AddRange(await SendUnsentAsync(tx, order));
             // The empty error is raised only when nothing was sent and no active line exists.
             // Sending an order whose lines are all already sent returns no tickets and no error.
             if (tickets.Count == 0 && !order.ActiveItems.Any())

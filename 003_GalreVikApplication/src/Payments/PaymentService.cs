@@ -173,10 +173,10 @@ public sealed class PaymentService : IPaymentService
             // order go down the paid-in-full path with no Payment rows.
             if (validated.Count == 0 && balance > 0) throw new BusinessException("Err.Payment.Empty");
 
-            var sentToAccounts = validated.Sum(v => v.Line.Amount);
+            var paidNow = validated.Sum(v => v.Line.Amount);
             // Example: Total 100 and PaidAmount 40 give a balance of 60. Lines of 30 and 30 pass,
             // while lines adding up to 70 fail with Err.Payment.Exceeds.
-            if (sentToAccounts > balance) throw new BusinessException("Err.Payment.Exceeds", balance);
+            if (paidNow > balance) throw new BusinessException("Err.Payment.Exceeds", balance);
 
             Customer? customer = order.CustomerId is { } cid ? await tx.GetAsync<Customer>(cid) : null;
             // Points are summed across all loyalty lines so that the balance check and the
@@ -234,7 +234,7 @@ public sealed class PaymentService : IPaymentService
 
             // Example: Total 100, PaidAmount 40 and a new 60 give PaidAmount 100, so the order is
             // Paid. A new 20 instead leaves 60, so it is Partial.
-            order.PaidAmount += sentToAccounts;
+            order.PaidAmount += paidNow;
             var paidInFull = order.PaidAmount >= order.Total;
             order.PaymentState = paidInFull ? PaymentState.Paid
                                  : order.PaidAmount > 0 ? PaymentState.PartiallyPaid : PaymentState.Unpaid;

@@ -284,8 +284,7 @@ public sealed class RefundService : IRefundService
 
             // The drawer flag comes from the method's configuration, not from the refund amount or
             // kind.
-            var opensDrawer = method.OpensDrawer;
-            return new RefundResult(refund, order, opensDrawer);
+            return new RefundResult(refund, order, method.OpensDrawer);
         }, ct);
 
         // Published only after the transaction returns, so listeners see stored data. StockChanged

@@ -212,7 +212,7 @@ public sealed class PrintService : IPrintService
             var groups = new Dictionary<Guid, List<KitchenTicketItem>>();
             // Caches menu items per ticket, including misses, so each menu item is loaded at most
             // once per ticket.
-            var menus = new Dictionary<Guid, MenuItem?>();
+            var menuItems = new Dictionary<Guid, MenuItem?>();
 
             foreach (var item in ticket.Items)
             {
@@ -221,14 +221,14 @@ public sealed class PrintService : IPrintService
                 Guid? printerId = null;
                 if (line is not null)
                 {
-                    if (!menus.TryGetValue(line.MenuItemId, out var menu))
+                    if (!menuItems.TryGetValue(line.MenuItemId, out var menuItem))
                     {
-                        menus[line.MenuItemId] = menu = await core.Store.GetAsync<MenuItem>(line.MenuItemId, ct);
+                        menuItems[line.MenuItemId] = menuItem = await core.Store.GetAsync<MenuItem>(line.MenuItemId, ct);
                     }
 
                     // The menu item's printer comes first, then the line's category printer.
                     // Example: an item with no printer in a category with printer P goes to P.
-                    printerId = menu?.PrinterId ?? (line.CategoryId is { } catId && categories.TryGetValue(catId, out var cat) ? cat.PrinterId : null);
+                    printerId = menuItem?.PrinterId ?? (line.CategoryId is { } catId && categories.TryGetValue(catId, out var cat) ? cat.PrinterId : null);
                 }
 
                 // The ticket's station printer is the last fallback. It also applies when the

@@ -360,8 +360,7 @@ public sealed class PurchasingService : IPurchasingService
             Guid? orderId = request.PurchaseOrderId;
             if (orderId.HasValue)
             {
-                Guid id = orderId.GetValueOrDefault();
-                order = await tx.GetRequiredAsync<PurchaseOrder>(id);
+                order = await tx.GetRequiredAsync<PurchaseOrder>(orderId.Value);
                 // Receiving against an order is allowed from Draft, Ordered or Partial.
                 // The supplier is then taken from the order and request.SupplierId is ignored.
                 if (order.Status is not (PurchaseOrderStatus.Draft or PurchaseOrderStatus.Ordered or PurchaseOrderStatus.Partial))
@@ -414,9 +413,9 @@ public sealed class PurchasingService : IPurchasingService
                 Total = await PrepareLinesAsync(tx, lines)
             };
             // A receipt's lines record their whole quantity as received.
-            foreach (PurchaseLine line2 in lines)
+            foreach (PurchaseLine line in lines)
             {
-                line2.ReceivedQuantity = line2.Quantity;
+                line.ReceivedQuantity = line.Quantity;
             }
 
             tx.Insert(goodsReceipt);
@@ -511,8 +510,7 @@ public sealed class PurchasingService : IPurchasingService
                         throw new BusinessException("Err.Purchase.SupplierMismatch");
                     }
 
-                    Guid? purchaseInvoiceId = receipt.PurchaseInvoiceId;
-                    if (purchaseInvoiceId.HasValue)
+                    if (receipt.PurchaseInvoiceId.HasValue)
                     {
                         throw new BusinessException("Err.Purchase.AlreadyInvoiced", [receipt.Number]);
                     }
@@ -587,10 +585,10 @@ public sealed class PurchasingService : IPurchasingService
                 throw new BusinessException("Err.Purchase.Cancelled");
             }
 
-            decimal amount2 = _core.Round(amount);
+            decimal roundedAmount = _core.Round(amount);
             // A payment may not exceed the invoice Balance, so an overpayment is rejected rather
             // than kept as credit.
-            if (amount2 > inv.Balance)
+            if (roundedAmount > inv.Balance)
             {
                 throw new BusinessException("Err.Payment.Exceeds", [inv.Balance]);
             }
@@ -599,8 +597,7 @@ public sealed class PurchasingService : IPurchasingService
             {
                 // Drawer payments use the open shift on this session's terminal, taking the first
                 // match.
-                List<CashShift> list = await tx.QueryAsync((CashShift s) => s.Status == ShiftStatus.Open && s.TerminalId == _core.Session.TerminalId);
-                CashShift shift = list.FirstOrDefault();
+                CashShift shift = (await tx.QueryAsync((CashShift s) => s.Status == ShiftStatus.Open && s.TerminalId == _core.Session.TerminalId)).FirstOrDefault();
                 if (shift == null)
                 {
                     throw new BusinessException("Err.Shift.NotOpen");
@@ -608,7 +605,7 @@ public sealed class PurchasingService : IPurchasingService
 
                 // The amount is checked against the shift's computed expected cash, so this
                 // payment can't take more than the drawer should hold.
-                if (amount2 > (await ShiftService.ComputeAsync(tx, shift)).ExpectedCash)
+                if (roundedAmount > (await ShiftService.ComputeAsync(tx, shift)).ExpectedCash)
                 {
                     throw new BusinessException("Err.Cash.Insufficient");
                 }
@@ -620,7 +617,7 @@ public sealed class PurchasingService : IPurchasingService
                 {
                     ShiftId = shift.Id,
                     Type = CashTransactionType.CashOut,
-                    Amount = amount2,
+                    Amount = roundedAmount,
                     ReasonCode = "supplier_payment",
                     Reason = $"{inv.SupplierName} {inv.SupplierInvoiceNumber}",
                     UserId = _core.User.UserId,
@@ -634,14 +631,14 @@ public sealed class PurchasingService : IPurchasingService
             inv.Payments.Add(new SupplierPayment
             {
                 Date = DateOnly.FromDateTime(tx.Now),
-                Amount = amount2,
+                Amount = roundedAmount,
                 Method = method.Trim(),
                 Reference = reference?.Trim(),
                 UserId = _core.User.UserId,
                 UserName = _core.User.FullName,
                 PaidFromDrawer = fromDrawer
             });
-            inv.PaidAmount += amount2;
+            inv.PaidAmount += roundedAmount;
             // The status becomes Paid once PaidAmount reaches Total and Partial before that: on a
             // 1000 total, paying 400 gives Partial and a further 600 gives Paid.
             inv.PaymentStatus = ((inv.PaidAmount >= inv.Total) ? SupplierPaymentStatus.Paid : SupplierPaymentStatus.Partial);
@@ -651,7 +648,7 @@ public sealed class PurchasingService : IPurchasingService
                 EntityType = "PurchaseInvoice",
                 EntityId = inv.Id,
                 EntityRef = inv.Number,
-                Description = $"{inv.SupplierName}: {amount2} {method}" + (fromDrawer ? " (from drawer)" : "")
+                Description = $"{inv.SupplierName}: {roundedAmount} {method}" + (fromDrawer ? " (from drawer)" : "")
             });
             return inv;
         }, ct);
@@ -745,8 +742,7 @@ public sealed class PurchasingService : IPurchasingService
             // same supplier.
             if (invoiceId.HasValue)
             {
-                Guid id = invoiceId.GetValueOrDefault();
-                invoice = await tx.GetRequiredAsync<PurchaseInvoice>(id);
+                invoice = await tx.GetRequiredAsync<PurchaseInvoice>(invoiceId.Value);
             }
 
             if (invoice != null && invoice.SupplierId != supplierId)

@@ -92,10 +92,10 @@ public sealed class DashboardService(ServiceCore core) : IDashboardService
                                                        || d.Status != DeliveryStatus.Preparing),
             CurrentShift = current,
             ExpectedCash = expected,
-            OpenShifts = shifts.Select(s => (OpenedBy: s.OpenedByName, Terminal: s.TerminalName, s.OpenedAt)).ToList(),
+            OpenShifts = shifts.Select(s => (OpenedBy: s.OpenedByName, Register: s.TerminalName, Since: s.OpenedAt)).ToList(),
             Hourly = sold
                 .GroupBy(o => (o.PaidAt ?? o.CreatedAt).Hour)
-                .Select(g => (Hour: g.Key, Sales: g.Sum(o => o.Total)))
+                .Select(g => (Hour: g.Key, Amount: g.Sum(o => o.Total)))
                 .OrderBy(x => x.Hour).ToList(),
             TopItems = sold.SelectMany(o => o.ActiveItems).GroupBy(l => l.MenuItemId)
                 .Select(g => (g.First().NameEn, g.First().NameAr, Qty: g.Sum(l => l.Quantity), Amount: g.Sum(l => l.NetAmount)))

@@ -33,7 +33,7 @@ public sealed class ReportResult
         var total = new object?[Columns.Count];
         for (int i = 0; i < Columns.Count; i++)
             if (Columns[i].Sum)
-                total[i] = Rows.Sum(r => r[i] switch { decimal d => d, int n => (decimal)n, _ => 0m });
+                total[i] = Rows.Sum(r => r[i] switch { decimal d => d, int n => n, _ => 0m });
         return total;
     }
 

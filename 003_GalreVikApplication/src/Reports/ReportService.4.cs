@@ -3,7 +3,7 @@
  * for one record type, shapes one row per record or per group, and returns a ReportResult whose
  * columns carry a label key, a kind and an optional total flag. Attendance and DriverPerf build
  * chart results through NewChart and aggregate per employee or driver. AttendanceDetail and
- * CashMoves (the drawer openings) list single records, newest first. Text cells hold keys such as
+ * DrawerOpeningsAsync list single records, newest first. Text cells hold keys such as
  * "Common.Yes" or enum-based keys.
  */
 using GalreVik.Domain.Cash;
@@ -75,7 +75,7 @@ public sealed partial class ReportService
             return result;
         }
 
-        public async Task<ReportResult> CashMoves()
+        public async Task<ReportResult> DrawerOpeningsAsync()
         {
             var movements = await core.Store.QueryAsync<CashTransaction>(c => c.BusinessDate >= from && c.BusinessDate <= to && c.Type == CashTransactionType.DrawerOpen);
             var result = New(new ReportColumn("Col.DateTime", ColumnKind.DateTime), new ReportColumn("Col.Type", ColumnKind.Text), new ReportColumn("Col.Employee", ColumnKind.Text), new ReportColumn("Col.AuthorizedBy", ColumnKind.Text), new ReportColumn("Col.Reason", ColumnKind.Text), new ReportColumn("Col.Amount", ColumnKind.Money, Sum: true));

@@ -29,7 +29,7 @@ public sealed partial class ReportService : IReportService
                 a.Action == "ManagerAuthorization" && a.Timestamp >= start && a.Timestamp < end, default);
             // Voided items come from all of _orders, not only _sold, so a void still counts toward
             // its authorizer when the order is not counted as sold.
-            var authorizedItems = _orders.SelectMany(o => o.Items).Where(i => i.Status == OrderLineStatus.Voided).ToList();
+            var voidedItems = _orders.SelectMany(o => o.Items).Where(i => i.Status == OrderLineStatus.Voided).ToList();
             var result = New(new ReportColumn("Col.Employee", ColumnKind.Text, false), new ReportColumn("Col.Orders", ColumnKind.Integer, true),
                 new ReportColumn("Col.Total", ColumnKind.Money, true), new ReportColumn("Col.Discounts", ColumnKind.Money, true),
                 new ReportColumn("Col.Voids", ColumnKind.Integer, true), new ReportColumn("Col.Refunds", ColumnKind.Money, true),
@@ -40,7 +40,7 @@ public sealed partial class ReportService : IReportService
                 // each user when they differ.
                 var sold = _sold.Where(o => o.CashierId == u.Id || o.WaiterId == u.Id).ToList();
                 var row = new object[] {u.FullName, sold.Count, sold.Sum(o => o.Total), sold.Sum(o => o.ItemDiscountTotal + o.OrderDiscountTotal),
-                    authorizedItems.Count(i => i.VoidAuthorizedBy == u.Id),
+                    voidedItems.Count(i => i.VoidAuthorizedBy == u.Id),
                     _refunds.Where(r => r.AuthorizedBy == u.Id).Sum(r => r.Amount),
                     drawerOpenings.Count(t => t.UserId == u.Id),
                     authorized.Count(a => a.UserId == u.Id)};

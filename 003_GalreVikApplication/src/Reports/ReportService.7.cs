@@ -42,9 +42,9 @@ public sealed partial class ReportService : IReportService
             // and reason are joined with a space and trimmed, so an empty part leaves no stray
             // space.
             foreach (var m in moves.OrderByDescending(x => x.CreatedAt).Take(5000))
-                r.Rows.Add([(object)m.CreatedAt,m.ItemName,"Enum.StockMovementType." + m.Type,
-                             (object)m.Quantity,(object)m.UnitCost,(object)Money.Round(m.Quantity*m.UnitCost,_d),
-                             (object)m.BalanceAfter,(m.ReferenceNumber + " " + m.Reason).Trim(),m.UserName]);
+                r.Rows.Add([m.CreatedAt,m.ItemName,"Enum.StockMovementType." + m.Type,
+                             m.Quantity,m.UnitCost,Money.Round(m.Quantity*m.UnitCost,_d),
+                             m.BalanceAfter,(m.ReferenceNumber + " " + m.Reason).Trim(),m.UserName]);
             return r;
         }
 
@@ -59,8 +59,8 @@ public sealed partial class ReportService : IReportService
             // Rows are sorted by CreatedAt although the date column shows BusinessDate. A reason
             // code that is missing from the dictionary is shown as the raw code.
             foreach (var w in waste.OrderByDescending(x => x.CreatedAt))
-                r.Rows.Add([(object)w.BusinessDate,w.Number,w.ItemName,(object)w.Quantity,w.UnitCode,
-                            reasons.GetValueOrDefault(w.ReasonCode, w.ReasonCode),w.EmployeeName,(object)w.EstimatedCost]);
+                r.Rows.Add([w.BusinessDate,w.Number,w.ItemName,w.Quantity,w.UnitCode,
+                            reasons.GetValueOrDefault(w.ReasonCode, w.ReasonCode),w.EmployeeName,w.EstimatedCost]);
             return r;
         }
     }

@@ -100,7 +100,7 @@ public sealed partial class ReportService : IReportService
             ReportKind.FoodCost => await context.FoodCostAsync(recipes, ct),
             ReportKind.EmployeeActivity => await context.EmployeesAsync(),
             ReportKind.Voids => context.Voids(),
-            ReportKind.DrawerOpenings => await context.CashMoves(),
+            ReportKind.DrawerOpenings => await context.DrawerOpeningsAsync(),
             ReportKind.Authorizations => await context.AuthorizationsAsync(),
             ReportKind.Shifts => await context.CashSessions(),
             ReportKind.Attendance => await context.Attendance(),

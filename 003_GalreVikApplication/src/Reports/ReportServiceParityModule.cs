@@ -219,13 +219,13 @@ public sealed partial class ReportService : IReportService
             {
                 // Name and phone come from the customer's first order in the group, so if they
                 // differ between orders, that first order's values are shown.
-                var customer = g.First();
+                var firstOrder = g.First();
                 var value = g.Sum(o => o.Total);
                 // The average order is total divided by order count, rounded with _d. For example,
                 // 100 over 3 orders passes 33.333… to Money.Round.
                 result.Rows.Add(new object[]
                 {
-                    customer.CustomerName, customer.CustomerPhone, g.Count(),
+                    firstOrder.CustomerName, firstOrder.CustomerPhone, g.Count(),
                     value, Money.Round(value / g.Count(), _d),
                 });
             }
@@ -251,10 +251,10 @@ public sealed partial class ReportService : IReportService
             // The order follows NameEn even though the displayed name goes through Name.
             foreach (var s in suppliers.OrderBy(s => s.NameEn))
             {
-                var bill = invoices.Where(i => i.SupplierId == s.Id).ToList();
+                var supplierInvoices = invoices.Where(i => i.SupplierId == s.Id).ToList();
                 var returned = returns.Where(x => x.SupplierId == s.Id).Sum(x => x.Total);
-                var invoiced = bill.Sum(i => i.Total);
-                var paid = bill.Sum(i => i.PaidAmount);
+                var invoiced = supplierInvoices.Sum(i => i.Total);
+                var paid = supplierInvoices.Sum(i => i.PaidAmount);
                 // Suppliers whose invoice and return totals are both zero are skipped. One with
                 // returns only still gets a row.
                 if (invoiced == 0 && returned == 0)

@@ -26,7 +26,7 @@ public sealed class SearchService : ISearchService
         var digits = new string(t.Where(char.IsAsciiDigit).ToArray());
         bool Has(string p) => _core.Auth.Has(p);
         // Case-insensitive substring test; a null field never matches.
-        bool SearchValue(string? value) => value?.Contains(t, StringComparison.OrdinalIgnoreCase) == true;
+        bool Matches(string? value) => value?.Contains(t, StringComparison.OrdinalIgnoreCase) == true;
 
         if (Has("orders.view") || Has("pos.view"))
         {
@@ -35,7 +35,7 @@ public sealed class SearchService : ISearchService
             // only through Number or CustomerName. Matches are sorted newest first before taking
             // 15.
             hits.AddRange(
-                orders.Where(o => SearchValue(o.Number) || SearchValue(o.CustomerName) ||
+                orders.Where(o => Matches(o.Number) || Matches(o.CustomerName) ||
                                   (digits.Length >= 4 && (o.CustomerPhone?.Contains(digits) ?? false)))
                     .OrderByDescending(o => o.CreatedAt).Take(15)
                     .Select(o => new SearchHit(SearchKind.Order, o.Id, o.Number,
@@ -44,7 +44,7 @@ public sealed class SearchService : ISearchService
             // Refund hits carry OrderId, not the refund's own id, and keep store order without
             // sorting.
             hits.AddRange(
-                refunds.Where(r => SearchValue(r.Number) || SearchValue(r.OrderNumber)).Take(10)
+                refunds.Where(r => Matches(r.Number) || Matches(r.OrderNumber)).Take(10)
                     .Select(r => new SearchHit(SearchKind.Refund, r.OrderId, r.Number,
                         $"{r.OrderNumber} · {r.Amount:0.000}")));
         }
@@ -55,8 +55,8 @@ public sealed class SearchService : ISearchService
             // An item also matches when any variant has a matching barcode or SKU. Trim drops the
             // leading space when Sku and Barcode are empty.
             hits.AddRange(
-                items.Where(i => SearchValue(i.NameEn) || SearchValue(i.NameAr) || SearchValue(i.Sku) ||
-                                 SearchValue(i.Barcode) || i.Variants.Any(v => SearchValue(v.Barcode) || SearchValue(v.Sku)))
+                items.Where(i => Matches(i.NameEn) || Matches(i.NameAr) || Matches(i.Sku) ||
+                                 Matches(i.Barcode) || i.Variants.Any(v => Matches(v.Barcode) || Matches(v.Sku)))
                     .Take(15)
                     .Select(i => new SearchHit(SearchKind.MenuItem, i.Id, BilingualExtensions.Pick(i.NameEn, i.NameAr, arabic), $"{i.Sku} {i.Barcode} · {i.Price:0.000}".Trim())));
         }
@@ -65,7 +65,7 @@ public sealed class SearchService : ISearchService
         {
             var inv = await _core.Store.QueryAsync<Domain.Inventory.InventoryItem>(ct: ct);
             hits.AddRange(
-                inv.Where(i => SearchValue(i.NameEn) || SearchValue(i.NameAr) || SearchValue(i.Sku) || SearchValue(i.Barcode))
+                inv.Where(i => Matches(i.NameEn) || Matches(i.NameAr) || Matches(i.Sku) || Matches(i.Barcode))
                     .Take(15)
                     .Select(i => new SearchHit(SearchKind.InventoryItem, i.Id, BilingualExtensions.Pick(i.NameEn, i.NameAr, arabic), $"{i.Sku} · {i.Quantity:0.###} {i.UnitCode}")));
         }
@@ -74,7 +74,7 @@ public sealed class SearchService : ISearchService
         {
             var customers = await _core.Store.QueryAsync<Domain.Customers.Customer>(ct: ct);
             hits.AddRange(
-                customers.Where(c => SearchValue(c.Name) || (digits.Length >= 3 && (c.Phone.Contains(digits) || (c.Phone2?.Contains(digits) ?? false))))
+                customers.Where(c => Matches(c.Name) || (digits.Length >= 3 && (c.Phone.Contains(digits) || (c.Phone2?.Contains(digits) ?? false))))
                     .Take(15)
                     .Select(c => new SearchHit(SearchKind.Customer, c.Id, c.Name, c.Phone)));
         }
@@ -83,11 +83,11 @@ public sealed class SearchService : ISearchService
         {
             var suppliers = await _core.Store.QueryAsync<Domain.Purchasing.Supplier>(ct: ct);
             hits.AddRange(
-                suppliers.Where(s => SearchValue(s.NameEn) || SearchValue(s.NameAr) || SearchValue(s.Phone)).Take(10)
+                suppliers.Where(s => Matches(s.NameEn) || Matches(s.NameAr) || Matches(s.Phone)).Take(10)
                     .Select(s => new SearchHit(SearchKind.Supplier, s.Id, BilingualExtensions.Pick(s.NameEn, s.NameAr, arabic), s.Phone)));
             var invoices = await _core.Store.QueryAsync<Domain.Purchasing.PurchaseInvoice>(ct: ct);
             hits.AddRange(
-                invoices.Where(i => SearchValue(i.Number) || SearchValue(i.SupplierInvoiceNumber)).Take(10)
+                invoices.Where(i => Matches(i.Number) || Matches(i.SupplierInvoiceNumber)).Take(10)
                     .Select(i => new SearchHit(SearchKind.PurchaseInvoice, i.Id, i.Number, $"{i.SupplierName} · {i.SupplierInvoiceNumber} · {i.Total:0.000}")));
         }
 

@@ -115,8 +115,7 @@ public sealed class ManagerApprovalService : IManagerApprovalService
                     // Usernames match case-insensitively after trimming, so " Admin " finds admin.
                     // A missing name becomes an empty string.
                     var name = request.Username?.Trim().ToLower() ?? "";
-                    var byName = await tx.QueryAsync<User>(u => u.Username.ToLower() == name);
-                    approver = byName.FirstOrDefault();
+                    approver = (await tx.QueryAsync<User>(u => u.Username.ToLower() == name)).FirstOrDefault();
                     break;
                 case AuthMethod.Pin:
                     // PIN requests name the approver by id. Without an id, no approver is found.
@@ -131,8 +130,7 @@ public sealed class ManagerApprovalService : IManagerApprovalService
                     {
                         // Only an active card can identify an approver, and that card's owner
                         // becomes the approver.
-                        var cards = await tx.QueryAsync<NfcCard>(c => c.UidHash == cardHash && c.Status == NfcCardStatus.Active);
-                        card = cards.FirstOrDefault();
+                        card = (await tx.QueryAsync<NfcCard>(c => c.UidHash == cardHash && c.Status == NfcCardStatus.Active)).FirstOrDefault();
                         if (card is not null)
                         {
                             approver = await tx.GetAsync<User>(card.UserId);

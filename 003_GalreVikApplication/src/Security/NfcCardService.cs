@@ -143,7 +143,6 @@ public sealed class NfcCardService : INfcCardService
         var cards = await store.QueryAsync<NfcCard>(c => c.UidHash == hash && c.Status != NfcCardStatus.Removed, ct);
         // No match yields null. AssignAsync refuses a second non-removed card with the same hash,
         // so at most one row is expected here.
-        var row = (await ToRowsAsync(cards, ct)).FirstOrDefault();
-        return row;
+        return (await ToRowsAsync(cards, ct)).FirstOrDefault();
     }
 }

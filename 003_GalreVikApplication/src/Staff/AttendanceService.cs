@@ -46,8 +46,7 @@ public sealed class AttendanceService : IAttendanceService
         var hash = await cardHasher.HashAsync(uid);
         return await store.TransactAsync(async tx =>
         {
-            var cards = await tx.QueryAsync<NfcCard>(c => c.UidHash == hash && c.Status == NfcCardStatus.Active);
-            var card = cards.FirstOrDefault();
+            var card = (await tx.QueryAsync<NfcCard>(c => c.UidHash == hash && c.Status == NfcCardStatus.Active)).FirstOrDefault();
             if (card is null)                                             // unknown card — log, commit, reject
             {
                 await audit.WriteAsync(tx, new AuditEntry("ClockFailed") { Description = "unknown NFC card " + NfcCardHasher.Hint(uid) });
