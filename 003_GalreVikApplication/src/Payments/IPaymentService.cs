@@ -11,7 +11,7 @@ namespace GalreVik.Application.Payments;
 ///
 /// Errors: policy and state violations (payment after completion, cash without a session, a
 /// due-date rule, an unknown/voided method, a non-positive amount) are
-/// <c>AppException(ErrorCatalog.InvariantViolation)</c>; permission failures are ownership errors; a
+/// <c>BusinessException</c>; permission failures are ownership errors; a
 /// collected cash payment with no drawer session is an <c>ApprovalRequiredException</c>.
 /// </summary>
 public interface IPaymentService

@@ -23,7 +23,7 @@ public interface IReportService
 
     /// <summary>Runs a report (OWNER-VISIBILITY-MONTHLY.md): completed-only, refund-excluded. Inverted
     /// ranges swap silently; future to-dates clamp. <paramref name="arabic"/> is the effective UI
-    /// language (closure snapshot for an archived booking). Throws <see cref="ErrorCatalog.AppException"/>
+    /// language (closure snapshot for an archived booking). Throws <see cref="GalreVik.Domain.Common.PermissionDeniedException"/>
     /// (auth:denied) when this staffer may not read the kind.</summary>
     Task<ReportResult> RunAsync(ReportKind kind, DateOnly from, DateOnly to, bool arabic,
         CancellationToken ct = default);

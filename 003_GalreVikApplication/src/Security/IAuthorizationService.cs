@@ -10,7 +10,7 @@ public interface IAuthorizationService
     /// <summary>True when the current session holds the permission *now* (never cached across an admin edit).</summary>
     bool Has(string permission);
 
-    /// <summary>Throws <see cref="ErrorCatalog.AppException"/> (auth:denied) when not held.</summary>
+    /// <summary>Throws <see cref="GalreVik.Domain.Common.PermissionDeniedException"/> (auth:denied) when not held.</summary>
     void Demand(string permission);
 
     /// <summary>

@@ -10,6 +10,6 @@ namespace GalreVik.Application.Security;
 public interface ISecretKeyStore
 {
     /// <summary>The existing key, or a fresh 32-byte key generated and stored under this name.</summary>
-    /// <exception cref="GalreVik.Application.ErrorCatalog.AppException">Credential store unavailable.</exception>
+    /// <exception cref="GalreVik.Domain.Common.StorageException">Credential store unavailable.</exception>
     Task<byte[]> GetOrCreateKeyAsync(string name);
 }

@@ -1,6 +1,6 @@
 /*
  * Declares the user and role admin screens. Users are listed and saved through UserEdit, where a
- * null UserId means create. PINs and lockouts are cleared per user. Roles are listed, saved with
+ * null Id means create. PINs and lockouts are cleared per user. Roles are listed, saved with
  * their permission sets, or deactivated. Storage enforces most structural rules, so a save can
  * fail with an AppException even when the request looks complete.
  */
@@ -13,7 +13,7 @@ namespace GalreVik.Application.Security;
 /// first, backup-manager second), credential resets, PIN management,
 /// lockout clearing, roles with their permissions, and the JiT union editor. Structural controls
 /// come from storage triggers and composition-check failures; domain failures are
-/// <see cref="ErrorCatalog.AppException"/>.
+/// <see cref="GalreVik.Domain.Common.BusinessException"/>.
 /// </summary>
 public interface IUserService
 {
@@ -27,7 +27,7 @@ public interface IUserService
     Task<List<GalreVik.Domain.Security.User>> GetActiveUsersAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Create (<see cref="UserEdit.UserId"/>=null) or replace a user's profile and JiT union.
+    /// Create (<see cref="UserEdit.Id"/>=null) or replace a user's profile and JiT union.
     /// Stale protection, bootstrap-manager and resource-floor eligibility are enforced by the
     /// procedure before profile/role/audit writes. Roles are named and IsActive-filtered.
     /// </summary>
