@@ -113,7 +113,7 @@ public interface IOrderService
     Task<KitchenResult> SendToKitchenAsync(Guid orderId, CancellationToken ct = default);
 
     /// <summary>
-    /// Cancel an order that went to the kitchen but has no payment (V12 §2.5, GAPS §7). Payments on the
+    /// Cancel an order that went to the kitchen but has no payment (V12 §2.5). Payments on the
     /// order are settled first (one-charge = one-refund); voids the untouched lines, kills the order's
     /// open tickets on every station, releases the table, logs <c>void_reason</c>/<c>void_owner</c> and
     /// records the cancellation. An empty order is <c>Discarded</c> instead. Permission/approval match

@@ -22,7 +22,7 @@ public interface IPaymentService
 
     /// <summary>
     /// Collect payment(s) and settle the order (V12 §7.1). The order must be `payment_pending` or
-    /// `partially_paid`; every line must no longer be 'expected' (SPLIT-MIGRATION.md §7.1 — a
+    /// `partially_paid`; every line must no longer be 'expected' (a
     /// draft-cart-only order cannot be charged) and, for held orders, within the configured
     /// held-charge age (V12 §2.5 generalized). <see cref="PaymentLineRequest.MethodCode"/> "arrears" records a CUSTOMER
     /// charge; everything else is a TENDER (a payment-type method may not be tendered; a

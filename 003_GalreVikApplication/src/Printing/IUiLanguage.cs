@@ -5,11 +5,9 @@
 namespace GalreVik.Application.Printing;
 
 /// <summary>
-/// The cashier UI language (zones.csv <c>Sales/Checkout setup/Language selector</c>, IMPLEMENTATION.md
-/// §18.1): the bilingual LABEL catalog machinery lives in GalreVik.UI and is pushed down through this
+/// The cashier UI language: the bilingual LABEL catalog machinery lives in GalreVik.App and is pushed down through this
 /// seam so the Application print builder can compose its documents in the right language — an Arabic
-/// cashier's receipt and kitchen ticket are Arabic (ticket fields addendum, Locked decision 2 of
-/// 2026-05-19). An interface rather than a static so unit tests (which never load WPF resources) get a
+/// cashier's receipt and kitchen ticket are Arabic (ticket fields addendum). An interface rather than a static so unit tests (which never load WPF resources) get a
 /// deterministic stand-in instead of the machine locale.
 /// </summary>
 public interface IUiLanguage

@@ -8,9 +8,9 @@ using GalreVik.Domain.Purchasing;
 
 namespace GalreVik.Application.Purchasing;
 
-/// <summary>Supplier purchasing workflows (PURCHASING-MIGRATION.md): suppliers, purchase orders, goods
+/// <summary>Supplier purchasing workflows: suppliers, purchase orders, goods
 /// receipts, invoices, payments, returns and yes/no statements. Stock moves only at receiving, through
-/// the Slice 2 engine.</summary>
+/// the stock engine.</summary>
 public interface IPurchasingService
 {
     Task<List<Supplier>> GetSuppliersAsync(bool includeInactive = true, CancellationToken ct = default);

@@ -3,7 +3,7 @@
  */
 namespace GalreVik.Application.Reports;
 
-/// <summary>The owner dashboard (roadmap Step 147): today / yesterday (or same weekday last week) /
+/// <summary>The owner dashboard: today / yesterday (or same weekday last week) /
 /// this week / last week / month-to-date sales, COMPLETED sales only (refunds do not reduce them),
 /// plus open orders, low/out stock and arrears. Money is owner information — the route requires
 /// reports:dashboard (route-gated).</summary>

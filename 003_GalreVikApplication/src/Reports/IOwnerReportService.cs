@@ -2,9 +2,9 @@ using GalreVik.Domain.Cash;
 
 namespace GalreVik.Application.Reports;
 
-/// <summary>The owner day-close copy (roadmap Step 159, OWNER-DAY-CLOSE.md). One person-facing
-/// surface for every channel — the SAME composition the Step 156 email sends, so a close is a legitimate
-/// owner report and rides every durable report channel (Step 158): e-mail, the WhatsApp message link,
+/// <summary>The owner day-close copy. One person-facing
+/// surface for every channel — the SAME composition the email sends, so a close is a legitimate
+/// owner report and rides every durable report channel: e-mail, the WhatsApp message link,
 /// and the printed copy through the configured settings.owner_report_printer.</summary>
 public interface IOwnerReportService
 {
@@ -12,12 +12,12 @@ public interface IOwnerReportService
     /// e-mail and the printed copy.</summary>
     Task<string> BuildTextAsync(DayClose close, CancellationToken ct = default);
 
-    /// <summary>Hands the close copy to the provider seam (Step 151): configured, reachable, and reporting
+    /// <summary>Hands the close copy to the provider seam: configured, reachable, and reporting
     /// honestly — a disabled delivery or an unpaired terminal is a TYPED denial and an owner_report_attempts
-    /// row still lands. Never leaves this machine (local delivery mode, verification-before-phase-advance.md).</summary>
+    /// row still lands. Never leaves this machine (local delivery mode).</summary>
     Task SendEmailAsync(DayClose close, CancellationToken ct = default);
 
-    /// <summary>The plan's email test (roadmap Step 151/156): sends ONE honest DIAGNOSTIC message through
+    /// <summary>The email test: sends ONE honest DIAGNOSTIC message through
     /// the provider seam. No close exists yet, so nothing is invented — it says exactly that, and an
     /// owner_report_attempts row records it like any other delivery. Gated the same way as the send.</summary>
     Task SendTestEmailAsync(CancellationToken ct = default);
@@ -31,8 +31,7 @@ public interface IOwnerReportService
     /// text (the close is unavailable), never an empty link.</summary>
     string? WhatsAppAppLink(string? text);
 
-    /// <summary>The sha256:&lt;hex64&gt; password digest the report protection verifies (OWNER-DAY-CLOSE.md,
-    /// rule 5) — shared with the first-close provisioning so both produce the SAME digest. Null when the
+    /// <summary>The sha256:&lt;hex64&gt; password digest the report protection verifies — shared with the first-close provisioning so both produce the SAME digest. Null when the
     /// plain password is unavailable (blank, or never written on this machine).</summary>
     string? ProtectPassword(string? plain);
 }

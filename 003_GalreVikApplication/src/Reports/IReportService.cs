@@ -5,9 +5,9 @@
  */
 namespace GalreVik.Application.Reports;
 
-/// <summary>The Reports screen's queries (roadmap Step 145): a kind, an inclusive date range, and a
+/// <summary>The Reports screen's queries: a kind, an inclusive date range, and a
 /// side-effect-free result. Nothing here mutates; <see cref="IsFinancial"/> names the kinds whose
-/// access is evidenced (reports:financial, roadmap Step 146).</summary>
+/// access is evidenced (reports:financial).</summary>
 public interface IReportService
 {
     /// <summary>
@@ -21,7 +21,7 @@ public interface IReportService
     /// reports:run; this is the finer UI gate for pickers and quick tiles.</summary>
     bool CanRun(ReportKind kind);
 
-    /// <summary>Runs a report (OWNER-VISIBILITY-MONTHLY.md): completed-only, refund-excluded. Inverted
+    /// <summary>Runs a report: completed-only, refund-excluded. Inverted
     /// ranges swap silently; future to-dates clamp. <paramref name="arabic"/> is the effective UI
     /// language (closure snapshot for an archived booking). Throws <see cref="GalreVik.Domain.Common.PermissionDeniedException"/>
     /// (auth:denied) when this staffer may not read the kind.</summary>

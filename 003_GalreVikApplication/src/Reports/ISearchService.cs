@@ -6,7 +6,7 @@ using GalreVik.Domain.Orders;
 
 namespace GalreVik.Application.Reports;
 
-/// <summary>Read-only global search (roadmap Step 148): partial matches over the already-built
+/// <summary>Read-only global search: partial matches over the already-built
 /// repositories — orders, refunds, menu items (name/SKU/barcode/QR payload), inventory items
 /// (name/code), suppliers (name/phone + company_name/tax_no when present), purchase invoices —
 /// under each module's own permissions (route-gated; domain failures keep their code).</summary>
@@ -19,7 +19,7 @@ public interface ISearchService
 }
 
 /// <summary>Hit kinds; the route prefix is the WebView2 SEARCH_OPEN:&lt;kind&gt;:&lt;id&gt; contract
-/// (INTEROP.md) and the inventory/menu editors' deep-open contract (roadmap Step 99).</summary>
+/// and the inventory/menu editors' deep-open contract.</summary>
 public enum SearchKind
 {
     /// <summary>

@@ -17,7 +17,7 @@ namespace GalreVik.Application.Security;
 public interface IAuthenticationService
 {
     /// <summary>True while no user exists; the shell then shows the local setup wizard instead
-    /// of a login window (slice-1 plan §6, phase-1-felleri.md F-8).</summary>
+    /// of a login window.</summary>
     Task<bool> IsSetupRequiredAsync(CancellationToken ct = default);
 
     /// <summary>First-launch account creation: the first manager, its required JiT role link, and the
@@ -46,7 +46,7 @@ public interface IAuthenticationService
     Task ChangePasswordAsync(string currentPassword, string newPassword, CancellationToken ct = default);
 
     /// <summary>An authenticated user's self-service PIN change: verify the password, set a new PIN.
-    /// Per-user like the password change — no approval ceremony (security rewrite).</summary>
+    /// Per-user like the password change — no approval ceremony.</summary>
     Task ChangeOwnPinAsync(string password, string newPin, CancellationToken ct = default);
 
     /// <summary>Re-check the password without creating a new session (owner refund/report passwords,

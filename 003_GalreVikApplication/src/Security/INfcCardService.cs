@@ -10,8 +10,8 @@ namespace GalreVik.Application.Security;
 /// <summary>
 /// NFC card registry (security addendum §2.3): administrators enroll, revoke, and lose cards.
 /// Registrations audit the canonical full UID (never the masked form — §2.13); UIDs are physical
-/// credentials, never database or direct API identity authority. SUPERSEDES dispositions 7-9 (addendum §5):
-/// cards login NOW, but card-derived actions (clock-in, open shift, void) stay under the
+/// credentials, never database or direct API identity authority.
+/// Cards login NOW, but card-derived actions (clock-in, open shift, void) stay under the
 /// card_reauth_window_seconds re-authentication window.
 /// </summary>
 public interface INfcCardService
