@@ -146,8 +146,7 @@ public sealed partial class BackupVm : PageVm
         // been assigned by the lambda.
         if (await RunAsync(async () =>
         {
-            BackupInfo i = await _backup.CreateAsync(false);
-            info = i;
+            info = await _backup.CreateAsync(false);
         }))
         {
             ViewModelBase.Ui.Toast(ViewModelBase.L.F("Backup.Created", Path.GetFileName(info.FilePath)), ToastKind.Success);

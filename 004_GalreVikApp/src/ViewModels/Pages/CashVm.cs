@@ -274,26 +274,26 @@ public sealed partial class CashVm : PageVm
                 EodStatus += Environment.NewLine + L.F("Eod.ReopenedBy", reopened.ReopenedByName, Fmt.DateTime(reopened.ReopenedAt!.Value), reopened.ReopenReason);
 
             EodLines.Add(new SummaryLineVm(L.T("Eod.Orders"), $"{report.OrderCount} ({L.T("Eod.Guests")}: {report.GuestCount})"));
-            Day("Eod.GrossSales", report.GrossSales);
+            AddEodLine("Eod.GrossSales", report.GrossSales);
             // Discounts and refunds are negated so they show as deductions.
-            Day("Eod.Discounts", -report.Discounts);
-            Day("Eod.ServiceCharges", report.ServiceCharges);
-            Day("Eod.DeliveryFees", report.DeliveryFees);
-            Day("Eod.Tax", report.Tax);
-            Day("Eod.Refunds", -report.Refunds);
-            Day("Eod.NetSales", report.NetSales, strong: true, kind: "Accent");
+            AddEodLine("Eod.Discounts", -report.Discounts);
+            AddEodLine("Eod.ServiceCharges", report.ServiceCharges);
+            AddEodLine("Eod.DeliveryFees", report.DeliveryFees);
+            AddEodLine("Eod.Tax", report.Tax);
+            AddEodLine("Eod.Refunds", -report.Refunds);
+            AddEodLine("Eod.NetSales", report.NetSales, strong: true, kind: "Accent");
             EodLines.Add(new SummaryLineVm(L.T("Eod.Voids"), $"{report.VoidedItems} / {Fmt.Money(report.VoidsValue)} · {L.T("Eod.VoidedOrders")}: {report.VoidedOrders}"));
-            Day("Eod.Cash", report.CashSales);
-            Day("Eod.Knet", report.KnetSales);
-            Day("Eod.Card", report.CardSales);
+            AddEodLine("Eod.Cash", report.CashSales);
+            AddEodLine("Eod.Knet", report.KnetSales);
+            AddEodLine("Eod.Card", report.CardSales);
             // Other and loyalty sales share one row.
-            Day("Eod.Other", report.OtherSales + report.LoyaltySales);
-            Day("Eod.Expenses", report.Expenses);
-            Day("Eod.ExpectedCash", report.ExpectedCash, strong: true);
-            Day("Eod.ActualCash", report.ActualCash, strong: true);
+            AddEodLine("Eod.Other", report.OtherSales + report.LoyaltySales);
+            AddEodLine("Eod.Expenses", report.Expenses);
+            AddEodLine("Eod.ExpectedCash", report.ExpectedCash, strong: true);
+            AddEodLine("Eod.ActualCash", report.ActualCash, strong: true);
             // Only an exact zero variance is styled Ok; any other amount, positive or negative, is
             // Bad.
-            Day("Eod.Variance", report.Variance, strong: true, kind: report.Variance == 0 ? "Ok" : "Bad");
+            AddEodLine("Eod.Variance", report.Variance, strong: true, kind: report.Variance == 0 ? "Ok" : "Bad");
         }
         catch (Exception ex)
         {
@@ -443,5 +443,5 @@ public sealed partial class CashVm : PageVm
     /// <summary>
     /// Adds one money row to EodLines with the localized label and optional emphasis and style.
     /// </summary>
-    private void Day(string key, decimal v, bool strong = false, string? kind = null) => EodLines.Add(new SummaryLineVm(L.T(key), Fmt.Money(v), strong, kind));
+    private void AddEodLine(string key, decimal v, bool strong = false, string? kind = null) => EodLines.Add(new SummaryLineVm(L.T(key), Fmt.Money(v), strong, kind));
 }

@@ -27,8 +27,8 @@ public sealed partial class DeliveryVm : PageVm
     /// <summary>
     /// These handles are kept only so OnLeave can dispose them.
     /// </summary>
-    private readonly IDisposable _sub1;
-    private readonly IDisposable _sub2;
+    private readonly IDisposable _deliverySubscription;
+    private readonly IDisposable _kitchenSubscription;
 
     public ObservableCollection<DeliveryColumnVm> Columns { get; } = new();
     public ObservableCollection<Driver> Drivers { get; } = new();
@@ -40,11 +40,11 @@ public sealed partial class DeliveryVm : PageVm
         // A DeliveryChanged or KitchenChanged event reloads the whole board. The reload is posted
         // to the UI thread because LoadAsync rebuilds collections bound to the view, and the event
         // may be raised on another thread.
-        _sub1 = events.Subscribe<DeliveryChanged>(e =>
+        _deliverySubscription = events.Subscribe<DeliveryChanged>(e =>
         {
             UiThread.Post(() => _ = LoadAsync());
         });
-        _sub2 = events.Subscribe<KitchenChanged>(e =>
+        _kitchenSubscription = events.Subscribe<KitchenChanged>(e =>
         {
             UiThread.Post(() => _ = LoadAsync());
         });
@@ -113,8 +113,8 @@ public sealed partial class DeliveryVm : PageVm
     {
         // The subscriptions are created only in the constructor, so this instance receives no
         // further events after leaving.
-        _sub1.Dispose();
-        _sub2.Dispose();
+        _deliverySubscription.Dispose();
+        _kitchenSubscription.Dispose();
     }
 
     [RelayCommand]
@@ -144,10 +144,9 @@ public sealed partial class DeliveryVm : PageVm
     [RelayCommand]
     private async Task Dispatch(DeliveryCardVm card)
     {
-        // When RunAsync reports failure, done is false and the board is left as it is.
-        var done = await RunAsync(() => _delivery.SetStatusAsync(card.Delivery.Id, DeliveryStatus.OutForDelivery),
-            "Delivery.Dispatched");
-        if (done)
+        // When RunAsync reports failure, it returns false and the board is left as it is.
+        if (await RunAsync(() => _delivery.SetStatusAsync(card.Delivery.Id, DeliveryStatus.OutForDelivery),
+            "Delivery.Dispatched"))
         {
             await LoadAsync();
         }
@@ -156,9 +155,8 @@ public sealed partial class DeliveryVm : PageVm
     [RelayCommand]
     private async Task Delivered(DeliveryCardVm card)
     {
-        var done = await RunAsync(() => _delivery.SetStatusAsync(card.Delivery.Id, DeliveryStatus.Delivered),
-            "Delivery.DeliveredDone");
-        if (done)
+        if (await RunAsync(() => _delivery.SetStatusAsync(card.Delivery.Id, DeliveryStatus.Delivered),
+            "Delivery.DeliveredDone"))
         {
             await LoadAsync();
         }

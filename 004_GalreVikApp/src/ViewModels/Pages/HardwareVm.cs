@@ -44,8 +44,8 @@ public sealed partial class HardwareVm : PageVm
 
     private Terminal? terminal;
 
-    private ChoiceFieldVm receipt = default!;
-    private ChoiceFieldVm document = default!;
+    private ChoiceFieldVm receiptPrinter = default!;
+    private ChoiceFieldVm documentPrinter = default!;
     private ChoiceFieldVm drawerMode = default!;
     private ChoiceFieldVm drawerPrinter = default!;
     private ChoiceFieldVm drawerPin = default!;
@@ -85,8 +85,8 @@ public sealed partial class HardwareVm : PageVm
             .Concat(list.Where(p => p.IsActive).Select(p => new Option(p.Id, $"{p.Name} ({L.Enum(p.Connection)})"))).ToList();
 
         terminalName = TerminalForm.Add(new TextFieldVm { Label = L.T("Hw.TerminalName"), Required = true, Value = terminal!.Name });
-        receipt = TerminalForm.Add(new ChoiceFieldVm { Label = L.T("Hw.ReceiptPrinter") }).With(options, terminal.ReceiptPrinterId);
-        document = TerminalForm.Add(new ChoiceFieldVm { Label = L.T("Hw.DocumentPrinter") }).With(options, terminal.DocumentPrinterId);
+        receiptPrinter = TerminalForm.Add(new ChoiceFieldVm { Label = L.T("Hw.ReceiptPrinter") }).With(options, terminal.ReceiptPrinterId);
+        documentPrinter = TerminalForm.Add(new ChoiceFieldVm { Label = L.T("Hw.DocumentPrinter") }).With(options, terminal.DocumentPrinterId);
         drawerMode = TerminalForm.Add(new ChoiceFieldVm { Label = L.T("Hw.DrawerConnection") })
             .With(Enum.GetValues<DrawerConnection>().Select(d => new Option(d, L.Enum(d))), terminal.DrawerConnection);
         drawerPrinter = TerminalForm.Add(new ChoiceFieldVm { Label = L.T("Hw.DrawerPrinter") })
@@ -112,12 +112,12 @@ public sealed partial class HardwareVm : PageVm
 
     private void BuildNfcForm()
     {
-        var nfc = settings.Current<NfcSettings>();
+        var nfcSettings = settings.Current<NfcSettings>();
         NfcForm.Fields.Clear();
-        nfcMode = NfcForm.Add(new ChoiceFieldVm { Label = L.T("Hw.NfcMode"), Hint = L.T("Hw.NfcModeHint") }).With(Enum.GetValues<NfcReaderMode>().Select(m => new Option(m, L.Enum(m))), nfc.Mode);
+        nfcMode = NfcForm.Add(new ChoiceFieldVm { Label = L.T("Hw.NfcMode"), Hint = L.T("Hw.NfcModeHint") }).With(Enum.GetValues<NfcReaderMode>().Select(m => new Option(m, L.Enum(m))), nfcSettings.Mode);
         nfcReader = NfcForm.Add(new ChoiceFieldVm { Label = L.T("Hw.NfcReader") })
-            .With([new Option(null, L.T("Hw.FirstReader")), .. this.nfc.ListReaders().Select(r => new Option(r, r))], nfc.PcScReaderName);
-        nfcMin = NfcForm.Add(new NumberFieldVm { Label = L.T("Hw.NfcMinLength"), Decimals = 0, Min = 4, Max = 32, Text = nfc.KeyboardMinLength.ToString() });
+            .With([new Option(null, L.T("Hw.FirstReader")), .. nfc.ListReaders().Select(r => new Option(r, r))], nfcSettings.PcScReaderName);
+        nfcMin = NfcForm.Add(new NumberFieldVm { Label = L.T("Hw.NfcMinLength"), Decimals = 0, Min = 4, Max = 32, Text = nfcSettings.KeyboardMinLength.ToString() });
     }
 
     private void BuildBarcodeForm()
@@ -182,8 +182,8 @@ public sealed partial class HardwareVm : PageVm
         if (terminal is null || !TerminalForm.Validate()) return;
         var updated = Json.Clone(terminal);
         updated.Name = terminalName.Value.Trim();
-        updated.ReceiptPrinterId = receipt.Get<Guid?>();
-        updated.DocumentPrinterId = document.Get<Guid?>();
+        updated.ReceiptPrinterId = receiptPrinter.Get<Guid?>();
+        updated.DocumentPrinterId = documentPrinter.Get<Guid?>();
         updated.DrawerConnection = drawerMode.Get<DrawerConnection>();
         updated.DrawerPrinterId = drawerPrinter.Get<Guid?>();
         updated.DrawerPin = drawerPin.Get<int>();

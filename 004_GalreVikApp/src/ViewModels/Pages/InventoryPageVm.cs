@@ -91,16 +91,14 @@ public sealed class InventoryItemsVm : ListPageVm<InventoryItem>
             {
                 // The count dialog is given a one-element collection; the list reloads only on
                 // true, so a cancelled dialog (false or null) leaves rows as they were.
-                var saved = await Ui.ShowAsync(await StockCountDialogVm.CreateAsync([item]));
-                if (saved is true) await LoadAsync();
+                if (await Ui.ShowAsync(await StockCountDialogVm.CreateAsync([item])) is true) await LoadAsync();
             });
 
         // Waste is recorded against one item from here.
         if (authz.Has("waste.record"))
             SelectionAction("Inv.RecordWaste", "\uE74D", async item =>
             {
-                var saved = await Ui.ShowAsync(await WasteDialogVm.CreateAsync(item));
-                if (saved is true) await LoadAsync();
+                if (await Ui.ShowAsync(await WasteDialogVm.CreateAsync(item)) is true) await LoadAsync();
             });
 
         // History is offered to every user, with no permission check.

@@ -1,6 +1,6 @@
 /*
  * Loads a menu item into an editable form and writes the form back when the user saves.
- * CreateAsync is the only way to build the dialog. It passes the item through Json and fetches
+ * CreateAsync is the only way to build the dialog. It clones the item and fetches
  * categories, stations, printers and modifier groups. It then fills Form with typed fields,
  * keeping a handle to each in a private field, and adds the variant rows, group check boxes and
  * image name. While the dialog is open, the commands change the variant list and the image choice.
@@ -22,7 +22,7 @@ namespace GalreVik.App.ViewModels.Pages;
 public sealed partial class MenuItemEditorVm : DialogVm
 {
     /// <summary>
-    /// The item that the form reads from and that Save writes into; it is the value Json returned
+    /// The item that the form reads from and that Save writes into; it is the clone made
     /// in CreateAsync.
     /// </summary>
     private readonly MenuItem _item;
@@ -67,7 +67,7 @@ public sealed partial class MenuItemEditorVm : DialogVm
     {
         var services = Ui.Services;
         var menu = services.GetRequiredService<GalreVik.Application.Menu.IMenuService>();
-        var vm = new MenuItemEditorVm(Json(item), menu);
+        var vm = new MenuItemEditorVm(CloneItem(item), menu);
 
         // Every lookup is awaited in turn before any field is built, so the form is complete when
         // the dialog is returned.
@@ -77,37 +77,37 @@ public sealed partial class MenuItemEditorVm : DialogVm
         var groups = await menu.GetModifierGroupsAsync();
         var i = vm._item;
 
-        var t = vm.Form;
-        vm._nameEn = t.Add(new TextFieldVm { Label = Loc.Instance.T("Common.NameEn"), Value = i.NameEn, LeftToRight = true });
-        vm._nameAr = t.Add(new TextFieldVm { Label = Loc.Instance.T("Common.NameAr"), Value = i.NameAr });
+        var form = vm.Form;
+        vm._nameEn = form.Add(new TextFieldVm { Label = Loc.Instance.T("Common.NameEn"), Value = i.NameEn, LeftToRight = true });
+        vm._nameAr = form.Add(new TextFieldVm { Label = Loc.Instance.T("Common.NameAr"), Value = i.NameAr });
         // Inactive categories are left out unless the item already belongs to one, so an existing
         // item keeps its selection; an item with the default id preselects the first category, or
         // nothing when there are none.
-        vm._category = t.Add(new ChoiceFieldVm { Label = Loc.Instance.T("Col.Category"), Required = true })
+        vm._category = form.Add(new ChoiceFieldVm { Label = Loc.Instance.T("Col.Category"), Required = true })
             .With(Choices.Bilingual(categories.Where(c => c.IsActive || c.Id == i.CategoryId), c => c.Id), i.CategoryId == default ? categories.FirstOrDefault()?.Id : i.CategoryId);
         // Price shows blank only when it is zero and the English name is empty, so a new item
         // starts empty while a saved free item shows a formatted zero.
-        vm._price = t.Add(new NumberFieldVm { Label = Loc.Instance.T("Col.Price"), Required = true, Text = i.Price == 0 && i.NameEn.Length == 0 ? "" : Fmt.Number(i.Price), IsMoney = true });
-        vm._sku = t.Add(new TextFieldVm { Label = Loc.Instance.T("Col.Sku"), Value = i.Sku ?? "", LeftToRight = true });
-        vm._barcode = t.Add(new TextFieldVm { Label = Loc.Instance.T("Col.Barcode"), Value = i.Barcode ?? "", LeftToRight = true });
+        vm._price = form.Add(new NumberFieldVm { Label = Loc.Instance.T("Col.Price"), Required = true, Text = i.Price == 0 && i.NameEn.Length == 0 ? "" : Fmt.Number(i.Price), IsMoney = true });
+        vm._sku = form.Add(new TextFieldVm { Label = Loc.Instance.T("Col.Sku"), Value = i.Sku ?? "", LeftToRight = true });
+        vm._barcode = form.Add(new TextFieldVm { Label = Loc.Instance.T("Col.Barcode"), Value = i.Barcode ?? "", LeftToRight = true });
         // A zero cost, zero prep minutes and a null tax rate all show as blank, whereas the
         // display order is always shown as a number.
-        vm._cost = t.Add(new NumberFieldVm { Label = Loc.Instance.T("Menu.ManualCost"), Hint = Loc.Instance.T("Menu.ManualCostHint"), Text = i.Cost == 0 ? "" : Fmt.Number(i.Cost) });
-        vm._prep = t.Add(new NumberFieldVm { Label = Loc.Instance.T("Menu.PrepMinutes"), Decimals = 0, Max = 600, Text = i.PreparationMinutes == 0 ? "" : i.PreparationMinutes.ToString() });
+        vm._cost = form.Add(new NumberFieldVm { Label = Loc.Instance.T("Menu.ManualCost"), Hint = Loc.Instance.T("Menu.ManualCostHint"), Text = i.Cost == 0 ? "" : Fmt.Number(i.Cost) });
+        vm._prep = form.Add(new NumberFieldVm { Label = Loc.Instance.T("Menu.PrepMinutes"), Decimals = 0, Max = 600, Text = i.PreparationMinutes == 0 ? "" : i.PreparationMinutes.ToString() });
         // The leading null option stands for taking the station from the category; only active
         // stations follow it.
-        vm._station = t.Add(new ChoiceFieldVm { Label = Loc.Instance.T("Menu.Station") })
+        vm._station = form.Add(new ChoiceFieldVm { Label = Loc.Instance.T("Menu.Station") })
             .With([new Option(null, Loc.Instance.T("Menu.StationFromCategory")), .. Choices.Bilingual(stations.Where(s => s.IsActive), s => s.Id)], i.KitchenStationId);
-        vm._printer = t.Add(new ChoiceFieldVm { Label = Loc.Instance.T("Menu.Printer") }).With(printers, i.PrinterId);
-        vm._taxable = t.Add(new BoolFieldVm { Label = Loc.Instance.T("Menu.Taxable"), Value = i.IsTaxable });
-        vm._tax = t.Add(new NumberFieldVm { Label = Loc.Instance.T("Menu.TaxRate"), Hint = Loc.Instance.T("Menu.TaxRateHint"), Text = i.TaxRate is { } r ? Fmt.Number(r) : "", Max = 100, Decimals = 2 });
-        vm._order = t.Add(new NumberFieldVm { Label = Loc.Instance.T("Common.DisplayOrder"), Decimals = 0, Min = 0, Max = 9999, Text = i.DisplayOrder.ToString() });
-        vm._color = t.Add(new TextFieldVm { Label = Loc.Instance.T("Common.Color"), Hint = "#E0752D", Value = i.Color ?? "", LeftToRight = true });
-        vm._descEn = t.Add(new TextFieldVm { Label = Loc.Instance.T("Menu.DescriptionEn"), Value = i.DescriptionEn ?? "", LeftToRight = true, MaxLength = 500 });
-        vm._descAr = t.Add(new TextFieldVm { Label = Loc.Instance.T("Menu.DescriptionAr"), Value = i.DescriptionAr ?? "", MaxLength = 500 });
-        vm._openPrice = t.Add(new BoolFieldVm { Label = Loc.Instance.T("Menu.OpenPrice"), Value = i.OpenPrice });
-        vm._outOfStock = t.Add(new BoolFieldVm { Label = Loc.Instance.T("Menu.OutOfStock"), Value = i.IsOutOfStock });
-        vm._active = t.Add(new BoolFieldVm { Label = Loc.Instance.T("Common.Active"), Value = i.IsActive });
+        vm._printer = form.Add(new ChoiceFieldVm { Label = Loc.Instance.T("Menu.Printer") }).With(printers, i.PrinterId);
+        vm._taxable = form.Add(new BoolFieldVm { Label = Loc.Instance.T("Menu.Taxable"), Value = i.IsTaxable });
+        vm._tax = form.Add(new NumberFieldVm { Label = Loc.Instance.T("Menu.TaxRate"), Hint = Loc.Instance.T("Menu.TaxRateHint"), Text = i.TaxRate is { } r ? Fmt.Number(r) : "", Max = 100, Decimals = 2 });
+        vm._order = form.Add(new NumberFieldVm { Label = Loc.Instance.T("Common.DisplayOrder"), Decimals = 0, Min = 0, Max = 9999, Text = i.DisplayOrder.ToString() });
+        vm._color = form.Add(new TextFieldVm { Label = Loc.Instance.T("Common.Color"), Hint = "#E0752D", Value = i.Color ?? "", LeftToRight = true });
+        vm._descEn = form.Add(new TextFieldVm { Label = Loc.Instance.T("Menu.DescriptionEn"), Value = i.DescriptionEn ?? "", LeftToRight = true, MaxLength = 500 });
+        vm._descAr = form.Add(new TextFieldVm { Label = Loc.Instance.T("Menu.DescriptionAr"), Value = i.DescriptionAr ?? "", MaxLength = 500 });
+        vm._openPrice = form.Add(new BoolFieldVm { Label = Loc.Instance.T("Menu.OpenPrice"), Value = i.OpenPrice });
+        vm._outOfStock = form.Add(new BoolFieldVm { Label = Loc.Instance.T("Menu.OutOfStock"), Value = i.IsOutOfStock });
+        vm._active = form.Add(new BoolFieldVm { Label = Loc.Instance.T("Common.Active"), Value = i.IsActive });
 
         foreach (var v in i.Variants) vm.Variants.Add(new VariantRowVm(v));
         // Active groups are listed, plus any inactive group the item already uses; each is checked
@@ -119,7 +119,7 @@ public sealed partial class MenuItemEditorVm : DialogVm
         return vm;
     }
 
-    private static MenuItem Json(MenuItem item) => GalreVik.Application.Common.Json.Clone(item);
+    private static MenuItem CloneItem(MenuItem item) => GalreVik.Application.Common.Json.Clone(item);
 
     /// <summary>
     /// Only a row added to an empty list is marked default: the first click gives IsDefault true

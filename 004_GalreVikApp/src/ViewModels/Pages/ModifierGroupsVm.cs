@@ -58,8 +58,7 @@ public sealed class ModifierGroupsVm : ListPageVm<ModifierGroup>
     protected override async Task EditAsync(ModifierGroup item)
     {
         if (!_authz.Has("menu.manage")) return;
-        var result = await Ui.ShowAsync(new ModifierGroupEditorVm(item));
         // Only a true result (a completed save) reloads the list.
-        if (result is true) await LoadAsync();
+        if (await Ui.ShowAsync(new ModifierGroupEditorVm(item)) is true) await LoadAsync();
     }
 }

@@ -23,19 +23,19 @@ internal static class MovementColumns
         // Captured by the Type column's lambda, so the enum is translated each time a cell is
         // drawn, not once here.
         Loc L = Loc.Instance;
-        page.Columns.Add(abb("Col.DateTime", m => Fmt.DateTime(m.CreatedAt), 140));
-        page.Columns.Add(abb("Col.Item", m => m.ItemName));
+        page.Columns.Add(Col("Col.DateTime", m => Fmt.DateTime(m.CreatedAt), 140));
+        page.Columns.Add(Col("Col.Item", m => m.ItemName));
         // The badge is "Ok" for zero or positive quantities and "Warn" for negative ones, so
         // outgoing movements stand out.
-        page.Columns.Add(abb("Col.Type", m => L.Enum(m.Type), 150, CellAlign.Start, m => m.Quantity >= 0 ? "Ok" : "Warn"));
+        page.Columns.Add(Col("Col.Type", m => L.Enum(m.Type), 150, CellAlign.Start, m => m.Quantity >= 0 ? "Ok" : "Warn"));
         // Only strictly positive quantities get an explicit "+"; zero gets no prefix.
-        page.Columns.Add(abb("Col.Quantity", m => (m.Quantity > 0 ? "+" : "") + Fmt.Qty(m.Quantity), 100, CellAlign.End));
-        page.Columns.Add(abb("Col.UnitCost", m => Fmt.Money(m.UnitCost), 100, CellAlign.End));
-        page.Columns.Add(abb("Col.Balance", m => Fmt.Qty(m.BalanceAfter), 100, CellAlign.End));
+        page.Columns.Add(Col("Col.Quantity", m => (m.Quantity > 0 ? "+" : "") + Fmt.Qty(m.Quantity), 100, CellAlign.End));
+        page.Columns.Add(Col("Col.UnitCost", m => Fmt.Money(m.UnitCost), 100, CellAlign.End));
+        page.Columns.Add(Col("Col.Balance", m => Fmt.Qty(m.BalanceAfter), 100, CellAlign.End));
         // Trim removes the joining space when one part is empty, e.g. an empty reference with
         // reason "Spoiled" shows "Spoiled".
-        page.Columns.Add(abb("Col.Reference", m => (m.ReferenceNumber + " " + m.Reason).Trim(), 200));
-        page.Columns.Add(abb("Col.User", m => m.UserName, 110));
+        page.Columns.Add(Col("Col.Reference", m => (m.ReferenceNumber + " " + m.Reason).Trim(), 200));
+        page.Columns.Add(Col("Col.User", m => m.UserName, 110));
     }
 
     /// <summary>
@@ -43,10 +43,10 @@ internal static class MovementColumns
     /// cast each row to InventoryTransaction, so this helper only suits pages whose rows are that
     /// type.
     /// </summary>
-    internal static ColumnDef abb(string h, Func<InventoryTransaction, string> f, double w = 0,
-                                  CellAlign a = CellAlign.Start, Func<InventoryTransaction, string>? badge = null) =>
-        new() { HeaderKey = h, Text = o => f((InventoryTransaction)o), Width = w, Star = w == 0,
-                Align = a, Badge = badge is null ? null : o => badge((InventoryTransaction)o) };
+    internal static ColumnDef Col(string header, Func<InventoryTransaction, string> text, double width = 0,
+                                  CellAlign align = CellAlign.Start, Func<InventoryTransaction, string>? badge = null) =>
+        new() { HeaderKey = header, Text = o => text((InventoryTransaction)o), Width = width, Star = width == 0,
+                Align = align, Badge = badge is null ? null : o => badge((InventoryTransaction)o) };
 }
 
 /// <summary>Item-detail movements log — the page IS the dialog content.</summary>
@@ -110,8 +110,7 @@ public sealed class WasteVm : ListPageVm<WasteRecord>
             {
                 // Only an explicit true result, from a successful save, triggers a reload;
                 // cancelling leaves the list as it is.
-                object? r = await Ui.ShowAsync(await WasteDialogVm.CreateAsync(null));
-                if (r is true) await LoadAsync();
+                if (await Ui.ShowAsync(await WasteDialogVm.CreateAsync(null)) is true) await LoadAsync();
             }, true);
     }
 

@@ -186,8 +186,8 @@ public sealed class AuditVm : ListPageVm<AuditLog> {
         if (a.EntityRef is not null) lines.Add($"{L.T("Col.Reference")}: {a.EntityType} {a.EntityRef}");
         if (a.Description is not null) lines.Add($"{L.T("Col.Description")}: {a.Description}");
         if (a.Reason is not null) lines.Add($"{L.T("Col.Reason")}: {a.Reason}");
-        if (a.BeforeValue is not null) lines.Add($"{L.T("Audit.Before")}: {Trim(a.BeforeValue)}");
-        if (a.AfterValue is not null) lines.Add($"{L.T("Audit.After")}: {Trim(a.AfterValue)}");
+        if (a.BeforeValue is not null) lines.Add($"{L.T("Audit.Before")}: {Truncate(a.BeforeValue)}");
+        if (a.AfterValue is not null) lines.Add($"{L.T("Audit.After")}: {Truncate(a.AfterValue)}");
         return string.Join("\n", lines);
     }
 
@@ -195,7 +195,7 @@ public sealed class AuditVm : ListPageVm<AuditLog> {
     /// Long before/after values are cut to 900 characters, so a 1000-character value shows its
     /// first 900 followed by "…".
     /// </summary>
-    private static string Trim(string s) => s.Length <= 900 ? s : s[..900] + "…";
+    private static string Truncate(string s) => s.Length <= 900 ? s : s[..900] + "…";
 
     /// <summary>
     /// Shows the record count when the chain is valid, otherwise the first broken sequence.

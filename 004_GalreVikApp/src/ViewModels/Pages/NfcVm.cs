@@ -91,7 +91,7 @@ public sealed class NfcVm : ListPageVm<NfcCardRow>
         // form is saved.
         var user = form.Add(new ChoiceFieldVm { Label = L.T("Nfc.User"), Required = true, Span = 2 })
             .With(users.OrderBy(u => u.FullName)
-                .Select(u => new Option((object)u.Id,
+                .Select(u => new Option(u.Id,
                     $"{u.DisplayName(L.IsArabic)} ({u.Username})")), null);
         var label = form.Add(new TextFieldVm { Label = L.T("Nfc.Label"), Span = 2 });
 

@@ -97,13 +97,13 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
                 // reason, each added after " · " only when text comes before it. Modifiers "Large,
                 // Extra cheese" with note "no onion" give "Large, Extra cheese · no onion"; with
                 // no modifiers the subtitle is just "no onion".
-                var mods = string.Join(", ", line.Modifiers.Select(m => m.DisplayName(L.IsArabic)));
-                if (!string.IsNullOrWhiteSpace(line.Notes)) mods = mods + (mods.Length > 0 ? " · " : "") + line.Notes;
-                if (line.Status == OrderLineStatus.Voided) mods = mods + (mods.Length > 0 ? " · " : "") + L.T("Pos.Voided") + ": " + line.VoidReason;
+                var details = string.Join(", ", line.Modifiers.Select(m => m.DisplayName(L.IsArabic)));
+                if (!string.IsNullOrWhiteSpace(line.Notes)) details = details + (details.Length > 0 ? " · " : "") + line.Notes;
+                if (line.Status == OrderLineStatus.Voided) details = details + (details.Length > 0 ? " · " : "") + L.T("Pos.Voided") + ": " + line.VoidReason;
                 // The refunded caption is null unless some quantity was refunded.
                 Lines.Add(new DetailLineVm(
                     Fmt.Qty(line.Quantity),
-                    line.DisplayName(L.IsArabic), mods, Fmt.Money(line.LineTotal),
+                    line.DisplayName(L.IsArabic), details, Fmt.Money(line.LineTotal),
                     line.Status == OrderLineStatus.Voided,
                     line.RefundedQuantity > 0 ? L.F("Orders.RefundedQty", Fmt.Qty(line.RefundedQuantity)) : null));
             }
@@ -142,17 +142,17 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
             Totals.Clear();
             // Subtotal, total and paid always get a row, even at zero; the other rows appear only
             // when their value is non-zero.
-            Total(Totals, "Pos.Subtotal", order.Subtotal, always: true);
+            AddTotal(Totals, "Pos.Subtotal", order.Subtotal, always: true);
             // Item and order discounts are added together and negated, so discounts of 2 and 3
             // show as -5; the row is left out when the sum is zero.
-            Total(Totals, "Pos.Discount", -(order.ItemDiscountTotal + order.OrderDiscountTotal));
-            Total(Totals, "Pos.Service", order.ServiceCharge);
-            Total(Totals, "Pos.DeliveryFee", order.DeliveryFee);
-            Total(Totals, "Pos.Tax", order.Tax);
-            Total(Totals, "Pos.Rounding", order.RoundingAdjustment);
-            Total(Totals, "Pos.Total", order.Total, always: true);
-            Total(Totals, "Pos.Paid", order.PaidAmount, always: true);
-            Total(Totals, "Orders.Refunded", order.RefundedAmount);
+            AddTotal(Totals, "Pos.Discount", -(order.ItemDiscountTotal + order.OrderDiscountTotal));
+            AddTotal(Totals, "Pos.Service", order.ServiceCharge);
+            AddTotal(Totals, "Pos.DeliveryFee", order.DeliveryFee);
+            AddTotal(Totals, "Pos.Tax", order.Tax);
+            AddTotal(Totals, "Pos.Rounding", order.RoundingAdjustment);
+            AddTotal(Totals, "Pos.Total", order.Total, always: true);
+            AddTotal(Totals, "Pos.Paid", order.PaidAmount, always: true);
+            AddTotal(Totals, "Orders.Refunded", order.RefundedAmount);
 
             // The Can flags are computed from Order, so bindings are told to read them again after
             // each load.
@@ -169,7 +169,7 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
         target.Add(new KeyValuePair<string, string>(L.T(key), value));
     }
 
-    private void Total(ObservableCollection<KeyValuePair<string, string>> target, string key, decimal value, bool always = false)
+    private void AddTotal(ObservableCollection<KeyValuePair<string, string>> target, string key, decimal value, bool always = false)
     {
         if (!always && value == 0) return;
         target.Add(new KeyValuePair<string, string>(L.T(key), Fmt.Money(value)));
@@ -205,8 +205,7 @@ public sealed partial class OrderDetailsDialogVm : DialogVm
     {
         if (Order is null) return;
         // Only a true dialog result reloads; false or null leaves the view as it was.
-        var r = await Ui.ShowAsync(new RefundDialogVm(Order));
-        if (r is true) await LoadAsync();
+        if (await Ui.ShowAsync(new RefundDialogVm(Order)) is true) await LoadAsync();
     }
 
     [RelayCommand]

@@ -589,16 +589,14 @@ public sealed partial class PosVm : PageVm
 
             await RunAsync(async () =>
             {
-                var tableOrder = await _orders.TransferTableAsync(Order!.Id, table.Value);
-                SetOrder(tableOrder);
+                SetOrder(await _orders.TransferTableAsync(Order!.Id, table.Value));
             });
         }
 
         // If the type change fails, the selector goes back to the order's actual type.
         if (!await RunAsync(async () =>
             {
-                Order order = await _orders.SetDetailsAsync(Order!.Id, new OrderDetails { Type = type });
-                SetOrder(order);
+                SetOrder(await _orders.SetDetailsAsync(Order!.Id, new OrderDetails { Type = type }));
             }))
         {
             OrderType = Order.Type;
@@ -804,9 +802,8 @@ public sealed partial class PosVm : PageVm
 
             await RunWithApprovalAsync(async token =>
             {
-                Order order = await _orders.ChangeQuantityAsync(Order!.Id, line.Id, quantity,
-                    new VoidRequest(reason.Code, reason.Text), token);
-                SetOrder(order);
+                SetOrder(await _orders.ChangeQuantityAsync(Order!.Id, line.Id, quantity,
+                    new VoidRequest(reason.Code, reason.Text), token));
             }, reason.Text);
             return;
         }
@@ -834,8 +831,7 @@ public sealed partial class PosVm : PageVm
 
         await RunWithApprovalAsync(async token =>
         {
-            Order order = await _orders.ChangeQuantityAsync(Order!.Id, line.Id, quantity, null, token);
-            SetOrder(order);
+            SetOrder(await _orders.ChangeQuantityAsync(Order!.Id, line.Id, quantity, null, token));
         }, null);
     }
 
@@ -863,9 +859,8 @@ public sealed partial class PosVm : PageVm
 
         await RunWithApprovalAsync(async token =>
         {
-            Order order = await _orders.RemoveLineAsync(Order!.Id, line.Id,
-                new VoidRequest(reason.Code, reason.Text), token);
-            SetOrder(order);
+            SetOrder(await _orders.RemoveLineAsync(Order!.Id, line.Id,
+                new VoidRequest(reason.Code, reason.Text), token));
         }, reason.Text);
     }
 
@@ -935,8 +930,7 @@ public sealed partial class PosVm : PageVm
 
         await RunAsync(async () =>
         {
-            Order order = await _orders.UpdateLineAsync(Order!.Id, line.Id, null, note);
-            SetOrder(order, line.Id);
+            SetOrder(await _orders.UpdateLineAsync(Order!.Id, line.Id, null, note), line.Id);
         });
     }
 
@@ -957,8 +951,7 @@ public sealed partial class PosVm : PageVm
 
         await RunWithApprovalAsync(async token =>
         {
-            Order order = await _orders.SetLineDiscountAsync(Order!.Id, line.Id, result.Discount, token);
-            SetOrder(order, line.Id);
+            SetOrder(await _orders.SetLineDiscountAsync(Order!.Id, line.Id, result.Discount, token), line.Id);
         }, result.Discount?.Reason);
     }
 
@@ -981,8 +974,7 @@ public sealed partial class PosVm : PageVm
 
         await RunWithApprovalAsync(async token =>
         {
-            Order order = await _orders.SetOrderDiscountAsync(Order!.Id, result.Discount, token);
-            SetOrder(order);
+            SetOrder(await _orders.SetOrderDiscountAsync(Order!.Id, result.Discount, token));
         }, result.Discount?.Reason);
     }
 
@@ -1010,8 +1002,7 @@ public sealed partial class PosVm : PageVm
 
         await RunWithApprovalAsync(async token =>
         {
-            Order order = await _orders.OverridePriceAsync(Order!.Id, line.Id, price.Value, reason, token);
-            SetOrder(order, line.Id);
+            SetOrder(await _orders.OverridePriceAsync(Order!.Id, line.Id, price.Value, reason, token), line.Id);
         }, reason);
     }
 
@@ -1399,8 +1390,7 @@ public sealed partial class PosVm : PageVm
         await RunAsync(async () =>
         {
             // The combined order from MergeAsync replaces the current one.
-            Order merged = await _orders.MergeAsync(Order.Id, other.Id);
-            SetOrder(merged);
+            SetOrder(await _orders.MergeAsync(Order.Id, other.Id));
         }, "Pos.Merged");
     }
 

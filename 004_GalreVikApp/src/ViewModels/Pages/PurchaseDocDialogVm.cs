@@ -108,7 +108,7 @@ public sealed partial class PurchaseDocDialogVm : DialogVm
             // A receipt only lists what's still outstanding on the order.
             var lines = kind == PurchaseDocKind.Receipt
                 ? order.Lines.Where(l => l.Quantity > l.ReceivedQuantity)
-                : (IEnumerable<PurchaseLine>)order.Lines;
+                : order.Lines;
             foreach (var l in lines) vm.AddLine(new PurchaseLineVm(vm._items, l));
             // A draft order being edited keeps its supplier and lines editable.
             if (kind == PurchaseDocKind.Order) vm._order = null;

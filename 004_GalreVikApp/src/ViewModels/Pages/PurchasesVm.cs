@@ -97,13 +97,13 @@ public sealed class SuppliersVm : ListPageVm<Supplier>
         // name text gives Supp.Edit. The list reloads only when the dialog returns true.
         if (await Ui.ShowAsync(new FormDialogVm(L.T(s.NameEn.Length + s.NameAr.Length == 0 ? "Supp.Add" : "Supp.Edit"), f, () =>
         {
-            // Field values go into u, the result of Json.Clone(s), not into s. The names use
+            // Field values go into updated, the result of Json.Clone(s), not into s. The names use
             // Value.Trim(), while the other text fields use Trimmed.
-            var u = Json.Clone(s);
-            u.NameEn = en.Value.Trim(); u.NameAr = ar.Value.Trim();
-            u.ContactPerson = contact.Trimmed; u.Phone = phone.Trimmed; u.Email = email.Trimmed;
-            u.Address = address.Trimmed; u.Notes = notes.Trimmed; u.IsActive = active.Value;
-            return _purchasing.SaveSupplierAsync(u);
+            var updated = Json.Clone(s);
+            updated.NameEn = en.Value.Trim(); updated.NameAr = ar.Value.Trim();
+            updated.ContactPerson = contact.Trimmed; updated.Phone = phone.Trimmed; updated.Email = email.Trimmed;
+            updated.Address = address.Trimmed; updated.Notes = notes.Trimmed; updated.IsActive = active.Value;
+            return _purchasing.SaveSupplierAsync(updated);
         })) is true) await LoadAsync();
     }
 }

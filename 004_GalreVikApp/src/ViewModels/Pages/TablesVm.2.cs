@@ -150,8 +150,7 @@ public sealed partial class TablesVm : PageVm
             if (note is null) return;
         }
         // RunAsync returns whether the call succeeded, and only success triggers a reload.
-        var ok = await RunAsync(() => _tables.SetStatusAsync(Selected.Table.Id, target, note));
-        if (ok) await LoadAsync();
+        if (await RunAsync(() => _tables.SetStatusAsync(Selected.Table.Id, target, note))) await LoadAsync();
     }
 
     [RelayCommand]
