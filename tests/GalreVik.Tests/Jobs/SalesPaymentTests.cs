@@ -111,7 +111,7 @@ public sealed class SalesPaymentTests
         Assert.Empty(await s.Host.Get<IRefundService>().GetRefundsAsync(order.Id));
 
         // OrderDetailsDialogVm shows OrderEvent.<Type> and Loc.OrderNote: OrderNote.<key>, #Type.Value as Enum.<Type>.<Value>.
-        var keys = File.ReadLines(Path.Combine(AppContext.BaseDirectory, "../../../../../004_GalreVikApp/src/Localization/Strings.txt"))
+        var keys = File.ReadLines(Path.Combine(AppContext.BaseDirectory, "../../../../../GalreVik.App/src/Localization/Strings.txt"))
             .Select(l => l.Split(" | ")[0].Trim()).ToHashSet();
         var history = (await s.Orders.GetAsync(order.Id)).History;
         Assert.Subset(history.Select(h => h.Type).ToHashSet(), new HashSet<string> { "Created", "SentToKitchen", "PaymentAdded", "Paid", "ReceiptPrinted" });
