@@ -190,11 +190,7 @@ public sealed class PaymentService : IPaymentService
                 // value of the loyalty lines plus earlier completed loyalty payments on the order,
                 // not against the point count.
                 var maxValue = Money.Percent(order.Total, loyaltySettings.MaxRedeemPercent, d);
-                var priorLoyalty = (await tx.QueryAsync<Payment>(p => p.OrderId == order.Id
-                                                                  && p.Status == PaymentStatus.Completed
-                                                                  && p.Kind == PaymentKind.Loyalty))
-                                   .Sum(p => p.Amount);
-                if (priorLoyalty + validated.Where(v => v.Method.Kind == PaymentKind.Loyalty).Sum(v => v.Line.Amount) > maxValue)
+                if (await LoyaltyPaidAsync(tx, order.Id) + validated.Where(v => v.Method.Kind == PaymentKind.Loyalty).Sum(v => v.Line.Amount) > maxValue)
                     throw new BusinessException("Err.Loyalty.MaxPercent", loyaltySettings.MaxRedeemPercent);
             }
 
@@ -260,10 +256,7 @@ public sealed class PaymentService : IPaymentService
                 {
                     // Points are earned only on the part of the total not paid with points.
                     // Example: Total 100 with 20 redeemed gives a sale of 80 for PointsEarned.
-                    var sale = order.Total - (await tx.QueryAsync<Payment>(p => p.OrderId == order.Id
-                                                                             && p.Status == PaymentStatus.Completed
-                                                                             && p.Kind == PaymentKind.Loyalty))
-                               .Sum(p => p.Amount);
+                    var sale = order.Total - await LoyaltyPaidAsync(tx, order.Id);
                     var earned = Loyalty.PointsEarned(sale, loyaltySettings);
                     if (earned > 0)
                     {
@@ -343,6 +336,12 @@ public sealed class PaymentService : IPaymentService
         }
         return result;
     }
+
+    /// <summary>The money paid with points on the order by its completed payments.</summary>
+    private static async Task<decimal> LoyaltyPaidAsync(IDataTransaction tx, Guid orderId)
+        => (await tx.QueryAsync<Payment>(p => p.OrderId == orderId
+                                           && p.Status == PaymentStatus.Completed
+                                           && p.Kind == PaymentKind.Loyalty)).Sum(p => p.Amount);
 
     public async Task<List<Payment>> GetPaymentsAsync(Guid orderId, CancellationToken ct = default)
         => (await Core.Store.QueryAsync<Payment>(p => p.OrderId == orderId, ct)).OrderBy(p => p.CreatedAt).ToList();
