@@ -81,7 +81,7 @@ public sealed class MenuService : IMenuService
                 ModifierGroups = groups.ToDictionary(g => g.Id),
                 Stations = stations.ToDictionary(s => s.Id)
             };
-            Interlocked.Exchange(ref _cache, menu);
+            _cache = menu;
             if (gen != Volatile.Read(ref _generation)) Interlocked.CompareExchange(ref _cache, null, menu);
             return menu;
         }
